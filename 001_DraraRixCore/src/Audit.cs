@@ -1,0 +1,30 @@
+using System.Text.Json;
+using DraraRix.Core.Data;
+
+namespace DraraRix.Core;
+
+/// <summary>The audit trail. Every change to money, attendance, results, marks. Who, what, why, when.</summary>
+public sealed class Audit(CampusSession db)
+{
+    public Task RecordAsync(string action, string? subjectType = null, Guid? subjectId = null, string? reason = null, object? details = null)
+    {
+        // Never record secrets in the trail itself.
+        string json = details is null ? "{}" : JsonSerializer.Serialize(details);
+        if (details is not null)
+        {
+            var dict = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(json) ?? [];
+            foreach (var k in Redact)
+                if (dict.ContainsKey(k)) dict[k] = JsonSerializer.SerializeToElement("[redacted]");
+            json = JsonSerializer.Serialize(dict);
+        }
+
+        return db.ExecuteAsync(
+            """
+            INSERT INTO audit_log (tenant_id, campus_id, user_id, action, subject_type, subject_id, reason, details)
+            VALUES (@t, @c, @u, @a, @st, @sid, @r, @d::jsonb)
+            """,
+            new { t = db.Tenant, c = db.CampusId, u = db.UserId, a = action, st = subjectType, sid = subjectId, r = reason, d = json });
+    }
+
+    private static readonly string[] Redact = ["password", "password_confirmation", "token", "secret", "api_key"];
+}

@@ -1,0 +1,8 @@
+using System.Net.Http.Json;
+using DraraRix.Client.Internal;
+
+namespace DraraRix.Client;
+
+/// <summary>One guardian block for an admission.</summary>
+/// <param name="Relation">A relation string, <c>father</c> by default.</param>
+public sealed record AdmissionGuardian(string FullName, string Relation = "father", string? Phone = null, string? Cnic = null);

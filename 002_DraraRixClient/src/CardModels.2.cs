@@ -1,0 +1,24 @@
+using System.Text.Json;
+
+namespace DraraRix.Client;
+
+/// <summary>
+/// TemplateVersion is nullable, so a card may carry no template version; Layout, Data and Branding
+/// stay raw JsonElement and are not bound to typed shapes.
+/// </summary>
+public sealed record IssuedCard(string Id, string Kind, string SubjectId, DateTimeOffset CreatedAt, int? TemplateVersion,
+    JsonElement Layout, JsonElement Data, JsonElement Branding, string VerifyUrl);
+
+public sealed record CardCheck(string State, DateTimeOffset IssuedAt, JsonElement Data, JsonElement Branding);
+
+public sealed record CardsIssued(IReadOnlyList<string> SnapshotIds, int Cards);
+
+public sealed record CardDesignPublished(int Version, string Message);
+
+/// <summary>
+/// SavedAt is a string, not DateTimeOffset, so no date parsing happens when this record is
+/// deserialized.
+/// </summary>
+public sealed record CardDraftSaved(int Version, string Status, JsonElement Layout, string SavedAt);
+
+public sealed record PhotoSaved(string PhotoPath, string Message);

@@ -1,0 +1,44 @@
+namespace DraraRix.Client;
+
+/// <summary>Request body for <c>POST /v1/outpass</c>.</summary>
+public sealed record HostelOutpassInput(
+    string StudentId,
+    string Reason,
+    string DueBackAt,
+    string? GuardianId = null,
+    string? TakenBy = null,
+    string? TakenByCnic = null,
+    string? OutAt = null);
+
+/// <summary>Unauthenticated <c>GET /v1/campus/hello</c> — what a desktop app needs before it can sign a
+/// user in: whether this PC is already paired, and which build of DraraRix it is talking to.</summary>
+public sealed record CampusHello(
+    string Product,
+    string Role,
+    string ApiVersion,
+    string MinClient,
+    string HostName,
+    string Database,
+    string ServerTime,
+    bool NeedsSetup = false,
+    string? Version = null,
+    string? School = null,
+    string? Campus = null,
+    bool OwnerComputer = false);
+
+/// <summary>Body of a successful <c>/v1/auth/login</c>, <c>/v1/campus/login</c> or <c>/v1/auth/search-login</c>.</summary>
+public sealed record TokenIssued(string Token, string TokenId, string ExpiresAt, string Kind);
+
+/// <summary>Body of <c>GET /v1/me</c> — the signed-in user, their school, the campus they are standing at,
+/// what they may do, and which edition this desktop is installed as.</summary>
+public sealed record Me(
+    MeUser User,
+    School School,
+    Campus Campus,
+    IReadOnlyList<string> Permissions,
+    string Edition,
+    IReadOnlyList<string>? HiddenScreens = null);
+
+/// <summary>Body of <c>POST /v1/auth/handoff</c>: a one-shot link that signs a browser in as you without
+/// your password ever reaching the browser.</summary>
+public sealed record Handoff(string Url, int ExpiresIn);

@@ -1,0 +1,28 @@
+using System.Collections.Generic;
+
+namespace DraraRix.Client;
+
+// ==========================================================
+// ADMIN → CHARGES
+// ==========================================================
+public sealed record ChargesPage(IReadOnlyList<ChargeBatch> Batches, IReadOnlyList<Choice> Heads, IReadOnlyList<Choice> Classes, IReadOnlyList<Choice> Sections, bool CanAdd, bool CanWaive, bool CanRule);
+
+// ==========================================================
+// ADMIN → COUNTER
+// ==========================================================
+public sealed record DrawerClosing(Drawer Last, IReadOnlyList<Choice> Handover);
+
+// ==========================================================
+// ADMIN → STUDENTS
+// ==========================================================
+public sealed record StudentFilters(string? Q = null, string? SectionId = null, string? ClassId = null,
+    string Status = "active", bool Owes = false, string Sort = "class", int Page = 1, int PerPage = 20);
+
+/// <summary>
+/// Outstanding and Overdue are decimal, so money sums keep exact cents. Attendance is a nullable
+/// double, so a student with no recorded attendance shows no value rather than zero. FullNameUr,
+/// PhotoPath, RollNo and Phone are nullable, so a row may lack any of them.
+/// </summary>
+public sealed record StudentListRow(string Id, string AdmissionNo, string FullName, string? FullNameUr,
+    string FatherName, string Gender, string Status, string? PhotoPath, string AdmittedOn, string? RollNo,
+    string FamilyCode, string Class, decimal Outstanding, decimal Overdue, double? Attendance, string Guardian, string? Phone);

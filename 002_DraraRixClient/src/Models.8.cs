@@ -1,0 +1,51 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace DraraRix.Client;
+
+/// <summary>
+/// A point-in-time snapshot of a licence's usable edges: campus and device counts, and how many
+/// grace and offline days remain. No field is required.
+/// </summary>
+public sealed record LicenceSeats(
+    int? CampusesUsed,
+    int? CampusesMax,
+    int? DevicesUsed,
+    int? DevicesMax,
+    int? DevicesPending,
+    int? SeatAvailable,
+    int? OutstandingRequests,
+    int? GraceDaysLeft,
+    int? OfflineDaysLeft);
+
+/// <summary>The standing of the local clock: its status, whether it is behind, and the latest time seen.</summary>
+public sealed record LicenceClock(string? Status, bool Behind, string? MaxSeen);
+
+/// <summary>One dated notice for the banner.</summary>
+public sealed record LicenceNotice(string Kind, string? StartsAt, string? EndsAt, string Message);
+
+/// <summary>The single line the admin banner shows: label + detail, paired by severity.</summary>
+public sealed record LicenceBannerInfo(
+    string Severity, string Label, string Detail,
+    LicenceSeats? Seats, IReadOnlyList<LicenceNotice> Notices);
+
+/// <summary>
+/// What the client should show about its licence.
+/// </summary>
+public sealed record LicenceStatus(
+    string State,
+    bool CanWrite,
+    string? Reason = null,
+    string? Message = null,
+    string? Template = null,
+    IReadOnlyDictionary<string, string>? Args = null,
+    bool Activated = false, bool IsHost = false, string? School = null, string? Campus = null,
+    string? Plan = null, string? Edition = null, string? Status = null,
+    IReadOnlyList<string>? Features = null,
+    int? DaysLeft = null, string? TrialEndsAt = null, string? PeriodEnd = null, string? GraceEnd = null,
+    string? OfflineValidUntil = null, string? IssuedAt = null,
+    int? OfflineDays = null, int? OfflineDaysLeft = null, bool OfflineCode = false,
+    string? LastCheckInAt = null, bool LastCheckInOk = false, string? LastError = null,
+    string? LastErrorCode = null,
+    LicenceSeats? Seats = null, string? Notice = null, LicenceClock? Clock = null, LicenceBannerInfo? Banner = null,
+    string? RequestCode = null, string? RequestLink = null, string? DeviceName = null);

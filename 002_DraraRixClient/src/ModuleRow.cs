@@ -1,0 +1,11 @@
+namespace DraraRix.Client;
+
+// One module row off the switchboard. Needs names the module it
+// depends on.
+
+public sealed record ModuleRow(
+    string Key,
+    string Name,
+    string Description,
+    string Needs,
+    bool On);

@@ -1,0 +1,7 @@
+namespace DraraRix.Client;
+
+/// <summary>
+/// FamilyId and Family may describe the sibling's existing family, used when linking students.
+/// </summary>
+public sealed record SiblingSuggestion(string Id, string Name,
+    string FamilyId, string Family, string Class);

@@ -1,0 +1,33 @@
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Runtime.CompilerServices;
+
+namespace DraraRix.Client;
+
+/// <summary>
+/// One inbox entry; Balance and OverAllowance are nullable, so a row may carry no balance or excess
+/// figure and display code must handle both absent.
+/// </summary>
+public sealed record StaffLeaveInboxRow(
+    string Id, string StaffId, string FromDate, string ToDate,
+    string Kind, int Days, string Reason, string Status, string RequestedBy,
+    string? DecidedBy, DateTimeOffset? DecidedAt, string? DecisionNote,
+    DateTimeOffset? CreatedAt, DateTimeOffset? UpdatedAt,
+    string FullName, string Designation, string? DecidedByName,
+    LeaveBalance? Balance, int? OverAllowance);
+
+public sealed record StaffChoice(string Id, string FullName, string Designation);
+
+public sealed record StaffLeaveInbox(
+    IReadOnlyList<StaffLeaveInboxRow> Pending,
+    PagedList<StaffLeaveInboxRow> Recent,
+    IReadOnlyDictionary<string, string> Kinds,
+    IReadOnlyList<StaffChoice> Staff);
+
+/// <summary>
+/// Result of approving or rejecting a request; Marked, Kept and OverAllowance count days, and Parts
+/// may be null.
+/// </summary>
+public sealed record StaffLeaveDecided(
+    string Status, int Marked, int Kept, int OverAllowance,
+    string? Message, IReadOnlyList<ServerMessage>? Parts);

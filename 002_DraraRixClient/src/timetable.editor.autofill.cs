@@ -1,0 +1,17 @@
+using System.Collections.Generic;
+
+namespace DraraRix.Client;
+
+/// <summary>One lesson the solver could not fit.</summary>
+public sealed record AutoFillUnplaced(string Subject, int Missing, string Reason);
+
+/// <summary>Outcome of the auto-fill + solve run.</summary>
+public sealed record AutoFillResult(int Placed, IReadOnlyList<AutoFillUnplaced> Unplaced);
+
+/// <summary>The auto-filled grid together with the run outcome.</summary>
+public sealed record AutoFilledGrid(
+    IReadOnlyList<int> Days,
+    IReadOnlyList<GridPeriod> Periods,
+    IReadOnlyDictionary<string, IReadOnlyList<GridCell>> Cells,
+    IReadOnlyDictionary<string, IReadOnlyList<string>> Clashes,
+    AutoFillResult Result);

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+using DraraRix.Desktop.ViewModels.Attendance;
+
+namespace DraraRix.Desktop.Views;
+
+public partial class AttendanceSettingsView : UserControl
+{
+    /// <summary>
+    /// Markup only; the view has no code-behind logic.
+    /// </summary>
+    public AttendanceSettingsView() => InitializeComponent();
+}

@@ -1,0 +1,13 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace DraraRix.Desktop.Views;
+
+public partial class CashierClosingView : UserControl
+{
+    public CashierClosingView()
+    {
+        // No code-behind logic; the XAML sets up the view.
+        InitializeComponent();
+    }
+}

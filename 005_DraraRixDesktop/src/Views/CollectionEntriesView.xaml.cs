@@ -1,0 +1,19 @@
+using System.Windows;
+using System.Windows.Controls;
+using DraraRix.Client;
+using DraraRix.Desktop.Services;
+using DraraRix.Desktop.Support;
+using MessageBox = System.Windows.MessageBox;
+
+namespace DraraRix.Desktop.Views;
+
+public partial class CollectionEntriesView : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML; collection entry handling lives elsewhere.
+    /// </summary>
+    public CollectionEntriesView()
+    {
+        this.InitializeComponent();
+    }
+}

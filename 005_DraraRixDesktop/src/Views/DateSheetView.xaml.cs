@@ -1,0 +1,3 @@
+using System.Windows.Controls;
+namespace DraraRix.Desktop.Views;
+public partial class DateSheetView : UserControl { public DateSheetView() => InitializeComponent(); }

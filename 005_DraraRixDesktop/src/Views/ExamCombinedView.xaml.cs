@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+using DraraRix.Desktop.Support;
+using DraraRix.Desktop.ViewModels;
+namespace DraraRix.Desktop.Views;
+
+public partial class ExamCombinedView : UserControl
+{
+    /// <summary>
+    /// Only builds the XAML-defined content.
+    /// </summary>
+    public ExamCombinedView() { InitializeComponent(); }
+}

@@ -1,0 +1,5 @@
+using System.Windows.Controls;
+
+namespace DraraRix.Desktop.Views;
+
+public partial class InquiryNewDrawer : UserControl { public InquiryNewDrawer() { InitializeComponent(); } }

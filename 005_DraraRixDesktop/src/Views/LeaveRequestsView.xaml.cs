@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace DraraRix.Desktop.Views;
+
+public partial class LeaveRequestsView : UserControl
+{
+    /// <summary>
+    /// No code-behind logic; content is defined in XAML.
+    /// </summary>
+    public LeaveRequestsView() { InitializeComponent(); }
+}

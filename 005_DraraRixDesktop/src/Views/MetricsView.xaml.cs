@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace DraraRix.Desktop.Views;
+
+public partial class MetricsView : UserControl
+{
+    /// <summary>
+    /// Plain view; behaviour lives in bindings and its view model.
+    /// </summary>
+    public MetricsView() { InitializeComponent(); }
+}

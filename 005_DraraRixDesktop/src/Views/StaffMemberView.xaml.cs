@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace DraraRix.Desktop.Views
+{
+    public partial class StaffMemberView : UserControl
+    {
+        /// <summary>
+        /// Code-behind only loads the XAML; behaviour sits in the XAML and bindings.
+        /// </summary>
+        public StaffMemberView() => InitializeComponent();
+    }
+}
