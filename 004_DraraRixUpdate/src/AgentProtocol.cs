@@ -96,19 +96,19 @@ public sealed record ReportRequest
 
 public sealed record AgentStatus
 {
-    [JsonPropertyName("server_version")]
+    [JsonPropertyName("current")]
     public string ServerVersion { get; init; } = "";
 
-    [JsonPropertyName("database_ok")]
+    [JsonPropertyName("database")]
     public bool DatabaseOk { get; init; }
 
-    [JsonPropertyName("cloud_url")]
+    [JsonPropertyName("endpoint")]
     public string? CloudUrl { get; init; }
 
-    [JsonPropertyName("licence_token")]
+    [JsonPropertyName("token")]
     public string? LicenceToken { get; init; }
 
-    [JsonPropertyName("device_fingerprint")]
+    [JsonPropertyName("fingerprint")]
     public string? DeviceFingerprint { get; init; }
 
     /// <summary>
@@ -123,16 +123,16 @@ public sealed record CampusActivity
     /// <summary>
     /// Null means no such request has been seen, not a zero time.
     /// </summary>
-    [JsonPropertyName("last_remote_request_at")]
+    [JsonPropertyName("last_mitevex_at")]
     public DateTimeOffset? LastRemoteRequestAt { get; init; }
 
-    [JsonPropertyName("last_local_request_at")]
+    [JsonPropertyName("last_cashier_at")]
     public DateTimeOffset? LastLocalRequestAt { get; init; }
 
-    [JsonPropertyName("open_drawers")]
+    [JsonPropertyName("open")]
     public int OpenDrawers { get; init; }
 
-    [JsonPropertyName("last_drawer_payment_at")]
+    [JsonPropertyName("last_payment_at")]
     public DateTimeOffset? LastDrawerPaymentAt { get; init; }
 }
 

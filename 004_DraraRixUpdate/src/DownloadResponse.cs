@@ -55,8 +55,8 @@ public sealed class DownloadResponse : IDisposable
 public sealed class ReleaseChannelException : Exception
 {
     public ReleaseChannelException(string message, int? status = null, string? code = null,
-        Exception? inner = null)
-        : base(message, inner)
+        Exception? innerException = null)
+        : base(message, innerException)
     {
         Status = status;
         Code = code;

@@ -12,14 +12,14 @@ public static class PcRoles
     public const string Unassigned = "unassigned";
 
     /// <summary>
-    /// Standalone and Admin both act as hosts; any other parsed role except Workstation becomes
-    /// Unassigned.
+    /// Both roles that run the server (Host and Single) act as hosts; any other parsed role except
+    /// Counter becomes Unassigned.
     /// </summary>
     public static string FromMode(string? mode)
         => ComputerRoles.Parse(mode) switch
         {
-            ComputerRole.Standalone or ComputerRole.Admin => Host,
-            ComputerRole.Workstation => Counter,
+            var role when ComputerRoles.RunsServer(role) => Host,
+            ComputerRole.Counter => Counter,
             _ => Unassigned,
         };
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Text.Json.Serialization;
-using DraraRix.Update.Core;
 using DraraRix.Update.Signing;
 
 namespace DraraRix.Update;

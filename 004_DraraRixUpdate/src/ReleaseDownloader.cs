@@ -62,9 +62,9 @@ public sealed class ReleaseDownloader
         // The name comes from a signed message, so it could be `../../Startup/x.exe` if the server was
         // hostile or buggy. Downloads and then installs whatever it names, so a name that could leave
         // the staged folder is refused — a plain leaf, nothing more.
-        if (name != Path.GetFileName(name) || !Regex.IsMatch(name, "^[-a-z0-9_.]+$"))
+        if (name != Path.GetFileName(name) || !Regex.IsMatch(name, "^[-A-Za-z0-9_.]+$"))
         {
-            return new DownloadResult(DownloadOutcome.Failed, 0, Detail: "refused an installer name that could escape its folder: " + name);
+            return new DownloadResult(DownloadOutcome.Interrupted, 0, Detail: "refused an installer name that could escape its folder: " + name);
         }
 
         string part = PartPath(release.Version);
@@ -73,16 +73,23 @@ public sealed class ReleaseDownloader
         long held = PartLength(part, release.Size);
 
         // The check asks for the whole size plus the margin even when part is held, e.g. a 300 MB
-        // release needs 300 MB plus MinimumFreeBytes.
-        if (release.Size + MismatchConstants.MinimumFreeBytes > disk.FreeBytes(part))
+        // release needs 300 MB plus FreeSpaceMargin.
+        Directory.CreateDirectory(paths.Downloads);
+        long free = disk.FreeBytes(part);
+        if (release.Size + options.FreeSpaceMargin > free)
         {
-            throw new InvalidOperationException(
-                $"The drive has {Mb(disk.FreeBytes(part))} MB free; DraraRix {release.Version} needs " +
-                $"{Mb(release.Size + MismatchConstants.MinimumFreeBytes)} MB for its installer. Free some " +
-                "space and it will try again.");
+            return new DownloadResult(DownloadOutcome.DiskFull, held,
+                Detail: $"{Mb(free)} MB free, {Mb(release.Size + options.FreeSpaceMargin)} MB needed");
         }
 
-        DownloadResponse response = await open(held, ct).ConfigureAwait(false);
+        DownloadResponse response;
+        // A refusal or a dropped connection keeps what is held for the next try; a refused
+        // computer is told apart, because a new check may get it accepted.
+        try { response = await open(held, ct).ConfigureAwait(false); }
+        catch (ReleaseChannelException e)
+        {
+            return new DownloadResult(e.Status is 401 or 403 ? DownloadOutcome.AddressRefused : DownloadOutcome.Interrupted, held, Detail: e.Message);
+        }
         try
         {
             // By contract `held < size`, so a refused range means the staged part is stale — a server
@@ -94,11 +101,11 @@ public sealed class ReleaseDownloader
                 held = 0;
                 response.Dispose();
                 DeleteQuietly(part);
-                // Only one retry from byte zero; a second refusal ends the download as Failed.
+                // Only one retry from byte zero; a second refusal ends the download as Interrupted.
                 response = await open(0, ct).ConfigureAwait(false);
                 if (response.RangeNotSatisfiable)
                 {
-                    return new DownloadResult(DownloadOutcome.Failed, 0, Detail: "the campus server refused the file's byte range");
+                    return new DownloadResult(DownloadOutcome.Interrupted, 0, Detail: "the campus server refused the file's byte range");
                 }
             }
 
@@ -128,7 +135,7 @@ public sealed class ReleaseDownloader
                         // already reached the full size is verified instead of paused.
                         if (busy() && file.Position < release.Size)
                         {
-                            return new DownloadResult(DownloadOutcome.Paused, file.Position);
+                            return new DownloadResult(DownloadOutcome.Interrupted, file.Position);
                         }
                     }
                 }
@@ -139,6 +146,11 @@ public sealed class ReleaseDownloader
                 // Flushed inside the using block so Verify reads every byte written.
                 file.Flush();
             }
+        }
+        catch (Exception e) when (e is ReleaseChannelException or IOException or HttpRequestException)
+        {
+            // The part stays; the next try resumes from what reached the disk.
+            return new DownloadResult(DownloadOutcome.Interrupted, PartLength(part, release.Size), Detail: e.Message);
         }
         finally
         {

@@ -5,17 +5,17 @@ using DraraRix.Update.Signing;
 namespace DraraRix.Update;
 
 /// <summary>
-/// The server's `shared/release.json`: the version the campus agreed on, the EduSig-signed
-/// announcement describing it, and notes for the operator. EduSetup wrote this shape; DraraRix reads
-/// it, so the field names are fixed.
+/// The campus server's answer to GET updates/release: the version the campus agreed on, the
+/// EduSig-signed announcement describing it, and notes for the operator. The server writes this
+/// shape; DraraRix reads it, so the field names are fixed.
 /// </summary>
 public sealed record SharedRelease
 {
     /// <summary>
-    /// The JSON field names are fixed by the file's writer; renaming a property here breaks reading
-    /// it.
+    /// The JSON field names are fixed by the server; renaming a property here breaks reading
+    /// it. The server names its own version "current".
     /// </summary>
-    [JsonPropertyName("version")]
+    [JsonPropertyName("current")]
     public string Version { get; init; } = "";
 
     /// <summary>

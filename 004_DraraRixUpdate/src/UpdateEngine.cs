@@ -350,7 +350,7 @@ public sealed partial class UpdateEngine
     /// server reports, else the product's default.
     /// </summary>
     private string CloudUrl(AgentStatus? agent) =>
-        (Options.CloudUrl ?? agent?.CloudUrl ?? "https://updates.example").TrimEnd('/');
+        (Options.CloudUrl is { Length: > 0 } own ? own : agent?.CloudUrl is { Length: > 0 } reported ? reported : "https://updates.example").TrimEnd('/');
 
     private async Task<bool> CheckCloudAsync(CancellationToken ct)
     {
@@ -371,7 +371,7 @@ public sealed partial class UpdateEngine
         }
 
         string? installed = InstalledVersion() ?? _env.ServiceVersion;
-        CheckAnswer answer;
+        CheckAnswer? answer;
         try
         {
             answer = await _env.Channel.CheckAsync(CloudUrl(agent), new CheckRequest
@@ -394,7 +394,7 @@ public sealed partial class UpdateEngine
 
         // The cloud's suggested gap is held to between one hour and one day. For example, 60
         // becomes 3600 s and 200000 becomes 86400 s. With no suggestion, CheckInterval applies.
-        TimeSpan interval = answer.NextCheckSeconds is { } s
+        TimeSpan interval = answer?.NextCheckSeconds is { } s
             ? TimeSpan.FromSeconds(Math.Clamp(s, 3600, 86400))
             : Options.CheckInterval;
 
@@ -407,7 +407,7 @@ public sealed partial class UpdateEngine
                 NextCheck = Now + interval,
                 CheckError = null,
             };
-            ApplyOffer(answer.Update is not null
+            ApplyOffer(answer?.Update is not null
                 ? new Offer(answer.Update.Signed, answer.Update.ReleaseId, answer.Update.Required, answer.Update.Pilot, answer.Update.Notes, answer.Update.DownloadUrl, "cloud")
                 : null, installed);
             Save();
@@ -1196,7 +1196,8 @@ public sealed partial class UpdateEngine
             Directory.CreateDirectory(Path.GetDirectoryName(_env.Paths.SharedSetup(version))!);
             File.Copy(staged, _env.Paths.SharedSetup(version), overwrite: true);
             AtomicFile.WriteAllText(_env.Paths.SharedRelease(version), pending.Release.ToJson());
-            AtomicFile.WriteAllText(_env.Paths.SharedCurrent, System.Text.Json.JsonSerializer.Serialize(new SharedRelease { Version = version, Release = pending.Release, Notes = notes }, UpdateJson.Indented));
+            // shared/current.json names the version "version", which the server's updates/release reads.
+            AtomicFile.WriteAllText(_env.Paths.SharedCurrent, System.Text.Json.JsonSerializer.Serialize(new { version, release = pending.Release, notes }, UpdateJson.Indented));
             // Only this version and the one installed before it are kept.
             string[] keep = [version, _state.LastInstall?.Version ?? ""];
             foreach (var folder in Directory.EnumerateDirectories(_env.Paths.Shared))

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using DraraRix.Update.Signing;
 
 namespace DraraRix.Update.Integrity;
 
@@ -14,6 +15,40 @@ public static class IntegrityChecker
     /// count.
     /// </summary>
     public const int MaxListed = 20;
+
+    /// <summary>
+    /// Checks the install against its signed <c>integrity.json</c>. When a signature is required, a
+    /// missing, unreadable, malformed, unsigned or untrusted manifest locks the install (a build
+    /// with no keys trusts none). <c>integrity.next.json</c> counts only when it is validly signed.
+    /// Any difference locks the install as <c>files_changed</c>, naming the first
+    /// <see cref="MaxListed"/>; otherwise the result is <c>ok</c> with the manifest's version.
+    /// </summary>
+    public static IntegrityResult Check(string installDir, ReleaseKeys keys, bool requireSignature, DateTimeOffset now)
+    {
+        var manifest = IntegrityManifest.Load(Path.Combine(installDir, IntegrityManifest.FileName));
+        var check = manifest?.Check(keys) ?? SignatureCheck.Missing;
+        if (manifest is null || check != SignatureCheck.Valid && (requireSignature || manifest.Problem() != null))
+        {
+            var (code, reason) = manifest is null ? ("no_manifest", "The list of its program files is missing or unreadable.")
+                : check == SignatureCheck.Missing ? ("unsigned", "The list of its program files is not signed.")
+                : check == SignatureCheck.Malformed ? ("malformed", "The list of its program files is malformed.")
+                : ("untrusted", "The list of its program files is not signed by a key this build trusts.");
+            return requireSignature
+                ? IntegrityResult.Lock(code, reason, now, manifest?.Version)
+                : new IntegrityResult("unchecked", null, 0, Array.Empty<string>(), 0, code, reason, now);
+        }
+
+        var next = IntegrityManifest.Load(Path.Combine(installDir, IntegrityManifest.NextFileName));
+        if (next != null && next.Check(keys) != SignatureCheck.Valid) next = null;
+
+        var found = Compare(installDir, manifest, next);
+        if (found.Count > 0)
+            return IntegrityResult.Lock("files_changed",
+                $"{found.Count} of its program files differ from the signed list.", now,
+                manifest.Version, manifest.Files.Count, found.Take(MaxListed).ToList(), found.Count);
+        return new IntegrityResult("ok", manifest.Version, manifest.Files.Count, Array.Empty<string>(), 0,
+            "ok", "The program files match the signed list.", now);
+    }
 
     // ----------------------------------------------------------- classifying
 

@@ -15,7 +15,7 @@ public static class AvailableStates
 /// <summary>Klient potoku nazwanego do usługi aktualizacji.</summary>
 public interface IUpdateServiceClient
 {
-    Task<PipeResponse> SendAsync(PipeRequest request, CancellationToken ct = default);
+    Task<PipeResponse?> SendAsync(PipeRequest request, CancellationToken ct = default);
 }
 
 /// <summary>Kiedy instalować pobrane wydanie.</summary>

@@ -3,19 +3,22 @@ namespace DraraRix.Update.Roles;
 public enum ComputerRole
 {
     /// <summary>
-    /// Default value, so an unset role reads as Unassigned.
+    /// Default value, so an unset role reads as None.
     /// </summary>
-    Unassigned,
-    CampusHost,
-    SinglePc,
-    Workstation,
+    None,
+    Host,
+    Single,
+    Counter,
+    Client,
+    Tablet,
+    Phone,
 }
 
 public enum RoleSource
 {
-    Stored,
+    Manual,
     Detected,
-    Parameter,
+    Setup,
     /// <summary>
     /// Last member means no source determined the role.
     /// </summary>

@@ -63,8 +63,8 @@ public sealed record ProvisionStatus
     /// <summary>The steps a run for the role goes through, in order.</summary>
     public static IReadOnlyList<string> StepsFor(ComputerRole role) => role switch
     {
-        ComputerRole.CampusHost => ["check", "database", "settings", "migrate", "service", "network", "role"],
-        ComputerRole.SinglePc => ["check", "database", "settings", "migrate", "service", "role"],
+        ComputerRole.Host => ["check", "database", "settings", "migrate", "service", "network", "role"],
+        ComputerRole.Single => ["check", "database", "settings", "migrate", "service", "role"],
         _ => ["check", "role"],
     };
 }

@@ -40,15 +40,15 @@ public static class RoleRules
     public static RoleChange Check(
         ComputerRole from, ComputerRole to, bool? holdsSchool, string? school = null)
     {
-        // Unconfigured is never a valid target, whatever the current role.
-        if (to == ComputerRole.Unconfigured)
+        // None is never a valid target, whatever the current role.
+        if (to == ComputerRole.None)
         {
             return RoleChange.Refused("Choose how this computer is used.");
         }
 
-        // Picking the same role again is refused, except that Unconfigured to Unconfigured falls
+        // Picking the same role again is refused, except that None to None falls
         // through; the first check has already refused that target.
-        if (from == to && from != ComputerRole.Unconfigured)
+        if (from == to && from != ComputerRole.None)
         {
             return RoleChange.Refused("This computer is already set up this way.");
         }
