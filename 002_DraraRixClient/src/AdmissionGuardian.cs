@@ -1,5 +1,4 @@
 using System.Net.Http.Json;
-using DraraRix.Client.Internal;
 
 namespace DraraRix.Client;
 

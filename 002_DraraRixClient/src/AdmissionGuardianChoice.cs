@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Net.Http.Json;
-using DraraRix.Client.Internal;
 
 namespace DraraRix.Client;
 

@@ -109,33 +109,35 @@ public sealed record SetupMainComputer(DateTimeOffset LastSeen);
 /// <summary>The key that binds this computer to a branch.</summary>
 public sealed record BranchKey(string Key, string School, string Branch);
 
-public sealed record SignUpChoices(
-    IReadOnlyList<string> Countries,
-    IReadOnlyList<SignUpOption> Schools,
-    IReadOnlyList<SignUpOption> Affiliations);
+/// <summary>The cloud's lists for the longer sign-up form; the editions and presets are in SignUpChoices.cs.</summary>
+public sealed partial record SignUpChoices
+{
+    public IReadOnlyList<string>? Countries { get; init; }
+    public IReadOnlyList<SignUpOption>? Schools { get; init; }
+    public IReadOnlyList<SignUpOption>? Affiliations { get; init; }
+}
 
 public sealed record SignUpOption(string Id, string Name);
 
-/// <summary>One page: name, address, the script and offer, and two people.</summary>
-public sealed record NewCloudSchool(
-    string Name,
-    string City,
-    string Country,
-    string? StateProvince,
-    string Reference,
-    string? EmailAddress,
-    string? MobileNumber,
-    string Script,
-    string OfferPackage,
-    string OfferDetail,
-    SignUpPerson Primary,
-    SignUpPerson? Secondary,
-    string? CostType,
-    string? Cost,
-    string? PaymentMethod,
-    string? OtherPaymentMethod,
-    IReadOnlyList<string>? DemoFeatures,
-    string? Concern);
+/// <summary>One page: name, address, the script and offer, and two people. The name, city, email and
+/// phone are the ones in ControlClient.cs.</summary>
+public sealed partial record NewCloudSchool
+{
+    public string? Country { get; init; }
+    public string? StateProvince { get; init; }
+    public string? Reference { get; init; }
+    public string? Script { get; init; }
+    public string? OfferPackage { get; init; }
+    public string? OfferDetail { get; init; }
+    public SignUpPerson? Primary { get; init; }
+    public SignUpPerson? Secondary { get; init; }
+    public string? CostType { get; init; }
+    public string? Cost { get; init; }
+    public string? PaymentMethod { get; init; }
+    public string? OtherPaymentMethod { get; init; }
+    public IReadOnlyList<string>? DemoFeatures { get; init; }
+    public string? Concern { get; init; }
+}
 
 public sealed record SignUpPerson(
     string Name,
@@ -148,4 +150,8 @@ public sealed record SignUpPerson(
 /// <summary>
 /// Email is where the verification code was sent.
 /// </summary>
-public sealed record PendingSignUp(string Id, string Email, DateTimeOffset ResendableAt);
+public sealed partial record PendingSignUp
+{
+    public string? Email { get; init; }
+    public DateTimeOffset? ResendableAt { get; init; }
+}

@@ -8,12 +8,12 @@ namespace DraraRix.Client;
 /// <summary>
 /// Sign-up awaiting phone confirmation; ResendIn is the wait before another code may be requested.
 /// </summary>
-public sealed record PendingSignUp(string Id, string Phone, int ResendIn);
+public sealed partial record PendingSignUp(string Id, string Phone, int ResendIn);
 
 /// <summary>
 /// Every field, including fees, is carried as a string.
 /// </summary>
-public sealed record NewCloudSchool(
+public sealed partial record NewCloudSchool(
     string SchoolName, string CampusName, string City, string Preset,
     string MonthlyTuition, string OwnerName,
     string Email, string Phone, string Password,

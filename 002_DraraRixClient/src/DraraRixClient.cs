@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
-using DraraRix.Domain;
 
 namespace DraraRix.Client;
 

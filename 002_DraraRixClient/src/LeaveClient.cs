@@ -1,12 +1,13 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using DraraRix.Client.Http;
 namespace DraraRix.Client;
 
 /// <summary>
 /// One row for the signed-in staff member's own leave (GET /v1/me/leave). Dates are
 /// 'YYYY-MM-DD'. KindLabel is display-only; the raw code is <see cref="Kind"/>.
 /// </summary>
-public sealed record MyLeaveRow(
+public sealed partial record MyLeaveRow(
     string Id, string FromDate, string ToDate, string Kind, string KindLabel,
     int Days, string? Reason, string Status, string? RequestedBy, string? DecidedBy,
     DateTimeOffset? DecidedAt, string? DecisionNote, DateTimeOffset? CreatedAt, DateTimeOffset? UpdatedAt);
@@ -26,7 +27,7 @@ public sealed record StaffLeaveRequest(
 /// member's applications and <see cref="Kinds"/> is the leave-kind label lookup.
 /// </summary>
 public sealed record MyLeavePage(
-    StaffWho Me, LeaveBalance Balance,
+    [property: System.Text.Json.Serialization.JsonPropertyName("staff")] StaffWho Me, LeaveBalance Balance,
     IReadOnlyList<MyLeaveRow> Requests, IReadOnlyDictionary<string, string> Kinds);
 
 /// <summary>
@@ -87,9 +88,9 @@ public sealed class LeaveClient
         // The page needs the list: a failed or empty-bodied list GET returns null for the whole
         // page, while a failed meta GET below only zeroes the balance and empties the kinds.
         var list = await _api.GetAsync<MyLeaveListResponse>(
-            $"me/leave?person_id={Uri.EscapeDataString(me.PersonId)}&limit=200", cancellationToken);
+            $"me/leave?person_id={Uri.EscapeDataString(me.PersonId)}&limit=200", null, null, cancellationToken);
         if (list is null) return null;
-        var meta = await _api.GetAsync<LeaveMetaResponse>("leave/meta", cancellationToken);
+        var meta = await _api.GetAsync<LeaveMetaResponse>("leave/meta", null, null, cancellationToken);
         // Each balance counter falls back to 0 on its own, so a meta with an empty balance object
         // still yields a full LeaveBalance of zeros.
         var balance = new LeaveBalance(

@@ -7,16 +7,18 @@ namespace DraraRix.Client;
 /// A point-in-time snapshot of a licence's usable edges: campus and device counts, and how many
 /// grace and offline days remain. No field is required.
 /// </summary>
-public sealed record LicenceSeats(
-    int? CampusesUsed,
-    int? CampusesMax,
-    int? DevicesUsed,
-    int? DevicesMax,
-    int? DevicesPending,
-    int? SeatAvailable,
-    int? OutstandingRequests,
-    int? GraceDaysLeft,
-    int? OfflineDaysLeft);
+public sealed partial record LicenceSeats
+{
+    public int? CampusesUsed { get; init; }
+    public int? CampusesMax { get; init; }
+    public int? DevicesUsed { get; init; }
+    public int? DevicesMax { get; init; }
+    public int? DevicesPending { get; init; }
+    public int? SeatAvailable { get; init; }
+    public int? OutstandingRequests { get; init; }
+    public int? GraceDaysLeft { get; init; }
+    public int? OfflineDaysLeft { get; init; }
+}
 
 /// <summary>The standing of the local clock: its status, whether it is behind, and the latest time seen.</summary>
 public sealed record LicenceClock(string? Status, bool Behind, string? MaxSeen);
@@ -25,9 +27,14 @@ public sealed record LicenceClock(string? Status, bool Behind, string? MaxSeen);
 public sealed record LicenceNotice(string Kind, string? StartsAt, string? EndsAt, string Message);
 
 /// <summary>The single line the admin banner shows: label + detail, paired by severity.</summary>
-public sealed record LicenceBannerInfo(
-    string Severity, string Label, string Detail,
-    LicenceSeats? Seats, IReadOnlyList<LicenceNotice> Notices);
+public sealed partial record LicenceBannerInfo
+{
+    public string? Severity { get; init; }
+    public string? Label { get; init; }
+    public string? Detail { get; init; }
+    public LicenceSeats? Seats { get; init; }
+    public IReadOnlyList<LicenceNotice>? Notices { get; init; }
+}
 
 /// <summary>
 /// What the client should show about its licence.

@@ -1,5 +1,3 @@
-using DraraRix.App;
-
 namespace DraraRix.Client;
 
 /// <summary>Per-student attendance line shown on the report card (Present/Days, Pct, range).</summary>

@@ -1,5 +1,4 @@
 using System.Net.Http.Json;
-using DraraRix.Client.Json;
 
 namespace DraraRix.Client;
 

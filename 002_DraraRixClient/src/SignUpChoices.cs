@@ -26,5 +26,5 @@ public sealed record SchoolPreset(string Code, string Name, IReadOnlyList<string
 /// plans in each (with the points and billing periods those cover), the trial
 /// length, and the sample school structures.
 /// </summary>
-public sealed record SignUpChoices(IReadOnlyList<SignUpEdition> Editions,
+public sealed partial record SignUpChoices(IReadOnlyList<SignUpEdition> Editions,
     int TrialDays, IReadOnlyList<SchoolPreset> Presets);

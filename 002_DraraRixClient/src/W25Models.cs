@@ -35,7 +35,7 @@ public sealed record DeviceInfo(
 	string AppVersion);
 
 /// <summary>The licence state shown on the Security screen.</summary>
-public sealed record LicenceBannerInfo(
+public sealed partial record LicenceBannerInfo(
 	string Level,
 	string Code,
 	string Message,
@@ -43,7 +43,7 @@ public sealed record LicenceBannerInfo(
 	IReadOnlyDictionary<string, string>? Args);
 
 /// <summary>How full the licence is.</summary>
-public sealed record LicenceSeats(
+public sealed partial record LicenceSeats(
 	int Used,
 	int? Limit,
 	int Counters);
