@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace DraraRix.Client;
 
 /// <summary>Request body for <c>POST /v1/outpass</c>.</summary>
@@ -13,16 +15,16 @@ public sealed record HostelOutpassInput(
 /// <summary>Unauthenticated <c>GET /v1/campus/hello</c> — what a desktop app needs before it can sign a
 /// user in: whether this PC is already paired, and which build of DraraRix it is talking to.</summary>
 public sealed record CampusHello(
-    string Product,
-    string Role,
+    [property: JsonPropertyName("app")] string Product,
+    [property: JsonPropertyName("kind")] string Role,
     string ApiVersion,
     string MinClient,
-    string HostName,
+    [property: JsonPropertyName("host")] string HostName,
     string Database,
-    string ServerTime,
+    [property: JsonPropertyName("time")] string ServerTime,
     bool NeedsSetup = false,
-    string? Version = null,
-    string? School = null,
+    [property: JsonPropertyName("server_version")] string? Version = null,
+    [property: JsonPropertyName("school_name")] string? School = null,
     string? Campus = null,
     bool OwnerComputer = false);
 
@@ -33,10 +35,10 @@ public sealed record TokenIssued(string Token, string TokenId, string ExpiresAt,
 /// what they may do, and which edition this desktop is installed as.</summary>
 public sealed record Me(
     MeUser User,
-    School School,
+    [property: JsonPropertyName("tenant")] School School,
     Campus Campus,
     IReadOnlyList<string> Permissions,
-    string Edition,
+    [property: JsonPropertyName("edition_mode")] string Edition,
     IReadOnlyList<string>? HiddenScreens = null);
 
 /// <summary>Body of <c>POST /v1/auth/handoff</c>: a one-shot link that signs a browser in as you without

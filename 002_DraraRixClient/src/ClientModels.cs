@@ -11,7 +11,7 @@ public sealed record AccountStudent(
     string NameUr,
     string FatherName,
     string Status,
-    string Class,
+    [property: JsonPropertyName("class_name")] string Class,
     string RollNo,
     string FamilyCode,
     string FamilyName);
@@ -51,4 +51,4 @@ public sealed record Due(
         : DueOn;
 }
 
-public sealed record Sibling(string Id, string AdmissionNo, string Name, decimal Payable);
+public sealed record Sibling(string Id, string AdmissionNo, [property: JsonPropertyName("full_name")] string Name, decimal Payable);

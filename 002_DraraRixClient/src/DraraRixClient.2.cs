@@ -7,7 +7,7 @@ namespace DraraRix.Client;
 
 /// <summary>Signed-in user.</summary>
 public sealed record MeUser(string Id, string Name, string Username,
-    string? Locale = null, string? Email = null, string? Phone = null, string? Login = null);
+    string? Locale = null, string? Email = null, string? Phone = null, [property: JsonPropertyName("identifier")] string? Login = null);
 
 /// <summary>
 /// Identifiers travel as strings in every record here, so server ids are kept as sent and never
@@ -25,5 +25,5 @@ public sealed record StudentHit(string Id, string AdmissionNo, string Name, stri
 /// FamilyPayable is the family total sent by the server; this record does not sum it from Dues or
 /// Siblings.
 /// </summary>
-public sealed record Account(AccountStudent Student, Summary Summary,
-    IReadOnlyList<Due> Dues, IReadOnlyList<Sibling> Siblings, decimal FamilyPayable);
+public sealed record Account(AccountStudent Student, [property: JsonPropertyName("balance")] Summary Summary,
+    [property: JsonPropertyName("due")] IReadOnlyList<Due> Dues, IReadOnlyList<Sibling> Siblings, decimal FamilyPayable);

@@ -8,7 +8,7 @@ public sealed record RecentReceipt(string Id, string ReceiptNo, string Kind,
 
 /// <summary>Challans + recent receipts behind the household card.</summary>
 public sealed record AccountExtras(IReadOnlyList<ChallanSummary> Challans,
-    IReadOnlyList<RecentReceipt> RecentReceipts);
+    [property: System.Text.Json.Serialization.JsonPropertyName("recent")] IReadOnlyList<RecentReceipt> RecentReceipts);
 
 /// <summary>One non-cash method's net over a drawer's window.</summary>
 public sealed record NonCashLine(string Method, decimal Net, int Entries);

@@ -50,9 +50,10 @@ public sealed record LicenceStatus(
     string? Plan = null, string? Edition = null, string? Status = null,
     IReadOnlyList<string>? Features = null,
     int? DaysLeft = null, string? TrialEndsAt = null, string? PeriodEnd = null, string? GraceEnd = null,
-    string? OfflineValidUntil = null, string? IssuedAt = null,
+    string? OfflineValidUntil = null, [property: JsonPropertyName("iat")] string? IssuedAt = null,
     int? OfflineDays = null, int? OfflineDaysLeft = null, bool OfflineCode = false,
     string? LastCheckInAt = null, bool LastCheckInOk = false, string? LastError = null,
     string? LastErrorCode = null,
     LicenceSeats? Seats = null, string? Notice = null, LicenceClock? Clock = null, LicenceBannerInfo? Banner = null,
-    string? RequestCode = null, string? RequestLink = null, string? DeviceName = null);
+    string? RequestCode = null, [property: JsonPropertyName("link")] string? RequestLink = null,
+    [property: JsonPropertyName("machine")] string? DeviceName = null);

@@ -44,6 +44,6 @@ public sealed partial record LicenceBannerInfo(
 
 /// <summary>How full the licence is.</summary>
 public sealed partial record LicenceSeats(
-	int Used,
+	[property: System.Text.Json.Serialization.JsonPropertyName("allowed")] int Used,
 	int? Limit,
 	int Counters);
