@@ -2,7 +2,6 @@ using System.Data;
 using DraraRix.Core.Access;
 using DraraRix.Core.Data;
 using DraraRix.Core.Settings;
-using DraraRix.Core.Tenants;
 
 namespace DraraRix.Core.Academics;
 

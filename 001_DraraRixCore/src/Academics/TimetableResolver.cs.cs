@@ -1,5 +1,4 @@
 using DraraRix.Core.Data;
-using DraraRix.Core.Text;
 using System.Globalization;
 
 namespace DraraRix.Core.Academics;
@@ -295,7 +294,7 @@ public sealed partial class TimetableResolver(CampusSession db)
         // The date and "at" come from the given instant as is; no time-zone conversion is done
         // here.
         return new Day(SchoolDates.Ymd(DateOnly.FromDateTime(at)), now, status, phase,
-            headline.Item1 is null ? null : Text.Text.Fill(headline.Item1, headline.Item2),
+            headline.Item1 is null ? null : Text.Fill(headline.Item1, headline.Item2),
             headline.Item1, headline.Item2, schedule?.name, items, current, upNext, nextDay);
     }
 }

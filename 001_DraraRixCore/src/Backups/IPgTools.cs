@@ -5,9 +5,9 @@ public interface IPgTools
 {
     /// <summary>
     /// Returns the tool's exit code and standard error text rather than throwing, so callers must
-    /// check ExitCode themselves.
+    /// check Code themselves.
     /// </summary>
-    Task<(int ExitCode, string Stderr)> DumpAsync(PgTarget target, string file, CancellationToken ct = default);
-    Task<(int ExitCode, string Stderr)> RestoreAsync(PgTarget target, string database, string file, CancellationToken ct = default);
-    Task<(int ExitCode, string Stderr)> ListAsync(string file, CancellationToken ct = default);
+    Task<(int Code, string Stderr)> DumpAsync(PgTarget target, string file, CancellationToken ct = default);
+    Task<(int Code, string Stderr)> RestoreAsync(PgTarget target, string database, string file, CancellationToken ct = default);
+    Task<(int Code, string Output)> ListAsync(string file, CancellationToken ct = default);
 }

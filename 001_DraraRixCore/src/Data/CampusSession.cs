@@ -1,7 +1,7 @@
 using System.Data;
 using System.Data.Common;
 using Dapper;
-using DraraRix.Core.Access.SignIn;
+using static DraraRix.Core.Access.SignIn;
 using Npgsql;
 
 namespace DraraRix.Core.Data;

@@ -4,7 +4,6 @@ using Dapper;
 using DraraRix.Core.Access;
 using DraraRix.Core.Academics;
 using DraraRix.Core.Data;
-using DraraRix.Core.Identity;
 using DraraRix.Core.Sync;
 
 namespace DraraRix.Core.Exams;

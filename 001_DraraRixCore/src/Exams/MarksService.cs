@@ -1,7 +1,6 @@
 using System.Text.Json;
 using DraraRix.Core.Access;
 using DraraRix.Core.Data;
-using DraraRix.Core.Localization;
 
 namespace DraraRix.Core.Exams;
 

@@ -2,7 +2,6 @@ using System.Data;
 using System.Text.RegularExpressions;
 using DraraRix.Core.Academics;
 using DraraRix.Core.Access;
-using DraraRix.Core.Answers;
 using DraraRix.Core.Data;
 
 namespace DraraRix.Core.Exams;

@@ -1,9 +1,7 @@
 using DraraRix.Core.Access;
 using DraraRix.Core.Data;
 using DraraRix.Core.Documents;
-using DraraRix.Core.Setup;
 using DraraRix.Core.Sync;
-using DraraRix.Core.Tenancy;
 
 namespace DraraRix.Core.Exams;
 

@@ -69,9 +69,10 @@ public sealed class LicenceRuntime
 
     // ── Evaluation ───────────────────────────────────────────────────────────
 
-    private static LicenceState AssumedState() => new("active", CanWrite: true, Message: null,
-        ActivationCode: null, Via: null, Counters: new Dictionary<string, string>(), Licence: null,
-        Now: DraraRix.Core.Clock.UtcNow, Assumed: true);
+    private LicenceState AssumedState() => new("active", CanWrite: true, Reason: null, Message: null,
+        Template: null, Args: new Dictionary<string, string>(), Licence: null, Judged: DraraRix.Core.Clock.UtcNow,
+        DaysLeft: null, OfflineDays: null, OfflineDaysLeft: null, Clock: Clock.Read(DraraRix.Core.Clock.UtcNow, null, null),
+        Banner: null, Assumed: true);
 
     /// <summary>Read the stored licence and evaluate.</summary>
     public async Task<LicenceState> EvaluateAsync(CampusSession db, Guid? tenant = null)

@@ -1,6 +1,5 @@
 using DraraRix.Core.Access;
 using DraraRix.Core.Data;
-using DraraRix.Core.Interop;
 
 namespace DraraRix.Core.Reports;
 

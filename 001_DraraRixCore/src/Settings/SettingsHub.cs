@@ -2,7 +2,6 @@ namespace DraraRix.Core.Settings;
 
 using DraraRix.Core.Access;
 using DraraRix.Core.Data;
-using DraraRix.Core.Identity;
 
 /// <summary>The school-setup desk. <see cref="CountsAsync"/> gathers the counts
 /// nine cards show. <c>settings.manage</c> is the gate, with
