@@ -6,8 +6,12 @@ namespace DraraRix.Core;
 /// <summary>The audit trail. Every change to money, attendance, results, marks. Who, what, why, when.</summary>
 public sealed class Audit(CampusSession db)
 {
-    public Task RecordAsync(string action, string? subjectType = null, Guid? subjectId = null, string? reason = null, object? details = null)
+    public Task RecordAsync(string action, string? subjectType = null, Guid? subjectId = null, string? reason = null, object? details = null,
+        object? data = null, object? before = null, object? after = null, string? entityType = null)
     {
+        // data: is another name for details:, entityType: for subjectType:; before:/after: are kept side by side.
+        subjectType ??= entityType;
+        details ??= data ?? (before is null && after is null ? null : new { before, after });
         // Never record secrets in the trail itself.
         string json = details is null ? "{}" : JsonSerializer.Serialize(details);
         if (details is not null)

@@ -3,6 +3,7 @@ using System.Text.Json.Serialization;
 using Dapper;
 using DraraRix.Core.Access;
 using DraraRix.Core.Data;
+using DraraRix.Core.Messaging;
 
 namespace DraraRix.Core.Academics;
 

@@ -18,6 +18,13 @@ public sealed class AttendanceService
     /// The only statuses SaveAsync accepts; the day derivation also produces only these four.
     /// </summary>
     public static readonly string[] Statuses = { "present", "absent", "late", "leave" };
+
+    /// <summary>A status as family messages word it, followed by the space that ends the word in
+    /// the text, so a caller that cuts the last character gets the bare word.</summary>
+    public static string Words(string status) => status switch
+    {
+        "absent" => "absent ", "late" => "late ", "leave" => "on leave ", "present" => "present ", _ => status + " ",
+    };
     private const string RegisterColumns = "id, campus_id, section_id, date, entry_id, group_key, taken_by, status, submitted_at";
 
     private readonly CampusSession _db;
@@ -123,7 +130,7 @@ public sealed class AttendanceService
     {
         var register = await _db.FirstOrDefaultAsync<Register>($"SELECT {RegisterColumns} FROM attendance_registers WHERE id = @id", new { id = registerId })
             ?? throw new DomainError("not_found", "Register not found.", 404);
-        await Auth.RequireAsync("attendance.mark", register.campus_id, register.section_id);
+        await Auth.RequireAsync("attendance.mark", register.campus_id);
 
         // The roster is read before the transaction and uses the register's own group key and
         // date, so a student who joined another subject group or left the section is refused.

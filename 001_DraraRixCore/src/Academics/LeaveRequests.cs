@@ -124,8 +124,8 @@ public sealed class LeaveRequests
         // The search adds its own parameters to args. The same args then go into the paged query
         // together with the campus and user values.
         DynamicParameters args = new(new { c = Db.Campus, u = Db.UserId });
-        string matches = ListSearch.Parse(q).Sql(args, columns: ["s.full_name", "s.full_name_ur", "l.reason", "d.name"],
-            exactNumber: ["s.admission_no"]);
+        string matches = ListSearch.Parse(q).Sql(args, text: ["s.full_name", "s.full_name_ur", "l.reason", "d.name"],
+            exact: ["s.admission_no"]);
         Paged<StaffRow> past = await Paging.OffsetAsync<StaffRow>(Db, StaffSelect,
             from + " AND l.status <> 'pending' AND " + matches,
             "l.created_at DESC, l.id DESC", args, decided);

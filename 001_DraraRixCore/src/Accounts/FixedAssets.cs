@@ -135,7 +135,7 @@ public sealed class FixedAssets(CampusSession db)
         var rows = register.rows.Where(r => search.Matches(
             [r.asset.name, r.asset.location, r.asset.supplier,
              Categories.TryGetValue(r.asset.category, out Category? cat) ? cat.label : r.asset.category],
-            code: r.asset.code));
+            exact: [r.asset.code]));
         return Paging.Slice(rows, request);
     }
 

@@ -109,10 +109,17 @@ public sealed class CampusSession : IAsyncDisposable
     /// </summary>
     public Guid Campus => CampusId ?? throw new DomainError("no_campus", "No campus selected.", 400);
 
+    /// <summary>The signed-in user; 401, typed, when there is none.</summary>
+    public Guid CurrentUserId => UserId ?? throw new DomainError("no_user", "Sign in first.", 401);
+
+    /// <summary>The current campus's name, as documents and reports head it.</summary>
+    public async Task<string> GetCampusNameAsync() =>
+        await ScalarAsync<string>("SELECT name FROM campuses WHERE id = @c", new { c = Campus }) ?? "";
+
     /// <summary>
     /// Only the tenant and the user reach the database; the campus stays in memory.
     /// </summary>
-    public async Task SetContextAsync(Guid? tenantId, Guid? campusId, Guid? userId)
+    public async Task SetContextAsync(Guid? tenantId, Guid? campusId, Guid? userId = null)
     {
         // Empty string, not NULL: the policies use current_setting(name, true).
         await _conn.ExecuteAsync(

@@ -51,7 +51,7 @@ public static class Paging
     public const int CountCap = 10_000;
 
     public static async Task<Paged<T>> OffsetAsync<T>(
-        CampusSession db,
+        this CampusSession db,
         string select,
         string from,
         string order,
@@ -79,7 +79,7 @@ public static class Paging
         if (rows.Count == 0 && r.Page > 1 && total > 0)
         {
             var last = Math.Max(1, (int)Math.Ceiling(total / (double)r.PerPage));
-            return await OffsetAsync(db, select, from, order, args, r with { Page = last }, countCap);
+            return await OffsetAsync<T>(db, select, from, order, args, r with { Page = last }, countCap);
         }
         return new(rows, total, r.Page, r.PerPage, estimated);
     }
@@ -172,7 +172,7 @@ public static class Paging
     }
 
     /// <summary>In-memory paging for data already materialised (risk scores, sync results).</summary>
-    public static Paged<T> Slice<T>(IEnumerable<T> all, PageRequest request)
+    public static Paged<T> Slice<T>(this IEnumerable<T> all, PageRequest request)
     {
         var list = all as IReadOnlyList<T> ?? all.ToList();
         if (request.IsAll)

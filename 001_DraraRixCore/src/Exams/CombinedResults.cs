@@ -94,7 +94,7 @@ public sealed class CombinedResults
                     // A withheld paper in any part marks the whole subject withheld, even when
                     // other parts have marks. Those other parts still fill pShares.
                     if (prow.result == "withheld") { withheld = true; continue; }
-                    var share = Bc.D(prow.obtained) / Bc.D(prow.max);
+                    var share = (double)(Bc.D(prow.obtained) / Bc.D(prow.max));
                     pShares[part.id.ToString()] = Bc.Round(share * 100, 2);
                     total += share * part.weight; totalWeight += part.weight; shape = prow;
                 }
@@ -115,7 +115,7 @@ public sealed class CombinedResults
                     // in part order, since shape is overwritten on each one. Example: part A
                     // weight 60 at 45/50 gives 0.9 and part B weight 40 at 30/60 gives 0.5, so
                     // total is 74 over weight 100, or 0.74. With B's max of 60, that prints 44.40.
-                    var compObtained = Math.Round((decimal)(total / totalWeight * Bc.D(shape!.max)), 2, MidpointRounding.AwayFromZero).ToString("0.00", CultureInfo.InvariantCulture);
+                    var compObtained = Math.Round((decimal)(total / totalWeight * (double)Bc.D(shape!.max)), 2, MidpointRounding.AwayFromZero).ToString("0.00", CultureInfo.InvariantCulture);
                     var compPass = Bc.Cmp(compObtained, shape.pass_marks) >= 0; pass &= compPass;
                     obt = Bc.Add(obt, compObtained); max = Bc.Add(max, shape.max);
                     line.max = shape.max; line.pass_marks = shape.pass_marks; line.status = "entered"; line.obtained = compObtained;
@@ -143,7 +143,7 @@ public sealed class CombinedResults
                 parts_sat = sets.Keys.ToList(),
             });
         }
-        return new SectionResults([], results, ResultService.Rank(results), bands, kind: "combined", parts: snapshots);
+        return new SectionResults([], results, ResultService.Rank(results), bands, pass_rule: "combined", parts: snapshots);
     }
 
     /// <summary>The union of subjects over the parts' cards, first part order.</summary>

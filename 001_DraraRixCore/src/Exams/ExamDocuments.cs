@@ -105,9 +105,9 @@ public sealed class ExamDocuments(CampusSession db)
     {
         await new Authorizer(db).RequireAsync("timetable.view");
         var sheet = new DateSheet(db);
-        // requireComplete is false, so slips are built even while some papers still lack a slot;
-        // those papers simply do not appear on the slip.
-        DateSheet.Slips built = await sheet.SlipsAsync(examId, sectionId, requireComplete: false);
+        // Slips are built even while some papers still lack a slot; those papers simply do not
+        // appear on the slip.
+        DateSheet.Slips built = await sheet.SlipsAsync(examId, sectionId);
         DateSheet.Slips s = built;
         var all = await sheet.CandidatesAsync(examId, sectionId);
         // The withheld count is taken from every candidate in the scope, separately from the built

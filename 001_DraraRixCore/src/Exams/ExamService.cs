@@ -168,16 +168,16 @@ public sealed class ExamService(CampusSession db)
         var search = ListSearch.Parse(q);
 
         var e = new DynamicParameters(new { c = db.Campus });
-        var where = search.Sql(e, "e.name", "replace(e.kind, '_', ' ')", "a.name",
+        var where = search.Sql(e, ["e.name", "replace(e.kind, '_', ' ')", "a.name",
             "(SELECT string_agg(DISTINCT k.name || ' ' || x.name, ' ') FROM exam_papers xp " +
-            "JOIN sections x ON x.id = xp.section_id JOIN school_classes k ON k.id = x.class_id WHERE xp.exam_id = e.id)");
+            "JOIN sections x ON x.id = xp.section_id JOIN school_classes k ON k.id = x.class_id WHERE xp.exam_id = e.id)"]);
         var list = await Paging.OffsetAsync<ExamRow>(db,
             "e.id, e.campus_id, e.session_id, e.grade_scale_id, e.name, e.kind, e.starts_on, e.status, e.published_version, e.pass_rule, e.attendance_from",
             "FROM exams e LEFT JOIN academic_sessions a ON a.id = e.session_id WHERE e.campus_id = @c AND " + where,
             "e.starts_on DESC, e.name, e.id", e, exams ?? new PageRequest(1, 20));
 
         var p = new DynamicParameters(new { u = db.UserId, c = db.Campus });
-        var pWhere = search.Sql(p, "e.name", "s.name", "c.name || ' ' || sec.name");
+        var pWhere = search.Sql(p, ["e.name", "s.name", "c.name || ' ' || sec.name"]);
         var mine = await Paging.OffsetAsync<MyPaper>(db,
             "p.id, p.status, p.max_marks::text AS max_marks, e.name AS exam, e.published_version, s.name AS subject, c.name || ' ' || sec.name AS section",
             """

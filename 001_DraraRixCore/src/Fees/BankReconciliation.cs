@@ -400,8 +400,8 @@ WHERE statement_id = @s AND id = @id AND status <> 'confirmed'",
         // Outside the review tab the hidden list is empty, so every status is shown.
         var args = new DynamicParameters(new { s = statementId, hidden = tab == "review" ? NotDeposits : Array.Empty<string>() });
         var search = ListSearch.Parse(q).Sql(args,
-            columns: new[] { "l.description", "l.reference", "l.amount::text", "s.full_name", "s.full_name_ur" },
-            numeric: new[] { "c.challan_no", "s.admission_no", "p.receipt_no" });
+            text: new[] { "l.description", "l.reference", "l.amount::text", "s.full_name", "s.full_name_ur" },
+            exact: new[] { "c.challan_no", "s.admission_no", "p.receipt_no" });
 
         var from = lineFrom + " WHERE l.statement_id = @s AND NOT (l.status = ANY(@hidden)) AND " + search;
         var lines = await Paging.OffsetAsync<ReviewLine>(db,

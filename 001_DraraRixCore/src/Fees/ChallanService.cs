@@ -56,9 +56,9 @@ public sealed class ChallanService
                   LEFT JOIN sections sec ON sec.id = e.section_id LEFT JOIN school_classes c ON c.id = sec.class_id
                   WHERE s.id = ANY(@ids) ORDER BY s.admission_no", new { ids = students.ToArray() })).ToDictionary(c => c.id);
 
-            // includeClaimed is set so charges already on an older challan still count as due.
-            // Those older challans are superseded further down.
-            var dues = await new Ledger(db).DuesAsync(students, includeClaimed: true);
+            // Charges already on an older challan still count as due; the ledger never leaves them
+            // out. Those older challans are superseded further down.
+            var dues = await new Ledger(db).DuesAsync(students);
             // An explicit list narrows the dues. Ids that are not outstanding for these students
             // are dropped silently, and an empty list leads to nothing_due.
             if (chargeIds is not null)
@@ -141,7 +141,7 @@ public sealed class ChallanService
             await new ChallanClosing(db).SupersedeCoveringAsync(
                 dues.Select(d => d.id).ToList(),
                 $"Replaced by challan {no}",
-                actor: id, replacedBy: id);
+                exceptChallanId: id, replacedBy: id);
 
             var outbox = new Outbox(db);
             // The outbox payload is read back from the stored rows, so receivers see exactly what
@@ -218,10 +218,10 @@ public sealed class ChallanService
             // is applied.
             await LateFeeOnDepositAsync(challan, amount, depositDate, idempotencyKey);
 
-            var result = await new Payments(db).CollectCoreAsync(
-                student: challan.student_id, amount, "bank_transfer", PaymentApi.ResolveBankMethodId(),
-                idempotencyKey, bankReference, $"Deposit slip {bankReference}, {depositDate:yyyy-MM-dd} — challan {challan.challan_no}",
-                forChallan: challan.id);
+            // A confirmed deposit is posted as a bank-challan payment against this challan.
+            var result = await new PaymentService(db).PostAsync(new PostPayment(
+                idempotencyKey, challan.student_id, amount, "bank_challan", ChallanId: challan.id,
+                Reference: bankReference ?? $"Deposit slip {depositDate:yyyy-MM-dd} — challan {challan.challan_no}"));
             return result;
         });
     }

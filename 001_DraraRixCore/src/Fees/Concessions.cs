@@ -63,20 +63,20 @@ public sealed class Concessions
         });
         // The admission number only matches exactly, while the other columns are searched as text.
         var search = ListSearch.Parse(q).Sql(args,
-            searchable: new[] { "s.full_name", "s.full_name_ur", "h.name", "k.kind", "k.reason" },
-            exactOnly: "s.admission_no");
+            text: new[] { "s.full_name", "s.full_name_ur", "h.name", "k.kind", "k.reason" },
+            exact: ["s.admission_no"]);
         return await Paging.OffsetAsync<Row>(
             db,
-            columns:
+            select:
                 @"k.id, k.student_id, k.fee_head_id, k.kind, k.percent, k.amount, k.reason, k.approved_by, k.effective_from, k.effective_to, k.created_at,
 s.full_name, s.admission_no, h.name AS head, trim(coalesce(c.name, '') || ' ' || coalesce(sec.name, '')) AS class, u.name AS approved_by_name",
-            fromWhere:
+            from:
                 @"FROM concessions k JOIN students s ON s.id = k.student_id JOIN fee_heads h ON h.id = k.fee_head_id
 LEFT JOIN enrollments e ON e.student_id = s.id AND e.status = 'active'
 LEFT JOIN sections sec ON sec.id = e.section_id LEFT JOIN school_classes c ON c.id = sec.class_id
 LEFT JOIN users u ON u.id = k.approved_by
 WHERE s.campus_id = @c " + (endedToo ? "" : "AND (k.effective_to IS NULL OR k.effective_to >= @today::date)") + " AND " + search,
-            orderBy: "c.level_order, s.full_name, k.id",
+            order: "c.level_order, s.full_name, k.id",
             args: args,
             request: request);
     }

@@ -37,10 +37,15 @@ public sealed class Ledger(CampusSession db)
     /// <summary>Charges belonging to the given students with paid/balance figures.
     /// `balance` is charge-specific only: allocations made against the charge
     /// reduce it. `outstandingOnly` keeps balance > 0.</summary>
-    public async Task<List<DueRow>> DuesAsync(IReadOnlyCollection<Guid> studentIds, bool outstandingOnly = true)
+    public async Task<List<DueRow>> DuesAsync(IReadOnlyCollection<Guid> studentIds, bool outstandingOnly = true, bool forUpdate = false)
     {
         // An empty id list returns at once without a query.
         if (studentIds.Count == 0) return [];
+        // forUpdate locks the charges first, in id order, so a concurrent payment waits instead of
+        // allocating against the same balance.
+        if (forUpdate)
+            await db.QueryAsync<Guid>("SELECT id FROM fee_charges WHERE tenant_id = @t AND student_id = ANY(@ids) AND status = 'active' ORDER BY id FOR UPDATE",
+                new { t = db.Tenant, ids = studentIds.ToArray() });
         var sql = """
             SELECT fc.id, fc.student_id, fc.fee_head_id, fh.name AS head, fh.sort_order AS head_sort, fc.period_month, fc.due_on,
                    fc.amount, fc.concession_amount, fc.description,

@@ -77,7 +77,7 @@ public sealed class PaymentService(CampusSession db)
                 "This request id was already used for a different payment. Start a new payment.",
                 409);
 
-        return new PostedPayment(prior, await ReceiptSnapshotAsync(prior.id), Idempotent: true);
+        return new PostedPayment(prior, await ReceiptSnapshotAsync(prior.id), Replayed: true);
     }
 
     private async Task<PostedPayment> PostInTransactionAsync(PostPayment cmd, decimal amount)
@@ -134,7 +134,7 @@ public sealed class PaymentService(CampusSession db)
         var posting = cmd.PostingDate
             ?? DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(now, Clock.Karachi).DateTime);
         // Only cash is tied to a cashier session. Other methods post with no session.
-        var cashierSession = cmd.Method == "cash" ? await OpenCashierSessionAsync(campus) : null;
+        var cashierSession = cmd.Method == "cash" ? await OpenCashierSessionAsync(campus) : (Guid?)null;
         // The receipt number is drawn inside the transaction, so a rolled-back posting does not
         // leave a payment carrying it.
         var receipt = await new NumberSeries(db).NextAsync("receipt");
@@ -172,7 +172,7 @@ public sealed class PaymentService(CampusSession db)
         await new ChallanClosing(db).SupersedeCoveringAsync(
             allocations.Where(a => a.kind == "due" && a.fee_charge_id is not null)
                 .Select(a => a.fee_charge_id!.Value).ToList(),
-            $"Dues paid by receipt {receipt}", cmd.ChallanId, supersededByPaymentId: null);
+            $"Dues paid by receipt {receipt}", cmd.ChallanId, replacedBy: null);
 
         // The payment is re-read so the receipt and notification use the stored row, including
         // defaults the insert did not set.
@@ -194,7 +194,7 @@ public sealed class PaymentService(CampusSession db)
             after: new { amount = Money.Text(amount), receipt, cmd.Method });
 
         await Notifications.FeesReceivedAsync(db, payment!, allocations, posting);
-        return new PostedPayment(payment!, receiptSnapshot.Id, Idempotent: false);
+        return new PostedPayment(payment!, receiptSnapshot.Id, Replayed: false);
     }
 
     // Allocation (§13.2 step 1). Dues are settled in the order given; under a split each child's

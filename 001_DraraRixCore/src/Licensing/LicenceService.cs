@@ -369,7 +369,7 @@ public sealed class LicenceService
     {
         // The school's id becomes the connection's context before the audit insert.
         if (await SchoolAsync() is { } schoolId)
-            await pdb.SetContextAsync(tenant: schoolId, school: null, user: pdb.UserId);
+            await pdb.SetContextAsync(schoolId, null, pdb.UserId);
         await new Audit(pdb).RecordAsync(action, entityType: "licence", details: details);
     }
 

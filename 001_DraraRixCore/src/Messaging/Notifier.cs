@@ -179,7 +179,7 @@ public sealed class Notifier
     /// queues a whole event with one call. Returns the rows written.</summary>
     public Task<int> StudentAsync(
         string ev, Guid studentId,
-        Dictionary<string, string> vars, string? dedupe) =>
+        Dictionary<string, string> vars, string? dedupeKey) =>
         this.SafelyAsync(async () =>
         {
             RuleRow? rule = await this.RuleAsync(ev);
@@ -209,7 +209,7 @@ public sealed class Notifier
                 foreach (string ch in channels)
                 {
                     rows.Add(new Row(ev, ch, g.Phone, g.FullName, text)
-                    { StudentId = studentId, GuardianId = g.GuardianId, DedupeKey = dedupe });
+                    { StudentId = studentId, GuardianId = g.GuardianId, DedupeKey = dedupeKey });
                 }
             }
             return await this.InsertOrIgnoreAsync(rows);
@@ -217,7 +217,7 @@ public sealed class Notifier
 
     public Task<int> StaffAsync(
         string ev, Guid staffId,
-        Dictionary<string, string> vars, string? dedupe) =>
+        Dictionary<string, string> vars, string? dedupeKey) =>
         this.SafelyAsync(async () =>
         {
             RuleRow? rule = await this.RuleAsync(ev);
@@ -235,7 +235,36 @@ public sealed class Notifier
             Dictionary<string, string> v = new(vars) { ["school"] = await this.SchoolNameAsync(), ["name"] = s!.Value.full_name };
             string text = Templates.Render(body, v);
             return await this.InsertOrIgnoreAsync(channels
-                .Select(ch => new Row(ev, ch, phone, s.Value.full_name, text) { StaffId = staffId, DedupeKey = dedupe })
+                .Select(ch => new Row(ev, ch, phone, s.Value.full_name, text) { StaffId = staffId, DedupeKey = dedupeKey })
+                .ToList());
+        });
+
+    /// <summary>The tenant's account row, created inactive the first time it is asked for.</summary>
+    public async Task<AccountRow> EnsureAccountAsync()
+    {
+        if (await this.AccountAsync() is { } account) return account;
+        await this._db.ExecuteAsync(
+            "INSERT INTO messaging_accounts (id, tenant_id, status, created_at, updated_at) VALUES (@id, @t, 'inactive', now(), now()) ON CONFLICT DO NOTHING",
+            new { id = Guid.CreateVersion7(), t = this._db.Tenant });
+        this._accountRead = false;
+        return (await this.AccountAsync())!;
+    }
+
+    /// <summary>A note to one signed-in user (a teacher, a clerk). Texts are the only channel
+    /// this side delivers: SMS when the channels say Yes, or Auto with <paramref name="forceSms"/>;
+    /// WhatsApp when they say Yes. The user needs a phone. One note per user and record.</summary>
+    public Task<int> NotifyAsync(Guid userId, string title, string body, NotificationRouter.Channels channels,
+        string category, string refType, Guid refId, bool forceSms = false) =>
+        this.SafelyAsync(async () =>
+        {
+            string? phone = Templates.Phone(await this._db.ScalarAsync<string?>("SELECT phone FROM users WHERE id = @id", new { id = userId }));
+            if (phone == null) return 0;
+            List<string> via = [];
+            if (NotificationRouter.Sends(channels.Sms, forceSms)) via.Add("sms");
+            if (NotificationRouter.Sends(channels.Whatsapp, false)) via.Add("whatsapp");
+            string text = title + ": " + body;
+            return await this.InsertOrIgnoreAsync(via
+                .Select(ch => new Row(category, ch, phone, null, text) { DedupeKey = refType + ":" + refId + ":" + userId })
                 .ToList());
         });
 
@@ -319,4 +348,24 @@ public sealed class Notifier
             return 0;
         }
     }
+}
+
+/// <summary>Per-channel choices for a note to a user: Yes always, No never, Auto when the caller
+/// asks for it.</summary>
+public static class NotificationRouter
+{
+    public const string Yes = "yes";
+    public const string No = "no";
+    public const string Auto = "auto";
+
+    public sealed class Channels
+    {
+        public string Email { get; init; } = No;
+        public string InApp { get; init; } = No;
+        public string Sms { get; init; } = No;
+        public string Whatsapp { get; init; } = No;
+        public string Push { get; init; } = No;
+    }
+
+    public static bool Sends(string choice, bool force) => choice == Yes || (choice == Auto && force);
 }

@@ -206,7 +206,7 @@ public sealed class CollectionReport(CampusSession db)
 
         // posted_at alone is not unique across sessions running in parallel on different
         // terminals. The receipt's own id breaks the tie, and the cursor carries both halves.
-        var list = await Paging.KeysetAsync(db, EntrySelect, from, "p.posted_at", "p.id", p,
+        var list = await Paging.KeysetAsync<EntryRow>(db, EntrySelect, from, "p.posted_at", "p.id", p,
             request ?? new PageRequest(), r => (new DateTimeOffset(DateTime.SpecifyKind(r.posted_at, DateTimeKind.Utc)), r.id));
 
         var applied = new Dictionary<string, string>();

@@ -160,7 +160,8 @@ ORDER BY due_on";
         // Only the first page is returned. PerPage defaults to 50, is raised to at least 1 and is
         // capped at the row count. The request's page number is not read, so the result is always
         // the leading slice of the sorted rows.
-        var list = new Paged<Row>(filtered[..Math.Min(Math.Max(request?.PerPage ?? 50, 1), filtered.Length)], filtered.Length);
+        var perPage = Math.Max(request?.PerPage ?? 50, 1);
+        var list = new Paged<Row>(filtered[..Math.Min(perPage, filtered.Length)], filtered.Length, 1, perPage);
 
         var campus = await db.GetCampusNameAsync();
         return new Result(asOf, byFamily, list, filtered.Length, totals, Buckets, campus);

@@ -74,13 +74,13 @@ public sealed class FeeStatementDocument
         var single = built.Students.Count == 1;
         var first = built.Students[0];
         var kind = single ? "Fee statement" : "Family fee statement";
-        var heading = single ? kind + " · " + first.FullName : kind + " · " + (built.Family?.code);
+        var heading = single ? kind + " · " + first.FullName : kind + " · " + (built.Family?.Code);
 
         var data = new FeeStatementData(
             title: heading, heading: kind, family_statement: !single,
             students: built.Students.Select(k => new DocStudent(
                 k.Id, k.FullName, k.AdmissionNo, k.FatherName, k.Status, k.RollNo, k.Class)).ToList(),
-            family: built.Family is { } h ? new DocFamily(h.code, h.name) : null,
+            family: built.Family is { } h ? new DocFamily(h.Code, h.Name) : null,
             from: Ymd(built.From), to: Ymd(built.To), opening: Money.Text(built.Opening),
             rows: built.Rows.Select(r =>
                 new DocLine(Ymd(r.Date), r.Text, r.Note, r.Ref,

@@ -141,7 +141,7 @@ public sealed class ReportCatalog
     {
         // Permissions are looked up for whoever the session says is signed in, once per call;
         // nothing is cached here, so a role change shows on the next call.
-        IReadOnlyCollection<string> perms = await new Authorizer(db).PermissionsFor(db.CurrentUserId);
+        IReadOnlyCollection<string> perms = await new Authorizer(db).PermissionsForAsync(db.CurrentUserId, db.CampusId);
         // The static For does the filtering, so the same rules apply whether permissions come from
         // the session or are passed in directly.
         return For(perms);

@@ -19,7 +19,7 @@ internal static class ReportMath
     public static double Round1(decimal v) => (double)Math.Round(v, 1, MidpointRounding.AwayFromZero);
 
     /// Render the fields as one CSV line (quoting cells when needed).
-    public static string CsvLine(IEnumerable<object?> fields) =>
+    public static string CsvLine(params IEnumerable<object?> fields) =>
         string.Join(',', fields.Select(CsvField)) + "\n";
 
     private static string CsvField(object? v) => v switch

@@ -376,7 +376,7 @@ public sealed partial class Store
             "LEFT JOIN students s ON s.id = m.student_id LEFT JOIN users u ON u.id = m.created_by " +
             "WHERE " + where,
             "m.created_at", "m.id", parameters, request,
-            keyOf: m => (new DateTimeOffset(DateTime.SpecifyKind(m.created_at, DateTimeKind.Utc)), m.id));
+            key: m => (new DateTimeOffset(DateTime.SpecifyKind(m.created_at, DateTimeKind.Utc)), m.id));
     }
 
     private const string MoveSelect =

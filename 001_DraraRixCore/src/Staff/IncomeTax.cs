@@ -127,9 +127,9 @@ public static class IncomeTax
     /// <summary>
     /// Truncates toward zero to the given number of decimal places, never rounding up:
     /// Bc(1234.56789, 2) is 1234.56 and Bc(-1.239, 2) is -1.23. Scale 0 leaves only the integer
-    /// part.
+    /// part. Without a scale it keeps 4 places, as the tax arithmetic here does.
     /// </summary>
-    internal static decimal Bc(decimal v, int scale)
+    internal static decimal Bc(decimal v, int scale = 4)
     {
         var p = 1m;
         for (var i = 0; i < scale; i++) p *= 10m;

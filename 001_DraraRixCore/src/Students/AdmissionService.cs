@@ -377,7 +377,7 @@ public sealed partial class AdmissionService(CampusSession db)
     public Task<ChallanService.ChallanRow> FirstChallanAsync(Guid studentId)
     {
         var issued = Clock.Today();
-        return new ChallanService(db).IssueAsync(studentId, issued.AddDays(7), issued.AddDays(14), requireAssessed: false);
+        return new ChallanService(db).IssueAsync(studentId, issued.AddDays(7), issued.AddDays(14));
     }
 
     /// <summary>

@@ -29,7 +29,7 @@ public sealed partial class AdmissionService
         var ledger = new Ledger(db);
         // Future dues are included so the page shows instalments not yet due alongside what is
         // owed now.
-        var dues = (await ledger.DuesAsync([id], includeFuture: true))
+        var dues = (await ledger.DuesAsync([id]))
             .Select(d => new AdmittedDue(d.id, d.head, d.period_month, d.due_on, d.amount, d.concession_amount, d.balance)).ToList();
 
         // Only the most recently created challan is shown, whatever its status.

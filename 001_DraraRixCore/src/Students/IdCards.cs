@@ -416,7 +416,7 @@ public sealed class IdCards(CampusSession db)
         if (first is { } id) sample["photo"] = (await new StudentPhotos(db).DataUriAsync(id))!;
 
         return new Designer(design, IdCardLayouts.Presets(),
-            IdCardLayouts.Tokens.Select(t => new Token(t.Key, t.Label)).ToList(), sample,
+            IdCardLayouts.Tokens.Select(t => new Token(t.Token, t.Label)).ToList(), sample,
             await new Snapshots(db).BrandingAsync(),
             PublicLinks.CloudUrl.TrimEnd('/') + "/verify/card/sample");
     }

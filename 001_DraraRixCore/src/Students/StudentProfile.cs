@@ -115,7 +115,7 @@ WHERE s.family_id = @f AND s.id <> @id ORDER BY s.admission_no
         var ledger = new Ledger(db);
         var summary = await ledger.SummaryAsync(studentId);
         var today = Clock.Today();
-        var dues = (await ledger.DuesAsync(new Option<Guid>.Some(studentId), includePaid: false))
+        var dues = (await ledger.DuesAsync([studentId]))
             .OrderByDescending(d => d.due_on)
             .Select(d => new DueLine(
                 d.id, d.head, d.period_month is { } m ? m.ToString("MMM yyyy", System.Globalization.CultureInfo.InvariantCulture) : d.description ?? "—",

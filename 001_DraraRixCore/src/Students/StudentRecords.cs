@@ -310,7 +310,7 @@ public sealed partial class StudentRecords
         }, System.Data.IsolationLevel.ReadCommitted);
     }
 
-    public sealed record GuardianLink(Guid? GuardianId, string? FullName, string? Phone, string? Cnic, string Relation, bool IsPrimary, IReadOnlyCollection<string>? Rights);
+    public sealed record GuardianLink(Guid? GuardianId, string? FullName, string? Phone, string? Cnic, string Relation, bool IsPrimary, IReadOnlyCollection<string>? Rights = null);
 
     /// <summary>
     /// Set exactly which of the five guardian permissions this link carries.

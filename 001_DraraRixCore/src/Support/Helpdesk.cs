@@ -176,8 +176,8 @@ public sealed class Helpdesk(CampusSession db)
         // The returned thread is discarded; the call is kept only because it throws NotFound when
         // the caller may not see the ticket, so attachment access follows the same rule as the
         // thread.
-        await TicketAsync(row.Value.ticket_id);        // visibility follows the thread
-        var key = row.Value.attachment;
+        await TicketAsync(row.ticket_id);        // visibility follows the thread
+        var key = row.attachment;
         // A key containing ".." is refused before it is joined to the storage root, so a stored
         // value cannot point outside that root. Empty and null keys mean the message has no
         // attachment.

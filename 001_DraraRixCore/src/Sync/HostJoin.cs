@@ -83,7 +83,7 @@ public sealed class HostJoin(IOutboundHttp http)
 
         // The default sender posts one page per call. A test can pass its own sender to avoid the
         // network.
-        send ??= async (table, rows) =>
+        send ??= new Func<string, JsonArray, Task<TenantCopy.Put>>(async (table, rows) =>
         {
             OutboundResponse r;
             try
@@ -98,7 +98,7 @@ public sealed class HostJoin(IOutboundHttp http)
             if (!r.Successful) throw DomainError.Of("upload_failed", "The cloud refused the :table upload (:status).",
                 ("table", table), ("status", r.Status));
             return new TenantCopy.Put((int)(r.Data?["added"]?.GetValue<long>() ?? 0), (int)(r.Data?["skipped"]?.GetValue<long>() ?? 0));
-        };
+        });
 
         var done = new Dictionary<string, Counted>();
         foreach (string table in await copy.PlanAsync())
@@ -157,7 +157,7 @@ public sealed class HostJoin(IOutboundHttp http)
         // campus ids used below.
         var who = hello != null ? await hello() : await HostLinks.HelloAsync(http, cloudUrl, key, ct);
 
-        fetch ??= async (table, after) =>
+        fetch ??= new Func<string, string?, Task<TenantCopy.PageOf>>(async (table, after) =>
         {
             string path = "/api/v1/sync/copy?table=" + Uri.EscapeDataString(table)
                         + (after == null ? "" : "&after=" + Uri.EscapeDataString(after));
@@ -170,7 +170,7 @@ public sealed class HostJoin(IOutboundHttp http)
             if (!r.Successful) throw DomainError.Of("download_failed", "The cloud did not send :table (:status).",
                 ("table", table), ("status", r.Status));
             return new TenantCopy.PageOf((r.Data?["rows"] as JsonArray) ?? new JsonArray(), PhpJson.Str(r.Data, "next"));
-        };
+        });
 
         var copy = new TenantCopy(pdb);
         var done = new Dictionary<string, int>();
