@@ -1,0 +1,64 @@
+using DraraRix.Core;
+using DraraRix.Core.Academics;
+using DraraRix.Core.Accounts;
+using DraraRix.Core.Data;
+using DraraRix.Core.Onboarding;
+using Npgsql;
+using Xunit;
+
+namespace DraraRix.Tests.Core;
+
+/// <summary>The books on PostgreSQL: a new school made by the provisioner, its owner signed in on the app role.</summary>
+public sealed class BooksTests
+{
+    static async Task<CampusSession> SchoolAsync()
+    {
+        var name = Environment.GetEnvironmentVariable("DRARARIX_TEST_DB") ?? "drararix_test";
+        await new Migrator($"Host=127.0.0.1;Username=eb_owner;Password=drararix;Database={name}").MigrateAsync();
+        var db = await CampusSession.OpenAsync(
+            NpgsqlDataSource.Create($"Host=127.0.0.1;Username=eb_app;Password=drararix;Database={name}"));
+        var tag = Guid.NewGuid().ToString("N")[..6];
+        await new SchoolProvisioner(db).ProvisionAsync(new SchoolProvisioner.Input(
+            "Books School " + tag, "Main", "M" + tag, "B" + tag, "primary", "Owner", "books" + tag, "secret-" + tag));
+        return db;
+    }
+
+    static string Today => SchoolDates.Ymd(Clock.Today());
+
+    [Fact]
+    public async Task A_voucher_balances_moves_the_cash_book_and_its_void_moves_it_back()
+    {
+        await using var db = await SchoolAsync();
+        var books = new Books(db);
+        var day = Clock.Today();
+        var head = await books.SaveHeadAsync(null, "expense", "Electricity", true);
+        var before = (await books.BookAsync("cash", day, day)).closing;
+
+        var v = await books.RecordAsync("expense", new Books.VoucherInput(head, "cash", Today, "1,250.50", "WAPDA"));
+        var book = await books.BookAsync("cash", day, day);
+        Assert.Equal(before - 1250.50m, book.closing);
+        Assert.Contains(book.lines, l => l.id == v.id && l.@out == 1250.50m);
+        Assert.Equal(0m, await db.ScalarAsync<decimal>(
+            "SELECT sum(debit - credit) FROM voucher_lines WHERE voucher_id = @id", new { id = v.id }));
+        Assert.Equal(1250.50m, (await books.StatementAsync(day, day)).expense_total);
+
+        await books.VoidAsync(v.id, "entered twice");
+        Assert.Equal(before, (await books.BookAsync("cash", day, day)).closing);
+        Assert.Equal("voided", (await books.VoucherAsync(v.id)).status);
+    }
+
+    [Fact]
+    public async Task A_zero_voucher_and_a_hand_void_of_a_system_voucher_are_refused()
+    {
+        await using var db = await SchoolAsync();
+        var books = new Books(db);
+        var head = await books.SaveHeadAsync(null, "expense", "Stationery", true);
+        var zero = await Assert.ThrowsAsync<DomainError>(() =>
+            books.RecordAsync("expense", new Books.VoucherInput(head, "cash", Today, "0")));
+        Assert.Equal("invalid", zero.Code);
+
+        var asset = await books.PostSystemAsync("fixed_assets", "bank", Clock.Today(), 500m, "Dell", "Fixed asset bought");
+        var refused = await Assert.ThrowsAsync<DomainError>(() => books.VoidAsync(asset, "not from here"));
+        Assert.Equal("system_voucher", refused.Code);
+    }
+}
