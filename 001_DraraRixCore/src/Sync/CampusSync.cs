@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using DraraRix.Core.Data;
-using DraraRix.Core.Integration;
 using DraraRix.Core.Messaging;
 using Npgsql;
 
@@ -56,16 +56,15 @@ public sealed class CampusSync
 
     private async Task<LinkRun> RunLinkAsync(CampusSession pdb, HostLinkRow link, bool force, CancellationToken ct)
     {
-        // The replica refresh runs once per link, not once per run, so a forced run forces it for
-        // each link in turn.
-        var replica = await (new ReplicaRefresher(_platform)).RefreshAsync(force: force, ct: ct);
+        // The replica refresh runs once per link, not once per run.
+        var replica = await new ReplicaRefresher(pdb, _http).RunAsync(link, ct);
         // While the replica is still waiting, the link's check is recorded as a success with no
         // error, and none of the four steps run for it.
-        if (replica.Waiting is not null)
+        if (replica.Error is not null)
         {
             await RecordAsync(pdb, link, error: null);
-            return new LinkRun(link.campus_id, Skipped: true, replica.Waiting, new JsonObject(),
-                new SyncPusher.Result([], [], [], Skipped: true), new Relay.Ran(0, 0, 0, 0, 0, [], Skipped: true),
+            return new LinkRun(link.campus_id, Skipped: true, replica.Error, new JsonObject(),
+                new SyncPusher.Result(0, 0, null), new Relay.Ran(0, 0, null),
                 null!, Error: null);
         }
 
@@ -75,25 +74,26 @@ public sealed class CampusSync
         await using var _ = db;
         await db.SetContextAsync(link.tenant_id, link.campus_id);
 
-        var joiner = new HostJoin(
-            async (_, n) => await JsonSource.EmployeeStamp(db, link.campus_id, n), _platform);
-
+        // A link not yet seeded uploads the whole school before its first push.
+        JsonObject seeded = [];
         SyncPusher.Result sync;
         try
         {
-            sync = await new SyncPusher(_http).RunAsync(db, ct);
+            if (link.seeded_at is null)
+                seeded = JsonSerializer.SerializeToNode(await new HostJoin(_http).SeedAsync(db, link, ct: ct), JsonSerializerOptions.Web)!.AsObject();
+            sync = await new SyncPusher(db).PushAsync(HostLinks.Transport(_http, link), link.host_id, ct: ct);
         }
         catch (DomainError e) { sync = null!; await RecordAsync(pdb, link, $"{e.GetType().Name}: {e.Message}"); }
         catch (Exception e) { sync = null!; await RecordAsync(pdb, link, e.Message); }
 
         Relay.Ran relay;
-        try { relay = await new Relay(this, joiner).RunAsync(pdb, ct); }
+        try { relay = await new Relay(pdb, _http).RunAsync(link, ct); }
         catch (DomainError e) { relay = null!; await RecordAsync(pdb, link, $"{e.GetType().Name}: {e.Message}"); }
         catch (Exception e) { relay = null!; await RecordAsync(pdb, link, e.Message); }
 
         // This step has no catch, so an exception thrown here ends the cycle without a final
         // record and leaves whatever an earlier step recorded.
-        var exchangeRan = await new Exchange(_http, joiner).RunAsync(db, ct);
+        var exchangeRan = await new Exchange(db, _http).RunAsync(link, db, ct);
 
         Puller.Ran? pull = null;
         try { pull = await new Puller(_http).RunAsync(db, ct); }
@@ -112,7 +112,7 @@ public sealed class CampusSync
         // catch recorded an error moments earlier.
         await RecordAsync(pdb, link, error);
         // After a failed sync or relay these fields hold null despite the non-null record types.
-        return new LinkRun(link.campus_id, false, null, sync?.Seeded ?? new JsonObject(),
+        return new LinkRun(link.campus_id, false, null, seeded,
             sync!, relay!, exchangeRan, error, pull);
     }
 

@@ -57,7 +57,7 @@ public static partial class DynamicRows
     };
 
     /// <summary>One statement on the campus session's connection and transaction, params in order.</summary>
-    public static async Task<int> ExecAsync(CampusSession db, string sql, IEnumerable<NpgsqlParameter> args)
+    public static async Task<int> ExecAsync(CampusSession db, string sql, params IEnumerable<NpgsqlParameter> args)
     {
         await using var cmd = new NpgsqlCommand(sql, db.Connection, db.Transaction);
         cmd.Parameters.AddRange(args.ToArray());
