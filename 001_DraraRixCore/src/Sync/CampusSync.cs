@@ -58,15 +58,6 @@ public sealed class CampusSync
     {
         // The replica refresh runs once per link, not once per run.
         var replica = await new ReplicaRefresher(pdb, _http).RunAsync(link, ct);
-        // While the replica is still waiting, the link's check is recorded as a success with no
-        // error, and none of the four steps run for it.
-        if (replica.Error is not null)
-        {
-            await RecordAsync(pdb, link, error: null);
-            return new LinkRun(link.campus_id, Skipped: true, replica.Error, new JsonObject(),
-                new SyncPusher.Result(0, 0, null), new Relay.Ran(0, 0, null),
-                null!, Error: null);
-        }
 
         // This session gets the link's tenant and campus context; the platform session above stays
         // free of it and is the one used to record checks and run the relay.
@@ -102,11 +93,12 @@ public sealed class CampusSync
 
         string? error = null;
         // Only the first failure is kept: "??=" leaves an earlier message in place, so the order
-        // is sync, relay, exchange, pull.
+        // is sync, relay, exchange, pull, then the replica refresh.
         if (sync is null) error ??= "sync failed";
         if (relay is null) error ??= "edu-links failed";
         if (exchangeRan.Error is not null) error ??= exchangeRan.Error;
         if (pull?.Error is { } pe) error ??= $"pull: {pe}";
+        error ??= replica.Error;
 
         // A clean cycle ends with last_check_ok true and last_error cleared, even if a step's
         // catch recorded an error moments earlier.
