@@ -17,8 +17,8 @@ CREATE TABLE account_budgets (
     campus_id uuid,
     fy integer,
     head_id uuid,
-    line integer,
-    amount numeric(14,2),
+    line text,
+    amount numeric(14,2) DEFAULT 0,
     updated_by uuid,
     created_at timestamptz NOT NULL DEFAULT now(),
     updated_at timestamptz NOT NULL DEFAULT now()
@@ -107,14 +107,15 @@ CREATE TABLE attendance_registers (
     tenant_id uuid NOT NULL,
     campus_id uuid,
     entry_id uuid,
-    status text,
+    status text NOT NULL DEFAULT 'open',
     date date,
     section_id uuid,
     submitted_at timestamptz,
     group_key text,
     taken_by uuid,
     created_at timestamptz NOT NULL DEFAULT now(),
-    updated_at timestamptz NOT NULL DEFAULT now()
+    updated_at timestamptz NOT NULL DEFAULT now(),
+    UNIQUE NULLS NOT DISTINCT (section_id, date, entry_id)
 );
 
 CREATE TABLE audit_log (
@@ -152,7 +153,7 @@ CREATE TABLE bank_statement_lines (
     txn_date date,
     description text,
     reference text,
-    amount numeric(14,2),
+    amount numeric(14,2) DEFAULT 0,
     line_key text,
     status text,
     challan_id uuid,
@@ -227,7 +228,8 @@ CREATE TABLE biometric_punches (
     result text,
     source text,
     staff_id uuid,
-    created_at timestamptz NOT NULL DEFAULT now()
+    created_at timestamptz NOT NULL DEFAULT now(),
+    UNIQUE (device_id, pin, punched_at)
 );
 
 CREATE TABLE calendar_days (
@@ -239,7 +241,8 @@ CREATE TABLE calendar_days (
     date date,
     created_at timestamptz NOT NULL DEFAULT now(),
     updated_at timestamptz NOT NULL DEFAULT now(),
-    schedule_id uuid
+    schedule_id uuid,
+    UNIQUE NULLS NOT DISTINCT (tenant_id, campus_id, date)
 );
 
 CREATE TABLE campuses (
@@ -269,10 +272,10 @@ CREATE TABLE cashier_sessions (
     tenant_id uuid NOT NULL,
     campus_id uuid,
     user_id uuid,
-    status text,
+    status text NOT NULL DEFAULT 'open',
     closed_at timestamptz,
     opened_at timestamptz,
-    opening_float numeric(14,2),
+    opening_float numeric(14,2) DEFAULT 0,
     created_at timestamptz NOT NULL DEFAULT now(),
     updated_at timestamptz NOT NULL DEFAULT now(),
     expected_cash numeric(14,2),
@@ -290,7 +293,7 @@ CREATE TABLE certificates (
     serial_no text,
     issued_on date,
     snapshot_id uuid,
-    status text,
+    status text NOT NULL DEFAULT 'issued',
     dues_waiver boolean NOT NULL DEFAULT false,
     cancel_reason text,
     created_at timestamptz NOT NULL DEFAULT now(),
@@ -306,7 +309,7 @@ CREATE TABLE challan_lines (
     challan_id uuid,
     fee_charge_id uuid,
     label text,
-    amount numeric(14,2)
+    amount numeric(14,2) DEFAULT 0
 );
 
 CREATE TABLE challans (
@@ -314,7 +317,7 @@ CREATE TABLE challans (
     tenant_id uuid NOT NULL,
     campus_id uuid,
     challan_no text,
-    status text,
+    status text NOT NULL DEFAULT 'issued',
     closed_reason text,
     closed_at timestamptz,
     replaced_by uuid,
@@ -325,8 +328,8 @@ CREATE TABLE challans (
     issued_on date,
     due_on date,
     valid_until date,
-    amount_due numeric(14,2),
-    late_fee numeric(14,2),
+    amount_due numeric(14,2) NOT NULL DEFAULT 0,
+    late_fee numeric(14,2) NOT NULL DEFAULT 0,
     created_by uuid,
     created_at timestamptz NOT NULL DEFAULT now(),
     snapshot_id uuid
@@ -342,7 +345,7 @@ CREATE TABLE concessions (
     updated_at timestamptz NOT NULL DEFAULT now(),
     kind text,
     percent numeric(8,2),
-    amount numeric(14,2),
+    amount numeric(14,2) DEFAULT 0,
     reason text,
     approved_by uuid,
     created_at timestamptz NOT NULL DEFAULT now()
@@ -414,7 +417,7 @@ CREATE TABLE document_snapshots (
     data jsonb,
     kind text,
     branding jsonb,
-    template_version text,
+    template_version integer,
     layout jsonb,
     sha256 text
 );
@@ -439,7 +442,7 @@ CREATE TABLE enrollments (
     tenant_id uuid NOT NULL,
     campus_id uuid,
     student_id uuid,
-    status text,
+    status text NOT NULL DEFAULT 'active',
     section_id uuid,
     roll_no text,
     starts_on date,
@@ -455,7 +458,7 @@ CREATE TABLE exam_candidates (
     tenant_id uuid NOT NULL,
     student_id uuid,
     exam_id uuid,
-    roll_no text,
+    roll_no integer,
     section_id uuid,
     status text,
     created_at timestamptz NOT NULL DEFAULT now(),
@@ -471,12 +474,12 @@ CREATE TABLE exam_papers (
     exam_id uuid,
     group_key text,
     component text,
-    status text,
+    status text NOT NULL DEFAULT 'draft',
     max_marks numeric(8,2),
     subject_id uuid,
     teacher_id uuid,
     pass_marks numeric(8,2),
-    lock_version integer,
+    lock_version integer NOT NULL DEFAULT 0,
     created_at timestamptz NOT NULL DEFAULT now(),
     updated_at timestamptz NOT NULL DEFAULT now(),
     submitted_at timestamptz,
@@ -514,7 +517,7 @@ CREATE TABLE exams (
     id uuid PRIMARY KEY DEFAULT gen_random_uuid(),
     tenant_id uuid NOT NULL,
     campus_id uuid,
-    published_version integer,
+    published_version integer NOT NULL DEFAULT 0,
     starts_on date,
     session_id uuid,
     kind text,
@@ -523,8 +526,8 @@ CREATE TABLE exams (
     pass_rule text,
     created_at timestamptz NOT NULL DEFAULT now(),
     updated_at timestamptz NOT NULL DEFAULT now(),
-    status text,
-    attendance_from text
+    status text NOT NULL DEFAULT 'draft',
+    attendance_from date
 );
 
 CREATE TABLE families (
@@ -545,8 +548,8 @@ CREATE TABLE fee_charges (
     fee_head_id uuid,
     period_month date,
     due_on date,
-    amount numeric(14,2),
-    concession_amount numeric(14,2),
+    amount numeric(14,2) NOT NULL DEFAULT 0,
+    concession_amount numeric(14,2) NOT NULL DEFAULT 0,
     description text,
     status text,
     source_key text,
@@ -568,7 +571,8 @@ CREATE TABLE fee_heads (
     is_active boolean NOT NULL DEFAULT true,
     name_ur text,
     created_at timestamptz NOT NULL DEFAULT now(),
-    updated_at timestamptz NOT NULL DEFAULT now()
+    updated_at timestamptz NOT NULL DEFAULT now(),
+    UNIQUE (tenant_id, code)
 );
 
 CREATE TABLE fee_plans (
@@ -577,7 +581,7 @@ CREATE TABLE fee_plans (
     campus_id uuid,
     session_id uuid,
     class_id uuid,
-    amount numeric(14,2),
+    amount numeric(14,2) DEFAULT 0,
     frequency text,
     effective_from date,
     effective_to date,
@@ -599,11 +603,11 @@ CREATE TABLE fixed_assets (
     location text,
     supplier text,
     bought_on date,
-    cost numeric(14,2),
+    cost numeric(14,2) DEFAULT 0,
     residual numeric(14,2),
     method text,
     rate numeric(8,2),
-    status text,
+    status text NOT NULL DEFAULT 'in_use',
     disposed_on date,
     disposal_amount numeric(14,2),
     disposal_note text,
@@ -677,7 +681,7 @@ CREATE TABLE host_links (
     last_error text,
     mirror_state jsonb,
     seeded_at timestamptz,
-    mode text,
+    mode text NOT NULL DEFAULT 'branch',
     replica_state jsonb,
     updated_at timestamptz NOT NULL DEFAULT now(),
     created_at timestamptz NOT NULL DEFAULT now(),
@@ -721,7 +725,7 @@ CREATE TABLE hostel_stays (
     tenant_id uuid NOT NULL,
     campus_id uuid,
     room_id uuid,
-    bed_no text,
+    bed_no smallint,
     monthly_fee numeric(14,2),
     student_id uuid,
     starts_on date,
@@ -738,7 +742,8 @@ CREATE TABLE import_rows (
     status text,
     import_id uuid,
     student_id uuid,
-    message text
+    message text,
+    UNIQUE (import_id, row_no)
 );
 
 CREATE TABLE imports (
@@ -752,7 +757,7 @@ CREATE TABLE imports (
     created_by uuid,
     created_at timestamptz NOT NULL DEFAULT now(),
     updated_at timestamptz NOT NULL DEFAULT now(),
-    status text
+    status text NOT NULL DEFAULT 'importing'
 );
 
 CREATE TABLE inquiry_events (
@@ -802,7 +807,7 @@ CREATE TABLE library_copies (
     id uuid PRIMARY KEY DEFAULT gen_random_uuid(),
     tenant_id uuid NOT NULL,
     campus_id uuid,
-    accession_no text,
+    accession_no integer,
     book_id uuid,
     status text,
     acquired_on date,
@@ -826,7 +831,7 @@ CREATE TABLE library_loans (
     updated_at timestamptz NOT NULL DEFAULT now(),
     outcome text,
     fine numeric(14,2),
-    fine_status text,
+    fine_status text NOT NULL DEFAULT 'none',
     waive_reason text,
     charge_id uuid,
     returned_by uuid
@@ -880,7 +885,7 @@ CREATE TABLE messages (
     to_phone text,
     recipient_name text,
     body text,
-    parts integer,
+    parts smallint,
     dedupe_key text,
     student_id uuid,
     guardian_id uuid,
@@ -897,11 +902,11 @@ CREATE TABLE messages (
     hold_reason text,
     delivered_at timestamptz,
     delivery_error text,
-    cost numeric(14,2),
     batch_id uuid,
     next_attempt_at timestamptz,
     attempts integer NOT NULL DEFAULT 0,
-    staff_id uuid
+    staff_id uuid,
+    UNIQUE (tenant_id, dedupe_key)
 );
 
 CREATE TABLE messaging_accounts (
@@ -934,10 +939,11 @@ CREATE TABLE messaging_ledger (
     tenant_id uuid NOT NULL,
     campus_id uuid,
     kind text,
-    amount numeric(14,2),
+    amount numeric(14,2) DEFAULT 0,
     note text,
     created_at timestamptz NOT NULL DEFAULT now(),
-    message_id uuid
+    message_id uuid,
+    UNIQUE (message_id, kind)
 );
 
 CREATE TABLE messaging_orders (
@@ -945,7 +951,7 @@ CREATE TABLE messaging_orders (
     tenant_id uuid NOT NULL,
     campus_id uuid,
     number integer,
-    amount numeric(14,2),
+    amount numeric(14,2) DEFAULT 0,
     status text,
     reference text,
     requested_by uuid,
@@ -969,7 +975,8 @@ CREATE TABLE notice_acks (
     notice_id uuid,
     student_id uuid,
     user_id uuid,
-    acked_at timestamptz
+    acked_at timestamptz,
+    UNIQUE NULLS NOT DISTINCT (notice_id, student_id, user_id)
 );
 
 CREATE TABLE notices (
@@ -1008,13 +1015,14 @@ CREATE TABLE number_series (
     campus_id uuid,
     doc_type text,
     prefix text,
-    next_value bigint
+    next_value bigint,
+    UNIQUE NULLS NOT DISTINCT (tenant_id, campus_id, doc_type)
 );
 
 CREATE TABLE payment_allocations (
     id uuid PRIMARY KEY DEFAULT gen_random_uuid(),
     tenant_id uuid NOT NULL,
-    amount numeric(14,2),
+    amount numeric(14,2) NOT NULL DEFAULT 0,
     fee_charge_id uuid,
     student_id uuid,
     payment_id uuid,
@@ -1036,7 +1044,7 @@ CREATE TABLE payment_intents (
     id uuid PRIMARY KEY DEFAULT gen_random_uuid(),
     tenant_id uuid NOT NULL,
     campus_id uuid,
-    amount numeric(14,2),
+    amount numeric(14,2) DEFAULT 0,
     status text,
     payment_id uuid,
     created_at timestamptz NOT NULL DEFAULT now(),
@@ -1051,16 +1059,17 @@ CREATE TABLE payment_intents (
     paid_at timestamptz,
     expires_at timestamptz,
     updated_at timestamptz NOT NULL DEFAULT now(),
-    receipt_no text
+    receipt_no text,
+    UNIQUE (txn_ref)
 );
 
 CREATE TABLE payments (
     id uuid PRIMARY KEY DEFAULT gen_random_uuid(),
     tenant_id uuid NOT NULL,
     campus_id uuid,
-    idempotency_key text,
+    idempotency_key uuid,
     kind text,
-    amount numeric(14,2),
+    amount numeric(14,2) NOT NULL DEFAULT 0,
     cashier_session_id uuid,
     method text,
     posted_by uuid,
@@ -1088,9 +1097,9 @@ CREATE TABLE payroll_runs (
     created_by uuid,
     created_at timestamptz NOT NULL DEFAULT now(),
     updated_at timestamptz NOT NULL DEFAULT now(),
-    gross numeric(14,2),
-    deductions numeric(14,2),
-    net numeric(14,2),
+    gross numeric(14,2) DEFAULT 0,
+    deductions numeric(14,2) DEFAULT 0,
+    net numeric(14,2) DEFAULT 0,
     staff_count integer,
     approved_by uuid,
     approved_at timestamptz
@@ -1100,24 +1109,24 @@ CREATE TABLE payslips (
     id uuid PRIMARY KEY DEFAULT gen_random_uuid(),
     tenant_id uuid NOT NULL,
     staff_id uuid,
-    net numeric(14,2),
+    net numeric(14,2) DEFAULT 0,
     run_id uuid,
-    income_tax numeric(14,2),
-    gross numeric(14,2),
+    income_tax numeric(14,2) DEFAULT 0,
+    gross numeric(14,2) DEFAULT 0,
     deductions jsonb,
     snapshot_id uuid,
-    basic numeric(14,2),
+    basic numeric(14,2) DEFAULT 0,
     allowances jsonb,
     unpaid_days integer,
-    unpaid_deduction numeric(14,2),
-    advance_recovery numeric(14,2),
-    bonus numeric(14,2),
-    other_deduction numeric(14,2),
+    unpaid_deduction numeric(14,2) DEFAULT 0,
+    advance_recovery numeric(14,2) DEFAULT 0,
+    bonus numeric(14,2) DEFAULT 0,
+    other_deduction numeric(14,2) DEFAULT 0,
     note text,
-    total_deductions numeric(14,2),
-    unpaid_manual numeric(14,2),
-    pf_employee numeric(14,2),
-    pf_employer numeric(14,2),
+    total_deductions numeric(14,2) DEFAULT 0,
+    unpaid_manual boolean NOT NULL DEFAULT false,
+    pf_employee numeric(14,2) DEFAULT 0,
+    pf_employer numeric(14,2) DEFAULT 0,
     updated_at timestamptz NOT NULL DEFAULT now(),
     created_at timestamptz NOT NULL DEFAULT now()
 );
@@ -1128,12 +1137,12 @@ CREATE TABLE pf_loans (
     campus_id uuid,
     staff_id uuid,
     voucher_id uuid,
-    amount numeric(14,2),
-    monthly_recovery numeric(14,2),
-    recovered numeric(14,2),
+    amount numeric(14,2) DEFAULT 0,
+    monthly_recovery numeric(14,2) DEFAULT 0,
+    recovered numeric(14,2) NOT NULL DEFAULT 0,
     given_on date,
     reason text,
-    status text,
+    status text NOT NULL DEFAULT 'open',
     cancel_reason text,
     created_at timestamptz NOT NULL DEFAULT now(),
     created_by uuid,
@@ -1161,7 +1170,7 @@ CREATE TABLE plan_catalog (
     highlight boolean NOT NULL DEFAULT false,
     blurb text,
     is_public boolean NOT NULL DEFAULT false,
-    lifetime boolean NOT NULL DEFAULT false,
+    lifetime integer,
     offline_campuses integer,
     offline_students integer,
     offline_public boolean NOT NULL DEFAULT false
@@ -1176,7 +1185,7 @@ CREATE TABLE plan_requests (
     note text,
     coupon_code text,
     created_at timestamptz NOT NULL DEFAULT now(),
-    status text,
+    status text NOT NULL DEFAULT 'pending',
     decided_at timestamptz,
     updated_at timestamptz NOT NULL DEFAULT now(),
     requested_by uuid
@@ -1211,8 +1220,8 @@ CREATE TABLE provident_fund (
     tenant_id uuid NOT NULL,
     campus_id uuid,
     staff_id uuid,
-    employee numeric(14,2),
-    employer numeric(14,2),
+    employee numeric(14,2) DEFAULT 0,
+    employer numeric(14,2) DEFAULT 0,
     note text,
     created_at timestamptz NOT NULL DEFAULT now(),
     reverses_id uuid,
@@ -1220,7 +1229,8 @@ CREATE TABLE provident_fund (
     voucher_id uuid,
     month date,
     created_by uuid,
-    run_id uuid
+    run_id uuid,
+    UNIQUE (run_id, staff_id, kind)
 );
 
 CREATE TABLE result_publications (
@@ -1291,9 +1301,9 @@ CREATE TABLE salary_advances (
     id uuid PRIMARY KEY DEFAULT gen_random_uuid(),
     tenant_id uuid NOT NULL,
     staff_id uuid,
-    amount numeric(14,2),
-    recovered numeric(14,2),
-    monthly_recovery numeric(14,2),
+    amount numeric(14,2) DEFAULT 0,
+    recovered numeric(14,2) NOT NULL DEFAULT 0,
+    monthly_recovery numeric(14,2) DEFAULT 0,
     given_on date,
     note text,
     created_by uuid,
@@ -1310,7 +1320,7 @@ CREATE TABLE salary_tax_deposits (
     voucher_id uuid,
     cpr_no text,
     deposited_on date,
-    amount numeric(14,2),
+    amount numeric(14,2) DEFAULT 0,
     created_by uuid,
     created_at timestamptz NOT NULL DEFAULT now(),
     voided_by uuid,
@@ -1386,7 +1396,7 @@ CREATE TABLE staff (
     department text,
     bank_name text,
     account_no text,
-    basic_salary numeric(14,2),
+    basic_salary numeric(14,2) DEFAULT 0,
     allowances jsonb,
     deductions jsonb,
     user_id uuid,
@@ -1468,7 +1478,7 @@ CREATE TABLE students (
     tenant_id uuid NOT NULL,
     campus_id uuid,
     full_name text,
-    status text,
+    status text NOT NULL DEFAULT 'active',
     family_id uuid,
     admission_no text,
     full_name_ur text,
@@ -1502,7 +1512,7 @@ CREATE TABLE subscription_invoices (
     id uuid PRIMARY KEY DEFAULT gen_random_uuid(),
     tenant_id uuid NOT NULL,
     number integer,
-    amount numeric(14,2),
+    amount numeric(14,2) DEFAULT 0,
     status text,
     due_on date,
     period_from date,
@@ -1549,7 +1559,7 @@ CREATE TABLE support_messages (
 CREATE TABLE support_tickets (
     id uuid PRIMARY KEY DEFAULT gen_random_uuid(),
     tenant_id uuid NOT NULL,
-    number integer,
+    number bigserial,
     subject text,
     category text,
     priority integer,
@@ -1567,7 +1577,7 @@ CREATE TABLE sync_batches (
     tenant_id uuid NOT NULL,
     campus_id uuid,
     next_attempt_at timestamptz,
-    status text,
+    status text NOT NULL DEFAULT 'open',
     attempts integer NOT NULL DEFAULT 0,
     updated_at timestamptz NOT NULL DEFAULT now(),
     first_seq bigint,
