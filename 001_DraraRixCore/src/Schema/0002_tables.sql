@@ -93,6 +93,7 @@ CREATE TABLE attendance_corrections (
 );
 
 CREATE TABLE attendance_marks (
+    id uuid PRIMARY KEY DEFAULT gen_random_uuid(),
     tenant_id uuid NOT NULL,
     student_id uuid,
     register_id uuid,
@@ -119,6 +120,7 @@ CREATE TABLE attendance_registers (
 );
 
 CREATE TABLE audit_log (
+    id uuid PRIMARY KEY DEFAULT gen_random_uuid(),
     tenant_id uuid NOT NULL,
     campus_id uuid,
     user_id uuid,
@@ -305,6 +307,7 @@ CREATE TABLE certificates (
 );
 
 CREATE TABLE challan_lines (
+    id uuid PRIMARY KEY DEFAULT gen_random_uuid(),
     tenant_id uuid NOT NULL,
     challan_id uuid,
     fee_charge_id uuid,
@@ -626,6 +629,7 @@ CREATE TABLE grade_scales (
 );
 
 CREATE TABLE guardian_notifications (
+    id uuid PRIMARY KEY DEFAULT gen_random_uuid(),
     tenant_id uuid NOT NULL,
     body text,
     student_id uuid,
@@ -997,6 +1001,7 @@ CREATE TABLE notices (
 );
 
 CREATE TABLE notification_rules (
+    id uuid PRIMARY KEY DEFAULT gen_random_uuid(),
     tenant_id uuid NOT NULL,
     campus_id uuid,
     event text,
@@ -1011,6 +1016,7 @@ CREATE TABLE notification_rules (
 );
 
 CREATE TABLE number_series (
+    id uuid PRIMARY KEY DEFAULT gen_random_uuid(),
     tenant_id uuid NOT NULL,
     campus_id uuid,
     doc_type text,
@@ -1031,6 +1037,7 @@ CREATE TABLE payment_allocations (
 );
 
 CREATE TABLE payment_gateways (
+    id uuid PRIMARY KEY DEFAULT gen_random_uuid(),
     tenant_id uuid NOT NULL,
     campus_id uuid,
     provider text,
@@ -1739,9 +1746,10 @@ CREATE TABLE users (
     password text NOT NULL,
     is_active boolean NOT NULL DEFAULT true,
     locale text,
-    -- The sign-in keys, as LoginIdentifier normalises them; unique across every school.
-    login_email text GENERATED ALWAYS AS (eb_email(email)) STORED UNIQUE,
-    login_mobile text GENERATED ALWAYS AS (eb_mobile(phone)) STORED UNIQUE,
+    -- The sign-in keys, stamped from email and phone as LoginIdentifier normalises them
+    -- (trigger in 0006); unique across every school.
+    login_email text UNIQUE,
+    login_mobile text UNIQUE,
     created_at timestamptz NOT NULL DEFAULT now(),
     updated_at timestamptz NOT NULL DEFAULT now()
 );

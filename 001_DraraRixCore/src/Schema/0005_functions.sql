@@ -143,3 +143,32 @@ RETURNS SETOF uuid LANGUAGE sql STABLE SECURITY DEFINER SET search_path = public
            OR (w ~ '^[0-9]{4,}$' AND EXISTS (SELECT 1 FROM guardian_student gs JOIN guardians g ON g.id = gs.guardian_id
                   WHERE gs.student_id = s.id AND regexp_replace(coalesce(g.phone, ''), '\D', '', 'g') LIKE '%' || w || '%'))))
 $$;
+
+-- users.login_email and login_mobile: the sign-in keys, stamped from email and phone.
+CREATE FUNCTION eb_user_logins() RETURNS trigger LANGUAGE plpgsql AS $$
+BEGIN
+    NEW.login_email := eb_email(NEW.email);
+    NEW.login_mobile := eb_mobile(NEW.phone);
+    RETURN NEW;
+END $$;
+CREATE TRIGGER users_logins BEFORE INSERT OR UPDATE ON users
+    FOR EACH ROW EXECUTE FUNCTION eb_user_logins();
+
+-- The tenant-wide deletion log the mirror ships (Sync/Mirror.cs): a row deleted from a mirrored
+-- table is recorded with its table and id.
+CREATE FUNCTION eb_log_deletion() RETURNS trigger LANGUAGE plpgsql AS $$
+BEGIN
+    INSERT INTO mirror_deletions (tenant_id, table_name, row_id) VALUES (OLD.tenant_id, TG_TABLE_NAME, OLD.id);
+    RETURN NULL;
+END $$;
+DO $$
+DECLARE t text;
+BEGIN
+    FOREACH t IN ARRAY ARRAY['subjects', 'rooms', 'bell_schedules', 'calendar_days', 'timetables', 'timetable_entries',
+        'substitutions', 'attendance_registers', 'attendance_marks', 'attendance_corrections', 'exam_papers', 'exam_schedule',
+        'exam_candidates', 'diary_entries', 'notices', 'roles', 'memberships', 'role_assignments', 'transport_routes',
+        'transport_stops', 'transport_assignments', 'library_books', 'library_copies', 'library_loans']
+    LOOP
+        EXECUTE format('CREATE TRIGGER %I AFTER DELETE ON %I FOR EACH ROW EXECUTE FUNCTION eb_log_deletion()', t || '_deletions', t);
+    END LOOP;
+END $$;

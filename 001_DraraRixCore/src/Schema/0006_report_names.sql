@@ -8,9 +8,15 @@ CREATE CAST (fee_status AS text) WITH INOUT AS IMPLICIT;
 
 -- students.is_active follows the status; section_id and section (class and section name) follow
 -- the student's active enrollment.
-ALTER TABLE students DROP COLUMN is_active;
-ALTER TABLE students ADD COLUMN is_active boolean GENERATED ALWAYS AS (status = 'active') STORED;
 ALTER TABLE students ADD FOREIGN KEY (section_id) REFERENCES sections(id) ON DELETE SET NULL;
+
+CREATE FUNCTION eb_student_active() RETURNS trigger LANGUAGE plpgsql AS $$
+BEGIN
+    NEW.is_active := NEW.status = 'active';
+    RETURN NEW;
+END $$;
+CREATE TRIGGER students_active BEFORE INSERT OR UPDATE ON students
+    FOR EACH ROW EXECUTE FUNCTION eb_student_active();
 
 CREATE FUNCTION eb_student_section() RETURNS trigger LANGUAGE plpgsql AS $$
 BEGIN
