@@ -36,7 +36,7 @@ CREATE TABLE admission_inquiries (
     phone text,
     child_name text,
     updated_at timestamptz NOT NULL DEFAULT now(),
-    number integer,
+    number text,
     gender text,
     date_of_birth date,
     class_id uuid,
@@ -44,7 +44,7 @@ CREATE TABLE admission_inquiries (
     alt_phone text,
     area text,
     previous_school text,
-    referred_by uuid,
+    referred_by text,
     assigned_to uuid,
     notes text,
     created_by uuid,
@@ -84,7 +84,7 @@ CREATE TABLE attendance_corrections (
     register_id uuid,
     requested_by uuid,
     reason text,
-    changes jsonb,
+    changes jsonb DEFAULT '{}',
     created_at timestamptz NOT NULL DEFAULT now(),
     updated_at timestamptz NOT NULL DEFAULT now(),
     decided_by uuid,
@@ -128,7 +128,7 @@ CREATE TABLE audit_log (
     subject_type text,
     subject_id uuid,
     reason text,
-    details jsonb,
+    details jsonb DEFAULT '{}',
     created_at timestamptz NOT NULL DEFAULT now()
 );
 
@@ -176,7 +176,7 @@ CREATE TABLE bank_statements (
     created_by uuid,
     created_at timestamptz NOT NULL DEFAULT now(),
     updated_at timestamptz NOT NULL DEFAULT now(),
-    summary jsonb,
+    summary jsonb DEFAULT '{}',
     period_from date,
     period_to date
 );
@@ -252,7 +252,7 @@ CREATE TABLE campuses (
     tenant_id uuid NOT NULL,
     ntn text,
     city text,
-    settings jsonb,
+    settings jsonb NOT NULL DEFAULT '{}',
     updated_at timestamptz NOT NULL DEFAULT now(),
     series_prefix text,
     late_fee_mode text,
@@ -296,7 +296,7 @@ CREATE TABLE certificates (
     issued_on date,
     snapshot_id uuid,
     status text NOT NULL DEFAULT 'issued',
-    dues_waiver boolean NOT NULL DEFAULT false,
+    dues_waiver text,
     cancel_reason text,
     created_at timestamptz NOT NULL DEFAULT now(),
     student_id uuid,
@@ -417,9 +417,9 @@ CREATE TABLE document_snapshots (
     subject_type text,
     subject_id uuid,
     created_at timestamptz NOT NULL DEFAULT now(),
-    data jsonb,
+    data jsonb DEFAULT '{}',
     kind text,
-    branding jsonb,
+    branding jsonb DEFAULT '{}',
     template_version integer,
     layout jsonb,
     sha256 text
@@ -683,13 +683,14 @@ CREATE TABLE host_links (
     last_check_at timestamptz,
     last_check_ok boolean NOT NULL DEFAULT false,
     last_error text,
-    mirror_state jsonb,
+    mirror_state jsonb NOT NULL DEFAULT '{}',
     seeded_at timestamptz,
     mode text NOT NULL DEFAULT 'branch',
-    replica_state jsonb,
+    replica_state jsonb NOT NULL DEFAULT '{}',
     updated_at timestamptz NOT NULL DEFAULT now(),
     created_at timestamptz NOT NULL DEFAULT now(),
-    pulled_at timestamptz
+    pulled_at timestamptz,
+    UNIQUE (campus_id)
 );
 
 CREATE TABLE hostel_outpasses (
@@ -700,7 +701,7 @@ CREATE TABLE hostel_outpasses (
     student_id uuid,
     back_at timestamptz,
     guardian_id uuid,
-    taken_by uuid,
+    taken_by text,
     taken_by_cnic text,
     reason text,
     out_at timestamptz,
@@ -757,7 +758,7 @@ CREATE TABLE imports (
     filename text,
     sha256 text,
     rows jsonb,
-    summary jsonb,
+    summary jsonb DEFAULT '{}',
     created_by uuid,
     created_at timestamptz NOT NULL DEFAULT now(),
     updated_at timestamptz NOT NULL DEFAULT now(),
@@ -954,7 +955,7 @@ CREATE TABLE messaging_orders (
     id uuid PRIMARY KEY DEFAULT gen_random_uuid(),
     tenant_id uuid NOT NULL,
     campus_id uuid,
-    number integer,
+    number text,
     amount numeric(14,2) DEFAULT 0,
     status text,
     reference text,
@@ -1120,10 +1121,10 @@ CREATE TABLE payslips (
     run_id uuid,
     income_tax numeric(14,2) DEFAULT 0,
     gross numeric(14,2) DEFAULT 0,
-    deductions jsonb,
+    deductions jsonb DEFAULT '[]',
     snapshot_id uuid,
     basic numeric(14,2) DEFAULT 0,
-    allowances jsonb,
+    allowances jsonb DEFAULT '[]',
     unpaid_days integer,
     unpaid_deduction numeric(14,2) DEFAULT 0,
     advance_recovery numeric(14,2) DEFAULT 0,
@@ -1339,7 +1340,7 @@ CREATE TABLE saved_views (
     tenant_id uuid NOT NULL,
     name text,
     route text,
-    params jsonb,
+    params jsonb DEFAULT '{}',
     user_id uuid,
     created_at timestamptz NOT NULL DEFAULT now(),
     updated_at timestamptz NOT NULL DEFAULT now(),
@@ -1404,7 +1405,7 @@ CREATE TABLE staff (
     bank_name text,
     account_no text,
     basic_salary numeric(14,2) DEFAULT 0,
-    allowances jsonb,
+    allowances jsonb DEFAULT '[]',
     deductions jsonb,
     user_id uuid,
     deduct_tax boolean NOT NULL DEFAULT false,
@@ -1500,7 +1501,7 @@ CREATE TABLE students (
     self_service_enabled boolean NOT NULL DEFAULT false,
     updated_at timestamptz NOT NULL DEFAULT now(),
     b_form_no text,
-    board_details jsonb,
+    board_details jsonb DEFAULT '{}',
     previous_school text,
     created_at timestamptz NOT NULL DEFAULT now()
 );
@@ -1518,7 +1519,7 @@ CREATE TABLE subjects (
 CREATE TABLE subscription_invoices (
     id uuid PRIMARY KEY DEFAULT gen_random_uuid(),
     tenant_id uuid NOT NULL,
-    number integer,
+    number text,
     amount numeric(14,2) DEFAULT 0,
     status text,
     due_on date,
@@ -1569,7 +1570,7 @@ CREATE TABLE support_tickets (
     number bigserial,
     subject text,
     category text,
-    priority integer,
+    priority text,
     status text,
     opened_by uuid,
     last_message_at timestamptz,
@@ -1635,7 +1636,7 @@ CREATE TABLE sync_state (
 
 CREATE TABLE tenants (
     id uuid PRIMARY KEY DEFAULT gen_random_uuid(),
-    settings jsonb,
+    settings jsonb NOT NULL DEFAULT '{}',
     updated_at timestamptz NOT NULL DEFAULT now(),
     name text,
     slug text,
@@ -1645,7 +1646,7 @@ CREATE TABLE tenants (
     paid_through date,
     billing_status text,
     edition text,
-    addons jsonb
+    addons jsonb NOT NULL DEFAULT '{}'
 );
 
 CREATE TABLE timetable_entries (
