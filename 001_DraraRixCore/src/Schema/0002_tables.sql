@@ -361,7 +361,7 @@ CREATE TABLE coupons (
     used integer,
     plans jsonb,
     cycle text,
-    code text
+    code text PRIMARY KEY
 );
 
 CREATE TABLE device_tokens (
@@ -478,10 +478,10 @@ CREATE TABLE exam_papers (
     group_key text,
     component text,
     status text NOT NULL DEFAULT 'draft',
-    max_marks numeric(8,2),
+    max_marks numeric,
     subject_id uuid,
     teacher_id uuid,
-    pass_marks numeric(8,2),
+    pass_marks numeric,
     lock_version integer NOT NULL DEFAULT 0,
     created_at timestamptz NOT NULL DEFAULT now(),
     updated_at timestamptz NOT NULL DEFAULT now(),
@@ -495,7 +495,7 @@ CREATE TABLE exam_parts (
     tenant_id uuid NOT NULL,
     part_exam_id uuid,
     exam_id uuid,
-    weight numeric(8,2),
+    weight numeric,
     created_at timestamptz NOT NULL DEFAULT now(),
     updated_at timestamptz NOT NULL DEFAULT now()
 );
@@ -848,7 +848,7 @@ CREATE TABLE marks (
     paper_id uuid,
     status text,
     student_id uuid,
-    obtained numeric(8,2),
+    obtained numeric,
     updated_by uuid,
     correction_reason text,
     created_at timestamptz NOT NULL DEFAULT now(),
@@ -899,7 +899,7 @@ CREATE TABLE messages (
     status text,
     relayed_at timestamptz,
     sent_at timestamptz,
-    delivery jsonb,
+    delivery text,
     updated_at timestamptz NOT NULL DEFAULT now(),
     charge numeric(14,2),
     provider_ref text,
@@ -923,12 +923,14 @@ CREATE TABLE messaging_accounts (
     sms_enabled boolean NOT NULL DEFAULT false,
     sms_route text,
     sms_sender text,
-    sms_rate numeric(14,2),
+    sms_rate numeric(10,4),
     whatsapp_enabled boolean NOT NULL DEFAULT false,
     whatsapp_number text,
-    whatsapp_rate numeric(14,2),
+    whatsapp_rate numeric(10,4),
     credit_limit numeric(14,2),
-    remote_balance numeric(14,2)
+    remote_balance numeric(14,2),
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE messaging_gateways (
@@ -1158,7 +1160,7 @@ CREATE TABLE pf_loans (
 );
 
 CREATE TABLE plan_addons (
-    code text,
+    code text PRIMARY KEY,
     name text,
     edition text,
     yearly numeric(14,2),
@@ -1168,7 +1170,7 @@ CREATE TABLE plan_addons (
 );
 
 CREATE TABLE plan_catalog (
-    code text,
+    code text PRIMARY KEY,
     sort integer,
     name text,
     monthly numeric(14,2),
