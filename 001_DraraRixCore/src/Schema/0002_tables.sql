@@ -1304,7 +1304,8 @@ CREATE TABLE rooms (
     kind text,
     created_at timestamptz NOT NULL DEFAULT now(),
     updated_at timestamptz NOT NULL DEFAULT now(),
-    capacity integer
+    capacity integer,
+    UNIQUE (campus_id, name)
 );
 
 CREATE TABLE salary_advances (
@@ -1726,7 +1727,8 @@ CREATE TABLE transport_stops (
     drop_at time,
     monthly_fee numeric(14,2),
     updated_at timestamptz NOT NULL DEFAULT now(),
-    created_at timestamptz NOT NULL DEFAULT now()
+    created_at timestamptz NOT NULL DEFAULT now(),
+    UNIQUE (route_id, sequence)
 );
 
 CREATE TABLE user_preferences (
