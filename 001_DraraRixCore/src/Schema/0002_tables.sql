@@ -30,12 +30,10 @@ CREATE TABLE admission_inquiries (
     campus_id uuid,
     status text,
     source text,
-    created_at timestamptz NOT NULL DEFAULT now(),
     lost_reason text,
     follow_up_on date,
     phone text,
     child_name text,
-    updated_at timestamptz NOT NULL DEFAULT now(),
     number text,
     gender text,
     date_of_birth date,
@@ -51,7 +49,9 @@ CREATE TABLE admission_inquiries (
     visit_at timestamptz,
     test_at timestamptz,
     test_score numeric(14,2),
-    student_id uuid
+    student_id uuid,
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE announcement_dismissals (
@@ -85,11 +85,11 @@ CREATE TABLE attendance_corrections (
     requested_by uuid,
     reason text,
     changes jsonb DEFAULT '{}',
-    created_at timestamptz NOT NULL DEFAULT now(),
-    updated_at timestamptz NOT NULL DEFAULT now(),
     decided_by uuid,
     decided_at timestamptz,
-    decision_note text
+    decision_note text,
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE attendance_marks (
@@ -174,11 +174,11 @@ CREATE TABLE bank_statements (
     bank_account_id uuid,
     filename text,
     created_by uuid,
-    created_at timestamptz NOT NULL DEFAULT now(),
-    updated_at timestamptz NOT NULL DEFAULT now(),
     summary jsonb DEFAULT '{}',
     period_from date,
-    period_to date
+    period_to date,
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE bell_schedules (
@@ -190,9 +190,9 @@ CREATE TABLE bell_schedules (
     weekdays jsonb NOT NULL DEFAULT '[]',
     effective_from date,
     priority integer,
+    effective_to date,
     created_at timestamptz NOT NULL DEFAULT now(),
-    updated_at timestamptz NOT NULL DEFAULT now(),
-    effective_to date
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE bell_slots (
@@ -241,9 +241,9 @@ CREATE TABLE calendar_days (
     label text,
     kind text,
     date date,
+    schedule_id uuid,
     created_at timestamptz NOT NULL DEFAULT now(),
     updated_at timestamptz NOT NULL DEFAULT now(),
-    schedule_id uuid,
     UNIQUE NULLS NOT DISTINCT (tenant_id, campus_id, date)
 );
 
@@ -253,7 +253,6 @@ CREATE TABLE campuses (
     ntn text,
     city text,
     settings jsonb NOT NULL DEFAULT '{}',
-    updated_at timestamptz NOT NULL DEFAULT now(),
     series_prefix text,
     late_fee_mode text,
     late_fee_amount numeric(14,2),
@@ -261,12 +260,13 @@ CREATE TABLE campuses (
     late_fee_grace_days integer,
     code text,
     name text,
-    created_at timestamptz NOT NULL DEFAULT now(),
     is_active boolean NOT NULL DEFAULT true,
     name_ur text,
     address text,
     phone text,
-    timezone text
+    timezone text,
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE cashier_sessions (
@@ -278,13 +278,13 @@ CREATE TABLE cashier_sessions (
     closed_at timestamptz,
     opened_at timestamptz,
     opening_float numeric(14,2) DEFAULT 0,
-    created_at timestamptz NOT NULL DEFAULT now(),
-    updated_at timestamptz NOT NULL DEFAULT now(),
     expected_cash numeric(14,2),
     counted_cash numeric(14,2),
     difference numeric(14,2),
     handed_over_to uuid,
-    notes text
+    notes text,
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE certificates (
@@ -298,12 +298,12 @@ CREATE TABLE certificates (
     status text NOT NULL DEFAULT 'issued',
     dues_waiver text,
     cancel_reason text,
-    created_at timestamptz NOT NULL DEFAULT now(),
     student_id uuid,
     verify_code text,
     issued_by uuid,
     cancelled_by uuid,
-    cancelled_at timestamptz
+    cancelled_at timestamptz,
+    created_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE challan_lines (
@@ -324,7 +324,6 @@ CREATE TABLE challans (
     closed_reason text,
     closed_at timestamptz,
     replaced_by uuid,
-    updated_at timestamptz NOT NULL DEFAULT now(),
     student_id uuid,
     family_id uuid,
     bank_account_id uuid,
@@ -334,8 +333,10 @@ CREATE TABLE challans (
     amount_due numeric(14,2) NOT NULL DEFAULT 0,
     late_fee numeric(14,2) NOT NULL DEFAULT 0,
     created_by uuid,
+    snapshot_id uuid,
     created_at timestamptz NOT NULL DEFAULT now(),
-    snapshot_id uuid
+    updated_at timestamptz NOT NULL DEFAULT now(),
+    UNIQUE (tenant_id, challan_no)
 );
 
 CREATE TABLE concessions (
@@ -345,13 +346,13 @@ CREATE TABLE concessions (
     effective_to date,
     effective_from date,
     fee_head_id uuid,
-    updated_at timestamptz NOT NULL DEFAULT now(),
     kind text,
     percent numeric(8,2),
     amount numeric(14,2) DEFAULT 0,
     reason text,
     approved_by uuid,
-    created_at timestamptz NOT NULL DEFAULT now()
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE coupons (
@@ -373,11 +374,12 @@ CREATE TABLE device_tokens (
     name text,
     token_hash text,
     expires_at timestamptz,
-    created_at timestamptz NOT NULL DEFAULT now(),
-    updated_at timestamptz NOT NULL DEFAULT now(),
     last_used_at timestamptz,
     revoked_at timestamptz,
-    host_id text
+    host_id text,
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now(),
+    UNIQUE (token_hash)
 );
 
 CREATE TABLE diary_entries (
@@ -416,13 +418,13 @@ CREATE TABLE document_snapshots (
     campus_id uuid,
     subject_type text,
     subject_id uuid,
-    created_at timestamptz NOT NULL DEFAULT now(),
     data jsonb DEFAULT '{}',
     kind text,
     branding jsonb DEFAULT '{}',
     template_version integer,
     layout jsonb,
-    sha256 text
+    sha256 text,
+    created_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE document_templates (
@@ -434,10 +436,10 @@ CREATE TABLE document_templates (
     layout jsonb,
     published_at timestamptz,
     kind text,
-    updated_at timestamptz NOT NULL DEFAULT now(),
     name text,
+    published_by uuid,
     created_at timestamptz NOT NULL DEFAULT now(),
-    published_by uuid
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE enrollments (
@@ -452,8 +454,8 @@ CREATE TABLE enrollments (
     session_id uuid,
     subject_groups jsonb,
     ends_on date,
-    updated_at timestamptz NOT NULL DEFAULT now(),
-    created_at timestamptz NOT NULL DEFAULT now()
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE exam_candidates (
@@ -464,10 +466,10 @@ CREATE TABLE exam_candidates (
     roll_no integer,
     section_id uuid,
     status text,
-    created_at timestamptz NOT NULL DEFAULT now(),
-    updated_at timestamptz NOT NULL DEFAULT now(),
     withheld_reason text,
-    decided_by uuid
+    decided_by uuid,
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE exam_papers (
@@ -483,11 +485,11 @@ CREATE TABLE exam_papers (
     teacher_id uuid,
     pass_marks numeric,
     lock_version integer NOT NULL DEFAULT 0,
-    created_at timestamptz NOT NULL DEFAULT now(),
-    updated_at timestamptz NOT NULL DEFAULT now(),
     submitted_at timestamptz,
     approved_by uuid,
-    approved_at timestamptz
+    approved_at timestamptz,
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE exam_parts (
@@ -527,10 +529,10 @@ CREATE TABLE exams (
     grade_scale_id uuid,
     name text,
     pass_rule text,
-    created_at timestamptz NOT NULL DEFAULT now(),
-    updated_at timestamptz NOT NULL DEFAULT now(),
     status text NOT NULL DEFAULT 'draft',
-    attendance_from date
+    attendance_from date,
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE families (
@@ -539,8 +541,8 @@ CREATE TABLE families (
     campus_id uuid,
     family_code text,
     name text,
-    updated_at timestamptz NOT NULL DEFAULT now(),
-    created_at timestamptz NOT NULL DEFAULT now()
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE fee_charges (
@@ -556,12 +558,12 @@ CREATE TABLE fee_charges (
     description text,
     status text,
     source_key text,
-    updated_at timestamptz NOT NULL DEFAULT now(),
     source text,
     cancelled_reason text,
-    created_at timestamptz NOT NULL DEFAULT now(),
     session_id uuid,
-    created_by uuid
+    created_by uuid,
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE fee_heads (
@@ -651,11 +653,11 @@ CREATE TABLE guardian_student (
     can_view_results boolean NOT NULL DEFAULT false,
     can_pay boolean NOT NULL DEFAULT false,
     can_apply_leave boolean NOT NULL DEFAULT false,
-    created_at timestamptz NOT NULL DEFAULT now(),
     is_primary boolean NOT NULL DEFAULT false,
     approved_by uuid,
-    updated_at timestamptz NOT NULL DEFAULT now(),
-    revoked_reason text
+    revoked_reason text,
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE guardians (
@@ -664,11 +666,11 @@ CREATE TABLE guardians (
     full_name text,
     phone text,
     cnic text,
-    created_at timestamptz NOT NULL DEFAULT now(),
-    updated_at timestamptz NOT NULL DEFAULT now(),
     email text,
     user_id uuid,
-    full_name_ur text
+    full_name_ur text,
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE host_links (
@@ -687,9 +689,9 @@ CREATE TABLE host_links (
     seeded_at timestamptz,
     mode text NOT NULL DEFAULT 'branch',
     replica_state jsonb NOT NULL DEFAULT '{}',
-    updated_at timestamptz NOT NULL DEFAULT now(),
-    created_at timestamptz NOT NULL DEFAULT now(),
     pulled_at timestamptz,
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now(),
     UNIQUE (campus_id)
 );
 
@@ -706,9 +708,9 @@ CREATE TABLE hostel_outpasses (
     reason text,
     out_at timestamptz,
     issued_by uuid,
+    received_by uuid,
     created_at timestamptz NOT NULL DEFAULT now(),
-    updated_at timestamptz NOT NULL DEFAULT now(),
-    received_by uuid
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE hostel_rooms (
@@ -721,8 +723,8 @@ CREATE TABLE hostel_rooms (
     beds integer,
     monthly_fee numeric(14,2),
     is_active boolean NOT NULL DEFAULT true,
-    updated_at timestamptz NOT NULL DEFAULT now(),
-    created_at timestamptz NOT NULL DEFAULT now()
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE hostel_stays (
@@ -735,9 +737,9 @@ CREATE TABLE hostel_stays (
     student_id uuid,
     starts_on date,
     ends_on date,
-    updated_at timestamptz NOT NULL DEFAULT now(),
     created_by uuid,
-    created_at timestamptz NOT NULL DEFAULT now()
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE import_rows (
@@ -760,9 +762,9 @@ CREATE TABLE imports (
     rows jsonb,
     summary jsonb DEFAULT '{}',
     created_by uuid,
+    status text NOT NULL DEFAULT 'importing',
     created_at timestamptz NOT NULL DEFAULT now(),
-    updated_at timestamptz NOT NULL DEFAULT now(),
-    status text NOT NULL DEFAULT 'importing'
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE inquiry_events (
@@ -779,17 +781,17 @@ CREATE TABLE leave_requests (
     id uuid PRIMARY KEY DEFAULT gen_random_uuid(),
     tenant_id uuid NOT NULL,
     campus_id uuid,
-    updated_at timestamptz NOT NULL DEFAULT now(),
     status text,
     student_id uuid,
     from_date date,
     requested_by uuid,
     to_date date,
     reason text,
-    created_at timestamptz NOT NULL DEFAULT now(),
     decided_by uuid,
     decided_at timestamptz,
-    decision_note text
+    decision_note text,
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE library_books (
@@ -816,9 +818,9 @@ CREATE TABLE library_copies (
     book_id uuid,
     status text,
     acquired_on date,
+    note text,
     created_at timestamptz NOT NULL DEFAULT now(),
-    updated_at timestamptz NOT NULL DEFAULT now(),
-    note text
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE library_loans (
@@ -832,14 +834,14 @@ CREATE TABLE library_loans (
     due_on date,
     issued_on date,
     issued_by uuid,
-    created_at timestamptz NOT NULL DEFAULT now(),
-    updated_at timestamptz NOT NULL DEFAULT now(),
     outcome text,
     fine numeric(14,2),
     fine_status text NOT NULL DEFAULT 'none',
     waive_reason text,
     charge_id uuid,
-    returned_by uuid
+    returned_by uuid,
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE marks (
@@ -861,11 +863,11 @@ CREATE TABLE memberships (
     tenant_id uuid NOT NULL,
     user_id uuid,
     kind text,
-    created_at timestamptz NOT NULL DEFAULT now(),
-    updated_at timestamptz NOT NULL DEFAULT now(),
     guardian_id uuid,
     is_active boolean NOT NULL DEFAULT true,
-    student_id uuid
+    student_id uuid,
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE message_batches (
@@ -895,12 +897,10 @@ CREATE TABLE messages (
     student_id uuid,
     guardian_id uuid,
     created_by uuid,
-    created_at timestamptz NOT NULL DEFAULT now(),
     status text,
     relayed_at timestamptz,
     sent_at timestamptz,
     delivery text,
-    updated_at timestamptz NOT NULL DEFAULT now(),
     charge numeric(14,2),
     provider_ref text,
     error text,
@@ -911,6 +911,8 @@ CREATE TABLE messages (
     next_attempt_at timestamptz,
     attempts integer NOT NULL DEFAULT 0,
     staff_id uuid,
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now(),
     UNIQUE (tenant_id, dedupe_key)
 );
 
@@ -948,8 +950,8 @@ CREATE TABLE messaging_ledger (
     kind text,
     amount numeric(14,2) DEFAULT 0,
     note text,
-    created_at timestamptz NOT NULL DEFAULT now(),
     message_id uuid,
+    created_at timestamptz NOT NULL DEFAULT now(),
     UNIQUE (message_id, kind)
 );
 
@@ -963,8 +965,8 @@ CREATE TABLE messaging_orders (
     reference text,
     requested_by uuid,
     submitted_at timestamptz,
-    created_at timestamptz NOT NULL DEFAULT now(),
     paid_at timestamptz,
+    created_at timestamptz NOT NULL DEFAULT now(),
     updated_at timestamptz NOT NULL DEFAULT now()
 );
 
@@ -1057,7 +1059,6 @@ CREATE TABLE payment_intents (
     amount numeric(14,2) DEFAULT 0,
     status text,
     payment_id uuid,
-    created_at timestamptz NOT NULL DEFAULT now(),
     student_id uuid,
     provider text,
     txn_ref text,
@@ -1068,8 +1069,9 @@ CREATE TABLE payment_intents (
     created_by uuid,
     paid_at timestamptz,
     expires_at timestamptz,
-    updated_at timestamptz NOT NULL DEFAULT now(),
     receipt_no text,
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now(),
     UNIQUE (txn_ref)
 );
 
@@ -1094,7 +1096,8 @@ CREATE TABLE payments (
     related_payment_id uuid,
     approved_by uuid,
     reason text,
-    created_at timestamptz NOT NULL DEFAULT now()
+    created_at timestamptz NOT NULL DEFAULT now(),
+    UNIQUE (tenant_id, idempotency_key)
 );
 
 CREATE TABLE payroll_runs (
@@ -1105,14 +1108,14 @@ CREATE TABLE payroll_runs (
     status text,
     paid_on date,
     created_by uuid,
-    created_at timestamptz NOT NULL DEFAULT now(),
-    updated_at timestamptz NOT NULL DEFAULT now(),
     gross numeric(14,2) DEFAULT 0,
     deductions numeric(14,2) DEFAULT 0,
     net numeric(14,2) DEFAULT 0,
     staff_count integer,
     approved_by uuid,
-    approved_at timestamptz
+    approved_at timestamptz,
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE payslips (
@@ -1137,8 +1140,8 @@ CREATE TABLE payslips (
     unpaid_manual boolean NOT NULL DEFAULT false,
     pf_employee numeric(14,2) DEFAULT 0,
     pf_employer numeric(14,2) DEFAULT 0,
-    updated_at timestamptz NOT NULL DEFAULT now(),
-    created_at timestamptz NOT NULL DEFAULT now()
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE pf_loans (
@@ -1154,8 +1157,8 @@ CREATE TABLE pf_loans (
     reason text,
     status text NOT NULL DEFAULT 'open',
     cancel_reason text,
-    created_at timestamptz NOT NULL DEFAULT now(),
     created_by uuid,
+    created_at timestamptz NOT NULL DEFAULT now(),
     updated_at timestamptz NOT NULL DEFAULT now()
 );
 
@@ -1194,11 +1197,11 @@ CREATE TABLE plan_requests (
     cycle text,
     note text,
     coupon_code text,
-    created_at timestamptz NOT NULL DEFAULT now(),
     status text NOT NULL DEFAULT 'pending',
     decided_at timestamptz,
-    updated_at timestamptz NOT NULL DEFAULT now(),
-    requested_by uuid
+    requested_by uuid,
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE platform_settings (
@@ -1233,13 +1236,13 @@ CREATE TABLE provident_fund (
     employee numeric(14,2) DEFAULT 0,
     employer numeric(14,2) DEFAULT 0,
     note text,
-    created_at timestamptz NOT NULL DEFAULT now(),
     reverses_id uuid,
     kind text,
     voucher_id uuid,
     month date,
     created_by uuid,
     run_id uuid,
+    created_at timestamptz NOT NULL DEFAULT now(),
     UNIQUE (run_id, staff_id, kind)
 );
 
@@ -1263,9 +1266,9 @@ CREATE TABLE result_remarks (
     conduct text,
     co_curricular text,
     principal_remark text,
-    updated_at timestamptz NOT NULL DEFAULT now(),
     updated_by uuid,
     created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now(),
     UNIQUE (tenant_id, exam_id, student_id)
 );
 
@@ -1283,7 +1286,8 @@ CREATE TABLE role_permissions (
     id uuid PRIMARY KEY DEFAULT gen_random_uuid(),
     tenant_id uuid NOT NULL,
     role_id uuid,
-    permission text
+    permission text,
+    UNIQUE (role_id, permission)
 );
 
 CREATE TABLE roles (
@@ -1293,7 +1297,8 @@ CREATE TABLE roles (
     name text,
     is_system boolean NOT NULL DEFAULT false,
     created_at timestamptz NOT NULL DEFAULT now(),
-    updated_at timestamptz NOT NULL DEFAULT now()
+    updated_at timestamptz NOT NULL DEFAULT now(),
+    UNIQUE (tenant_id, "key")
 );
 
 CREATE TABLE rooms (
@@ -1302,9 +1307,9 @@ CREATE TABLE rooms (
     campus_id uuid,
     name text,
     kind text,
+    capacity integer,
     created_at timestamptz NOT NULL DEFAULT now(),
     updated_at timestamptz NOT NULL DEFAULT now(),
-    capacity integer,
     UNIQUE (campus_id, name)
 );
 
@@ -1333,9 +1338,9 @@ CREATE TABLE salary_tax_deposits (
     deposited_on date,
     amount numeric(14,2) DEFAULT 0,
     created_by uuid,
-    created_at timestamptz NOT NULL DEFAULT now(),
     voided_by uuid,
-    void_reason text
+    void_reason text,
+    created_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE saved_views (
@@ -1356,10 +1361,10 @@ CREATE TABLE school_classes (
     campus_id uuid,
     name text,
     level_order integer,
-    created_at timestamptz NOT NULL DEFAULT now(),
-    updated_at timestamptz NOT NULL DEFAULT now(),
     name_ur text,
-    program_id uuid
+    program_id uuid,
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE school_modules (
@@ -1368,8 +1373,8 @@ CREATE TABLE school_modules (
     module text,
     enabled boolean NOT NULL DEFAULT true,
     updated_by uuid,
-    updated_at timestamptz NOT NULL DEFAULT now(),
-    created_at timestamptz NOT NULL DEFAULT now()
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE sections (
@@ -1382,9 +1387,10 @@ CREATE TABLE sections (
     class_teacher_id uuid,
     medium text,
     shift text,
+    capacity integer,
     created_at timestamptz NOT NULL DEFAULT now(),
     updated_at timestamptz NOT NULL DEFAULT now(),
-    capacity integer
+    UNIQUE NULLS NOT DISTINCT (tenant_id, session_id, class_id, name, shift)
 );
 
 CREATE TABLE staff (
@@ -1412,8 +1418,8 @@ CREATE TABLE staff (
     deductions jsonb,
     user_id uuid,
     deduct_tax boolean NOT NULL DEFAULT false,
-    updated_at timestamptz NOT NULL DEFAULT now(),
-    created_at timestamptz NOT NULL DEFAULT now()
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE staff_attendance (
@@ -1428,9 +1434,9 @@ CREATE TABLE staff_attendance (
     note text,
     marked_by uuid,
     leave_request_id uuid,
-    updated_at timestamptz NOT NULL DEFAULT now(),
     date date,
-    created_at timestamptz NOT NULL DEFAULT now()
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE staff_leave_requests (
@@ -1445,11 +1451,11 @@ CREATE TABLE staff_leave_requests (
     to_date date,
     reason text,
     requested_by uuid,
-    created_at timestamptz NOT NULL DEFAULT now(),
-    updated_at timestamptz NOT NULL DEFAULT now(),
     decided_by uuid,
     decided_at timestamptz,
-    decision_note text
+    decision_note text,
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE store_items (
@@ -1464,9 +1470,9 @@ CREATE TABLE store_items (
     cost_price numeric(14,2),
     reorder_level integer,
     is_active boolean NOT NULL DEFAULT true,
-    updated_at timestamptz NOT NULL DEFAULT now(),
     on_hand integer,
-    created_at timestamptz NOT NULL DEFAULT now()
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE store_moves (
@@ -1502,11 +1508,11 @@ CREATE TABLE students (
     section_id uuid,
     is_active boolean NOT NULL DEFAULT true,
     self_service_enabled boolean NOT NULL DEFAULT false,
-    updated_at timestamptz NOT NULL DEFAULT now(),
     b_form_no text,
     board_details jsonb DEFAULT '{}',
     previous_school text,
-    created_at timestamptz NOT NULL DEFAULT now()
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE subjects (
@@ -1578,9 +1584,9 @@ CREATE TABLE support_tickets (
     opened_by uuid,
     last_message_at timestamptz,
     resolved_at timestamptz,
+    assigned_to uuid,
     created_at timestamptz NOT NULL DEFAULT now(),
-    updated_at timestamptz NOT NULL DEFAULT now(),
-    assigned_to uuid
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE sync_batches (
@@ -1590,13 +1596,13 @@ CREATE TABLE sync_batches (
     next_attempt_at timestamptz,
     status text NOT NULL DEFAULT 'open',
     attempts integer NOT NULL DEFAULT 0,
-    updated_at timestamptz NOT NULL DEFAULT now(),
     first_seq bigint,
     acked_at timestamptz,
     last_seq bigint,
     event_count integer,
+    last_error text,
     created_at timestamptz NOT NULL DEFAULT now(),
-    last_error text
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE sync_conflicts (
@@ -1606,9 +1612,9 @@ CREATE TABLE sync_conflicts (
     row_id uuid,
     local_row jsonb,
     cloud_row jsonb,
-    created_at timestamptz NOT NULL DEFAULT now(),
     resolved_at timestamptz,
-    resolved_by uuid
+    resolved_by uuid,
+    created_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE sync_outbox (
@@ -1640,16 +1646,16 @@ CREATE TABLE sync_state (
 CREATE TABLE tenants (
     id uuid PRIMARY KEY DEFAULT gen_random_uuid(),
     settings jsonb NOT NULL DEFAULT '{}',
-    updated_at timestamptz NOT NULL DEFAULT now(),
     name text,
     slug text,
     trial_ends_at timestamptz,
-    created_at timestamptz NOT NULL DEFAULT now(),
     plan_code text,
     paid_through date,
     billing_status text,
     edition text,
-    addons jsonb NOT NULL DEFAULT '{}'
+    addons jsonb NOT NULL DEFAULT '{}',
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE timetable_entries (
@@ -1676,11 +1682,11 @@ CREATE TABLE timetables (
     effective_from date,
     shift text,
     version integer,
-    created_at timestamptz NOT NULL DEFAULT now(),
-    updated_at timestamptz NOT NULL DEFAULT now(),
     notes text,
     published_at timestamptz,
-    published_by uuid
+    published_by uuid,
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE transport_assignments (
@@ -1692,11 +1698,11 @@ CREATE TABLE transport_assignments (
     starts_on date,
     ends_on date,
     student_id uuid,
-    updated_at timestamptz NOT NULL DEFAULT now(),
     stop_id uuid,
     trip text,
     created_by uuid,
-    created_at timestamptz NOT NULL DEFAULT now()
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE transport_routes (
@@ -1713,8 +1719,8 @@ CREATE TABLE transport_routes (
     driver_cnic text,
     attendant_name text,
     monthly_fee numeric(14,2),
-    updated_at timestamptz NOT NULL DEFAULT now(),
-    created_at timestamptz NOT NULL DEFAULT now()
+    created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now()
 );
 
 CREATE TABLE transport_stops (
@@ -1726,8 +1732,8 @@ CREATE TABLE transport_stops (
     pickup_at time,
     drop_at time,
     monthly_fee numeric(14,2),
-    updated_at timestamptz NOT NULL DEFAULT now(),
     created_at timestamptz NOT NULL DEFAULT now(),
+    updated_at timestamptz NOT NULL DEFAULT now(),
     UNIQUE (route_id, sequence)
 );
 
@@ -1759,3 +1765,6 @@ CREATE TABLE users (
     updated_at timestamptz NOT NULL DEFAULT now()
 );
 CREATE UNIQUE INDEX users_username_key ON users (lower(username));
+
+-- A student is out on one pass at a time.
+CREATE UNIQUE INDEX hostel_outpasses_open ON hostel_outpasses (student_id) WHERE back_at IS NULL;
