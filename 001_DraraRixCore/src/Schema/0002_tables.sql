@@ -98,6 +98,7 @@ CREATE TABLE attendance_marks (
     student_id uuid,
     register_id uuid,
     status text,
+    note text,
     created_at timestamptz NOT NULL DEFAULT now(),
     updated_at timestamptz NOT NULL DEFAULT now(),
     UNIQUE (tenant_id, register_id, student_id)

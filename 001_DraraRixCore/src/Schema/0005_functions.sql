@@ -25,14 +25,18 @@ LANGUAGE sql STABLE SECURITY DEFINER SET search_path = public AS $$
     LIMIT 1
 $$;
 
--- The schools an account belongs to, oldest membership first.
+-- The schools an account belongs to (one row a school, staff before family), the school joined
+-- first coming first.
 CREATE FUNCTION eb_user_memberships(uid uuid)
 RETURNS TABLE (tenant_id uuid, tenant_name text, kind text)
 LANGUAGE sql STABLE SECURITY DEFINER SET search_path = public AS $$
-    SELECT DISTINCT ON (m.tenant_id) m.tenant_id, t.name, m.kind
-    FROM memberships m JOIN tenants t ON t.id = m.tenant_id
-    WHERE m.user_id = uid AND m.is_active
-    ORDER BY m.tenant_id, m.created_at
+    SELECT x.tenant_id, x.name, x.kind FROM (
+        SELECT DISTINCT ON (m.tenant_id) m.tenant_id, t.name, m.kind,
+               min(m.created_at) OVER (PARTITION BY m.tenant_id) AS since
+        FROM memberships m JOIN tenants t ON t.id = m.tenant_id
+        WHERE m.user_id = uid AND m.is_active
+        ORDER BY m.tenant_id, m.kind <> 'staff', m.created_at) x
+    ORDER BY x.since, x.tenant_id
 $$;
 
 -- 'email' or 'mobile' when another account (not "except") signs in with it, else NULL.
