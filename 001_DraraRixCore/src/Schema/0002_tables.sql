@@ -1759,7 +1759,7 @@ CREATE TABLE users (
     is_active boolean NOT NULL DEFAULT true,
     locale text,
     -- The sign-in keys, stamped from email and phone as LoginIdentifier normalises them
-    -- (trigger in 0006); unique across every school.
+    -- (trigger in 0005); unique across every school.
     login_email text UNIQUE,
     login_mobile text UNIQUE,
     created_at timestamptz NOT NULL DEFAULT now(),
