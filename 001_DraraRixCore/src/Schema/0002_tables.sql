@@ -543,7 +543,8 @@ CREATE TABLE families (
     family_code text,
     name text,
     created_at timestamptz NOT NULL DEFAULT now(),
-    updated_at timestamptz NOT NULL DEFAULT now()
+    updated_at timestamptz NOT NULL DEFAULT now(),
+    row_version bigint NOT NULL DEFAULT 0
 );
 
 CREATE TABLE fee_charges (
@@ -658,7 +659,8 @@ CREATE TABLE guardian_student (
     approved_by uuid,
     revoked_reason text,
     created_at timestamptz NOT NULL DEFAULT now(),
-    updated_at timestamptz NOT NULL DEFAULT now()
+    updated_at timestamptz NOT NULL DEFAULT now(),
+    row_version bigint NOT NULL DEFAULT 0
 );
 
 CREATE TABLE guardians (
@@ -671,7 +673,8 @@ CREATE TABLE guardians (
     user_id uuid,
     full_name_ur text,
     created_at timestamptz NOT NULL DEFAULT now(),
-    updated_at timestamptz NOT NULL DEFAULT now()
+    updated_at timestamptz NOT NULL DEFAULT now(),
+    row_version bigint NOT NULL DEFAULT 0
 );
 
 CREATE TABLE host_links (
@@ -1513,7 +1516,8 @@ CREATE TABLE students (
     board_details jsonb DEFAULT '{}',
     previous_school text,
     created_at timestamptz NOT NULL DEFAULT now(),
-    updated_at timestamptz NOT NULL DEFAULT now()
+    updated_at timestamptz NOT NULL DEFAULT now(),
+    row_version bigint NOT NULL DEFAULT 0
 );
 
 CREATE TABLE subjects (

@@ -49,9 +49,9 @@ public static partial class DynamicRows
     }
 
     /// <summary>
-    /// One untyped value as a <c>jsonb</c> parameter; a null value is sent as SQL NULL.
+    /// One untyped value as text that the server reads as the column's type; a null value is sent as SQL NULL.
     /// </summary>
-    public static NpgsqlParameter Param(string name, JsonNode? value) => new(name, NpgsqlDbType.Jsonb)
+    public static NpgsqlParameter Param(string name, JsonNode? value) => new(name, NpgsqlDbType.Unknown)
     {
         Value = (PhpJson.Text(value) ?? (object)DBNull.Value),
     };
