@@ -40,7 +40,7 @@ public sealed partial class TimetableResolver
     /// <summary>The day's timeline: every non-period slot as it is, and each period slot once per
     /// lesson the holder has in it, with the day's substitution applied. A period with no lesson
     /// for the holder is left out.</summary>
-    private static List<Item> Items(List<Slot> slots, List<Entry> entries, Dictionary<Guid, Sub> subs, Guid? viewer)
+    internal static List<Item> Items(List<Slot> slots, List<Entry> entries, Dictionary<Guid, Sub> subs, Guid? viewer)
     {
         var items = new List<Item>();
         foreach (var slot in slots)

@@ -123,7 +123,7 @@ public sealed partial class TimetableResolver(CampusSession db)
             "ORDER BY effective_from DESC, version DESC LIMIT 1",
             new { c = campusId, s = sessionId, sh = shift, d = date.P() });
 
-    private sealed class Entry
+    internal sealed class Entry
     {
         public Guid id { get; set; }
         public int period_no { get; set; }
@@ -139,7 +139,7 @@ public sealed partial class TimetableResolver(CampusSession db)
         public string section_name { get; set; } = "";
     }
 
-    private sealed class Sub
+    internal sealed class Sub
     {
         public Guid entry_id { get; set; }
         public Guid? substitute_id { get; set; }
@@ -149,7 +149,7 @@ public sealed partial class TimetableResolver(CampusSession db)
         public string? room { get; set; }
     }
 
-    private sealed class Slot
+    internal sealed class Slot
     {
         public int? period_no { get; set; }
         public string kind { get; set; } = "";
