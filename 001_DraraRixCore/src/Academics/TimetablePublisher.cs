@@ -12,14 +12,14 @@ namespace DraraRix.Core.Academics;
 /// </summary>
 public sealed class TimetablePublisher(CampusSession db)
 {
-    /// <summary>One clash, at a weekday and period, in words.</summary>
-    public sealed record Clash(int weekday, int period_no, string message);
+    /// <summary>One clash (type teacher or room), at a weekday and period, in words.</summary>
+    public sealed record Clash(string type, int weekday, int period_no, string message);
 
     public async Task<IReadOnlyList<Clash>> ClashesAsync(Guid timetableId)
     {
         var teachers = await db.QueryAsync<Clash>(
             """
-            SELECT t.weekday::int AS weekday, t.period_no::int AS period_no,
+            SELECT 'teacher' AS type, t.weekday::int AS weekday, t.period_no::int AS period_no,
                    coalesce(u.name, 'A teacher') || ' is timetabled in ' || string_agg(DISTINCT c.name || ' ' || s.name, ', ') AS message
             FROM timetable_entries t JOIN sections s ON s.id = t.section_id JOIN school_classes c ON c.id = s.class_id
             LEFT JOIN users u ON u.id = t.teacher_id
@@ -28,7 +28,7 @@ public sealed class TimetablePublisher(CampusSession db)
             """, new { tt = timetableId });
         var rooms = await db.QueryAsync<Clash>(
             """
-            SELECT t.weekday::int AS weekday, t.period_no::int AS period_no,
+            SELECT 'room' AS type, t.weekday::int AS weekday, t.period_no::int AS period_no,
                    coalesce(r.name, 'A room') || ' is booked for ' || string_agg(DISTINCT c.name || ' ' || s.name, ', ') AS message
             FROM timetable_entries t JOIN sections s ON s.id = t.section_id JOIN school_classes c ON c.id = s.class_id
             LEFT JOIN rooms r ON r.id = t.room_id

@@ -119,7 +119,7 @@ public sealed class CampusSession : IAsyncDisposable
     /// <summary>
     /// Only the tenant and the user reach the database; the campus stays in memory.
     /// </summary>
-    public async Task SetContextAsync(Guid? tenantId, Guid? campusId, Guid? userId = null)
+    public async Task SetContextAsync(Guid? tenantId = null, Guid? campusId = null, Guid? userId = null)
     {
         // Empty string, not NULL: the policies use current_setting(name, true).
         await _conn.ExecuteAsync(

@@ -218,9 +218,10 @@ public sealed class ChallanService
             // is applied.
             await LateFeeOnDepositAsync(challan, amount, depositDate, idempotencyKey);
 
-            // A confirmed deposit is posted as a bank-challan payment against this challan.
+            // A confirmed deposit is posted as a bank-challan payment against this challan; a
+            // family challan pays the family's dues.
             var result = await new PaymentService(db).PostAsync(new PostPayment(
-                idempotencyKey, challan.student_id, amount, "bank_challan", ChallanId: challan.id,
+                idempotencyKey, challan.student_id, amount, "bank_challan", WholeFamily: challan.family_id is not null, ChallanId: challan.id,
                 Reference: bankReference ?? $"Deposit slip {depositDate:yyyy-MM-dd} — challan {challan.challan_no}"));
             return result;
         });
