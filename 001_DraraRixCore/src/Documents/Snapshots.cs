@@ -28,17 +28,20 @@ public sealed class Snapshots(CampusSession db)
         var template = await db.FirstOrDefaultAsync<TemplateRow>(
             "SELECT version, layout::text FROM document_templates WHERE kind = @k AND status = 'published' AND (campus_id = @c OR campus_id IS NULL)\n" +
             "ORDER BY campus_id NULLS LAST, version DESC LIMIT 1", new { k = document, c = db.Campus });
+        // A student card with no published design freezes the default one, as the card page shows it.
+        var layout = template?.layout ?? (document == "student_card" ? IdCardLayouts.Default().ToJsonString() : "{}");
         var id = Guid.CreateVersion7();
-        var sha = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(data + "\n" + branding + "\n" + template?.layout)));
+        var sha = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(data + "\n" + branding + "\n" + layout)));
         await db.ExecuteAsync(
             "INSERT INTO document_snapshots (id, tenant_id, campus_id, kind, subject_type, subject_id, data, branding, layout, sha256, template_version, created_at)\n" +
             "VALUES (@id, @t, @c, @k, @st, @sid, @d::jsonb, @b::jsonb, @l::jsonb, @sha, @v, now())",
-            new { id, t = db.Tenant, c = db.Campus, k = document, st = type, sid = recordId, d = data, b = branding, l = template?.layout ?? "{}", sha, v = template?.version });
+            new { id, t = db.Tenant, c = db.Campus, k = document, st = type, sid = recordId, d = data, b = branding, l = layout, sha, v = template?.version });
         return new Frozen(id, document);
     }
 
     /// <summary>The school and campus as documents print them: names, address, phone, colour and,
-    /// when asked, the logo.</summary>
+    /// when asked, the logo. The school's own fields are tenants.settings.branding (display_name,
+    /// name_ur, primary_color, logo); the campus's are its row.</summary>
     public async Task<JsonObject> BrandingAsync(bool logo = true)
     {
         var r = await db.FirstOrDefaultAsync<BrandingRow>(
@@ -47,7 +50,7 @@ public sealed class Snapshots(CampusSession db)
         var b = (r?.settings is { } s ? JsonNode.Parse(s)?["branding"] as JsonObject : null) ?? new JsonObject();
         return new JsonObject
         {
-            ["school_name"] = b["display_name"]?.GetValue<string>() is { Length: > 0 } n ? n : r?.school,
+            ["school_name"] = Sync.PhpJson.Str(b, "display_name") is { Length: > 0 } n ? n : r?.school,
             ["school_name_ur"] = b["name_ur"]?.DeepClone(),
             ["campus_name"] = r?.campus,
             ["campus_address"] = r?.address,
