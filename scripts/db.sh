@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Installs PostgreSQL where needed, starts it, and creates the roles and databases:
 #   eb_owner (owns the schema: migrations, backups), eb_app (the app role, under row-level security),
-#   databases drararix (the campus server) and drararix_test (the tests).
+#   databases drararix (the campus server) and drararix_test (the tests, made anew each run).
 set -euo pipefail
 SUDO=""; [ "$(id -u)" = 0 ] || SUDO="sudo"
 if ! ls /usr/lib/postgresql/*/bin/postgres >/dev/null 2>&1; then
@@ -16,6 +16,8 @@ psql_su -c "DO \$\$ BEGIN
   IF NOT EXISTS (SELECT 1 FROM pg_roles WHERE rolname='eb_owner') THEN CREATE ROLE eb_owner LOGIN CREATEDB PASSWORD 'drararix'; END IF;
   IF NOT EXISTS (SELECT 1 FROM pg_roles WHERE rolname='eb_app') THEN CREATE ROLE eb_app LOGIN PASSWORD 'drararix'; END IF;
 END \$\$;"
+# The tests start from an empty database on every run.
+psql_su -c "DROP DATABASE IF EXISTS drararix_test WITH (FORCE)"
 for db in drararix drararix_test; do
   [ "$(psql_su -c "SELECT 1 FROM pg_database WHERE datname='$db'")" = 1 ] || psql_su -c "CREATE DATABASE $db OWNER eb_owner"
 done
