@@ -61,4 +61,24 @@ public sealed class BooksTests
         var refused = await Assert.ThrowsAsync<DomainError>(() => books.VoidAsync(asset, "not from here"));
         Assert.Equal("system_voucher", refused.Code);
     }
+
+    [Fact]
+    public async Task A_salary_run_posts_cash_and_bank_pay_into_the_books()
+    {
+        await using var db = await SchoolAsync();
+        var books = new Books(db);
+        var day = Clock.Today();
+        var run = Guid.NewGuid();
+        await db.ExecuteAsync("""
+            INSERT INTO payroll_runs (id, tenant_id, campus_id, month, status) VALUES (@run, @t, @c, @day::date, 'approved');
+            WITH s AS (INSERT INTO staff (tenant_id, campus_id, full_name, account_no) VALUES (@t, @c, 'Ayesha', ''), (@t, @c, 'Bilal', 'PK00123') RETURNING id, full_name)
+            INSERT INTO payslips (tenant_id, staff_id, run_id, net) SELECT @t, s.id, @run, CASE s.full_name WHEN 'Ayesha' THEN 30000 ELSE 45000 END FROM s
+            """, new { run, t = db.Tenant, c = db.Campus, day = Today });
+
+        await books.PostSalariesAsync(run, db.Campus, day, day);
+
+        Assert.Contains((await books.BookAsync("cash", day, day)).lines, l => l.@out == 30000m);
+        Assert.Contains((await books.BookAsync("bank", day, day)).lines, l => l.@out == 45000m);
+        Assert.Equal(75000m, (await books.StatementAsync(day, day)).expense_total);
+    }
 }
