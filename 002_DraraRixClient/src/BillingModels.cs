@@ -1,8 +1,10 @@
+using System.Text.Json.Serialization;
+
 namespace DraraRix.Client;
 
 /// <summary>One month's billing summary.</summary>
 public sealed record MonthRaised(
-    string Month, int Created, string Message,
+    string Month, [property: JsonPropertyName("raised")] int Created, string Message,
     string? Template, IReadOnlyDictionary<string, string>? Args);
 
 /// <summary>Result of issuing challans for a section.</summary>

@@ -39,11 +39,11 @@ public sealed record LatePlan(
     [property: JsonPropertyName("amount")] decimal Amount);
 
 /// <summary>The late-fee setup: a rule, its modes, and today's plan.</summary>
-public sealed record LateFines(LateRule Rule, IReadOnlyDictionary<string, string> Modes, LatePlan Today, decimal ChallanLateFee);
+public sealed record LateFines(LateRule Rule, IReadOnlyDictionary<string, string> Modes, LatePlan Today, [property: JsonPropertyName("on_challans")] decimal ChallanLateFee);
 
 /// <summary>Outcome of adding charges across students.</summary>
 public sealed record ChargesAdded(
     [property: JsonPropertyName("created")] int Created,
     [property: JsonPropertyName("already")] int Already,
     [property: JsonPropertyName("total")] decimal Total,
-    [property: JsonPropertyName("students")] int Students);
+    [property: JsonPropertyName("n")] int Students);

@@ -1,11 +1,12 @@
 using System.Collections.Generic;
+using System.Text.Json.Serialization;
 
 namespace DraraRix.Client;
 
 // ==========================================================
 // ADMIN → CHARGES
 // ==========================================================
-public sealed record ChargesPage(IReadOnlyList<ChargeBatch> Batches, IReadOnlyList<Choice> Heads, IReadOnlyList<Choice> Classes, IReadOnlyList<Choice> Sections, bool CanAdd, bool CanWaive, bool CanRule);
+public sealed record ChargesPage(IReadOnlyList<ChargeBatch> Batches, IReadOnlyList<Choice> Heads, IReadOnlyList<Choice> Classes, IReadOnlyList<Choice> Sections, [property: JsonPropertyName("may_add")] bool CanAdd, [property: JsonPropertyName("may_delete")] bool CanWaive, [property: JsonPropertyName("may_late_rule")] bool CanRule);
 
 // ==========================================================
 // ADMIN → COUNTER

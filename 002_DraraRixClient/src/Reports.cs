@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace DraraRix.Client;
 
@@ -11,7 +12,7 @@ public sealed record FrozenDocument(string Id, string Kind, string SubjectType,
     JsonElement Layout, JsonElement Data, JsonElement Branding,
     string? VerifyUrl = null);
 
-public sealed record ChargeLine(string Id, string StudentId, string Name, string? AdmissionNo, string? Class,
+public sealed record ChargeLine(string Id, string StudentId, string Name, [property: JsonPropertyName("admission")] string? AdmissionNo, [property: JsonPropertyName("cls")] string? Class,
     decimal Amount, decimal Paid, string Status, string? CancelledReason);
 
 /// <summary>
