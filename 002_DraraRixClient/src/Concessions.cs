@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace DraraRix.Client;
 
@@ -20,13 +21,13 @@ namespace DraraRix.Client;
 /// <param name="List">The server-paged row slice (<c>Rows</c> is this page's items; <c>Page</c> the shared pager state).</param>
 /// <param name="Heads">The scoped fee-head options for the chart-head filter, so the website never re-derives the scope.</param>
 public sealed record ConcessionsPage(
-    PagedList<ConcessionRow> List,
+    [property: JsonPropertyName("rows")] PagedList<ConcessionRow> List,
     IReadOnlyList<Choice> Heads,
     IReadOnlyDictionary<string, string> Kinds,
     // ng: !!role && role !== 'Viewer' — Grant renders when set.
-    bool CanGrant,
+    [property: JsonPropertyName("can_approve")] bool CanGrant,
     // echoed back so a reload keeps the operator's toggle.
-    bool ShowEnded,
+    [property: JsonPropertyName("can_recall")] bool ShowEnded,
     // "a grant may cover siblings" heuristic chips (0..2 per render).
     IReadOnlyList<SiblingSuggestion> Siblings)
 {
@@ -64,7 +65,7 @@ public sealed record NewConcession(
 /// <summary>The <c>grantConcession</c> 200 body read before JsonDocument disposal: the new concession id, the saved ledger's applied count, the dispatched verbatim text, and the translation template+args. HTTP errors after read go ApiHttpException.Body.</summary>
 public sealed record ConcessionGranted(
     string Id,
-    int Applied,
+    [property: JsonPropertyName("applied_now")] int Applied,
     string? Message,
     string? Template,
     IReadOnlyDictionary<string, string>? Args);
@@ -72,7 +73,7 @@ public sealed record ConcessionGranted(
 /// <summary>The end seam's 200 — carries the day the concession finally ended + the verbatim dispatch text + template (the modal surfaces "Ended")</summary>
 public sealed record ConcessionEnded(
     string Id,
-    string? EndedOn,
+    [property: JsonPropertyName("on")] string? EndedOn,
     string? Message,
     string? Template,
     IReadOnlyDictionary<string, string>? Args);
