@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace DraraRix.Client;
 
 /// <summary>One gateway payment, joined with the student and parent it came from.</summary>
@@ -5,7 +7,7 @@ public sealed record OnlinePaymentRow(
     string Id,
     DateTimeOffset? CreatedAt,
     string StudentId,
-    string Name,
+    [property: JsonPropertyName("full_name")] string Name,
     string AdmissionNo,
     bool WholeFamily,
     string Parent,
@@ -22,18 +24,18 @@ public sealed record OnlinePaymentRow(
     /// <summary>The printable receipt number of that fee payment.</summary>
     string ReceiptNo,
     decimal Amount,
-    bool WaitingReceipt);
+    [property: JsonPropertyName("can_settle")] bool WaitingReceipt);
 
 /// <summary>The counters on the Online payments tab — the money received on this page, and how the payments were triaged.</summary>
 public sealed record OnlineTotals(decimal Received, int Paid, int Waiting, int Declined);
 
 /// <summary>A page of gateway payments, plus what the tab needs beyond the list and the money received.</summary>
 public sealed record OnlinePaymentsPage(
-    PagedList<OnlinePaymentRow> List,
+    [property: JsonPropertyName("records")] PagedList<OnlinePaymentRow> List,
     /// <summary>The bank labels keyed by their code.</summary>
-    IReadOnlyDictionary<string, string> Labels,
+    [property: JsonPropertyName("providers")] IReadOnlyDictionary<string, string> Labels,
     OnlineTotals Totals,
-    bool CanSetup)
+    [property: JsonPropertyName("can_settle")] bool CanSetup)
 {
     /// <summary>
     /// Only a shortcut to the current page's rows from List, so an empty page gives an empty list
