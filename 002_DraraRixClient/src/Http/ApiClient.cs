@@ -33,8 +33,8 @@ public sealed class ApiClient
     {
         _http = http;
         // Each request carries its own deadline (DefaultTimeout or the caller's), so the client's
-        // own limit must not cut a long one short.
-        _http.Timeout = Timeout.InfiniteTimeSpan;
+        // own limit must not cut a long one short. A client already in use keeps its own.
+        try { _http.Timeout = Timeout.InfiniteTimeSpan; } catch (InvalidOperationException) { }
         BaseAddress = http.BaseAddress;
         Leave = new LeaveClient(this);
         Leave.Scoping = new TeacherScopingService(this);
