@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace DraraRix.Client;
 
@@ -21,4 +22,4 @@ public sealed record CardDesignPublished(int Version, string Message);
 /// </summary>
 public sealed record CardDraftSaved(int Version, string Status, JsonElement Layout, string SavedAt);
 
-public sealed record PhotoSaved(string PhotoPath, string Message);
+public sealed record PhotoSaved([property: JsonPropertyName("photo_url")] string PhotoPath, string Message);

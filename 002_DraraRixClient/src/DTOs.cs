@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace DraraRix.Client;
 
 /// <summary>
@@ -15,7 +17,7 @@ public sealed record NewAdmission(
 /// <summary>
 /// Server reply to a NewAdmission, carrying the assigned admission number and family id.
 /// </summary>
-public sealed record StudentAdmitted(string StudentId, string AdmissionNo, string FamilyId, string Message);
+public sealed record StudentAdmitted([property: JsonPropertyName("id")] string StudentId, string AdmissionNo, string FamilyId, string Message);
 
 /// <summary>
 /// Summary row of one admitted student. Every field is a non-nullable string.

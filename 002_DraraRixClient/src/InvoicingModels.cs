@@ -11,18 +11,18 @@ namespace DraraRix.Client;
 /// </summary>
 public sealed record IssuedChallan(
     [property: JsonPropertyName("id")] string Id,
-    [property: JsonPropertyName("challanNo")] string ChallanNo,
-    [property: JsonPropertyName("amountDue")] decimal AmountDue,
+    [property: JsonPropertyName("challan_no")] string ChallanNo,
+    [property: JsonPropertyName("amount_due")] decimal AmountDue,
     [property: JsonPropertyName("status")] string Status,
-    [property: JsonPropertyName("snapshotId")] string SnapshotId,
-    [property: JsonPropertyName("familyId")] string FamilyId);
+    [property: JsonPropertyName("snapshot_id")] string SnapshotId,
+    [property: JsonPropertyName("family_id")] string FamilyId);
 
 /// <summary>
 /// The result of issuing an admission form carries only a snapshot id, read from the same
 /// "snapshotId" JSON key that IssuedChallan uses.
 /// </summary>
 public sealed record AdmissionFormIssued(
-    [property: JsonPropertyName("snapshotId")] string SnapshotId);
+    [property: JsonPropertyName("snapshot_id")] string SnapshotId);
 
 /// <summary>A late-fee rule: how a fine is worked out for challans.</summary>
 public sealed record LateRule(

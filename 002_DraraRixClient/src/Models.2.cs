@@ -11,7 +11,7 @@ public sealed record ChargesPage(IReadOnlyList<ChargeBatch> Batches, IReadOnlyLi
 // ==========================================================
 // ADMIN → COUNTER
 // ==========================================================
-public sealed record DrawerClosing(Drawer Last, IReadOnlyList<Choice> Handover);
+public sealed record DrawerClosing([property: JsonPropertyName("drawer")] Drawer Last, [property: JsonPropertyName("users")] IReadOnlyList<Choice> Handover);
 
 // ==========================================================
 // ADMIN → STUDENTS

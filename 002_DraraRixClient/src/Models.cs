@@ -1,11 +1,12 @@
 using System.Collections.Generic;
+using System.Text.Json.Serialization;
 
 namespace DraraRix.Client;
 
 /// <summary>A student on the statement.</summary>
 public sealed record StatementStudent(
-    string Id, string Name, string AdmissionNo, string FatherName,
-    string Status, string RollNo, string Class);
+    string Id, string Name, [property: JsonPropertyName("admission")] string AdmissionNo, [property: JsonPropertyName("father")] string FatherName,
+    string Status, string RollNo, [property: JsonPropertyName("cls")] string Class);
 
 /// <summary>The family a statement belongs to.</summary>
 public sealed record StatementFamily(string Code, string Name);
@@ -28,7 +29,7 @@ public sealed record Statement(
     string From,
     string To,
     decimal Opening,
-    IReadOnlyList<StatementRow> Rows,
+    [property: JsonPropertyName("lines")] IReadOnlyList<StatementRow> Rows,
     decimal Charged,
     decimal Paid,
     decimal Closing,

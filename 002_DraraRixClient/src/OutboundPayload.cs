@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Text.Json.Serialization;
 
 namespace DraraRix.Client;
 
@@ -15,7 +16,7 @@ public sealed record PostedPayment(
     bool Saved,
     bool Replayed);
 
-public sealed record PrintRecorded(string Id, bool IsReprint);
+public sealed record PrintRecorded(string Id, [property: JsonPropertyName("reprint")] bool IsReprint);
 
 public sealed record AppUpdate(
     string Version,

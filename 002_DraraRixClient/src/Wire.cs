@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Text.Json.Serialization;
 
 namespace DraraRix.Client;
 
@@ -6,8 +7,8 @@ namespace DraraRix.Client;
 /// Active stays null unless supplied.
 /// </summary>
 public sealed record RecordSaved(string Message, bool? Active = null);
-public sealed record LeaveRecorded(int DuesCancelled, string Message);
-public sealed record GuardianLinked(string LinkId, string Message);
+public sealed record LeaveRecorded([property: JsonPropertyName("cancelled")] int DuesCancelled, string Message);
+public sealed record GuardianLinked([property: JsonPropertyName("link")] string LinkId, string Message);
 /// <summary>
 /// UserId and Login default to null; when Login is null, SignInWith falls back to Username.
 /// </summary>
