@@ -33,10 +33,10 @@ public sealed record SettingsFeeHead(
     [property: JsonPropertyName("id")] string? Id,
     [property: JsonPropertyName("code")] string Code,
     [property: JsonPropertyName("name")] string Name,
-    [property: JsonPropertyName("nameUr")] string? NameUr,
+    [property: JsonPropertyName("name_ur")] string? NameUr,
     [property: JsonPropertyName("kind")] string Kind,
-    [property: JsonPropertyName("sortOrder")] int SortOrder,
-    [property: JsonPropertyName("isActive")] bool IsActive);
+    [property: JsonPropertyName("sort_order")] int SortOrder,
+    [property: JsonPropertyName("is_active")] bool IsActive);
 
 /// <summary>
 /// Per-class per-head fee binding. EffectiveFrom/To are
@@ -47,13 +47,13 @@ public sealed record SettingsFeeHead(
 /// </summary>
 public sealed record SettingsFeePlan(
     [property: JsonPropertyName("id")] string? Id,
-    [property: JsonPropertyName("classId")] string ClassId,
-    [property: JsonPropertyName("feeHeadId")] string FeeHeadId,
+    [property: JsonPropertyName("class_id")] string ClassId,
+    [property: JsonPropertyName("fee_head_id")] string FeeHeadId,
     [property: JsonPropertyName("amount")] decimal Amount,
     [property: JsonPropertyName("frequency")] string Frequency,
-    [property: JsonPropertyName("dueDay")] int DueDay,
-    [property: JsonPropertyName("effectiveFrom")] string EffectiveFrom,
-    [property: JsonPropertyName("effectiveTo")] string? EffectiveTo);
+    [property: JsonPropertyName("due_day")] int DueDay,
+    [property: JsonPropertyName("effective_from")] string EffectiveFrom,
+    [property: JsonPropertyName("effective_to")] string? EffectiveTo);
 
 /// <summary>
 /// Bank account on file for the school. <see cref="Iban"/> optional
@@ -62,10 +62,10 @@ public sealed record SettingsFeePlan(
 /// </summary>
 public sealed record SettingsBankAccount(
     [property: JsonPropertyName("id")] string? Id,
-    [property: JsonPropertyName("bankName")] string BankName,
-    [property: JsonPropertyName("branchName")] string? BranchName,
-    [property: JsonPropertyName("branchCode")] string? BranchCode,
-    [property: JsonPropertyName("accountTitle")] string AccountTitle,
-    [property: JsonPropertyName("accountNo")] string AccountNo,
+    [property: JsonPropertyName("bank_name")] string BankName,
+    [property: JsonPropertyName("branch_name")] string? BranchName,
+    [property: JsonPropertyName("branch_code")] string? BranchCode,
+    [property: JsonPropertyName("account_title")] string AccountTitle,
+    [property: JsonPropertyName("account_no")] string AccountNo,
     [property: JsonPropertyName("iban")] string? Iban,
-    [property: JsonPropertyName("isDefault")] bool IsDefault);
+    [property: JsonPropertyName("is_default")] bool IsDefault);

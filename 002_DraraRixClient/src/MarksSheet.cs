@@ -19,15 +19,15 @@ public sealed record MarksSheet(
     [property: JsonPropertyName("paper")] MarksPaper Paper,
     [property: JsonPropertyName("students")] IReadOnlyList<ExamRosterStudent> Students,
     [property: JsonPropertyName("marks")] IReadOnlyDictionary<string, SavedMark> Marks,
-    [property: JsonPropertyName("canCorrect")] bool CanCorrect);
+    [property: JsonPropertyName("can_correct")] bool CanCorrect);
 
 /// <summary>
 /// Save envelope — lock version, status and save time.
 /// </summary>
 public sealed record MarksSaved(
-    [property: JsonPropertyName("lockVersion")] int LockVersion,
+    [property: JsonPropertyName("lock_version")] int LockVersion,
     [property: JsonPropertyName("status")] string Status,
-    [property: JsonPropertyName("savedAt")] string SavedAt);
+    [property: JsonPropertyName("saved_at")] string SavedAt);
 
 /// <summary>
 /// Approve/Reject envelope for a paper.
@@ -35,7 +35,7 @@ public sealed record MarksSaved(
 public sealed record PaperDecided(
     [property: JsonPropertyName("id")] string Id,
     [property: JsonPropertyName("status")] string Status,
-    [property: JsonPropertyName("examId")] string? ExamId,
+    [property: JsonPropertyName("exam_id")] string? ExamId,
     [property: JsonPropertyName("message")] string? Message,
     [property: JsonPropertyName("template")] string? Template,
     [property: JsonPropertyName("args")] IReadOnlyDictionary<string, string>? Args);

@@ -5,32 +5,32 @@ namespace DraraRix.Client;
 /// <summary>SMS outbox row.</summary>
 public sealed record OutboxMessage(
     [property: JsonPropertyName("id")] string Id,
-    [property: JsonPropertyName("batchId")] string? BatchId,
-    [property: JsonPropertyName("studentId")] string StudentId,
-    [property: JsonPropertyName("guardianId")] string? GuardianId,
-    [property: JsonPropertyName("staffId")] string? StaffId,
+    [property: JsonPropertyName("batch_id")] string? BatchId,
+    [property: JsonPropertyName("student_id")] string StudentId,
+    [property: JsonPropertyName("guardian_id")] string? GuardianId,
+    [property: JsonPropertyName("staff_id")] string? StaffId,
     [property: JsonPropertyName("event")] string Event,
     [property: JsonPropertyName("channel")] string Channel,
-    [property: JsonPropertyName("toPhone")] string ToPhone,
-    [property: JsonPropertyName("recipientName")] string? RecipientName,
+    [property: JsonPropertyName("to_phone")] string ToPhone,
+    [property: JsonPropertyName("recipient_name")] string? RecipientName,
     [property: JsonPropertyName("body")] string Body,
     [property: JsonPropertyName("parts")] int Parts,
     [property: JsonPropertyName("status")] string Status,
-    [property: JsonPropertyName("holdReason")] string? HoldReason,
+    [property: JsonPropertyName("hold_reason")] string? HoldReason,
     [property: JsonPropertyName("charge")] decimal Charge,
     [property: JsonPropertyName("attempts")] int Attempts,
-    [property: JsonPropertyName("providerRef")] string? ProviderRef,
+    [property: JsonPropertyName("provider_ref")] string? ProviderRef,
     [property: JsonPropertyName("error")] string? Error,
-    [property: JsonPropertyName("createdAt")] DateTimeOffset CreatedAt,
-    [property: JsonPropertyName("sentAt")] DateTimeOffset? SentAt,
+    [property: JsonPropertyName("created_at")] DateTimeOffset CreatedAt,
+    [property: JsonPropertyName("sent_at")] DateTimeOffset? SentAt,
     [property: JsonPropertyName("delivery")] string? Delivery,
-    [property: JsonPropertyName("deliveredAt")] DateTimeOffset? DeliveredAt,
-    [property: JsonPropertyName("deliveryError")] string? DeliveryError,
-    [property: JsonPropertyName("relayedAt")] DateTimeOffset? RelayedAt,
+    [property: JsonPropertyName("delivered_at")] DateTimeOffset? DeliveredAt,
+    [property: JsonPropertyName("delivery_error")] string? DeliveryError,
+    [property: JsonPropertyName("relayed_at")] DateTimeOffset? RelayedAt,
     [property: JsonPropertyName("student")] string Student);
 
 /// <summary>Paged outbox envelope.</summary>
 public sealed record OutboxPage(
     [property: JsonPropertyName("messages")] IReadOnlyList<OutboxMessage> Messages,
     [property: JsonPropertyName("page")] int Page,
-    [property: JsonPropertyName("hasMore")] bool HasMore);
+    [property: JsonPropertyName("has_more")] bool HasMore);
