@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text.Json.Serialization;
 
 namespace DraraRix.Client
 {
@@ -20,7 +21,7 @@ namespace DraraRix.Client
 
     public sealed record BiometricPage(
         IReadOnlyList<BiometricDevice> Devices,
-        IReadOnlyList<BiometricUnknownPin> Unknown,
+        [property: JsonPropertyName("unknown_pins")] IReadOnlyList<BiometricUnknownPin> Unknown,
         IReadOnlyList<BiometricPunch> Recent);
 
     /// <summary>

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace DraraRix.Client;
 
 public sealed record DateSheetSaved(
@@ -7,7 +9,7 @@ public sealed record DateSheetSaved(
     IReadOnlyDictionary<string, string> Args);
 
 public sealed record RollNumbersGiven(
-    int Given,
+    [property: JsonPropertyName("assigned")] int Given,
     string Message,
     string Template,
     IReadOnlyDictionary<string, string> Args);
@@ -20,7 +22,7 @@ public sealed record SlipsWithheld(
 
 public sealed record CandidateDecided(
     string Id,
-    string Status,
+    [property: JsonPropertyName("outcome")] string Status,
     string Message,
     string Template,
     IReadOnlyDictionary<string, string> Args);

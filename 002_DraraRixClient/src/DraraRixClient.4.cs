@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace DraraRix.Client;
 
@@ -21,7 +22,7 @@ public sealed record BankAccountInput(
 
 /// <summary>The outcome of saving a fee structure.</summary>
 public sealed record FeeStructureSaved(
-    int Changed,
+    [property: JsonPropertyName("n")] int Changed,
     string? Message,
     string? Template,
     IReadOnlyDictionary<string, string>? Args);

@@ -20,16 +20,16 @@ public sealed record NewExam(
 /// Template filled from Args, so read Template and Args to rebuild or localize the text.
 /// </summary>
 public sealed record ExamCreated(
-    string Id,
+    [property: JsonPropertyName("exam_id")] string Id,
     int Papers,
     string Message,
-    string Template,
-    IReadOnlyDictionary<string, string> Args);
+    [property: JsonPropertyName("message_t")] string Template,
+    [property: JsonPropertyName("message_a")] IReadOnlyDictionary<string, string> Args);
 
 /// <summary>The combined Add Exam page: session + scales + existing exams in one call.</summary>
 public sealed record CombinedExamForm(
     SessionInfo Session,
-    IReadOnlyList<GradeScale> Scales,
+    [property: JsonPropertyName("grade_scales")] IReadOnlyList<GradeScale> Scales,
     IReadOnlyList<Exam> Exams);
 
 /// <summary>
@@ -46,5 +46,5 @@ public sealed record GradeScaleSaved(
     string Name,
     IReadOnlyList<GradeBand> Bands,
     string Message,
-    string Template,
-    IReadOnlyDictionary<string, string> Args);
+    [property: JsonPropertyName("message_t")] string Template,
+    [property: JsonPropertyName("message_a")] IReadOnlyDictionary<string, string> Args);

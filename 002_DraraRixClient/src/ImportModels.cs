@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace DraraRix.Client;
 
 /// <summary>
@@ -7,4 +9,5 @@ public sealed record ImportDetail(ImportPreview Import, IReadOnlyList<ImportRow>
     IReadOnlyDictionary<int, ImportRowResult> Results);
 
 public sealed record ImportCommitted(int Imported, int Skipped, int Failed,
-    string Message, string Template, IReadOnlyDictionary<string, string> Args);
+    string Message, [property: JsonPropertyName("message_key")] string Template,
+    [property: JsonPropertyName("message_values")] IReadOnlyDictionary<string, string> Args);

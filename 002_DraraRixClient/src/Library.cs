@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Text.Json.Serialization;
 
 namespace DraraRix.Client;
 
@@ -14,7 +15,7 @@ public sealed record LibraryBorrower(string Kind, string Id, string Name, string
 /// Message is the ready text; Template with Args carries the same message for the client to fill in
 /// itself.
 /// </summary>
-public sealed record LibraryIssued(string DueOn, string Message, string Template, IReadOnlyDictionary<string, string> Args);
+public sealed record LibraryIssued([property: JsonPropertyName("due")] string DueOn, string Message, string Template, IReadOnlyDictionary<string, string> Args);
 
 /// <summary>A return settled, with the fine and whether it was waived.</summary>
 public sealed record LibraryReturn(string Title, string Borrower, int LateDays, decimal Fine, bool Waived);
@@ -24,4 +25,4 @@ public sealed record LibraryReturned(LibraryReturn Returned, string Message, str
 /// <summary>
 /// Amount is what writing off the lost item charges.
 /// </summary>
-public sealed record LibraryLost(decimal Amount, string Message, string Template, IReadOnlyDictionary<string, string> Args);
+public sealed record LibraryLost([property: JsonPropertyName("charged")] decimal Amount, string Message, string Template, IReadOnlyDictionary<string, string> Args);

@@ -1,9 +1,11 @@
+using System.Text.Json.Serialization;
+
 namespace DraraRix.Client;
 
 /// <summary>The result of registering a school: the school, its first campus and the licence activation outcome.</summary>
 public sealed record SchoolJoined(string School, string Campus, int Rows,
     string Message, string? Template, IReadOnlyDictionary<string, string>? Args,
-    bool Activated = false, string? LicenceError = null);
+    [property: JsonPropertyName("licence_activated")] bool Activated = false, [property: JsonPropertyName("licence_warning")] string? LicenceError = null);
 
 /// <summary>Join form — everything needed to open the school, its first campus and the owner account.</summary>
 public sealed record NewSchool(string SchoolName, string CampusName, string City, string Preset,

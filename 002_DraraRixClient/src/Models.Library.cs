@@ -55,7 +55,7 @@ public sealed record LibraryNewBook(
     string? Price = null);
 
 public sealed record BooksAdded(
-    IReadOnlyList<int> AccessionNumbers,
+    [property: JsonPropertyName("accessions")] IReadOnlyList<int> AccessionNumbers,
     string Message,
     string Template,
     IReadOnlyDictionary<string, string> Args);

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Text.Json.Serialization;
 
 namespace DraraRix.Client;
 
@@ -6,5 +7,5 @@ namespace DraraRix.Client;
 // and whether the current user may flip them.
 
 public sealed record ModulesPage(
-    bool MayChange,
+    [property: JsonPropertyName("can_manage")] bool MayChange,
     IReadOnlyList<ModuleRow> Modules);

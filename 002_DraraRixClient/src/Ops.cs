@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace DraraRix.Client;
 
 /// <summary>
@@ -17,7 +19,7 @@ public sealed record StoreSold(
     string SaleId,
     decimal Total,
     string ChargeId,
-    string Name,
+    [property: JsonPropertyName("student_name")] string Name,
     string Message,
     string Template,
     IReadOnlyDictionary<string, string> Args);

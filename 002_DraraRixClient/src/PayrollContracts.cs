@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace DraraRix.Client;
 
 /// <summary>The per-school payroll statutory rules (mirrors the BFF PayrollSettings view).</summary>
@@ -18,7 +20,7 @@ public sealed record TaxSlab(decimal From, decimal Fixed, double RatePercent);
 public sealed record PayrollHome(
     IReadOnlyList<PayrollRun> Runs, IReadOnlyList<string> Months,
     PayrollRules Rules, bool CanApprove,
-    int TaxYear, IReadOnlyList<TaxSlab> Slabs);
+    int TaxYear, [property: JsonPropertyName("tax_slabs")] IReadOnlyList<TaxSlab> Slabs);
 
 /// <summary>
 /// The reply after saving the payroll rules, carrying the rules as saved and a Message. Template

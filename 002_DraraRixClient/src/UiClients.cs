@@ -1,6 +1,7 @@
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
+using System.Text.Json.Serialization;
 
 namespace DraraRix.Client;
 
@@ -29,5 +30,5 @@ public sealed record StaffLeaveInbox(
 /// may be null.
 /// </summary>
 public sealed record StaffLeaveDecided(
-    string Status, int Marked, int Kept, int OverAllowance,
-    string? Message, IReadOnlyList<ServerMessage>? Parts);
+    [property: JsonPropertyName("state")] string Status, int Marked, int Kept, int OverAllowance,
+    string? Message, [property: JsonPropertyName("messages")] IReadOnlyList<ServerMessage>? Parts);
