@@ -194,7 +194,7 @@ public sealed class ApiClient
     private static JsonElement? Parse(byte[] bytes)
     {
         if (bytes.Length == 0) return null;
-        try { return JsonDocument.Parse(bytes).RootElement; }
+        try { return JsonSerializer.Deserialize<JsonElement>(bytes); }
         catch (JsonException) { return null; }
     }
 
