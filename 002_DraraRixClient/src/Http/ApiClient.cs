@@ -127,6 +127,8 @@ public sealed class ApiClient
         var bytes = await ReadAsync(() => response.Content.ReadAsByteArrayAsync(ct), method != HttpMethod.Get).ConfigureAwait(false);
         var root = Parse(bytes);
         if (!response.IsSuccessStatusCode) throw Refusal(response, root);
+        // A 204 (a sign-out, a delete) carries no body and so no data.
+        if (bytes.Length == 0) return default!;
         if (root is not { ValueKind: JsonValueKind.Object } r || !r.TryGetProperty("data", out var data))
             throw new ApiException("bad_response", "The server's answer could not be read.", (int)response.StatusCode);
         try { return data.ValueKind == JsonValueKind.Null ? default! : data.Deserialize<T>(Json.Options)!; }
