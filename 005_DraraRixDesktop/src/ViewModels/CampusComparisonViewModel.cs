@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using DraraRix.Client;
 using DraraRix.Desktop.Support;
-using DraraRix.Desktop.Support.Qr;
 using DraraRix.Client.Http;
 using System.Windows;
 

@@ -9,31 +9,6 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace DraraRix.Desktop.ViewModels;
 
-/// <summary>
-/// A student chosen to receive an approved concession.
-/// </summary>
-public sealed record ConcessionStudent(string Id, string Name, string Group);
-
-/// <summary>
-/// One concession on the list, with the actions the page offers against it.
-/// </summary>
-public sealed partial class ConcessionItem : ObservableObject
-{
-    public ConcessionItem(ConcessionRow row, bool canGrant)
-    {
-        R = row;
-        // The end action is offered only when the page allows granting as well as the row allowing
-        // an end, so one flag from the page hides it on every row.
-        Ending = canGrant && row.Ending;
-    }
-
-    public ConcessionRow R { get; }
-    public string Id => R.Id;
-    public bool Ending { get; }
-
-    [ObservableProperty] public partial bool Confirming { get; set; }
-}
-
 public sealed partial class ConcessionsViewModel : ObservableObject, IPage
 {
     private readonly DraraRixApi api;

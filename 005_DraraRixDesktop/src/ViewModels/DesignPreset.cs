@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.Input;
 using DraraRix.Client;
 using DraraRix.Client.Http;
 using DraraRix.Desktop.Support;
-using DraraRix.Desktop.Support.Qr;
 
 namespace DraraRix.Desktop.ViewModels;
 

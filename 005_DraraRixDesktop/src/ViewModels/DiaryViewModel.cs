@@ -7,42 +7,6 @@ using DraraRix.Desktop.Support;
 
 namespace DraraRix.Desktop.ViewModels;
 
-/// <summary>One line of the diary, its kind shown in words rather than as the bare key the
-/// server sends. A homework line whose work the viewer still does carries an arm to take it
-/// back; one the teacher only observed carries none.</summary>
-public sealed partial class DiaryItem : ObservableObject
-{
-    public DiaryItem(DiaryEntry e, string kindLabel, bool mine)
-    {
-        E = e;
-        KindLabel = kindLabel;
-        Retractable = mine;
-    }
-
-    public DiaryEntry E { get; }
-    public string KindLabel { get; }
-    public bool Body => E.Body.Length > 0;
-    public bool Due => E.Due is not null;
-    public bool Retractable { get; }
-
-    /// <summary>Taking a line back is one question answered first: the arm opens this strip with
-    /// its cancel and its take-back, and the work stays until the take-back is answered.</summary>
-    [ObservableProperty] public partial bool Confirming { get; set; }
-}
-
-/// <summary>One day's lines under the section they were written in, so a row reads as what it
-/// is rather than a row inviting another column.</summary>
-public sealed class DiaryGroup : ObjectList<DiaryItem>
-{
-    public DiaryGroup(string title, string countLabel, IReadOnlyList<DiaryItem> items) : base(items)
-    {
-        Title = title;
-        CountLabel = countLabel;
-    }
-    public string Title { get; }
-    public string CountLabel { get; }
-}
-
 /// <summary>One day's class diary: what the school wrote down for each section, the homework
 /// among it with the day it comes due, its lines grouped under the section they were written
 /// in, and the sections whose teacher has written nothing.</summary>

@@ -8,9 +8,6 @@ using Microsoft.Extensions.DependencyInjection;
 
 using DraraRix.Client;
 using DraraRix.Desktop.Services;
-using DraraRix.Desktop.Views.Admin;
-using DraraRix.Desktop.Views.BackOffice;
-using AdminLocalization = DraraRix.Desktop.ViewModels.Admin.AdminLocalizationResourcesViewModel;
 
 namespace DraraRix.Desktop.ViewModels;
 

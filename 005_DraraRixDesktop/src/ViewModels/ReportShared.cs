@@ -1,6 +1,5 @@
 using System.Windows.Media;
 using DraraRix.Client;
-using DraraRix.Desktop.Components;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DraraRix.Desktop.Support;

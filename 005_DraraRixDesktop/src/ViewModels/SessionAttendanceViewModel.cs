@@ -6,7 +6,6 @@ using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using DraraRix.Client;
 using DraraRix.Client.Http;
-using DraraRix.Desktop.Messages;
 using DraraRix.Desktop.Support;
 using DraraRix.Desktop.Views;
 

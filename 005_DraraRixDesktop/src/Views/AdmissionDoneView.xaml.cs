@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using DraraRix.Desktop.Support;
 using IOPath = System.IO.Path;
-using DraraRix.Client.Api;
 using DraraRix.Desktop.ViewModels;
 using Microsoft.Win32;
 using Button = System.Windows.Controls.Button;

@@ -2,7 +2,6 @@ using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
-using DraraRix.Client.Api;
 using DraraRix.Desktop.Services;
 using DraraRix.Desktop.ViewModels;
 

@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using DraraRix.Desktop.ViewModels.Attendance;
 
 namespace DraraRix.Desktop.Views;
 

@@ -2,7 +2,6 @@ using System.Windows.Controls;
 using DraraRix.Desktop.Support;
 using System.Text.Json;
 using System.Windows;
-using DraraRix.Client.Api;
 using DraraRix.Desktop.ViewModels;
 
 namespace DraraRix.Desktop.Views;
