@@ -17,7 +17,10 @@ namespace DraraRix.Desktop.Services;
 public static partial class CardRenderer
 {
     /// <summary>One issued card: its layout, the holder's data, the school's branding and its verify link.</summary>
-    public sealed record CardFace(JsonElement Layout, JsonElement Data, JsonElement Branding, string? VerifyUrl);
+    public sealed record CardFace(JsonElement Layout, JsonElement Data, JsonElement Branding, string? VerifyUrl)
+    {
+        public string? Orientation => Str(Layout, "orientation");
+    }
 
     private const double Dip = 96 / 25.4;
 

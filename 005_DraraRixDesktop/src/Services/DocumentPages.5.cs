@@ -153,7 +153,7 @@ public static partial class DocumentPages
 
         var stack = new StackPanel();
         stack.Children.Add(CopyBar(label, UrduLabels(doc) ? ur : ""));
-        stack.Children.Add(Head(doc, merge: false));
+        stack.Children.Add(Head(doc, compact: false));
 
         // Receipt number left, PAID stamp right.
         var bar = new Grid { Margin = new Thickness(0, 3 * Dip, 0, 0) };
@@ -284,7 +284,7 @@ public static partial class DocumentPages
 
         var stack = new StackPanel();
         stack.Children.Add(CopyBar(label, UrduLabels(doc) ? ur : ""));
-        stack.Children.Add(Head(doc, merge: true));
+        stack.Children.Add(Head(doc, compact: true));
         stack.Children.Add(Kv(
             ("Challan no", S(d, "challan_no"), true),
             ("Issue date", S(d, "issued_on"), false),

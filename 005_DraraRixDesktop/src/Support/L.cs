@@ -63,7 +63,7 @@ namespace DraraRix.Desktop.Support
         /// translated with its args; without a template the service's EN sentence
         /// is looked up as a key. In EN the service sentence is already the text.</summary>
         public static string Error(string message, string? template,
-            IReadOnlyDictionary<string, string>? args)
+            IReadOnlyDictionary<string, string>? args = null)
         {
             // EN returns the service sentence even when a template exists; template and args apply
             // only in UR.

@@ -202,6 +202,13 @@ public static partial class MenuPlan
     // ----- the part of the menu someone may actually see --------------------------------
 
     /// <summary>A group as it should render: its key, and the entries it shows, in order.</summary>
+    /// <summary>
+    /// Whether a role may see an entry: one with no permission is for everyone, and one naming
+    /// several ("a|b") needs any of them.
+    /// </summary>
+    public static bool Allows(MenuEntry entry, IReadOnlyCollection<string> perms) =>
+        entry.Permission is not { Length: > 0 } p || p.Split('|').Any(perms.Contains);
+
     public sealed record Shown(string Key, IReadOnlyList<MenuEntry> Items);
 
     /// <summary>

@@ -259,7 +259,7 @@ public sealed partial class AccountsBookViewModel(
         {
             var saved = await api.RecordVoucherAsync(new NewVoucher(
                 Kind: "opening", Amount: AccountsFormat.Amount(OpeningAmount),
-                On: AccountsFormat.Ymd(OpeningDate ?? DateTime.Today), Party: null, Method: Book));
+                EntryDate: AccountsFormat.Ymd(OpeningDate ?? DateTime.Today), Party: null, Method: Book));
             OpeningAmount = "";
             // The book reloads after saving so the new opening shows in the totals, and
             // OfferOpening turns off once the server reports an opening.

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Globalization;
@@ -316,13 +317,13 @@ public sealed partial class AccountsViewModel(DraraRixApi api, DocumentPrinter p
                 FormKind,
                 AccountsFormat.Amount(Amount),
                 AccountsFormat.Ymd(EntryDate ?? DateTime.Today),
-                Head: headed ? FormKind == "expense" ? ExpenseHead : IncomeHead : null,
+                HeadId: headed ? FormKind == "expense" ? ExpenseHead : IncomeHead : null,
                 Method: headed ? Method : "cash",
                 Party: headed && Party.Trim().Length > 0 ? Party.Trim() : null,
                 Reference: Reference.Trim().Length > 0 ? Reference.Trim() : null,
                 Note: Note.Trim().Length > 0 ? Note.Trim() : null,
                 Bill: _bill,
-                BillName: BillName));
+                BillFileName: BillName));
 
             var month = saved.Month;
             _justSaved = saved.Voucher.Id;
@@ -531,12 +532,12 @@ public sealed partial class AccountsViewModel(DraraRixApi api, DocumentPrinter p
                 }
                 Trend.Add(new(
                     ym, label,
-                    income: Math.Max(1.5, (double)(m.Income / scale) * 150),
-                    expense: Math.Max(1.5, (double)(m.Expense / scale) * 150),
-                    current: ym == value.Month,
-                    surplus: Thousands(m.Surplus),
-                    surplusGood: m.Surplus >= 0,
-                    tip: AccountsFormat.D(m.Month, "MMMM yyyy") + " · " + T("income :amount", ("amount", AccountsFormat.Rs(m.Income)))
+                    IncomeHeight: Math.Max(1.5, (double)(m.Income / scale) * 150),
+                    ExpenseHeight: Math.Max(1.5, (double)(m.Expense / scale) * 150),
+                    IsCurrent: ym == value.Month,
+                    SurplusText: Thousands(m.Surplus),
+                    Positive: m.Surplus >= 0,
+                    Tip: AccountsFormat.D(m.Month, "MMMM yyyy") + " · " + T("income :amount", ("amount", AccountsFormat.Rs(m.Income)))
                         + " · " + T("expenses :amount", ("amount", AccountsFormat.Rs(m.Expense)))));
             }
 

@@ -30,7 +30,7 @@ public sealed record AdmittedDueItem(AdmittedDue D)
     /// <summary>
     /// If DueOn does not parse as a date, the raw text is shown instead of a reformatted date.
     /// </summary>
-    public string DueText => "· " + L.T("due :date", new("date", System.DateOnly.TryParse(D.DueOn, System.Globalization.CultureInfo.InvariantCulture, out var d)
+    public string DueText => "· " + L.T("due :date", ("date", System.DateOnly.TryParse(D.DueOn, System.Globalization.CultureInfo.InvariantCulture, out var d)
         ? d.ToString("dd MMM", L.Instance.Culture)
         : D.DueOn));
     public decimal Balance => D.Balance;
@@ -83,7 +83,7 @@ public sealed partial class AdmissionDoneViewModel : ObservableObject, IPage
             var s = a.Student;
             return $"{s.AdmissionNo} · {s.Section}" +
                    (string.IsNullOrEmpty(s.RollNo) ? "" : " · " + L.Instance.Get("Roll") + " " + s.RollNo)
-                 + " · " + L.T("Family :code", new("code", s.FamilyCode ?? ""));
+                 + " · " + L.T("Family :code", ("code", s.FamilyCode ?? ""));
         }
     }
 
@@ -110,7 +110,7 @@ public sealed partial class AdmissionDoneViewModel : ObservableObject, IPage
     /// least one due is listed. An admission with no dues never offers this.
     /// </summary>
     public bool CanIssue => A is { Challan: null } a && a.CanChallan && HasDues;
-    public string OpenChallanText => A?.Challan is not { } c ? "" : L.T("Open challan :no", new("no", c.ChallanNo));
+    public string OpenChallanText => A?.Challan is not { } c ? "" : L.T("Open challan :no", ("no", c.ChallanNo));
 
     public AdmissionDoneViewModel(DraraRixApi api, System.IServiceProvider services, DocumentPrinter printer)
         => (_api, _services, _printer) = (api, services, printer);

@@ -150,14 +150,14 @@ public sealed partial class AdmissionFormViewModel : ObservableObject, IPage
                 FullName.Trim(), Section.Id,
                 FullNameUr: Blank(FullNameUr), FatherName: Blank(FatherName),
                 Gender: Blank(Gender), DateOfBirth: DateOfBirth?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
-                BForm: Blank(BForm), PreviousSchool: Blank(PreviousSchool),
-                Roll: Blank(Roll), SubjectGroup: Blank(SubjectGroup),
+                BFormNo: Blank(BForm), PreviousSchool: Blank(PreviousSchool),
+                RollNo: Blank(Roll), SubjectGroup: Blank(SubjectGroup),
                 AdmittedOn: AdmittedOn?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
                 FamilyId: Family?.Id,
                 FamilyName: Family is null ? Blank(FamilyName) : null,
                 GuardianIds: ids is { Count: > 0 } ? ids : null,
                 Guardian: guardian,
-                Permissions: Rights.Where(n => n.On).Select(n => n.Key).ToList()));
+                Rights: Rights.Where(n => n.On).Select(n => n.Key).ToList()));
             // Fresh entry for the next child.
             FullName = FullNameUr = FatherName = Gender = "";
             DateOfBirth = null;

@@ -34,7 +34,7 @@ public sealed partial class BackupsViewModel : ObservableObject, IPage
     /// no actions.</summary>
     public IReadOnlyList<PageAction> Actions
         => Data?.PgFound == true
-            ? new[] { new PageAction(BackupWords.Get("Back up now"), "database", BackUpNowCommand, primary: true) }
+            ? new[] { new PageAction(BackupWords.Get("Back up now"), "database", BackUpNowCommand, Primary: true) }
             : Array.Empty<PageAction>();
 
     public ObservableCollection<BackupItem> Backups { get; }

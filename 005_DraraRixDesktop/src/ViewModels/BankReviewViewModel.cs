@@ -105,7 +105,7 @@ public sealed partial class BankReviewViewModel : ObservableObject, IPage
     public decimal ReadyAmount => S is { } s ? BankText.Amount(s, "matched") : 0;
 
     public string ReadyText => L.T(":n deposit(s) matched exactly",
-            new("n", S is { } s ? BankText.N(s, "matched") : 0));
+            ("n", S is { } s ? BankText.N(s, "matched") : 0));
 
     /// <summary>
     /// "invalid" lines add to the count but not to the amount, so the count and the amount can
@@ -135,7 +135,7 @@ public sealed partial class BankReviewViewModel : ObservableObject, IPage
 
     /// <summary>"Record 1 deposit" / "Record 12 deposits".</summary>
     public string RecordText => L.T(SelectedCount == 1 ? "Record :n deposit" : "Record :n deposits",
-        new("n", SelectedCount));
+        ("n", SelectedCount));
 
     public bool CanRecord => SelectedCount > 0 && !Busy;
 

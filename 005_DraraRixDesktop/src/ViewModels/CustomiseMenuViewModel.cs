@@ -90,7 +90,7 @@ public sealed partial class CustomiseMenuViewModel : ObservableObject, IPage
         // Ids are matched exactly, with no case folding.
         var hidden = layout.Hidden.ToHashSet(StringComparer.Ordinal);
         var favs = layout.Favourites.ToHashSet(StringComparer.Ordinal);
-        var plan = MenuPlan.Visible(Shell.ShownCatalogue, layout, Shell.Permissions, includeEmpty: true);
+        var plan = MenuPlan.Visible(Shell.ShownCatalogue, layout, Shell.Permissions, withHidden: true);
 
         // The Favourites strip is fed from the starred items, not shown as a group.
         var editable = plan.Where(g => g.Key != "favourites").ToList();

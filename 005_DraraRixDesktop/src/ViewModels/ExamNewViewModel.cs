@@ -134,7 +134,7 @@ public sealed partial class ExamNewViewModel : ObservableObject, IPage
                 Name: Name.Trim(),
                 Kind: Kind,
                 StartsOn: DateOnly.FromDateTime(StartsOn.Value),
-                Sections: Sections.Where(s => s.On).Select(s => s.Id).ToList(),
+                SectionIds: Sections.Where(s => s.On).Select(s => s.Id).ToList(),
                 Subjects: Subjects.ToDictionary(s => s.Subject.Id, s => s.Choice()),
                 PassRule: PassRule,
                 GradeScaleId: Scale?.Id);

@@ -126,7 +126,7 @@ public bool Ready => Total == 100 && Count >= 2;
             foreach (GradeScale s in f.Scales) Scales.Add(new ExamScaleOption(s.Id, L.Instance.Get(s.Name)));
             // Defaults to the first scale, or to none when the server sends no scales.
             Scale = Scales.FirstOrDefault();
-            Name = L.T("Annual Result :year", new("year", f.Session.Name));
+            Name = L.T("Annual Result :year", ("year", f.Session.Name));
             // Set after the rows and scales are filled, so the subtitle changes only once the form
             // is complete.
             Form = f;
@@ -189,9 +189,9 @@ public sealed class ExamPartRow(ExamPart part)
     public string Id => part.Id;
     public string Weight => part.Weight.ToString(CultureInfo.InvariantCulture) + "%";
     public string Name => part.Name;
-    public string Meta => L.T("from :date", new("date", ExamFormat.Date(part.StartsOn)));
+    public string Meta => L.T("from :date", ("date", ExamFormat.Date(part.StartsOn)));
     public bool Published => part.PublishedVersion > 0;
-    public string PublishedText => L.T("Published v:v", new("v", part.PublishedVersion));
+    public string PublishedText => L.T("Published v:v", ("v", part.PublishedVersion));
 }
 
 public sealed class ExamPublicationRow(ResultPublication v)

@@ -39,7 +39,7 @@ public sealed partial class GazetteViewModel : ObservableObject, IPage
         ? Array.Empty<PageAction>()
         : new[]
         {
-            new PageAction("Print", "printer", PrintCommand, primary: true),
+            new PageAction("Print", "printer", PrintCommand, Primary: true),
             new PageAction("Export CSV", "file-csv", ExportCommand),
             new PageAction("Result cards (whole class)", "files", CardsCommand)
         };

@@ -62,7 +62,7 @@ public sealed partial class GradeScalesViewModel : ObservableObject, IPage
     public IReadOnlyList<PageAction> Actions =>
     [
         new PageAction("Exams", "arrow-left", BackCommand),
-        new PageAction("New grade scale", "plus", NewCommand, Accent: true),
+        new PageAction("New grade scale", "plus", NewCommand, Primary: true),
     ];
 
     /// <summary>Every grade scale.</summary>

@@ -25,7 +25,7 @@ public sealed partial class HomeViewModel : ObservableObject, IPage
     /// </summary>
     public string Subtitle => Home is null ? "" : Home.Briefing.Now.ToOffset(TimeSpan.FromHours(5))
         .ToString(L.Instance["dddd, dd MMMM yyyy"], L.Instance.Culture);
-    public IReadOnlyList<PageAction> Actions => Home?.CanCollect == true ? new[] { new PageAction("Fee counter", "hand-coins", CounterCommand, primary: true) } : Array.Empty<PageAction>();
+    public IReadOnlyList<PageAction> Actions => Home?.CanCollect == true ? new[] { new PageAction("Fee counter", "hand-coins", CounterCommand, Primary: true) } : Array.Empty<PageAction>();
 
     [ObservableProperty] private HomePage? _home;
     [ObservableProperty] private MyAttendanceToday? _duty;

@@ -36,7 +36,7 @@ public sealed partial class HostelViewModel : ObservableObject, IPage
         ("boarders", Boarders), ("beds", BedsCount), ("rooms", Active.Count));
 
     public IReadOnlyList<PageAction> Actions =>
-        [new("Add room", "plus", AddRoomCommand, primary: true)];
+        [new("Add room", "plus", AddRoomCommand, Primary: true)];
 
     public ObservableCollection<HostelRoomCard> Rooms { get; } = [];
 

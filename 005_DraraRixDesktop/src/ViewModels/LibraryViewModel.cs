@@ -39,7 +39,7 @@ public sealed partial class LibraryViewModel(DraraRixApi api, IServiceProvider s
         : new PageAction[]
         {
             new("Desk", "arrow-left", Shell.BackCommand),
-            new("Add books", "plus", AddBookCommand, Prominent: true),
+            new("Add books", "plus", AddBookCommand, Primary: true),
         };
 
     partial void OnModeChanged(string value) => Refresh();

@@ -51,7 +51,7 @@ public sealed partial class MonthlyFeesViewModel(
     public string Key => "monthly";
     public string Title => "Monthly fees & challans";
     public string Subtitle => L.T(":month · raise the month’s dues, then print challans class by class — nothing is ever charged twice",
-        new("month", MonthName("MMMM yyyy")));
+        ("month", MonthName("MMMM yyyy")));
 
     public IReadOnlyList<PageAction> Actions =>
     [
@@ -98,13 +98,13 @@ public sealed partial class MonthlyFeesViewModel(
 
     // ---------- header figures ----------
 
-    public string RaisedLabel => L.T("Raised for :month", new("month", MonthName("MMMM"))).ToUpper(L.Instance.Culture);
+    public string RaisedLabel => L.T("Raised for :month", ("month", MonthName("MMMM"))).ToUpper(L.Instance.Culture);
     public string? RaisedFigure => T is null ? "" : Pkr.Format(T.Raised);
     public string? RaisedSub => T is null ? ""
         : L.T(":raised of :students students · plan :plan", new("raised", T.RaisedStudents.ToString("#,0", System.Globalization.CultureInfo.InvariantCulture)), new("students", T.Students.ToString("#,0", System.Globalization.CultureInfo.InvariantCulture)), new("plan", Pkr.Format(T.Expected)));
     public string? ConcessionFigure => T is null ? "" : Pkr.Format(T.Concession);
     public string? OnChallanFigure => T is null ? "" : T.OnChallan.ToString("#,0", System.Globalization.CultureInfo.InvariantCulture);
-    public string? OnChallanSub => T is null ? "" : L.T("of :n billed students", new("n", T.RaisedStudents.ToString("#,0", System.Globalization.CultureInfo.InvariantCulture)));
+    public string? OnChallanSub => T is null ? "" : L.T("of :n billed students", ("n", T.RaisedStudents.ToString("#,0", System.Globalization.CultureInfo.InvariantCulture)));
     public string? PaidFigure => T is null ? "" : Pkr.Format(T.Paid);
     public double PaidPercent => T is null ? 0 : Pct(T.Paid, T.Raised);
     /// <summary>
@@ -115,13 +115,13 @@ public sealed partial class MonthlyFeesViewModel(
     // ---------- the month's section (above the section list) ----------
 
     public bool RaisedAll => T is not null && T.Students > 0 && T.RaisedStudents >= T.Students;
-    public string? RaiseTitle => L.T("Raise :month dues", new("month", MonthName("MMMM")));
+    public string? RaiseTitle => L.T("Raise :month dues", ("month", MonthName("MMMM")));
     public bool CanRaise => Data?.CanRaise ?? false;
     public bool CanIssue => Data?.CanIssue ?? false;
 
     // ---------- the "section by section" header ----------
 
-    public string SectionsText => L.T(":n section(s) with students", new("n", Rows.Count));
+    public string SectionsText => L.T(":n section(s) with students", ("n", Rows.Count));
     public string? TotalStudents => T is null ? "" : T.Students.ToString("#,0", System.Globalization.CultureInfo.InvariantCulture);
     public string? TotalRaised => T is null ? "" : N(T.Raised);
     /// <summary>

@@ -1,8 +1,10 @@
+using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DraraRix.Client;
 using DraraRix.Client.Http;
 using DraraRix.Desktop.Support;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace DraraRix.Desktop.ViewModels;
 
@@ -61,4 +63,87 @@ public sealed class NoticeItem(NoticeRow r)
     public string AckOf => " / " + r.AudienceSize.ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + L.Instance.Get("confirmed");
 
     private static readonly char[] Spaces = ['\r', '\n', ' ', '\t'];
+}
+
+/// <summary>
+/// Notices to parents: the register of notices with their read confirmations, and the form that
+/// publishes a new one to the whole campus or to chosen classes.
+/// </summary>
+public sealed partial class NoticesViewModel(DraraRixApi api, IServiceProvider services) : ObservableObject, IPage
+{
+    public string Key => "notices";
+    public string Title => "Notices to parents";
+    public string Subtitle => "What parents see on the portal and the app, and who has read it";
+    public IReadOnlyList<PageAction> Actions => [new PageAction("New notice", "plus", NewCommand)];
+
+    public ObservableCollection<NoticeItem> Rows { get; } = [];
+    public ObservableCollection<NoticeSectionPick> Sections { get; } = [];
+
+    [ObservableProperty] private string? _error;
+    [ObservableProperty] private string? _status;
+    [ObservableProperty] private bool _busy;
+    [ObservableProperty] private bool _composing;
+    [ObservableProperty] private string _noticeTitle = "";
+    [ObservableProperty] private string _body = "";
+    [ObservableProperty] private bool _wholeCampus = true;
+    [ObservableProperty] private bool _needsAck;
+    [ObservableProperty] private DateTime? _publishOn;
+    [ObservableProperty] private DateTime? _expiresOn;
+
+    public bool Empty => Rows.Count == 0;
+
+    public async Task LoadAsync()
+    {
+        Error = null;
+        try
+        {
+            var page = await api.NoticesAsync();
+            Rows.Clear();
+            foreach (var r in page.Notices) Rows.Add(new NoticeItem(r));
+            Sections.Clear();
+            foreach (var s in page.Sections) Sections.Add(new NoticeSectionPick(s));
+            OnPropertyChanged(nameof(Empty));
+        }
+        catch (ApiException e) { Error = ApiErrorText.Text(e); }
+    }
+
+    [RelayCommand]
+    private void New()
+    {
+        NoticeTitle = Body = "";
+        WholeCampus = true;
+        NeedsAck = false;
+        PublishOn = ExpiresOn = null;
+        foreach (var s in Sections) s.Picked = false;
+        Composing = true;
+    }
+
+    [RelayCommand] private void Cancel() => Composing = false;
+
+    [RelayCommand]
+    private async Task PublishAsync()
+    {
+        Error = null; Status = null;
+        var picked = Sections.Where(s => s.Picked).Select(s => s.Id).ToList();
+        Busy = true;
+        try
+        {
+            var saved = await api.PublishNoticeAsync(new NewNotice(NoticeTitle.Trim(), Body.Trim(),
+                WholeCampus ? "campus" : "sections", WholeCampus ? null : picked, NeedsAck,
+                PublishOn is { } p ? DateOnly.FromDateTime(p) : null, ExpiresOn is { } x ? DateOnly.FromDateTime(x) : null));
+            Composing = false;
+            await LoadAsync();
+            Status = L.Error(saved.Message, saved.Template, saved.Args);
+        }
+        catch (ApiException e) { Error = ApiErrorText.Text(e); }
+        finally { Busy = false; }
+    }
+
+    [RelayCommand]
+    private async Task OpenAsync(NoticeItem item)
+    {
+        var page = services.GetRequiredService<NoticeDetailViewModel>();
+        page.NoticeId = item.N.Id;
+        await services.GetRequiredService<ShellViewModel>().ShowAsync(page);
+    }
 }

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Collections.ObjectModel;
 using System.Printing;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -66,8 +67,8 @@ public sealed partial class PrintersViewModel : ObservableObject, IPage
                     ("name", Services.Printing.PrinterServices.Ltr(dflt.Name)));
         }
     }
-    public int ReadyCount => Printers.Count(p => p.P.State is PrinterState.OnReady or PrinterState.OffReady);
-    public int AttentionCount => Printers.Count(p => p.P.State is PrinterState.NeedsAttention or PrinterState.Offline or PrinterState.Gone);
+    public int ReadyCount => Printers.Count(p => p.P.State is PrinterState.Ready or PrinterState.Busy);
+    public int AttentionCount => Printers.Count(p => p.P.State is PrinterState.PaperOut or PrinterState.Offline or PrinterState.Error);
     /// <summary>How many documents have a printer of their own, out of all of them.</summary>
     public string GroupsSetUp => L.T(":n of :total", ("n", Groups.Count(g => g.Own)), ("total", Groups.Count));
 
@@ -265,18 +266,18 @@ public sealed partial class PrintersViewModel : ObservableObject, IPage
             LastTest = new TestPrintResult(
                 L.T("Test page sent to :printer", ("printer", PrinterServices.Ltr(sent.Printer))),
                 L.Instance.Get(row.Group.Label) + " · " + size,
-                Picture(TestPage.Build(row.Group, settings, setup, _shell.School, target)), printed: true);
+                Picture(TestPage.Build(row.Group, settings, setup, _shell.School, target)), Ok: true);
             Say(L.T("Test page sent to :printer", ("printer", PrinterServices.Ltr(sent.Printer)))
                 + (_printers.IsFake ? " " + L.Instance.Get("(preview only — nothing was printed)") : ""), error: false);
         }
         catch (PrintProblemException ex)
         {
-            LastTest = new TestPrintResult(L.Instance.Get("Test page not printed"), ex.Text, image: null, printed: false);
+            LastTest = new TestPrintResult(L.Instance.Get("Test page not printed"), ex.Text, Picture: null, Ok: false);
             Say(ex.Text, error: true);
         }
         catch (Exception ex) when (ex is PrintQueueException or PrintSystemException or InvalidOperationException or ArgumentException)
         {
-            LastTest = new TestPrintResult(L.Instance.Get("Test page not printed"), ex.Message, image: null, printed: false);
+            LastTest = new TestPrintResult(L.Instance.Get("Test page not printed"), ex.Message, Picture: null, Ok: false);
             Say(L.Instance.Get("Not printed — check the printer and print again"), error: true);
         }
     }

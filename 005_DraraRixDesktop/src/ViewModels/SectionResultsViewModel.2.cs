@@ -42,7 +42,7 @@ public sealed partial class SectionResultsViewModel : ObservableObject, IPage
     /// Result cards can be printed only once the exam has a published version.
     /// </summary>
     public IReadOnlyList<PageAction> Actions => Exam is { PublishedVersion: > 0 }
-        ? [new PageAction("Print result cards", "printer", PrintCardsCommand, primary: true)]
+        ? [new PageAction("Print result cards", "printer", PrintCardsCommand, Primary: true)]
         : [];
 
     public ObservableCollection<SectionResultColumn> Columns { get; }

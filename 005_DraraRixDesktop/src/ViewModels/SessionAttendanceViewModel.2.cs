@@ -55,7 +55,7 @@ public sealed partial class SessionAttendanceViewModel : ReportPage
         get
         {
             var r = Report?.Report;
-            return r == null ? "" : $"{ReportText.Date(r.From, "d MMM yyyy")} – {ReportText.Date(r.To, "d MMM yyyy")} · {L.T(":n school days with registers", new("n", r.Days))}";
+            return r == null ? "" : $"{ReportText.Date(r.From, "d MMM yyyy")} – {ReportText.Date(r.To, "d MMM yyyy")} · {L.T(":n school days with registers", ("n", r.Days))}";
         }
     }
 
@@ -71,11 +71,11 @@ public sealed partial class SessionAttendanceViewModel : ReportPage
 
     public string Overall => Report?.Report.Overall is { } o ? $"{o.ToString("0.0", CultureInfo.InvariantCulture)}%" : "—";
 
-    public string BelowLabel => L.T("Below :n%", new("n", T)).ToUpper(L.Instance.Culture);
+    public string BelowLabel => L.T("Below :n%", ("n", T)).ToUpper(L.Instance.Culture);
 
     public int Below => Report?.Report.Below ?? 0;
 
-    public string BelowNote => L.T("students — board exams usually need :n%", new("n", T));
+    public string BelowNote => L.T("students — board exams usually need :n%", ("n", T));
 
     public int Unmarked => Report?.Report.UnmarkedStudents ?? 0;
 
@@ -95,7 +95,7 @@ public sealed partial class SessionAttendanceViewModel : ReportPage
 
     public bool CanShowAll => !ShowAll && All.Count > 60;
 
-    public string EmptyText => Report?.OnlyBelow == true ? L.T("Nobody is below :n%.", new("n", T)) : L.Instance.Get("Nobody matches.");
+    public string EmptyText => Report?.OnlyBelow == true ? L.T("Nobody is below :n%.", ("n", T)) : L.Instance.Get("Nobody matches.");
 
     /// <summary>String-bound in XAML, so parse defensively.</summary>
     private int? ThresholdValue => int.TryParse(Threshold, NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) ? Math.Clamp(n, 1, 100) : null;

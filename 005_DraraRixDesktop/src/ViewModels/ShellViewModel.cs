@@ -176,7 +176,7 @@ public sealed partial class ShellViewModel(IServiceProvider services, DraraRixAp
     [
         .. Menu.SelectMany(m => m.Items.Select(l => new MenuEntry(
             MenuIds.GetValueOrDefault(l.Key) ?? "desktop." + l.Key, l.Key, l.Label, l.Icon, l.Permission, l.Kbd,
-            MenuPlan.Groups.FirstOrDefault(g => g.Title == m.Group).Id ?? "settings", l.Page))),
+            MenuPlan.Groups.FirstOrDefault(g => g.Label == m.Group).Key ?? "settings", l.Page))),
     ];
     public ObservableCollection<NavSection> Nav { get; } = [];
     /// Every entry built for the rail.

@@ -176,7 +176,7 @@ public sealed partial class StaffMemberViewModel(DraraRixApi api) : ObservableOb
             do
             {
                 directory = await _api.StaffAsync(
-                    includeUsers: true, new PageQuery(page, 100), CancellationToken.None);
+                    includeLeft: true, new PageQuery(page, 100), CancellationToken.None);
                 // Each page is 100 members; the walk stops at the first match or after the last
                 // page the server reports, so an unknown or null StaffId ends with member null and
                 // the page opens as a new member.

@@ -310,7 +310,7 @@ public sealed partial class StudentViewModel(DraraRixApi api, IServiceProvider s
         try
         {
             // The challan's two dates are 10 and 15 days from today, using the local clock.
-            var issued = await api.IssueChallanAsync(P.Student.Id, DateOnly.FromDateTime(DateTime.Today.AddDays(10)), DateOnly.FromDateTime(DateTime.Today.AddDays(15)));
+            var issued = await api.IssueChallanAsync(P.Student.Id, DateOnly.FromDateTime(DateTime.Today.AddDays(10)), DateOnly.FromDateTime(DateTime.Today.AddDays(15)), lateFee: 0m, forFamily: false);
             await LoadAsync();
             // The issued document opens only when the server returns a snapshot id.
             if (issued.SnapshotId is { } id) await OpenDocumentAsync(id);

@@ -38,7 +38,7 @@ public sealed partial class ThisComputerViewModel(DraraRixApi api, RoleEnvironme
     /// <summary>Where this computer's role stands, for the header.</summary>
     public string RoleText => L.Instance.Get(Info?.Role switch
     {
-        ComputerRole.CampusHost => "Main computer (campus host)",
+        ComputerRole.Host => "Main computer (campus host)",
         ComputerRole.Single => "Single computer",
         ComputerRole.Counter => "Counter computer",
         _ => "Not chosen yet",
@@ -47,13 +47,13 @@ public sealed partial class ThisComputerViewModel(DraraRixApi api, RoleEnvironme
     /// <summary>What the current role means for this computer, in plain language.</summary>
     public string RoleLine => L.Instance.Get(Info?.Role switch
     {
-        ComputerRole.CampusHost => "The school’s database and the campus server run here; counter computers and phones on the school network connect to it.",
+        ComputerRole.Host => "The school’s database and the campus server run here; counter computers and phones on the school network connect to it.",
         ComputerRole.Single => "The school’s database and the campus server run here, for this computer only.",
         ComputerRole.Counter => "A counter computer: it works with the main computer over the school network and keeps no school records.",
         _ => "This computer has no role yet.",
     });
 
-    public bool IsHost => Info?.Role == ComputerRole.CampusHost;
+    public bool IsHost => Info?.Role == ComputerRole.Host;
     public bool IsCounter => Info?.Role == ComputerRole.Counter;
 
     /// <summary>The address of the server this session is talking to.</summary>
@@ -133,8 +133,8 @@ public sealed partial class ThisComputerViewModel(DraraRixApi api, RoleEnvironme
         void Add(ComputerRole to, string title, string text, string action, string icon) =>
             Options.Add(new(to, title, text, action, icon, RoleRules.Check(from, to, HoldsSchool, School), ChangeAsync));
 
-        if (from != ComputerRole.CampusHost)
-            Add(ComputerRole.CampusHost, "The main computer",
+        if (from != ComputerRole.Host)
+            Add(ComputerRole.Host, "The main computer",
                 "The school’s database lives here; counter computers and phones connect to it. A database already on this computer is kept.",
                 "Make this the main computer", "hard-drives");
         if (from != ComputerRole.Single)

@@ -171,7 +171,7 @@ public sealed class ExamPrintWindow : Window
         {
             // Build itself is passed rather than the displayed document, so each call runs
             // DocumentPages.Build again and produces new page trees.
-            var outcome = await DocumentPrinter.For(_api).PrintBatchAsync(_docs, this.Build, $"{Title}", kind: "card");
+            var outcome = await DocumentPrinter.For(_api).PrintBatchAsync(_docs, this.Build, $"{Title}");
             // A cancelled print leaves the previous status text unchanged.
             if (!outcome.Cancelled)
             {

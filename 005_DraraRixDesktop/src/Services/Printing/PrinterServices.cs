@@ -260,6 +260,12 @@ public sealed record InstalledPrinter(
 
 public sealed class PrintProblemException : Exception
 {
+    public PrintProblemException(string template, string printer) : base(template.Replace(":name", printer))
+    {
+        Template = template;
+        Printer = printer;
+    }
+
     public string Template { get; }
     public string Printer  { get; }
     public string Text     => L.T(Template, ("name", PrinterServices.Ltr(Printer)));
