@@ -28,6 +28,38 @@ public static partial class DocumentPages
         const double width = 186 * Dip; // 702.99
         var all = new List<FrameworkElement>();
         double body = 9.5;
+        (string, bool)[] entryHeads = [("Receipt", false), ("Posted", false), ("Student", false), ("Method", false), ("Entry", false), ("Cashier", false), ("Rs", true)];
+        GridLength[] entryCols = [Star(1.2), Star(1.75), Star(1.75), Star(1.05), Star(1.3), Star(1.05), Star(1.0)];
+        // A report table row at the current body size; heading rows in small capitals over an ink rule.
+        Grid RpRow(GridLength[] cols, (string Text, bool Right)[] cells, bool header = false, bool bold = false)
+        {
+            var g = new Grid();
+            foreach (var c in cols) g.ColumnDefinitions.Add(new ColumnDefinition { Width = c });
+            for (var i = 0; i < cells.Length; i++)
+            {
+                var (text, right) = cells[i];
+                var t = header
+                    ? X(text.ToUpperInvariant(), 7, RpLabel, FontWeights.Bold, right ? TextAlignment.Right : TextAlignment.Left, null, true)
+                    : X(text, body, RpHeadLine, bold ? FontWeights.Bold : FontWeights.Normal, right ? TextAlignment.Right : TextAlignment.Left, null, true);
+                var cell = new Border { Padding = new Thickness(Dip, 1.2 * Dip, Dip, 1.2 * Dip), Child = t };
+                Grid.SetColumn(cell, i);
+                g.Children.Add(cell);
+            }
+            g.Children.Add(Rule(0, cols.Length, header ? RpHeadLine : RpRowLine, header ? 1.2 : 0.8, false, VerticalAlignment.Bottom));
+            return g;
+        }
+        // A meta line in the report's heading block.
+        void ItemsSheetCell(Grid g, string text, int row, int col)
+        {
+            while (g.RowDefinitions.Count <= row) g.RowDefinitions.Add(new RowDefinition());
+            var t = X(text, 8, RpMeta, null, col == 0 ? TextAlignment.Left : TextAlignment.Right, null, true);
+            Grid.SetRow(t, row);
+            Grid.SetColumn(t, col);
+            g.Children.Add(t);
+        }
+        Grid EntryHeaderGrid(GridLength[] cols) => RpRow(cols, entryHeads, header: true);
+        // The entries heading again at the top of a page the entries run on to.
+        FrameworkElement ItemsSheetHeaderGrid(double w) => new Border { Width = w, Child = EntryHeaderGrid(entryCols) };
 
         // ----- report header ----------------------------------------------
         all.Add(new Border

@@ -22,7 +22,6 @@ public static partial class DocumentPages
         // A negative balance is shown as its magnitude with " Cr", e.g. "-1500" becomes the Rs
         // form of 1500 followed by " Cr"; zero and positive values pass through Rs unchanged.
         string Bal(string to) => Dec(to) < 0 ? Rs((-Dec(to)).ToString(En)) + " Cr" : Rs(to);
-
         var data = doc.Data;
         var brandj = doc.Branding;
         const double usable = 186 * Dip;         // A4 width less 12 mm margins
@@ -62,6 +61,22 @@ public static partial class DocumentPages
         kids.HorizontalAlignment = HorizontalAlignment.Left;
         kids.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         kids.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        // A label and its values as one line of the family block: bold parts in ink, the rest muted.
+        void Chip(string label, params (string Text, bool Bold)[] parts)
+        {
+            var r = kids.RowDefinitions.Count;
+            kids.RowDefinitions.Add(new RowDefinition());
+            var l = X(label.ToUpperInvariant(), 7.5, FsMuted, FontWeights.Bold, TextAlignment.Left, null, false);
+            l.Margin = new Thickness(0, 0, 3 * Dip, Dip);
+            var t = new TextBlock { FontFamily = Sans, FontSize = 9.5 * Pt, Foreground = FsInk, TextWrapping = TextWrapping.Wrap };
+            foreach (var (text, bold) in parts)
+                t.Inlines.Add(new Run(text) { FontWeight = bold ? FontWeights.Bold : FontWeights.Normal, Foreground = bold ? FsInk : FsMuted });
+            Grid.SetRow(l, r);
+            Grid.SetRow(t, r);
+            Grid.SetColumn(t, 1);
+            kids.Children.Add(l);
+            kids.Children.Add(t);
+        }
         if (data.TryGetProperty("family", out var fam) && fam.ValueKind == System.Text.Json.JsonValueKind.Object)
             Chip("Family", (S(fam, "code"), true), (S(fam, "name") is { Length: > 0 } fn ? " · " + fn : "", false));
         // The father's name is taken from the first member only; with no members no Father chip is
@@ -92,6 +107,10 @@ public static partial class DocumentPages
         };
         var thPad = new Thickness(1.5 * Dip);
         Thickness cellPad = new Thickness(1.5 * Dip, 1.3 * Dip, 1.5 * Dip, 1.3 * Dip);
+        // A ledger cell: amounts right-aligned, dates and references kept on one line.
+        FrameworkElement Cell(string text, bool right = false, Brush? color = null, bool wrap = true, bool bold = false) =>
+            X(text, 9, color ?? FsInk, bold ? FontWeights.Bold : FontWeights.Normal, right ? TextAlignment.Right : TextAlignment.Left, null, wrap);
+        FrameworkElement SheetHead() => FeeSheetHead(cols, thPad);
         flow.Add(SheetHead());
 
         flow.Add(SheetRow(cols, [Cell(Short(S(data, "from")), false, null, false, false), Cell("Balance brought forward", bold: true),
@@ -141,6 +160,21 @@ public static partial class DocumentPages
         var sum = new Grid { Width = 85 * Dip, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 5 * Dip, 0, 0) };
         sum.ColumnDefinitions.Add(new ColumnDefinition());
         sum.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        // A line of the period summary; the strong line gets a rule above it.
+        void Sum(string label, string value, Brush? color = null, bool strong = false, bool bold = false)
+        {
+            var r = sum.RowDefinitions.Count;
+            sum.RowDefinitions.Add(new RowDefinition());
+            var weight = bold ? FontWeights.Bold : FontWeights.Normal;
+            var l = new Border { BorderBrush = RpNavy, BorderThickness = new Thickness(0, strong ? 1 : 0, 0, 0), Padding = new Thickness(0, Dip, 2 * Dip, Dip), Child = X(label, 9, color ?? FsInk, weight) };
+            var v = new Border { BorderBrush = RpNavy, BorderThickness = new Thickness(0, strong ? 1 : 0, 0, 0), Padding = new Thickness(0, Dip, 0, Dip), Child = X(value, 9, color ?? FsInk, weight, TextAlignment.Right, null, false) };
+            Grid.SetRow(l, r);
+            Grid.SetRow(v, r);
+            Grid.SetColumn(v, 1);
+            sum.Children.Add(l);
+            sum.Children.Add(v);
+        }
+
         Sum("Balance brought forward", Bal(S(data, "opening")));
         Sum("Charged in the period (after concessions)", Plain(S(data, "charged")));
         // Concessions and upcoming dues appear only when positive; zero, negative or unparsable

@@ -220,6 +220,20 @@ public static partial class DocumentPages
         var blocks = new List<FrameworkElement>();
 
         blocks.Add(H2("Income", 0));
+        // A group of statement lines under its heading, each with its count when asked, then the
+        // group's total over a rule; topMm is the gap above the group.
+        void Irw(string heading, IEnumerable<JsonElement> lines, bool counted, string totalLabel, string total, double topMm)
+        {
+            var head = AcRow(cols, [(AcTh(heading), 1), (AcTh("Rs", true), 1)], AcThPad, AcSign, 1, false, null, 0);
+            head.Margin = new Thickness(0, topMm * Dip, 0, 0);
+            blocks.Add(head);
+            foreach (var l in lines)
+                blocks.Add(AcRow(cols,
+                [
+                    (AcTd(S(l, "name") + (counted && S(l, "n").Length > 0 ? " · " + S(l, "n") : "")), 1), (AcTd(Mf(S(l, "amount")), true), 1),
+                ], AcTdPad, AcDots, 1, true, null, 0));
+            blocks.Add(AcRow(cols, [(AcTd(totalLabel, false, true), 1), (AcTd(Mf(total), true, true), 1)], AcTdPad, null, 0, false, AcInk, 1));
+        }
         // Irw is defined in another part of this partial class. Judging by its call sites, it
         // appends a titled group of rows and a total to blocks, with the last argument as a top
         // gap in mm.
