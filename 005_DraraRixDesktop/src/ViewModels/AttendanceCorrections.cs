@@ -169,7 +169,7 @@ public sealed partial class AttendanceCorrectionsViewModel : ObservableObject, I
 			var q = Pager.Query with { };
 			var text = Query.Trim();
 			// A blank search sends no Q rather than an empty string.
-			q.Q = text.Length == 0 ? null : text;
+			q = q with { Q = text.Length == 0 ? null : text };
 			return q;
 		}
 	}

@@ -122,7 +122,7 @@ public sealed partial class LeaveRequestsViewModel(DraraRixApi api, IServiceProv
             // to the request copy, so a cleared search sends no Q at all.
             var q = Pager.Query with { };
             var search = Query.Trim();
-            if (search.Length > 0) q.Q = search;
+            if (search.Length > 0) q = q with { Q = search };
             return q;
         }
     }
