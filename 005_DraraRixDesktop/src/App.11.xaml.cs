@@ -14,7 +14,7 @@ namespace DraraRix.Desktop;
 
 public partial class App : Application
 {
-    private async Task CaptureScreenshotsAsync(string[] args, Window window, ShellViewModel shell, string dir)
+    private async Task CaptureScreenshotsAsync(string[] args, MainWindow window, ShellViewModel shell, string dir)
     {
         Directory.CreateDirectory(dir);
         window.WindowStartupLocation = WindowStartupLocation.Manual;
@@ -83,7 +83,7 @@ public partial class App : Application
 
             var sets = new Dictionary<string, Func<Task>>
             {
-                ["admissions"] = () => AdmissionShotsAsync(window, shell, dir),
+                ["admissions"] = () => AdmissionsShotsAsync(window, shell, dir),
                 ["documents"] = () => DocumentShotsAsync(window, shell, dir),
                 ["monthly"] = () => MonthlyShotsAsync(window, shell, dir),
                 ["bank"] = () => BankShotsAsync(window, shell, dir),
@@ -101,11 +101,11 @@ public partial class App : Application
                 ["ops"] = () => OpsShotsAsync(window, shell, dir),
                 ["settings"] = () => SettingsShotsAsync(window, shell, dir),
                 ["licence"] = () => LicenceShotsAsync(window, shell, dir),
-                ["updates"] = () => UpdatesShotsAsync(window, shell, dir),
+                ["updates"] = () => UpdateShotsAsync(window, shell, dir),
                 ["printers"] = () => PrintersShotsAsync(window, shell, dir),
                 ["help"] = () => HelpShotsAsync(window, shell, dir),
                 ["menu"] = () => MenuShotsAsync(window, shell, dir),
-                ["lists"] = () => ListsShotsAsync(window, shell, dir),
+                ["lists"] = () => ListShotsAsync(window, shell, dir),
             };
             foreach (var key in only.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
             {
@@ -295,7 +295,7 @@ public partial class App : Application
         // sets below.
         shell.ToggleLanguageCommand.Execute(null);
 
-        await AdmissionShotsAsync(window, shell, dir);
+        await AdmissionsShotsAsync(window, shell, dir);
         await DocumentShotsAsync(window, shell, dir);
         await MonthlyShotsAsync(window, shell, dir);
         await BankShotsAsync(window, shell, dir);

@@ -40,7 +40,7 @@ public partial class App : Application
             // the frame shows its real state.
             if (register.Open)
             {
-                MarkSampleRegister(register);
+                MarkSampleAttendance(register);
             }
             await Render(window, dir, AttendanceShotsDir, "04-register-marked.png", true);
             // The language toggle rebuilds the page, so the register is reopened and marked again
@@ -50,7 +50,7 @@ public partial class App : Application
             register = await OpenRegisterAsync(entry, null, AttendanceFormat.Date(data.Day.Date));
             if (register.Open)
             {
-                MarkSampleRegister(register);
+                MarkSampleAttendance(register);
             }
             await Render(window, dir, AttendanceShotsDir, "04-register-marked-urdu.png", false);
             shell.ToggleLanguageCommand.Execute(null);
@@ -81,7 +81,7 @@ public partial class App : Application
                 {
                     return;
                 }
-                MarkSampleRegister(register);
+                MarkSampleAttendance(register);
                 await Render(window, dir, AttendanceShotsDir, "07-daily-register-marked.png", false);
                 // Submitting is only real on a school day that is under way today.
                 var submittable = date == DateOnly.FromDateTime(AttendanceFormat.Now)

@@ -104,7 +104,7 @@ public partial class App : Application
         var api = _services.GetRequiredService<DraraRix.Client.DraraRixApi>();
         // Only active students are fetched, one page of 20. With none, the method returns at once
         // and the remaining certificate shots, including the register afterwards, are not taken.
-        var page = await api.StudentsAsync(new StudentFilters(Status: "active", PageSize: 20));
+        var page = await api.StudentsAsync(new StudentFilters(Status: "active", PerPage: 20));
 
         var someone = page.Rows.FirstOrDefault();
         if (someone is null)
@@ -175,7 +175,7 @@ public partial class App : Application
         var api = _services.GetRequiredService<DraraRix.Client.DraraRixApi>();
         var printer = _services.GetRequiredService<DocumentPrinter>();
 
-        var exams = await api.ExamsAsync(status: DraraRix.Client.ExamStatus.Published);
+        var exams = (await api.ExamsAsync()).Exams.Where(e => e.Status == "published").ToList();
         // This lookup sits outside any Try, so if no single published exam exists the whole method
         // stops before any exam document shot.
         var published = exams.FirstOrDefault(e => e.Kind != "combined")
@@ -203,12 +203,12 @@ public partial class App : Application
             }
 
             var single = await ExamDocsPrintWindow.OpenDocumentAsync(window, printer, batch.Documents[0]);
-            ArrangeDialog(single, width: 1100, height: 1250);
+            PlaceOffScreen(single, width: 1100, height: 1250);
             await Render(single, dir, DocShots, "03-result-card.png");
             single.Close();
 
             var whole = ExamDocsPrintWindow.Open(window, api, batch.Documents, L.Instance.Get("Result cards") + " · " + batch.Title);
-            ArrangeDialog(whole, width: 1100, height: 1000);
+            PlaceOffScreen(whole, width: 1100, height: 1000);
             await Render(whole, dir, ExamShots, "42-result-cards-whole-class.png");
             whole.Close();
         });
@@ -223,7 +223,7 @@ public partial class App : Application
             var gazette = await page.PrintAsync();
             if (gazette is not null)
             {
-                ArrangeDialog(gazette, width: 1280, height: 940);
+                PlaceOffScreen(gazette, width: 1280, height: 940);
                 // The same window is rendered twice, once into each folder.
                 await Render(gazette, dir, DocShots, "04-result-gazette.png");
                 await Render(gazette, dir, ExamShots, "41-result-gazette-print.png");
@@ -323,7 +323,7 @@ public partial class App : Application
                 var sheet = await dates.PrintDateSheetAsync();
                 if (sheet is not null)
                 {
-                    ArrangeDialog(sheet, width: 1100, height: 1250);
+                    PlaceOffScreen(sheet, width: 1100, height: 1250);
                     await Render(sheet, dir, DocShots, "05-date-sheet.png");
                     await Render(sheet, dir, ExamShots, "44-date-sheet-print.png");
                     sheet.Close();
@@ -337,7 +337,7 @@ public partial class App : Application
                 var slips = await dates.PrintSlipsAsync();
                 if (slips is not null)
                 {
-                    ArrangeDialog(slips, width: 1100, height: 1250);
+                    PlaceOffScreen(slips, width: 1100, height: 1250);
                     await Render(slips, dir, DocShots, "06-roll-number-slips.png");
                     await Render(slips, dir, ExamShots, "45-roll-number-slips.png");
                     slips.Close();

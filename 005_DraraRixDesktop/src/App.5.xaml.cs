@@ -12,21 +12,9 @@ namespace DraraRix.Desktop;
 
 public partial class App
 {
-    private static async Task ShootLists()
+    private static async Task ShootLists(MainWindow window, ViewModels.ShellViewModel shell, string dir)
     {
-        var dir = Path.Combine(AppContext.BaseDirectory, "screenshots");
         Directory.CreateDirectory(dir);
-        var services = new ServiceCollection();
-        ConfigureServices(services);
-        var provider = services.BuildServiceProvider();
-        var window = provider.GetRequiredService<MainWindow>();
-        var shell = provider.GetRequiredService<ViewModels.ShellViewModel>();
-        Diagnostics.Install();
-        // The window must be shown so its visuals exist to render. Keeping it minimised and not
-        // activated stops the sweep taking focus from whoever is at the desk.
-        window.ShowActivated = false;
-        window.WindowState = WindowState.Minimized;
-        window.Show();
 
         // A failing case is appended to the error file and the sweep moves on to the next case.
         // Appending means entries from earlier runs stay until the file is removed.
@@ -50,24 +38,24 @@ public partial class App
             // this case is skipped and the failure is logged.
             await page.Pager.GoCommand.ExecuteAsync(3);
             await Snap("02-students-page-3.png", full: true);
-            await SetSearch(page, "ali");
+            await SearchAndWaitAsync(page, "ali");
             await Snap("03-students-search-ali.png", full: true);
-            await SetSearch(page, "39");
+            await SearchAndWaitAsync(page, "39");
             await Snap("04-students-search-number-39.png", full: true);
             // The search is cleared before the Urdu step, so that step filters the full list
             // rather than the "39" results.
-            await SetSearch(page, "");
+            await SearchAndWaitAsync(page, "");
             await page.Pager.GoCommand.ExecuteAsync(2);
 
             // Urdu search returns Urdu names, not just the romanized ones.
             shell.ToggleLanguageCommand.Execute(null);
-            await SetSearch(page, "علي");
+            await SearchAndWaitAsync(page, "علي");
             await Snap("05-students-search-urdu-ur.png", full: true);
             // Toggling again switches back to English, so the later cases start in English. If a
             // step between the two toggles throws, the language stays switched.
             shell.ToggleLanguageCommand.Execute(null);
             // The search is left empty so the page does not carry a filter into later visits.
-            await SetSearch(page, "");
+            await SearchAndWaitAsync(page, "");
         });
 
         // Every other list, opened, searched and captured.
@@ -75,7 +63,7 @@ public partial class App
         {
             await shell.OpenAsync(key);
             // An empty query skips the search, so the page keeps whatever filter it already had.
-            if (query.Length > 0) await SetSearch(shell.Page, query);
+            if (query.Length > 0) await SearchAndWaitAsync(shell.Page, query);
             await Snap(file, full: true);
         }
         await Case("challans", () => Visit("challans", "مارچ", "02-as-you-wish-urdu.png"));
@@ -101,19 +89,9 @@ public partial class App
     /// <summary>The menu sweep: the sidebar as three accounts see it, searching
     /// it, customising it (favourites, hidden screens, a collapsed group, moved
     /// groups), the same in Urdu, and a reset at the end.</summary>
-    private static async Task ShootMenu()
+    private static async Task ShootMenu(MainWindow window, ViewModels.ShellViewModel shell, string dir)
     {
-        var dir = Path.Combine(AppContext.BaseDirectory, ShotsDir);
         Directory.CreateDirectory(dir);
-        var services = new ServiceCollection();
-        ConfigureServices(services);
-        var provider = services.BuildServiceProvider();
-        var window = provider.GetRequiredService<MainWindow>();
-        var shell = provider.GetRequiredService<ViewModels.ShellViewModel>();
-        Diagnostics.Install();
-        window.ShowActivated = false;
-        window.WindowState = WindowState.Minimized;
-        window.Show();
 
         // The environment variable overrides the fallback value. The same password is used for
         // every account signed in below.
@@ -185,14 +163,13 @@ public partial class App
             await Render(window, dir, "40-menu", "05-customise-default.png", full: true);
 
             var page = (ViewModels.CustomiseMenuViewModel)shell.Page;
-            // Each command gets a fresh view holding only the key and an empty label. The toggles
-            // act on the key, and because they flip state, the reset in SignInAs is what makes the
-            // result predictable.
+            // The toggles act on the editor's own entries, and because they flip state, the reset
+            // in SignInAs is what makes the result predictable.
             foreach (var key in new[] { "app.counter", "app.students", "app.reports" })
-                page.ToggleFavouriteCommand.Execute(Item(key));
+                page.ToggleFavouriteCommand.Execute(FindMenuItem(key, page.Groups));
             foreach (var key in new[] { "app.accounts.budget", "app.accounts.assets" })
-                page.ToggleHiddenCommand.Execute(Item(key));
-            page.ToggleCollapsedCommand.Execute(Grp("staff"));
+                page.ToggleHiddenCommand.Execute(FindMenuItem(key, page.Groups));
+            page.ToggleCollapsedCommand.Execute(FindMenuGroup("staff", page.Groups));
             // This moves the "fees" group relative to "reports" and "exams" relative to
             // "academics". The meaning of the false flag is defined by DropGroup.
             page.DropGroup("fees", "reports", false);
@@ -245,35 +222,16 @@ public partial class App
             (shell.Page as ViewModels.CustomiseMenuViewModel)?.Refresh();
             await Render(window, dir, "40-menu", "13-customise-after-reset.png");
         });
-        // The return keeps execution away from the local functions declared below.
-        return;
-
-        static ViewModels.MenuItemView Item(string key) =>
-            new() { Item = new ViewModels.NavItem(key, "") };
-
-        static ViewModels.MenuGroupView Grp(string key) =>
-            new() { Group = new ViewModels.NavSection(key, "") };
     }
 
     /// <summary>The monthly fee sweep, in both languages: this month, issuing
     /// and printing a section's challans, the next month before and after
     /// raising, the challans report, and the concessions screen with a
     /// sibling concession saved and an end asked for.</summary>
-    private async Task ShootMonthly()
+    private async Task ShootMonthly(MainWindow window, ViewModels.ShellViewModel shell, string dir)
     {
-        var dir = Path.Combine(AppContext.BaseDirectory, ShotsDir);
         Directory.CreateDirectory(dir);
-        var services = new ServiceCollection();
-        ConfigureServices(services);
-        var provider = services.BuildServiceProvider();
-        var window = provider.GetRequiredService<MainWindow>();
-        var shell = provider.GetRequiredService<ViewModels.ShellViewModel>();
-        var api = provider.GetRequiredService<DraraRix.Client.DraraRixApi>();
-
-        Diagnostics.Install();
-        window.ShowActivated = false;
-        window.WindowState = WindowState.Minimized;
-        window.Show();
+        var api = _services!.GetRequiredService<DraraRix.Client.DraraRixApi>();
 
         // A failure in one case is recorded and the sweep carries on — the
         // same discipline as the other shoot paths.
@@ -366,8 +324,6 @@ public partial class App
 
         await Case("challans report", async () =>
         {
-            // The report view model is resolved from _services, not from the provider built at the
-            // top of this sweep.
             await shell.ShowAsync(Microsoft.Extensions.DependencyInjection
                 .ServiceProviderServiceExtensions.GetRequiredService<ViewModels.ChallansReportViewModel>(_services));
             await Render(window, dir, MonthlyShots, "06-challans-report.png");
@@ -426,19 +382,9 @@ public partial class App
     /// published, a notice that asked for confirmation opened, and the
     /// year-end plan saved when it can be — then the same screens in
     /// Urdu.</summary>
-    private static async Task ShootDiary()
+    private static async Task ShootDiary(MainWindow window, ViewModels.ShellViewModel shell, string dir)
     {
-        var dir = Path.Combine(AppContext.BaseDirectory, ShotsDir);
         Directory.CreateDirectory(dir);
-        var services = new ServiceCollection();
-        ConfigureServices(services);
-        var provider = services.BuildServiceProvider();
-        var window = provider.GetRequiredService<MainWindow>();
-        var shell = provider.GetRequiredService<ViewModels.ShellViewModel>();
-        Diagnostics.Install();
-        window.ShowActivated = false;
-        window.WindowState = WindowState.Minimized;
-        window.Show();
 
         async Task Case(string name, Func<Task> run)
         {
@@ -483,7 +429,7 @@ public partial class App
             notices.NoticeTitle = "Science fair on Friday";
             notices.Body = "The science fair for Classes 9 and 10 is on Friday from 10:00 AM. "
                 + "Students bring their projects by 9:30 AM; parents are welcome from 11:00 AM.";
-            notices.Audience = "sections";
+            notices.WholeCampus = false;
             foreach (var section in notices.Sections.Where(s =>
                          s.Label == "Class 9 A" || s.Label == "Class 10 A"))
                 section.Picked = true;
@@ -500,9 +446,9 @@ public partial class App
                 // the "published" shot shows the list rather than a filled form.
                 notices.NoticeTitle = notices.Body = "";
                 notices.NeedsAck = false;
-                notices.Audience = "campus";
+                notices.WholeCampus = true;
             }
-            else await notices.PublishAsync();
+            else await notices.PublishCommand.ExecuteAsync(null);
             await Render(window, dir, DiaryShots, "06-notice-published.png");
         });
 
@@ -519,7 +465,7 @@ public partial class App
                            .OrderByDescending(r => r.R.Acks).FirstOrDefault()
                       ?? list.Rows.FirstOrDefault();
             if (pick == null) return;
-            await list.OpenAsync(pick);
+            await list.OpenCommand.ExecuteAsync(pick);
             await Render(window, dir, DiaryShots, "07-notice-confirmations.png");
         });
 
@@ -550,7 +496,7 @@ public partial class App
                     && urdu.Rows.Where(r => r.N.NeedsAck)
                            .OrderByDescending(r => r.R.Acks).FirstOrDefault() is { } shown)
                 {
-                    await urdu.OpenAsync(shown);
+                    await urdu.OpenCommand.ExecuteAsync(shown);
                     await Render(window, dir, DiaryShots, "10-notice-confirmations-urdu.png");
                 }
                 await shell.OpenAsync("promotion");

@@ -25,7 +25,7 @@ public partial class App
         const string shots = "01-sign-in";
         var shell = _services!.GetRequiredService<ShellViewModel>();
         var window = (MainWindow)MainWindow!;
-        var provisioner = _services!.GetRequiredService<PretendProvisioner>();
+        var provisioner = (PretendProvisioner)_services!.GetRequiredService<RoleEnvironment>().Provisioner!;
         var info = provisioner.Info;
         // The wizard opens on the role choice with no role set. Every step below drives this one
         // view model, so the steps depend on the state the step before them left.
@@ -442,7 +442,7 @@ public partial class App
             var setup = store.LoadPrinters();
             // Keeps every other setting of the receipts group and changes only the paper to the 58
             // mm roll.
-            store.SavePrinters(setup.With("receipts", setup.Resolve("receipts") with { Paper = "roll58" }));
+            store.SavePrinters(setup.With("receipts", setup.Resolve("receipts", null) with { Paper = "roll58" }));
             await Receipt("14-receipt-58mm-roll.png", 900);
             // Restores the setup loaded before the change. This does not run if the 58 mm shot
             // throws.

@@ -117,7 +117,7 @@ public partial class App : Application {
             // Does nothing unless TransportAsync has already opened a route.
             if (routeId == null) return;
             DriverListPrinted printed = await api.PrintDriverListAsync(routeId, default(CancellationToken));
-            await App.RenderDocument(window, cxc._services.GetRequiredService<DocumentPrinter>(),
+            await App.RenderDocument(window, app._services!.GetRequiredService<DocumentPrinter>(),
                 printed.Document.Id, dir, "14-drivers-list.png");
         }
 

@@ -110,7 +110,7 @@ public partial class App : Application
             await Render(window, dir, "34-settings", "48-branding-no-logo-drararix-symbol.png");
             docs.RemoveLogo = false;
 
-            var cards = await cxx._services.GetRequiredService<DraraRixApi>().CardDesignerAsync();
+            var cards = await app._services!.GetRequiredService<DraraRixApi>().CardDesignerAsync();
             // The first preset whose layout has orientation "landscape" is used. If there is none,
             // the current design's layout is used instead.
             var landscape = cards.Presets.FirstOrDefault(p =>

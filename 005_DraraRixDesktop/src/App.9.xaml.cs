@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Threading;
 using DraraRix.Client;
@@ -404,22 +405,22 @@ public partial class App
             await ShowStatus(Status(), "01-up-to-date.png");
             // 64L * 1024 * 1024 is 64 MiB; the long literal keeps the product in 64-bit
             // arithmetic.
-            await ShowStatus(Status(Offered("downloading", false, 64L * 1024 * 1024, "closed-or-tonight")), "02-downloading.png");
-            await ShowStatus(Status(Offered("ready", false, 100L * 1024 * 1024, "closed-or-tonight"))
+            await ShowStatus(Status(SampleUpdate("downloading", false, 64L * 1024 * 1024, "closed-or-tonight")), "02-downloading.png");
+            await ShowStatus(Status(SampleUpdate("ready", false, 100L * 1024 * 1024, "closed-or-tonight"))
                 with { WaitingFor = "DraraRix is in use on a counter computer" }, "03-ready-install-now.png");
-            await ShowStatus(Status(Offered("ready", true, 100L * 1024 * 1024, "soon")), "04-required.png");
+            await ShowStatus(Status(SampleUpdate("ready", true, 100L * 1024 * 1024, "soon")), "04-required.png");
             await ShowStatus(Status() with
             {
                 Problem = "DraraRix 2.1.0 did not start on this computer, so DraraRix 2.0.0 runs again. Fenrelia has been told; nothing was lost."
             }, "05-rolled-back.png");
             await ShowStatus(null, "06-service-not-running.png", running: false);
-            await ShowStatus(Status(Offered("ready", false, 100L * 1024 * 1024, "when-idle"), "counter"), "07-counter-ready.png");
+            await ShowStatus(Status(SampleUpdate("ready", false, 100L * 1024 * 1024, "when-idle"), "counter"), "07-counter-ready.png");
 
             // Toggled back afterwards, but not in a finally, so a failing shot here leaves the app
             // in Urdu.
             shell.ToggleLanguageCommand.Execute(null);
-            await ShowStatus(Status(Offered("ready", false, 100L * 1024 * 1024, "closed-or-tonight")), "08-ready-urdu.png");
-            await ShowStatus(Status(Offered("downloading", false, 64L * 1024 * 1024, "closed-or-tonight")), "09-downloading-urdu.png");
+            await ShowStatus(Status(SampleUpdate("ready", false, 100L * 1024 * 1024, "closed-or-tonight")), "08-ready-urdu.png");
+            await ShowStatus(Status(SampleUpdate("downloading", false, 64L * 1024 * 1024, "closed-or-tonight")), "09-downloading-urdu.png");
             shell.ToggleLanguageCommand.Execute(null);
         }
 
@@ -456,12 +457,12 @@ public partial class App
 
         internal async Task RequiredScreen()
         {
-            await Snap(UpdateRequiredWindow.Open(window, null, Offered("ready", true, 100L * 1024 * 1024, "closed-or-tonight"), true, false),
+            await Snap(UpdateRequiredWindow.Open(window, null, SampleUpdate("ready", true, 100L * 1024 * 1024, "closed-or-tonight"), true, false),
                 "13-required-screen.png");
-            await Snap(UpdateRequiredWindow.Open(window, null, Offered("ready", true, 100L * 1024 * 1024, "closed-or-tonight"), false, false),
+            await Snap(UpdateRequiredWindow.Open(window, null, SampleUpdate("ready", true, 100L * 1024 * 1024, "closed-or-tonight"), false, false),
                 "14-required-screen-not-admin.png");
             L.Instance.Use("ur");
-            await Snap(UpdateRequiredWindow.Open(window, null, Offered("ready", true, 100L * 1024 * 1024, "closed-or-tonight"), true, false),
+            await Snap(UpdateRequiredWindow.Open(window, null, SampleUpdate("ready", true, 100L * 1024 * 1024, "closed-or-tonight"), true, false),
                 "15-required-screen-urdu.png");
             L.Instance.Use("en");
         }
@@ -537,7 +538,7 @@ public partial class App
         /// Each area's shots are delegated to the app with the same window, shell and output
         /// folder.
         /// </summary>
-        internal Task Admission() => app.AdmissionShotsAsync(window, shell, dir);
+        internal Task Admission() => app.AdmissionsShotsAsync(window, shell, dir);
         internal Task Documents() => app.DocumentShotsAsync(window, shell, dir);
         internal Task Monthly() => app.MonthlyShotsAsync(window, shell, dir);
         internal Task Bank() => app.BankShotsAsync(window, shell, dir);

@@ -269,7 +269,7 @@ public partial class App
             // Lowering the version makes the save claim an older version than the one just loaded.
             marks.LockVersion -= 1;
             marks.Reason = "Re-totalled answer script";
-            await marks.SaveAsync();
+            await marks.SaveAsync(submit: false);
             await Render(window, dir, ExamShots, "13-marks-stale-refused.png", captureProcess: true);
             if (!marks.Stale)
             {

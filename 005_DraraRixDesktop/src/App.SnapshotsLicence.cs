@@ -105,8 +105,8 @@ public partial class App
         if (licence is null) return;
 
         await licence.ToggleOfflineCommand.ExecuteAsync(null);
-        // The code comes through Ava; the import below relies on it being valid.
-        licence.OfflineCode = Ava("EB_LICENCE_CODE_A");
+        // The code comes through ReadSecret; the import below relies on it being valid.
+        licence.OfflineCode = ReadSecret("EB_LICENCE_CODE_A");
         await Render(window, dir, "36-licence", "06-offline-code-pasted.png", full: true);
 
         await licence.ImportOfflineCommand.ExecuteAsync(null);
@@ -123,7 +123,7 @@ public partial class App
     /// <summary>The banner the owner sees a few days before the restricted shell replaces the screens.</summary>
     private async Task SnapshotLicenceTrialEndingAsync(string dir)
     {
-        var code = Ava("EB_LICENCE_CODE_B");
+        var code = ReadSecret("EB_LICENCE_CODE_B");
         // Skipped when no second code is given, since the trial-ending state needs its own
         // licence.
         if (code is not { Length: > 0 }) return;

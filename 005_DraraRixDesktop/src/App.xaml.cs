@@ -26,6 +26,8 @@ public partial class App : Application
         public IReadOnlyList<DraraRix.Update.Roles.ProvisionStatus> Plan { get; set; } = Array.Empty<DraraRix.Update.Roles.ProvisionStatus>();
         public TaskCompletionSource Reached { get; private set; } = new();
         public string LogDir => @"C:\ProgramData\DraraRix\logs";
+        /// <summary>The computer the wizard is shown for.</summary>
+        public ComputerRoleInfo Info { get; } = new PretendRoleStore().Read();
         private TaskCompletionSource<ProvisionOutcome> _end = new();
 
         public async Task<ProvisionOutcome> RunAsync(ProvisionRequest request, IProgress<DraraRix.Update.Roles.ProvisionStatus> progress, CancellationToken ct = default)
@@ -82,9 +84,9 @@ public partial class App : Application
             return (address, port) switch
             {
                 ("192.168.10.5", 8100) or ("OFFICE-PC", 8100) =>
-                    new CampusHello("DraraRix", "campus_host", "1.0.0", "1.0.0", "OFFICE-PC", "ok", "2026-11-26T08:00:00+05:00", IsSecondDesktop: false, "2.0.1", "Sunrise Valley School & College", "Main Campus"),
+                    new CampusHello("DraraRix", "campus_host", "1.0.0", "1.0.0", "OFFICE-PC", "ok", "2026-11-26T08:00:00+05:00", NeedsSetup: false, "2.0.1", "Sunrise Valley School & College", "Main Campus"),
                 ("192.168.10.40", 8100) =>
-                    new CampusHello("DraraRix", "campus_host", "1.0.0", "1.0.0", "LAB-PC-04", "ok", "2026-11-26T08:00:00+05:00", IsSecondDesktop: true, "2.0.1"),
+                    new CampusHello("DraraRix", "campus_host", "1.0.0", "1.0.0", "LAB-PC-04", "ok", "2026-11-26T08:00:00+05:00", NeedsSetup: true, "2.0.1"),
                 _ => null,
             };
         }
@@ -96,7 +98,7 @@ public partial class App : Application
         public ComputerRoleInfo Read() => new(
             DraraRix.Update.Roles.ComputerRole.Client,
             DraraRix.Update.Roles.RoleSource.Manual,
-            CampusAddress: null,
+            HostAddress: null,
             DraraRix.Update.Roles.ComputerRole.Client,
             @"C:\Program Files\DraraRix");
     }
@@ -107,7 +109,7 @@ public partial class App : Application
         public ComputerRoleInfo Read() => new(
             DraraRix.Update.Roles.ComputerRole.Host,
             DraraRix.Update.Roles.RoleSource.Setup,
-            CampusAddress: null,
+            HostAddress: null,
             DraraRix.Update.Roles.ComputerRole.Host,
             @"C:\Program Files\DraraRix");
     }
@@ -133,11 +135,23 @@ public partial class App : Application
         w.Height = height;
     }
 
-    private static async Task Render(Window window, string dir, string category, string name, bool full = false)
+    private static async Task Render(Window window, string dir, string category, string name, bool full = false,
+        bool settle = false, bool captureProcess = false, bool highlight = false)
     {
         // The window is already open; give the route and its images a moment to settle.
         await Dispatcher.CurrentDispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
         await Task.Delay(350);
+        // A page still loading what its command started gets a second, longer wait.
+        if (settle)
+        {
+            await Task.Delay(650);
+            await Dispatcher.CurrentDispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
+        }
+        // A step of a longer process is drawn the whole way down, as a full page is.
+        full |= captureProcess;
+        // The menu marks where the page lives, also for a page shown from another one.
+        if (highlight && window.DataContext is ShellViewModel shell && shell.Page is IPage page)
+            foreach (var item in shell.MenuItems) item.Active = item.Key == page.Key;
 
         FrameworkElement root;
         if (full && window is MainWindow mw && mw.PageScroller.Content is FrameworkElement scrolled)
@@ -266,16 +280,4 @@ public partial class App : Application
 
     private static DraraRix.Desktop.ViewModels.MenuEditGroup FindMenuGroup(string key, IEnumerable<DraraRix.Desktop.ViewModels.MenuEditGroup> groups)
         => groups.First(g => g.Key == key);
-
-    private void OnUnobservedTaskException(object sender, UnobservedTaskExceptionEventArgs e)
-    {
-        // Marking the exception observed stops it from being escalated when the task is finalized.
-        e.SetObserved();
-        var services = _services;
-        // Errors raised before the service provider exists are dropped, not reported.
-        if (services is null) return;
-        // The inner exception is shown because the AggregateException wrapper adds nothing
-        // readable.
-        services.GetService<ShellViewModel>()?.ReportError(e.Exception.InnerException ?? e.Exception);
-    }
 }
