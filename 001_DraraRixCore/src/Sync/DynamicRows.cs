@@ -49,15 +49,15 @@ public static partial class DynamicRows
     }
 
     /// <summary>
-    /// One untyped value as a <c>jsonb</c> parameter; a null value is sent as SQL NULL.
+    /// One untyped value as text that the server reads as the column's type; a null value is sent as SQL NULL.
     /// </summary>
-    public static NpgsqlParameter Param(string name, JsonNode? value) => new(name, NpgsqlDbType.Jsonb)
+    public static NpgsqlParameter Param(string name, JsonNode? value) => new(name, NpgsqlDbType.Unknown)
     {
         Value = (PhpJson.Text(value) ?? (object)DBNull.Value),
     };
 
     /// <summary>One statement on the campus session's connection and transaction, params in order.</summary>
-    public static async Task<int> ExecAsync(CampusSession db, string sql, IEnumerable<NpgsqlParameter> args)
+    public static async Task<int> ExecAsync(CampusSession db, string sql, params IEnumerable<NpgsqlParameter> args)
     {
         await using var cmd = new NpgsqlCommand(sql, db.Connection, db.Transaction);
         cmd.Parameters.AddRange(args.ToArray());
