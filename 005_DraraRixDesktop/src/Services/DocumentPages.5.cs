@@ -150,6 +150,10 @@ public static partial class DocumentPages
         // else-arm's per-row spacer cells reproduce the layout a
         // registry without balance_after used to print anyway.
         bool showBalance = legacy || (!refund && PageLayout.Shows(doc.Layout, "balance_after"));
+        // Each table row keeps only the columns this layout shows.
+        var slip = new PaymentSlip { rows = rows, showBalance = showBalance, legacy = legacy, refund = refund, d = data };
+        FrameworkElement[] Itl(FrameworkElement who, FrameworkElement parts, FrameworkElement amounts, FrameworkElement bal) =>
+            slip.Sections(who, parts, amounts, bal);
 
         var stack = new StackPanel();
         stack.Children.Add(CopyBar(label, UrduLabels(doc) ? ur : ""));

@@ -71,9 +71,6 @@ public static partial class DocumentPages
     private static TextBlock Cdt(string text, bool right = false) =>
         X(text.ToUpperInvariant(), 7, AcMuted, FontWeights.SemiBold, right ? TextAlignment.Right : TextAlignment.Left);
 
-    /// <summary>Cells passed on as a row.</summary>
-    private static FrameworkElement[] Itl(params FrameworkElement[] cells) => cells;
-
     /// <summary>A marks-table subject cell, with an optional suffix such as the paper.</summary>
     private static TextBlock ceg(JsonElement line, string suffix = "") =>
         X(S(line, "subject") + suffix, 8.5, CssInk, FontWeights.SemiBold);
