@@ -20,7 +20,7 @@ public static class ReceiptRoll
         var labels = Array(doc.Layout, "copies")
             .Where(c => copies is null || copies.Contains(Str(c, "key")))
             .Select(c => Str(c, "label")).ToList();
-        if (labels.Count == 0 && (copies is null || copies.Count > 0)) labels.Add("");
+        if (labels.Count == 0 && copies is null) labels.Add("");
         var lines = new List<RollLine>();
         for (var i = 0; i < labels.Count; i++)
         {
