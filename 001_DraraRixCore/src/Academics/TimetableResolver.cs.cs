@@ -1,5 +1,4 @@
 using DraraRix.Core.Data;
-using DraraRix.Core.Text;
 using System.Globalization;
 
 namespace DraraRix.Core.Academics;
@@ -124,7 +123,7 @@ public sealed partial class TimetableResolver(CampusSession db)
             "ORDER BY effective_from DESC, version DESC LIMIT 1",
             new { c = campusId, s = sessionId, sh = shift, d = date.P() });
 
-    private sealed class Entry
+    internal sealed class Entry
     {
         public Guid id { get; set; }
         public int period_no { get; set; }
@@ -140,7 +139,7 @@ public sealed partial class TimetableResolver(CampusSession db)
         public string section_name { get; set; } = "";
     }
 
-    private sealed class Sub
+    internal sealed class Sub
     {
         public Guid entry_id { get; set; }
         public Guid? substitute_id { get; set; }
@@ -150,7 +149,7 @@ public sealed partial class TimetableResolver(CampusSession db)
         public string? room { get; set; }
     }
 
-    private sealed class Slot
+    internal sealed class Slot
     {
         public int? period_no { get; set; }
         public string kind { get; set; } = "";
@@ -295,7 +294,7 @@ public sealed partial class TimetableResolver(CampusSession db)
         // The date and "at" come from the given instant as is; no time-zone conversion is done
         // here.
         return new Day(SchoolDates.Ymd(DateOnly.FromDateTime(at)), now, status, phase,
-            headline.Item1 is null ? null : Text.Text.Fill(headline.Item1, headline.Item2),
+            headline.Item1 is null ? null : Text.Fill(headline.Item1, headline.Item2),
             headline.Item1, headline.Item2, schedule?.name, items, current, upNext, nextDay);
     }
 }
