@@ -138,6 +138,11 @@ public partial class App : Application
     private static async Task Render(Window window, string dir, string category, string name, bool full = false,
         bool settle = false, bool captureProcess = false, bool highlight = false)
     {
+        // The page's own menu entry, marked as the active one, is scrolled into view, so the shot
+        // shows where the page lives.
+        if (highlight && window is MainWindow main
+            && Find<FrameworkElement>(main.NavList, e => e.DataContext is NavItem { Active: true }) is { } entry)
+            entry.BringIntoView();
         // The window is already open; give the route and its images a moment to settle.
         await Dispatcher.CurrentDispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
         await Task.Delay(350);
@@ -149,9 +154,6 @@ public partial class App : Application
         }
         // A step of a longer process is drawn the whole way down, as a full page is.
         full |= captureProcess;
-        // The menu marks where the page lives, also for a page shown from another one.
-        if (highlight && window.DataContext is ShellViewModel shell && shell.Page is IPage page)
-            foreach (var item in shell.MenuItems) item.Active = item.Key == page.Key;
 
         FrameworkElement root;
         if (full && window is MainWindow mw && mw.PageScroller.Content is FrameworkElement scrolled)
