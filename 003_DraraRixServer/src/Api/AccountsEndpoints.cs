@@ -5,7 +5,6 @@ using DraraRix.Core.Academics;
 using DraraRix.Core.Accounts;
 using DraraRix.Core.Data;
 using DraraRix.Core.Documents;
-using DraraRix.Core.Documents.Snapshots;
 
 namespace DraraRix.Server.Api;
 

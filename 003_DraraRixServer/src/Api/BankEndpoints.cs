@@ -189,9 +189,9 @@ public static class BankEndpoints
     static object ReviewJson(BankReconciliation.Review r)
     {
         var page = r.List.Map(x => new {
-            id = x.id, txn_date = D(x.txn_date), description = x.description, amount = M(x.amount), balance = M(x.balance),
-            kind = x.kind, status = x.status, note = x.note, student_id = x.student_id, full_name = x.full_name,
-            admission_no = x.admission_no, challan_no = x.challan_no, suggested_challan = x.suggested_challan, confidence = x.confidence,
+            id = x.id, txn_date = D(x.txn_date), description = x.description, amount = M(x.amount), expected = M(x.expected),
+            reference = x.reference, status = x.status, note = x.note, student_id = x.student_id, full_name = x.full_name,
+            admission_no = x.admission_no, challan_no = x.challan_no, challan_id = x.challan_id, due_on = D(x.due_on),
             receipt_no = x.receipt_no });
         return new { statement = StatementJson(r.Statement, r.Summary), records = page, list = page.Items,
             ready = r.Ready.Select(x => new { id = x.id, amount = M(x.amount) }) };

@@ -1,3 +1,4 @@
+using DraraRix.Core;
 using DraraRix.Core.Data;
 using DraraRix.Core.Students;
 using Microsoft.AspNetCore.Http.HttpResults;

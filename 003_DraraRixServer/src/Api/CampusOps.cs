@@ -1,8 +1,6 @@
 using DraraRix.Core;
 using DraraRix.Core.Backups;
 using DraraRix.Core.Data;
-using DraraRix.Core.Payments;
-using DraraRix.Core.Roles;
 using DraraRix.Core.Sync;
 using DraraRix.Core.Updates;
 using DraraRix.Server.Workers;

@@ -1,6 +1,5 @@
 using DraraRix.Core.Access;
 using DraraRix.Core.Data;
-using DraraRix.Core.Documents.Snapshots;
 using DraraRix.Core.Exams;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;

@@ -45,7 +45,7 @@ public static class DocumentDesignEndpoints
             var branding = await svc.BrandingAsync();
             return DomainJson.Data(new
             {
-                documents = DocumentDesigner.Kinds.Select(k => new { kind = k.Key, name = k.Name, icon = k.Icon, options = k.Options }),
+                kinds = DocumentDesigner.Kinds.Select(k => new { kind = k.Key, name = k.Name, icon = k.Icon, options = k.Options }),
                 branding,
             });
         });
@@ -68,9 +68,9 @@ public static class DocumentDesignEndpoints
             // The logo stays null when the field is blank or whitespace, so only RemoveLogo can
             // clear a stored logo.
             byte[]? logo = null;
-            if (!string.IsNullOrWhiteSpace(req.LogoBase64))
+            if (!string.IsNullOrWhiteSpace(req.Logo))
             {
-                var b64 = req.LogoBase64.Trim();
+                var b64 = req.Logo.Trim();
                 // A data URL such as "data:image/png;base64,AAAA" is cut after its first comma,
                 // leaving "AAAA". Bare base64 with no "data:" prefix is decoded as it is.
                 if (b64.StartsWith("data:", StringComparison.Ordinal) && b64.Contains(','))
@@ -107,7 +107,7 @@ public static class DocumentDesignEndpoints
 
             // Only the exact, case-sensitive string "publish" publishes. Any other value, or none,
             // leaves the edit as a draft.
-            if (req.Then == "publish")
+            if (req.Action == "publish")
             {
                 // Publishing runs after the save, so the version published includes this request's
                 // edits.
@@ -172,13 +172,13 @@ public static class DocumentDesignEndpoints
     /// <summary>One copy's settings inside a draft. Every field is optional.</summary>
     public sealed record CopyRequest(bool? Enabled, string? Label, string? LabelUr);
 
-    /// <summary>One draft. <c>Then</c> is "publish" to publish it at once.</summary>
+    /// <summary>One draft. <c>Action</c> is "publish" to publish it at once.</summary>
     public sealed record DraftRequest(
         Dictionary<string, CopyRequest>? Copies,
         Dictionary<string, bool>? Show,
         string? Instructions,
         string? Style,
-        string? Then,
+        string? Action,
         string? Paper = null,
         string? Orientation = null,
         int? PerSheet = null,
@@ -198,6 +198,6 @@ public static class DocumentDesignEndpoints
         string? PrimaryColor,
         string? CampusAddress,
         string? CampusPhone,
-        string? LogoBase64,
+        string? Logo,
         bool? RemoveLogo);
 }

@@ -4,7 +4,6 @@ using Dapper;
 using DraraRix.Core;
 using DraraRix.Core.Access;
 using DraraRix.Core.Academics;
-using DraraRix.Core.Auth;
 using DraraRix.Core.Data;
 using DraraRix.Core.Exams;
 

@@ -71,8 +71,8 @@ WHERE s.id = ANY(@ids) ORDER BY s.full_name", new { ids });
             // The student id comes from the body, not the route, and the link check runs on it
             // before acknowledging; a missing StudentId throws at Value.
             await new FamilyAccess(db).RequireLinkAsync(req.StudentId!.Value);
-            await new Diary(db).AcknowledgeAsync(req.StudentId!.Value, id);
-            return DomainJson.Empty();
+            await new Diary(db).AcknowledgeAsync(id, req.StudentId!.Value);
+            return DomainJson.Data(new { ok = true });
         });
 
         fam.MapGet("family/children/{id:guid}/leave", async (Guid id, RequestContext rc) =>

@@ -106,15 +106,16 @@ public static class FeesEndpoints
                 if (req.Split.Values.Any(v => !IsAmount(v))) throw new DomainError("validation_failed", "Enter an amount for each child.", 422);
                 // The posted total is the sum of the child amounts, e.g. "1500" plus "2500.50"
                 // gives 4000.50.
-                return await PostedAsync(http, db, await service.BillNoAsync(req.Split.Select(p => p.Key), req.Split.Sum(p => Money.Of(p.Value)), req.Method, req.Reference, req.PayerName, key));
+                return await PostedAsync(http, db, await service.PostAsync(new PostPayment(key, req.Split.Keys.First(), req.Split.Sum(p => Money.Of(p.Value)), req.Method ?? "cash",
+                    Split: req.Split.ToDictionary(p => p.Key, p => Money.Of(p.Value)), Reference: req.Reference, PayerName: req.PayerName)));
             }
             // The single-student path needs both a valid amount and a student id; WholeFamily
             // defaults to false when omitted.
             if (!IsAmount(req.Amount) || req.StudentId is not { } studentId)
                 throw new DomainError("validation_failed", "Choose the student and enter the amount.", 422);
-            return await PostedAsync(http, db, await service.ReceiveAsync(
-                studentId, Money.Of(req.Amount!), req.Method, key, req.WholeFamily ?? false,
-                req.Reference, req.PayerName));
+            return await PostedAsync(http, db, await service.PostAsync(new PostPayment(
+                key, studentId, Money.Of(req.Amount!), req.Method ?? "cash", req.WholeFamily ?? false,
+                Reference: req.Reference, PayerName: req.PayerName)));
         });
 
         g.MapGet("payments/{id:guid}", async (Guid id, RequestContext rc) =>
@@ -273,7 +274,7 @@ public static class FeesEndpoints
             return ApiResults.Data(new
             {
                 drawer = closed is null ? null : DrawerJson(await cashier.SummaryAsync(closed)),
-                users = (await cashier.HandoverAsync()).Select(u => new { id = u.id, name = u.name })
+                users = (await cashier.HandoverAsync()).Select(u => new { id = u.Id, name = u.Name })
             });
         });
 
@@ -338,7 +339,7 @@ public static class FeesEndpoints
             var db = await rc.DbAsync();
             var x = new ExtraCharges(db);
             var batches = await x.BatchesAsync(120);
-            var (heads, sections, students) = await x.ChoicesAsync();
+            var (heads, classes, sections) = await x.ChoicesAsync();
             var auth = new Authorizer(db);
             return ApiResults.Data(new
             {
@@ -348,9 +349,9 @@ public static class FeesEndpoints
                     rows = b.Rows.Select(r => new { id = r.id, student_id = r.student_id, name = r.full_name,
                         admission = r.admission_no, cls = r.@class, amount = M(r.amount), paid = M(r.paid),
                         status = r.status, cancelled_reason = r.cancelled_reason }) }),
-                heads = heads.Select(h => new { id = h.id, name = h.name, type = h.type }),
+                heads = heads.Select(h => new { id = h.id, name = h.name, code = h.code }),
+                classes = classes.Select(s => new { id = s.id, name = s.name }),
                 sections = sections.Select(s => new { id = s.id, name = s.name }),
-                students = students.Select(s => new { id = s.id, name = s.name }),
                 may_add = await auth.CanAsync("fees.assess"),
                 may_delete = await auth.CanAsync("fees.approve"),
                 may_late_rule = await auth.CanAsync("settings.manage")
@@ -393,7 +394,7 @@ public static class FeesEndpoints
             return ApiResults.Data(new
             {
                 students = s.Students.Select(k => new { id = k.Id, name = k.FullName, admission = k.AdmissionNo, father = k.FatherName, status = k.Status, roll_no = k.RollNo, cls = k.Class }),
-                family = (object?)(s.Family is { } fam ? new { id = fam.Id, code = fam.Code } : null),
+                family = (object?)(s.Family is { } fam ? new { code = fam.Code, name = fam.Name } : null),
                 from = D(s.From), to = D(s.To), opening = M(s.Opening),
                 lines = s.Rows.Select(r => new { date = D(r.Date), text = r.Text, note = r.Note, @ref = r.Ref, charged = M(r.Charged), paid = M(r.Paid), balance = M(r.Balance) }),
                 charged = M(s.Charged), paid = M(s.Paid), closing = M(s.Closing),

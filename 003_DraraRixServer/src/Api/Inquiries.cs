@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Routing;
 using DraraRix.Core;
 using DraraRix.Core.Access;
 using DraraRix.Core.Data;
-using DraraRix.Core.Next;
 using DraraRix.Core.Students;
 using DraraRix.Core.Support;
 using DraraRix.Update;

@@ -1,5 +1,5 @@
 using System.Globalization;
-using DraraRix.Server.Infrastructure;
+using DraraRix.Core;
 using Microsoft.AspNetCore.Routing;
 using DraraRix.Core.Academics;
 using DraraRix.Core.Services;
@@ -56,7 +56,7 @@ public static class LibraryEndpoints
             // short message whatever the fine field holds.
             var message = returned.late_days > 0
                 ? Msg(returned.waived ? "Returned: :title from :name — :days day(s) late, fine :fine waived." : "Returned: :title from :name — :days day(s) late, fine :fine added to the student’s fees.",
-                    ("title", returned.title), ("name", returned.borrower), ("days", returned.late_days), ("fine", Money.Format(returned.fine, comma: true)))
+                    ("title", returned.title), ("name", returned.borrower), ("days", returned.late_days), ("fine", Money.Format(returned.fine)))
                 : Msg("Returned: :title from :name on time.", ("title", returned.title), ("name", returned.borrower));
             return DomainJson.Data(new { returned, message = message.message, template = message.template, args = message.args });
         });
@@ -68,7 +68,7 @@ public static class LibraryEndpoints
             // only when the charge that comes back is positive.
             var charged = await new DraraRix.Core.Services.Library(db).LostAsync(req.AccessionNo ?? 0, req.Amount);
             var message = Money.IsPositive(charged)
-                ? Msg("Marked lost. :amount added to the student’s fees.", ("amount", Money.Format(charged, comma: true)))
+                ? Msg("Marked lost. :amount added to the student’s fees.", ("amount", Money.Format(charged)))
                 : Msg("Marked lost.");
             return DomainJson.Data(new { charged, message = message.message, template = message.template, args = message.args });
         });

@@ -158,8 +158,8 @@ public static partial class MonthlyFeesEndpoints
             return DomainJson.Data(new
             {
                 from = D(r.From), to = D(r.To),
-                list = r.List.Map(ChallanJson),
-                rows = r.Rows.Select(ChallanJson),   // the whole range — every matching challan, not only this page
+                list = r.List.Map(ReportsEndpoints.ChallanJson),
+                rows = r.Rows.Select(ReportsEndpoints.ChallanJson),   // the whole range — every matching challan, not only this page
                 totals = r.Totals.ToDictionary(k => k.Key, k => new { n = k.Value.N, amount = M(k.Value.Amount) }),
                 issued = new { n = r.Issued.N, amount = M(r.Issued.Amount) },
                 paid = M(r.Paid),
@@ -171,7 +171,7 @@ public static partial class MonthlyFeesEndpoints
         g.MapGet("students/{id:guid}/challans", async (Guid id, RequestContext rc) =>
         {
             var rows = await new MonthlyBilling(await rc.DbAsync()).StudentChallansAsync(id);
-            return DomainJson.Data(rows.Select(ChallanJson));
+            return DomainJson.Data(rows.Select(ReportsEndpoints.ChallanJson));
         });
     }
 

@@ -3,7 +3,6 @@ using DraraRix.Core.Academics;
 using DraraRix.Core.Access;
 using DraraRix.Core.Data;
 using DraraRix.Core.Documents;
-using DraraRix.Core.Documents.Snapshots;
 using DraraRix.Core.Staff;
 
 namespace DraraRix.Server.Api;

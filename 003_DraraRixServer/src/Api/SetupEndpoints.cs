@@ -4,7 +4,7 @@ using System.Net;
 using System.Text.RegularExpressions;
 using DraraRix.Core;
 using DraraRix.Core.Access;
-using DraraRix.Core.Access.SignIn;
+using static DraraRix.Core.Access.SignIn;
 using DraraRix.Core.Data;
 using DraraRix.Core.Licensing;
 using DraraRix.Core.Onboarding;
@@ -53,17 +53,14 @@ public static partial class SetupEndpoints
                 // Provisioning, the licence grants and the owner's first sign-in share one
                 // transaction. If any step throws, no school is left behind without its owner or
                 // licences.
-                var school = await new SchoolProvisioner(db).ProvisionAsync(new SchoolProvisioner.Request
+                var school = await new SchoolProvisioner(db).ProvisionAsync(new SchoolProvisioner.Input(
+                    input.SchoolName, input.CampusName, "MAIN", Prefix(input.SchoolName), input.Preset,
+                    input.OwnerName, Trimmed(req.Username), input.Password)
                 {
-                    SchoolName     = input.SchoolName,
-                    CampusName     = input.CampusName,
                     City           = input.City,
-                    Preset         = input.Preset,
                     MonthlyTuition = input.MonthlyTuition,
-                    OwnerName      = input.OwnerName,
                     OwnerEmail     = input.Email,
                     OwnerPhone     = input.Phone,
-                    OwnerPassword  = input.Password,
                 });
 
                 // Sales stock requires its licence: the vendor pre-loads the freebies on every new
@@ -75,11 +72,11 @@ public static partial class SetupEndpoints
 
                 // Same rule as every sign-in: an attempt at our own wall, then a token for this
                 // computer.
-                var signedIn = await new Authenticator(db).SignInAsync(input.Email ?? input.Phone!, input.Password);
+                var signIn = new SignIn(db);
                 // The token is tied to the school just created, so the owner is signed in without
                 // choosing a tenant.
-                var issued = await new TokenIssuer(db).IssueAsync(signedIn.Person, device,
-                    Kind(http, options), school.TenantId);
+                var signedIn = await signIn.AttemptAsync(input.Email ?? input.Phone!, input.Password, school.TenantId);
+                var issued = await signIn.IssueAsync("staff_device", device, signedIn.UserId, signedIn.CampusId);
                 return (school, issued);
             }, IsolationLevel.ReadCommitted);
 

@@ -4,7 +4,6 @@ using DraraRix.Core;
 using DraraRix.Core.Access;
 using DraraRix.Core.Data;
 using DraraRix.Core.Documents;
-using DraraRix.Core.Documents.Snapshots;
 using DraraRix.Core.Staff;
 using DraraRix.Core.Academics;
 

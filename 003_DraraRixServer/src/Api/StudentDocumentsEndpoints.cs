@@ -25,7 +25,7 @@ public static class StudentDocumentsEndpoints
         staffGroup.MapGet("id-cards", async (string? section, RequestContext rc) =>
         {
             var db = await rc.DbAsync();
-            var page = await new IdCards(db).PageAsync(IdCards.Parse(section));
+            var page = await new IdCards(db).PageAsync(Guid.TryParse(section, out var sid) ? sid : null);
             return DomainJson.Data(page, 200);
         });
 

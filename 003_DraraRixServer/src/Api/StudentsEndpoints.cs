@@ -58,11 +58,11 @@ public static class StudentsEndpoints
             // Unparseable section or class ids become null and so drop that filter instead of
             // failing the request; the text filters pass through as empty strings when absent.
             var filters = new StudentDirectory.Filters(
-                Search: q["q"].ToString(),
-                SectionId: Guid.TryParse(q["section"], out var sid) ? sid : null,
-                ClassId: Guid.TryParse(q["class"], out var cid) ? cid : null,
+                Q: q["q"].ToString(),
+                Section: Guid.TryParse(q["section"], out var sid) ? sid : null,
+                Class: Guid.TryParse(q["class"], out var cid) ? cid : null,
                 Status: q["status"].ToString(),
-                OwesOnly: Bool(q["owes"]),
+                Owes: Bool(q["owes"]),
                 Sort: q["sort"].ToString());
             // Paging comes from the request itself through ListQuery.PageRequest, separate from
             // the filters.

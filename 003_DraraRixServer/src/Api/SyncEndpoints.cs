@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.RateLimiting;
 using Microsoft.AspNetCore.Routing;
 using DraraRix.Core.Sync;
 using DraraRix.Core.Licensing;
-using DraraRix.Server.Security;
 using DraraRix.Server.Workers;
 
 namespace DraraRix.Server.Api;
@@ -50,7 +49,7 @@ public static class SyncEndpoints
                     // The cloud URL is trimmed and stripped of trailing slashes so the licence
                     // service builds paths from a base without a final slash.
                     await new LicenceService(licence, http, db,
-                        (req.CloudUrl ?? "").Trim().TrimEnd('/'), so.Version).TakeFromJoinAsync(who.LicenceToken);
+                        (req.CloudUrl ?? "").Trim().TrimEnd('/'), so.Version).TakeFromJoinAsync(who.LicenceToken, who.LicenceError);
                 }
                 catch (DomainError) { }
             }

@@ -68,7 +68,7 @@ public sealed class LicenceWorker(LicenceRuntime rt, PlatformDb platform, IOutbo
         if (!await Gate.WaitAsync(0, ct)) return;
         try
         {
-            await using CampusSession pdb = await LicenceEndpoints.OpenPlatformAsync(platform, rt);
+            await using CampusSession pdb = await LicenceEndpoints.OpenPlatformAsync(platform, rt, null);
 
             LicenceService service = new(rt, http, pdb, await LicenceEndpoints.CloudUrlAsync(platform, o), so.Version);
 
