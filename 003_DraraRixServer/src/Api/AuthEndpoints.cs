@@ -154,7 +154,7 @@ public static class AuthEndpoints
                 TimeSpan.FromDays(30)), IsolationLevel.ReadCommitted);
             // Issuing sets a session context for the new user; this clears it so later work in the
             // request does not run as that user.
-            await db.SetContextAsync(); // back to context-free for the rest of this request
+            await db.SetContextAsync(null, null); // back to context-free for the rest of this request
 
             return ApiResults.Data(new
             {

@@ -82,7 +82,7 @@ public static partial class SetupEndpoints
 
             // Runs after the transaction has committed, so the context only ever names a school
             // that exists.
-            await db.SetContextAsync();
+            await db.SetContextAsync(null, null);
             return ApiResults.Data(new
             {
                 token = issued.Token,
