@@ -5,6 +5,7 @@ using DraraRix.Server;
 using DraraRix.Server.Api;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.AspNetCore.Routing.Template;
 using Microsoft.Extensions.Configuration;
@@ -17,7 +18,8 @@ namespace DraraRix.Tests.Server;
 
 /// <summary>
 /// The real campus server, built by ServerApp.Build on a fresh test database (DRARARIX_TEST_DB,
-/// default drararix_test, dropped and made again, migrated through OwnerConnection). Each request
+/// default drararix_test, with "_server" added: dropped and made again, migrated through
+/// OwnerConnection). Each request
 /// goes straight to the handler of the endpoint it matches in the app's own EndpointDataSource,
 /// inside the project's DomainErrors middleware; the integrity and licence gates are not in that
 /// path, Core's own licence checks are. As an HttpMessageHandler it also serves an HttpClient or
@@ -25,8 +27,9 @@ namespace DraraRix.Tests.Server;
 /// </summary>
 public sealed class ServerFixture : HttpMessageHandler
 {
+    /// <summary>The server's own database beside the shared test one, which other tests keep open.</summary>
     public static string Database =>
-        Environment.GetEnvironmentVariable("DRARARIX_TEST_DB") is { Length: > 0 } d ? d : "drararix_test";
+        (Environment.GetEnvironmentVariable("DRARARIX_TEST_DB") is { Length: > 0 } d ? d : "drararix_test") + "_server";
 
     public static string Connection(string role, string database) =>
         $"Host=127.0.0.1;Port=5432;Database={database};Username={role};Password=drararix";
@@ -60,7 +63,7 @@ public sealed class ServerFixture : HttpMessageHandler
         }
         var dir = Directory.CreateTempSubdirectory("drararix-server-").FullName;
         App = ServerApp.Build([], b => b.Configuration.AddInMemoryCollection(Settings(dir)));
-        _endpoints = App.Services.GetRequiredService<EndpointDataSource>().Endpoints.OfType<RouteEndpoint>()
+        _endpoints = ((IEndpointRouteBuilder)App).DataSources.SelectMany(d => d.Endpoints).OfType<RouteEndpoint>()
             .OrderBy(e => e.RoutePattern.Parameters.Count).ToArray();
         Client = new HttpClient(this, false) { BaseAddress = new Uri("http://127.0.0.1:8100/api/v1/") };
     }
@@ -79,6 +82,7 @@ public sealed class ServerFixture : HttpMessageHandler
         {
             foreach (var h in content.Headers) http.Request.Headers[h.Key] = h.Value.ToArray();
             http.Request.Body = new MemoryStream(await content.ReadAsByteArrayAsync(ct));
+            http.Features.Set<IHttpRequestBodyDetectionFeature>(new HasBody());
         }
         http.Connection.RemoteIpAddress = http.Connection.LocalIpAddress = IPAddress.Loopback;
         var body = new MemoryStream();
@@ -116,6 +120,11 @@ public sealed class ServerFixture : HttpMessageHandler
         return true;
     }
 
+    private sealed class HasBody : IHttpRequestBodyDetectionFeature
+    {
+        public bool CanHaveBody => true;
+    }
+
     protected override void Dispose(bool disposing)
     {
         if (disposing) ((IDisposable)App).Dispose();
@@ -141,8 +150,9 @@ public sealed class ServerFixture : HttpMessageHandler
             monthly_tuition = "2500", owner_name = "Owner", email = OwnerEmail,
             password = OwnerPassword, password_confirmation = OwnerPassword, device_name = "Office PC",
         });
-        var json = await setup.Content.ReadFromJsonAsync<JsonElement>();
-        var token = setup.IsSuccessStatusCode ? json.GetProperty("data").GetProperty("token").GetString()! : "";
+        var token = setup.IsSuccessStatusCode
+            ? (await setup.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("data").GetProperty("token").GetString()!
+            : "";
         return (hello, setup, token);
     }
 
