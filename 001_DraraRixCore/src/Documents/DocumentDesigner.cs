@@ -288,7 +288,7 @@ public sealed class DocumentDesigner(CampusSession db)
     {
         var (name, settings, campus, address, phone) = await ReadAsync();
         var b = settings["branding"] as JsonObject ?? new JsonObject();
-        return new Branding((string?)b["display_name"] ?? name, (string?)b["display_name_ur"], campus, address, phone,
+        return new Branding((string?)b["display_name"] ?? name, (string?)b["name_ur"], campus, address, phone,
             (string?)b["primary_color"], (string?)b["logo"], (string?)b["logo_sha256"]);
     }
 
@@ -313,7 +313,7 @@ public sealed class DocumentDesigner(CampusSession db)
             var (_, settings, _, _, _) = await ReadAsync();
             var b = settings["branding"] as JsonObject ?? new JsonObject();
             if (Trim(input.SchoolName) is { } n) b["display_name"] = Cut(n, 120);
-            if (Trim(input.SchoolNameUr) is { } u) b["display_name_ur"] = Cut(u, 120);
+            if (Trim(input.SchoolNameUr) is { } u) b["name_ur"] = Cut(u, 120);
             if (color is not null) b["primary_color"] = color;
             if (removeLogo) { b.Remove("logo"); b.Remove("logo_sha256"); }
             if (logo is not null)
