@@ -10,7 +10,7 @@ using Microsoft.AspNetCore.Routing;
 using Microsoft.AspNetCore.Routing.Template;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Logging;
 using Npgsql;
 using Xunit;
 
@@ -94,7 +94,7 @@ public sealed class ServerFixture : HttpMessageHandler
             if (endpoint?.RequestDelegate is not { } handler) { ctx.Response.StatusCode = 404; return; }
             ctx.SetEndpoint(endpoint);
             await handler(ctx);
-        }, NullLogger<DomainErrors>.Instance).InvokeAsync(http);
+        }, App.Services.GetRequiredService<ILogger<DomainErrors>>()).InvokeAsync(http);
 
         var response = new HttpResponseMessage((HttpStatusCode)http.Response.StatusCode)
         {
