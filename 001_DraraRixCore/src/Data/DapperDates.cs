@@ -7,7 +7,8 @@ namespace DraraRix.Core.Data;
 /// <summary>
 /// School dates are DateOnly and bell times TimeOnly throughout; Dapper maps neither by itself, so
 /// both are taught to it once, when this assembly loads: a date column reads as a DateOnly, and a
-/// DateOnly or TimeOnly argument goes to Npgsql as date or time.
+/// DateOnly or TimeOnly argument goes to Npgsql as date or time. Npgsql hands a date column over as
+/// a DateOnly, so a row that keeps it in a DateTime gets it at midnight, as it used to.
 /// </summary>
 internal static class DapperDates
 {
@@ -16,6 +17,22 @@ internal static class DapperDates
     {
         SqlMapper.AddTypeHandler(new DateHandler());
         SqlMapper.AddTypeHandler(new TimeHandler());
+        SqlMapper.AddTypeHandler(new DateTimeHandler());
+    }
+
+    private sealed class DateTimeHandler : SqlMapper.TypeHandler<DateTime>
+    {
+        public override void SetValue(IDbDataParameter parameter, DateTime value)
+        {
+            parameter.DbType = DbType.DateTime;
+            parameter.Value = value;
+        }
+
+        public override DateTime Parse(object value) => value switch
+        {
+            DateOnly d => d.ToDateTime(TimeOnly.MinValue),
+            _ => Convert.ToDateTime(value, System.Globalization.CultureInfo.InvariantCulture),
+        };
     }
 
     private sealed class DateHandler : SqlMapper.TypeHandler<DateOnly>

@@ -68,6 +68,15 @@ public class ServerTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task The_session_period_runs_from_the_school_years_first_of_April()
+    {
+        var period = await server.AsOwnerAsync(HttpMethod.Get, "reports/period?preset=session");
+
+        Assert.Equal(HttpStatusCode.OK, period.StatusCode);
+        Assert.EndsWith("-04-01", (await JsonAsync(period)).GetProperty("data").GetProperty("current").GetProperty("from").GetString());
+    }
+
+    [Fact]
     public async Task The_real_pipeline_is_locked_by_the_integrity_check_but_up()
     {
         var dir = Directory.CreateTempSubdirectory("drararix-pipeline-").FullName;
