@@ -2,11 +2,13 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using DraraRix.Client.Discovery;
+using DraraRix.Tests.Server;
 
 namespace DraraRix.Client.Tests;
 
-/// <summary>The desktop's first steps, against bodies spelled as the campus server writes them.</summary>
-public class SignInTests
+/// <summary>The desktop's first steps, through the real client, the real server's handlers and its database.</summary>
+[Collection(ServerCollection.Name)]
+public class SignInTests(ServerFixture server)
 {
     private const string Hello = """
         {"app":"DraraRix","kind":"campus_host","api_version":"1","min_client":"1.0.0","host":"CAMPUS-PC",
@@ -15,25 +17,19 @@ public class SignInTests
         """;
 
     [Fact]
-    public async Task The_desktop_reads_hello_signs_in_and_reads_me()
+    public async Task The_desktop_reads_hello_signs_in_reads_me_and_meets_a_refusal()
     {
-        var handler = new CapturingHandler();
-        var api = new DraraRixApi(new ApiClient(new HttpClient(handler)) { BaseAddress = new Uri(TestHarness.DefaultBackendUri) });
-        handler.EnqueueJson(Hello);
-        handler.EnqueueJson("""{"token":"tok-9","token_id":"t1","expires_at":"2027-01-12T10:00:00+05:00","kind":"staff_device","memberships":[]}""", HttpStatusCode.Created);
-        handler.EnqueueJson("""
-            {"user":{"id":"u1","name":"Asma","email":"a@x.pk","phone":null,"identifier":"a@x.pk","username":"asma","locale":"en"},
-             "tenant":{"id":"s1","name":"Sunrise School"},"campus":{"id":"c1","code":"MAIN","name":"Main","timezone":"Asia/Karachi"},
-             "permissions":["fees.view"],"hidden_screens":[],"edition_mode":"campus","server_time":"2026-12-13T10:00:00+05:00"}
-            """);
+        await server.SchoolAsync();
+        var api = new DraraRixApi(new ApiClient(new HttpClient(server, false)) { BaseAddress = new Uri("http://127.0.0.1:8100/") });
 
         var hello = await api.HelloAsync();
-        Assert.Equal(("DraraRix", "campus_host", "CAMPUS-PC", "Sunrise School"), (hello.Product, hello.Role, hello.HostName, hello.School));
-        api.Http.Token = (await api.SignInAsync("a@x.pk", "secret", "Front desk")).Token;
+        Assert.Equal(("DraraRix", "Green Valley School"), (hello.Product, hello.School));
+        api.Http.Token = (await api.SignInAsync(ServerFixture.OwnerEmail, ServerFixture.OwnerPassword, "Front desk")).Token;
         var me = await api.MeAsync();
+        Assert.Equal(("Green Valley School", "Main Campus", "campus"), (me.School.Name, me.Campus.Name, me.Edition));
 
-        Assert.Equal(("Sunrise School", "Main", "campus", "a@x.pk"), (me.School.Name, me.Campus.Name, me.Edition, me.User.Login));
-        Assert.Equal("Bearer tok-9", handler.Requests[2].Headers["Authorization"]);
+        var refused = await Assert.ThrowsAnyAsync<ApiException>(() => api.AdmitAsync(new NewAdmission("Ali Raza", Guid.NewGuid().ToString(), Gender: "M", Guardian: new AdmissionGuardian("Raza Khan"))));
+        Assert.Equal(("licence.restricted", 403), (refused.Code, refused.Status));
     }
 
     [Fact]
