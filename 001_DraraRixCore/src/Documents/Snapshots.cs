@@ -29,7 +29,8 @@ public sealed class Snapshots(CampusSession db)
             "SELECT version, layout::text FROM document_templates WHERE kind = @k AND status = 'published' AND (campus_id = @c OR campus_id IS NULL)\n" +
             "ORDER BY campus_id NULLS LAST, version DESC LIMIT 1", new { k = document, c = db.Campus });
         // A student card with no published design freezes the default one, as the card page shows it.
-        var layout = template?.layout ?? (document == "student_card" ? IdCardLayouts.Default().ToJsonString() : "{}");
+        var layout = template?.layout ?? (document == "student_card" ? IdCardLayouts.Default().ToJsonString()
+            : DocumentDesigner.Kinds.Any(k => k.Key == document) ? DocumentDesigner.Default(document).ToJsonString() : "{}");
         var id = Guid.CreateVersion7();
         var sha = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(data + "\n" + branding + "\n" + layout)));
         await db.ExecuteAsync(
