@@ -40,7 +40,10 @@ public sealed class BooksTests
         Assert.Contains(book.lines, l => l.id == v.id && l.@out == 1250.50m);
         Assert.Equal(0m, await db.ScalarAsync<decimal>(
             "SELECT sum(debit - credit) FROM voucher_lines WHERE voucher_id = @id", new { id = v.id }));
-        Assert.Equal(1250.50m, (await books.StatementAsync(day, day)).expense_total);
+        var rent = await books.SaveHeadAsync(null, "income", "Hall rent", true);
+        await books.RecordAsync("income", new Books.VoucherInput(rent, "bank", Today, "5000", "Wedding hall"));
+        var statement = await books.StatementAsync(day, day);
+        Assert.Equal((5000m, 1250.50m, 3749.50m), (statement.other_total, statement.expense_total, statement.surplus));
 
         await books.VoidAsync(v.id, "entered twice");
         Assert.Equal(before, (await books.BookAsync("cash", day, day)).closing);
