@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using System.Collections.Generic;
 
 namespace DraraRix.Client;
@@ -41,7 +42,7 @@ public sealed record StaffAttendanceDay(
     bool Locked,
     StaffPolicy Policy,
     StaffDayCounts Counts,
-    bool CanPolicy,
+    [property: JsonPropertyName("can_edit")] bool CanPolicy,
     IReadOnlyDictionary<string, string> Statuses);
 
 /// <summary>

@@ -48,10 +48,10 @@ public sealed record StaffDirectory(
     decimal Payroll,
     int Active,
     decimal AdvancesOwed,
-    bool ShowLeft,
+    [property: JsonPropertyName("left")] bool ShowLeft,
     bool CanManage,
-    bool CanAdvance,
-    IReadOnlyList<SignInChoice> Users)
+    [property: JsonPropertyName("can_payroll")] bool CanAdvance,
+    [property: JsonPropertyName("sign_ins")] IReadOnlyList<SignInChoice> Users)
 {
     /// <summary>
     /// Staff is a read-through alias for List.Items, so it always reflects the same page the

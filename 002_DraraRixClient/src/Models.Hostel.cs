@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 namespace DraraRix.Client;
 
 /// <summary>An out-pass — a boarder taken off-campus.</summary>
@@ -12,11 +13,11 @@ public sealed record HostelGuardian(string Id, string FullName, string? Relation
 /// <summary>One page of the hostel screen — rooms, the paged room list, out-passes, the sign-out search and the guardian list.</summary>
 public sealed record HostelPage(
     IReadOnlyList<HostelRoom> Rooms,
-    PagedList<HostelRoom> List,
+    [property: JsonPropertyName("room_page")] PagedList<HostelRoom> List,
     IReadOnlyList<HostelOutpass> Outpasses,
-    string? Q,
+    [property: JsonPropertyName("find")] string? Q,
     IReadOnlyList<HostelCandidate> Candidates,
-    string? OutFor,
+    [property: JsonPropertyName("out")] string? OutFor,
     IReadOnlyList<HostelGuardian> Guardians);
 
 /// <summary>The editable fields of a hostel room.</summary>

@@ -25,10 +25,10 @@ public sealed record LibraryBook(
 /// Q and Category carry the active search term and category filter alongside the page.
 /// </summary>
 public sealed record LibraryCatalogue(
-    PagedList<LibraryBook> List,
+    [property: JsonPropertyName("page")] PagedList<LibraryBook> List,
     IReadOnlyList<string> Categories,
     IReadOnlyDictionary<string, string> Languages,
-    string? Q,
+    [property: JsonPropertyName("search")] string? Q,
     string? Category)
 {
     /// <summary>

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace DraraRix.Client;
 
 // One module row off the switchboard. Needs names the module it
@@ -8,4 +10,4 @@ public sealed record ModuleRow(
     string Name,
     string Description,
     string Needs,
-    bool On);
+    [property: JsonPropertyName("enabled")] bool On);

@@ -13,7 +13,7 @@ public sealed record PayrollRun(
     DateTimeOffset? CreatedAt, DateTimeOffset? UpdatedAt);
 
 /// <summary>One progressive Income Tax slab (mirrors the BFF TaxSlabDto).</summary>
-public sealed record TaxSlab(decimal From, decimal Fixed, double RatePercent);
+public sealed record TaxSlab(decimal From, [property: JsonPropertyName("fixed_amount")] decimal Fixed, [property: JsonPropertyName("rate_pct")] double RatePercent);
 
 /// <summary>The Payroll home envelope — runs, month options, the school's rules, the FY slab
 /// table, and whether the caller may draft.</summary>

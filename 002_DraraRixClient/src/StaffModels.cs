@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using System.Collections.Generic;
 
 namespace DraraRix.Client;
@@ -18,7 +19,7 @@ public sealed record StaffPersonMonth(IReadOnlyDictionary<string, int> Counts,
 /// The whole month: the grid of marks and the per-person summary, with the
 /// days off, the policy, the lock state, the staff list and the code labels.
 /// </summary>
-public sealed record StaffAttendanceMonth(string Month, int DaysInMonth,
+public sealed record StaffAttendanceMonth(string Month, [property: JsonPropertyName("days")] int DaysInMonth,
     IReadOnlyDictionary<string, string> Off,
     IReadOnlyDictionary<string, IReadOnlyDictionary<string, string>> Grid,
     IReadOnlyDictionary<string, StaffPersonMonth> Summary,

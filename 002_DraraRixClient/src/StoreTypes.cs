@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 namespace DraraRix.Client;
 
 /// <summary>
@@ -15,10 +16,10 @@ public sealed record StoreSummary(decimal StockValue, decimal SaleValue, decimal
 /// One page of the inventory view; Q carries the search text and CanRecord whether the viewer may
 /// record stock movements.
 /// </summary>
-public sealed record StorePage(PagedList<StoreItem> List, IReadOnlyList<StoreItem> Sellable,
+public sealed record StorePage([property: JsonPropertyName("items")] PagedList<StoreItem> List, [property: JsonPropertyName("available")] IReadOnlyList<StoreItem> Sellable,
     StoreSummary Summary, IReadOnlyList<StoreMove> Moves,
-    IReadOnlyDictionary<string, string> Categories, string Q, bool CanRecord)
+    IReadOnlyDictionary<string, string> Categories, [property: JsonPropertyName("search")] string Q, [property: JsonPropertyName("can_sell")] bool CanRecord)
 {
     /// <summary>The current page of lines as a flat list.</summary>
-    public IReadOnlyList<StoreItem> Items => List.Items;
+    [JsonIgnore] public IReadOnlyList<StoreItem> Items => List.Items;
 }

@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using System.Collections.Generic;
 
 namespace DraraRix.Client;
@@ -12,10 +13,10 @@ public sealed record TransportRoutePage(
     TransportRoute Route,
     IReadOnlyList<TransportStop> Stops,
     IReadOnlyDictionary<string, IReadOnlyList<TransportRider>> Riders,
-    PagedList<TransportRider> List,
+    [property: JsonPropertyName("walkers")] PagedList<TransportRider> List,
     int Count,
     decimal Fees,
     IReadOnlyDictionary<string, string> Kinds,
     IReadOnlyDictionary<string, string> Trips,
     string Q,
-    IReadOnlyList<TransportWalker> Walkers);
+    [property: JsonPropertyName("candidates")] IReadOnlyList<TransportWalker> Walkers);

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace DraraRix.Client;
 
 public sealed record TransportRoute(
@@ -10,7 +12,7 @@ public sealed record TransportRoute(
 /// Routes and List both hold TransportRoute values; Kinds and Trips are string-to-string lookups
 /// for vehicle kinds and trips.
 /// </summary>
-public sealed record TransportRoutes(IReadOnlyList<TransportRoute> Routes, PagedList<TransportRoute> List,
+public sealed record TransportRoutes([property: JsonPropertyName("data")] IReadOnlyList<TransportRoute> Routes, [property: JsonPropertyName("page")] PagedList<TransportRoute> List,
     IReadOnlyDictionary<string, string> Kinds, IReadOnlyDictionary<string, string> Trips);
 
 /// <summary>

@@ -17,13 +17,13 @@ public sealed record StaffLeaveInboxRow(
     string FullName, string Designation, string? DecidedByName,
     LeaveBalance? Balance, int? OverAllowance);
 
-public sealed record StaffChoice(string Id, string FullName, string Designation);
+public sealed record StaffChoice(string Id, [property: JsonPropertyName("name")] string FullName, string Designation);
 
 public sealed record StaffLeaveInbox(
     IReadOnlyList<StaffLeaveInboxRow> Pending,
-    PagedList<StaffLeaveInboxRow> Recent,
+    [property: JsonPropertyName("list")] PagedList<StaffLeaveInboxRow> Recent,
     IReadOnlyDictionary<string, string> Kinds,
-    IReadOnlyList<StaffChoice> Staff);
+    [property: JsonPropertyName("picker")] IReadOnlyList<StaffChoice> Staff);
 
 /// <summary>
 /// Result of approving or rejecting a request; Marked, Kept and OverAllowance count days, and Parts

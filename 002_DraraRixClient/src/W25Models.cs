@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 namespace DraraRix.Client;
 
 // Wave 25 wire models that have no local entity type to borrow.
@@ -13,10 +14,10 @@ public sealed record ProvidentFund(
 /// the tax year with its annual certificates and the provident fund.</summary>
 public sealed record TaxAndFundPage(
 	int Year,
-	int Current,
-	TaxYearSummary Tax,
+	[property: JsonPropertyName("this_year")] int Current,
+	[property: JsonPropertyName("data")] TaxYearSummary Tax,
 	IReadOnlyList<TaxCertificate> Certificates,
-	ProvidentFund Fund,
+	[property: JsonPropertyName("members")] ProvidentFund Fund,
 	bool CanApprove,
 	string Ntn);
 
