@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using System.Collections.Generic;
 using System.Text.Json;
 
@@ -44,7 +45,7 @@ public sealed record Absentee(
 /// <summary>
 /// Holds both Mode and Chosen as separate strings.
 /// </summary>
-public sealed record AttendanceModePage(string Mode, string Chosen, bool TimetableOn);
+public sealed record AttendanceModePage(string Mode, string Chosen, [property: JsonPropertyName("modules_on")] bool TimetableOn);
 
 public sealed record AttendanceToday(
     AttendanceDayReport Day,

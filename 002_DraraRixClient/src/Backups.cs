@@ -1,9 +1,11 @@
+using System.Text.Json.Serialization;
 namespace DraraRix.Client;
 
 /// <summary>The backups page — the kept copies, and the settings that keep them.</summary>
 public sealed record BackupsPage(
-    string Directory, string PgBin, bool PgFound, bool Encrypted,
-    int KeepDaily, string NightlyAt, string LastSuccessAt, string LastFailureAt, string LastError,
+    string Directory, [property: JsonPropertyName("tools_dir")] string PgBin, [property: JsonPropertyName("dump_found")] bool PgFound,
+    [property: JsonPropertyName("has_key")] bool Encrypted,
+    int KeepDaily, [property: JsonPropertyName("at")] string NightlyAt, string LastSuccessAt, string LastFailureAt, string LastError,
     IReadOnlyList<BackupFile> Backups);
 
 /// <summary>A backup just taken.</summary>
@@ -13,7 +15,7 @@ public sealed record BackupMade(BackupFile Backup, string Message, string Templa
 public sealed record RestoreFigure(string Item, string Restored, string Live);
 
 /// <summary>What a restored copy holds, and whether it differs from the live system.</summary>
-public sealed record RestoreChecked(string File, string Database, IReadOnlyList<RestoreFigure> Checks, bool SameAsLive);
+public sealed record RestoreChecked(string File, string Database, IReadOnlyList<RestoreFigure> Checks, [property: JsonPropertyName("ok")] bool SameAsLive);
 
 /// <summary>One page of a list.</summary>
 public sealed record PagedList<T>(

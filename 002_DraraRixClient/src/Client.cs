@@ -25,11 +25,15 @@ public sealed record CampusHello(
     bool NeedsSetup = false,
     [property: JsonPropertyName("server_version")] string? Version = null,
     [property: JsonPropertyName("school_name")] string? School = null,
-    string? Campus = null,
-    bool OwnerComputer = false);
+    [property: JsonPropertyName("school_logo_url")] string? Campus = null,
+    [property: JsonPropertyName("cloud_mirror")] bool OwnerComputer = false);
 
 /// <summary>Body of a successful <c>/v1/auth/login</c>, <c>/v1/campus/login</c> or <c>/v1/auth/search-login</c>.</summary>
-public sealed record TokenIssued(string Token, string TokenId, string ExpiresAt, string Kind);
+public sealed record TokenIssued(string Token, string TokenId, string ExpiresAt, string Kind)
+{
+    /// <summary>setup/school names the kind <c>token_kind</c>.</summary>
+    [JsonPropertyName("token_kind")] public string? TokenKind { get => Kind; init => Kind ??= value!; }
+}
 
 /// <summary>Body of <c>GET /v1/me</c> — the signed-in user, their school, the campus they are standing at,
 /// what they may do, and which edition this desktop is installed as.</summary>

@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using System;
 using System.Collections.Generic;
 
@@ -16,9 +17,9 @@ public sealed record GatewayStatus(
     DateTimeOffset? UpdatedAt);
 
 public sealed record OnlineGatewaysPage(
-    IReadOnlyList<GatewayStatus> Gateways,
-    bool ManagedInCloud,
-    string Message);
+    [property: JsonPropertyName("data")] IReadOnlyList<GatewayStatus> Gateways,
+    [property: JsonPropertyName("read_only")] bool ManagedInCloud,
+    [property: JsonPropertyName("note")] string Message);
 
 public sealed record DocumentOption(string Key, string Label);
 

@@ -2108,8 +2108,8 @@ public sealed class DraraRixApi
     public Task<ReportCenter> ReportCenterAsync(CancellationToken ct = default) =>
         _http.GetAsync<ReportCenter>("reports", ct);
 
-    public Task<ReportMetrics> MetricsAsync(CancellationToken ct = default) =>
-        _http.GetAsync<ReportMetrics>("reports/metrics", ct);
+    public async Task<ReportMetrics> MetricsAsync(CancellationToken ct = default) =>
+        new(await _http.GetAsync<IReadOnlyDictionary<string, ReportMetric>>("reports/metrics", ct));
 
     public Task<ResolvedPeriod> ResolvePeriodAsync(ReportPeriodQuery q, CancellationToken ct = default) =>
         _http.GetAsync<ResolvedPeriod>("reports/period?" + RptPeriod(q), ct);

@@ -23,7 +23,7 @@ public sealed record SettingsCampus(string Id, string Code, string Name, string 
 /// <summary>
 /// Wraps the campus list in one object.
 /// </summary>
-public sealed record CampusesPage(IReadOnlyList<SettingsCampus> Campuses);
+public sealed record CampusesPage([property: JsonPropertyName("data")] IReadOnlyList<SettingsCampus> Campuses);
 
 /// <summary>
 /// Only Name and Code are required; the optional fields default to null when omitted.

@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 namespace DraraRix.Client;
 
 /// <summary>
@@ -5,23 +6,23 @@ namespace DraraRix.Client;
 /// </summary>
 public sealed record MessagesPage(
     MessagingAccount Account,
-    PagedList<OutboxMessage> List,
+    [property: JsonPropertyName("outbox")] PagedList<OutboxMessage> List,
     string Status,
     string Batch,
     string Channel,
     IReadOnlyList<MessageBatch> Batches,
     IReadOnlyList<MessageSection> Sections,
     IReadOnlyList<NotificationEvent> Events,
-    string Reminder,
+    [property: JsonPropertyName("txn_reminder")] string Reminder,
     bool CanManage,
-    MessageRates Rates,
+    [property: JsonPropertyName("cost")] MessageRates Rates,
     string Signature)
 {
     /// <summary>
     /// A further page is assumed when the known page count is not reached, or when the total is
     /// only estimated and this page came back full, since a full page may not be the last.
     /// </summary>
-    public OutboxPage Outbox => new(List.Items, List.Page, List.Page < List.Pages || (List.TotalEstimated && List.Items.Count >= List.PerPage));
+    [JsonIgnore] public OutboxPage Outbox => new(List.Items, List.Page, List.Page < List.Pages || (List.TotalEstimated && List.Items.Count >= List.PerPage));
 }
 
 public sealed record MessagesQueued(

@@ -18,7 +18,7 @@ public sealed record NotificationRule(string Event, string Label, string Descrip
     IReadOnlyList<string> Placeholders, bool Enabled, string Channel, string Language, string Template, IReadOnlyDictionary<string, string> Defaults, bool Manual);
 
 public sealed record NotificationSettings(MessagingAccount Account, IReadOnlyList<NotificationRule> Rules,
-    MessageRates Rates, string Signature, string SchoolName);
+    [property: JsonPropertyName("cost")] MessageRates Rates, string Signature, [property: JsonPropertyName("school")] string SchoolName);
 
 public sealed record NotificationSaved(string Message, string Template, IReadOnlyDictionary<string, string> Args,
     NotificationSettings Page);

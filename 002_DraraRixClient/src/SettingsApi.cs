@@ -1,9 +1,10 @@
+using System.Text.Json.Serialization;
 using System.Net.Http.Json;
 
 namespace DraraRix.Client;
 
 /// <summary>The Users screen: paged staff with their role grants.</summary>
-public sealed record UsersPage(PagedList<SettingsUser> List, IReadOnlyList<SettingsRoleChoice> Roles, IReadOnlyList<Choice> Campuses, string? Me)
+public sealed record UsersPage([property: JsonPropertyName("page")] PagedList<SettingsUser> List, IReadOnlyList<SettingsRoleChoice> Roles, IReadOnlyList<Choice> Campuses, [property: JsonPropertyName("user_id")] string? Me)
 {
     /// <summary>
     /// Computed on each read rather than stored, so it always returns whatever List.Items holds and
@@ -31,7 +32,7 @@ public sealed record PermissionGroup(string Name, IReadOnlyList<PermissionOption
 
 /// <summary>The admin screen's whole model: the roles (rows) and the
 /// grantable permission groups (columns, with their ⓘ descriptions).</summary>
-public sealed record RolesPage(IReadOnlyList<RoleDetail> Roles, IReadOnlyList<PermissionGroup> Groups);
+public sealed record RolesPage(IReadOnlyList<RoleDetail> Roles, [property: JsonPropertyName("permissions")] IReadOnlyList<PermissionGroup> Groups);
 
 /// <summary>A subject with its code and names.</summary>
 public sealed record SettingsSubject(string Id, string Code, string Name, string NameUr);

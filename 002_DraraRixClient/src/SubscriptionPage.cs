@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using System;
 using System.Collections.Generic;
 
@@ -15,4 +16,4 @@ public sealed record SubscriptionPage(
     string Edition = "cloud", bool Lifetime = false,
     IReadOnlyDictionary<string, string>? Addons = null,
     bool Reaches = true,
-    IReadOnlyList<SubscriptionAddon>? AddonChoices = null);
+    [property: JsonPropertyName("addon_catalogue")] IReadOnlyList<SubscriptionAddon>? AddonChoices = null);

@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using System.Text.Json;
 
 namespace DraraRix.Client;
@@ -35,7 +36,7 @@ public sealed record SyncRunResult(
     SyncExchangeOutcome? Exchange,
     // The lines the node itself reported for a portal command, passed
     // through untouched; null when there were none.
-    IReadOnlyList<OpsMessage>? Lines = null);
+    [property: JsonPropertyName("said")] IReadOnlyList<OpsMessage>? Lines = null);
 
 /// <summary>A portal command the node redeemed, awaiting its answer.</summary>
 /// <param name="Message">The node's confirmation line, verbatim.</param>
@@ -47,5 +48,5 @@ public sealed record SyncRan(
     string Message,
     string Template,
     IReadOnlyDictionary<string, string> Args,
-    SyncRunResult? Result,
-    SyncPage? Page);
+    [property: JsonPropertyName("campus")] SyncRunResult? Result,
+    [property: JsonPropertyName("result")] SyncPage? Page);
