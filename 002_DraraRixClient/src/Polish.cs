@@ -21,7 +21,7 @@ public sealed record NotificationSettings(MessagingAccount Account, IReadOnlyLis
     [property: JsonPropertyName("cost")] MessageRates Rates, string Signature, [property: JsonPropertyName("school")] string SchoolName);
 
 public sealed record NotificationSaved(string Message, string Template, IReadOnlyDictionary<string, string> Args,
-    NotificationSettings Page);
+    [property: JsonPropertyName("settings")] NotificationSettings Page);
 
 /// <summary>
 /// SizeBytes is long, so file sizes above two gigabytes fit.

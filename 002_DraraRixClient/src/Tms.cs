@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using System.Collections.Generic;
 
 namespace DraraRix.Client;
@@ -20,7 +21,7 @@ public sealed record StopsSaved(
     string Message,
     string Template,
     IReadOnlyDictionary<string, string> Args,
-    TransportRoutePage Page);
+    [property: JsonPropertyName("data")] TransportRoutePage Page);
 
 public sealed record TransportEnded(
     string Id,
