@@ -25,7 +25,7 @@ public sealed record CampusHello(
     bool NeedsSetup = false,
     [property: JsonPropertyName("server_version")] string? Version = null,
     [property: JsonPropertyName("school_name")] string? School = null,
-    [property: JsonPropertyName("school_logo_url")] string? Campus = null,
+    string? Campus = null,
     [property: JsonPropertyName("cloud_mirror")] bool OwnerComputer = false);
 
 /// <summary>Body of a successful <c>/v1/auth/login</c>, <c>/v1/campus/login</c> or <c>/v1/auth/search-login</c>.</summary>

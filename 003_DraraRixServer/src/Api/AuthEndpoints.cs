@@ -96,8 +96,8 @@ public static class AuthEndpoints
                 dbOk = false;
             }
             string? school = null;
-            string? logo = null;
-            (school, logo) = dbOk && !needsSetup && options.Edition == "campus" ? await names.ReadAsync() : (null, null);
+            string? campus = null;
+            (school, campus) = dbOk && !needsSetup && options.Edition == "campus" ? await names.ReadAsync() : (null, null);
             return ApiResults.Data(new
             {
                 app = "DraraRix",
@@ -111,7 +111,7 @@ public static class AuthEndpoints
                 serverVersion = options.Version,
                 needsSetup,
                 schoolName = school,
-                schoolLogoUrl = logo,
+                campus,
                 // True only on a cloud copy of the school (spec §8.2).
                 cloudMirror = dbOk && !needsSetup && options.Edition == "campus"
                     && await ReplicaGate.IsReplicaAsync(platform),
