@@ -147,7 +147,7 @@ public static class SyncEndpoints
                 : null,
             lastCheckAt = Fmt(link.LastCheckAt), link.LastCheckOk, link.LastError,
             seededAt = Fmt(link.SeededAt),
-            lastError = SyncText.ExplainOrNull(link.LastError) is { } l ? Said(l) : null,
+            lastErrorText = SyncText.ExplainOrNull(link.LastError) is { } l ? Said(l) : null,
         };
         // Only the campus edition shows a registration code; other editions send null.
         var supervisor = o.Edition == "campus" ? await HostJoin.RegistrationCodeAsync(db) : null;
