@@ -10,7 +10,7 @@ namespace DraraRix.Client;
 /// </summary>
 public sealed record AccountsOverview(
     string Month,
-    string End,
+    [property: JsonPropertyName("from")] string End,
     string Kind,
     IReadOnlyDictionary<string, string> Kinds,
     AccountHeads? Heads,
@@ -19,8 +19,8 @@ public sealed record AccountsOverview(
     IReadOnlyList<VoucherRow>? Vouchers,
     decimal Cash,
     decimal Bank,
-    bool CanRecord,
-    bool CanVoid);
+    [property: JsonPropertyName("can_create")] bool CanRecord,
+    [property: JsonPropertyName("can_approve")] bool CanVoid);
 
 /// <summary>
 /// Amount and EntryDate are carried as strings, so any parsing or validation happens outside this

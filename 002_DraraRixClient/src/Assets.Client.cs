@@ -1,17 +1,18 @@
 using System.Collections.Generic;
+using System.Text.Json.Serialization;
 
 namespace DraraRix.Client;
 
 /// <summary>The fixed asset register page.</summary>
 public sealed record FixedAssetsPage(
     AssetRegister Register,
-    PagedList<AssetRegisterRow> List,
+    [property: JsonPropertyName("assets")] PagedList<AssetRegisterRow> List,
     int InUse,
     string Label,
-    int Current,
+    [property: JsonPropertyName("current_year")] int Current,
     string Category,
     IReadOnlyDictionary<string, AssetCategory> Categories,
-    bool CanRecord,
+    [property: JsonPropertyName("can_create")] bool CanRecord,
     bool CanApprove);
 
 /// <summary>Inputs to record the inventory a leader bought — the form fields as typed strings;

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace DraraRix.Client;
 /// <summary>One confirmed review line as sent back to the server.</summary>
 /// <param name="Id">The line id from the review.</param>
@@ -5,7 +7,7 @@ namespace DraraRix.Client;
 public sealed record BankReadyLine(string Id, decimal Amount);
 /// <summary>The lines the bank read from a statement.</summary>
 public sealed record BankReview(BankStatementInfo Statement,
-    IReadOnlyList<BankLine> Lines, PagedList<BankLine>? List = null,
+    [property: JsonPropertyName("list")] IReadOnlyList<BankLine> Lines, [property: JsonPropertyName("records")] PagedList<BankLine>? List = null,
     IReadOnlyList<BankReadyLine>? Ready = null);
 /// <summary>One confirmed line the bank could not take.</summary>
 public sealed record LineFailure(int Line, string Message);
@@ -18,7 +20,7 @@ public sealed record LineFailure(int Line, string Message);
 /// <param name="Review">The remaining review to match.</param>
 public sealed record BankLinesConfirmed(int Confirmed, decimal Amount,
     IReadOnlyList<LineFailure> Failed, string Message,
-    IReadOnlyList<ServerMessage> Parts, BankReview Review);
+    [property: JsonPropertyName("messages")] IReadOnlyList<ServerMessage> Parts, BankReview Review);
 
 /// <summary>One line matched to an account.</summary>
 /// <param name="Message">A plain summary sentence.</param>

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Text.Json.Serialization;
 
 namespace DraraRix.Client;
 
@@ -21,4 +22,4 @@ public sealed record BudgetYear(
     BudgetTotals Totals, bool HasBudget);
 
 /// <summary>The year plus the current year and edit permission.</summary>
-public sealed record BudgetPage(BudgetYear Year, int Current, bool CanEdit);
+public sealed record BudgetPage(BudgetYear Year, [property: JsonPropertyName("current_year")] int Current, bool CanEdit);

@@ -32,7 +32,7 @@ public sealed record ConcessionsPage(
     IReadOnlyList<SiblingSuggestion> Siblings)
 {
     /// <summary>The current page's row window (a server slice — no client-side paging in the flip).</summary>
-    public IReadOnlyList<ConcessionRow> Rows => List.Items;
+    [JsonIgnore] public IReadOnlyList<ConcessionRow> Rows => List.Items;
 }
 
 // ─────────────────────────────────────────────────────────────────

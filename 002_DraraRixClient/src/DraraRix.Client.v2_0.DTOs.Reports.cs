@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text.Json.Serialization;
 
 namespace DraraRix.Client;
 
@@ -31,8 +32,8 @@ public sealed record ChallansForPeriod(
     ReportPeriod Period,
     string From,
     string To,
-    PagedList<ChallanListItem> List,
-    IReadOnlyDictionary<string, CountAmount> Totals,
+    [property: JsonPropertyName("paged")] PagedList<ChallanListItem> List,
+    [property: JsonPropertyName("by_state")] IReadOnlyDictionary<string, CountAmount> Totals,
     CountAmount Issued,
     decimal Paid,
     double? AvgDays,

@@ -37,8 +37,8 @@ public sealed class DraraRixApi
             party = v.Party,
             reference = v.Reference,
             note = v.Note,
-            bill = v.Bill is { Length: > 0 } ? Convert.ToBase64String(v.Bill) : null,
-            bill_file_name = v.BillFileName,
+            attachment_base64 = v.Bill is { Length: > 0 } ? Convert.ToBase64String(v.Bill) : null,
+            attachment_name = v.BillFileName,
         }, ct: ct);
 
     /// <summary>One voucher — its numbers, its account and its bill.</summary>
@@ -139,7 +139,7 @@ public sealed class DraraRixApi
 
     /// <summary>Saves the budget head by head, amounts keyed by head id.</summary>
     public Task<BudgetSaved> SaveBudgetAsync(int fy, IReadOnlyDictionary<string, string> amounts, CancellationToken ct = default) =>
-        Http.PostAsync<BudgetSaved>("accounts/budget", new { fy, amounts }, ct: ct);
+        Http.PostAsync<BudgetSaved>("accounts/budget", new { fy, amount = amounts }, ct: ct);
 
     /// <summary>The chart of accounts offered on every voucher.</summary>
     public Task<HeadsPage> AccountHeadsAsync(CancellationToken ct = default) =>
@@ -148,7 +148,7 @@ public sealed class DraraRixApi
     /// <summary>Registers a new head or renames one.</summary>
     public Task<HeadSaved> SaveAccountHeadAsync(string? headId, string kind, string name,
         bool active = true, CancellationToken ct = default) =>
-        Http.PostAsync<HeadSaved>("accounts/heads", new { head_id = headId, kind, name, active }, ct: ct);
+        Http.PostAsync<HeadSaved>("accounts/heads", new { id = headId, kind, name, active }, ct: ct);
 
     /// <summary>
     /// Same rule as the accounts helper: null becomes an empty value, and every value is
@@ -1098,7 +1098,7 @@ public sealed class DraraRixApi
     public Task<IReadOnlyList<FrozenDocument>> ChallanBatchAsync(IEnumerable<string> snapshotIds,
         CancellationToken ct = default) =>
         _http.PostAsync<IReadOnlyList<FrozenDocument>>("fees/challans/batch",
-            new { snapshot_ids = snapshotIds.ToArray() }, ct: ct);
+            new { ids = snapshotIds.ToArray() }, ct: ct);
 
     /// <summary>
     /// What the school has actually billed, month by month or over any stretch.
@@ -1163,7 +1163,7 @@ public sealed class DraraRixApi
         _http.PostAsync<BankReview>("bank", new
         {
             filename,
-            file = Convert.ToBase64String(content),
+            content_base64 = Convert.ToBase64String(content),
             bank_account_id = bankAccountId,
         }, ct: ct);
 
@@ -1183,7 +1183,7 @@ public sealed class DraraRixApi
     /// <summary>Posts the chosen lines to the payment ledger.</summary>
     public Task<BankLinesConfirmed> ConfirmBankLinesAsync(string statementId, IEnumerable<string> lineIds,
         CancellationToken ct = default) =>
-        _http.PostAsync<BankLinesConfirmed>($"bank/{statementId}/confirm", new { line_ids = lineIds.ToArray() }, ct: ct);
+        _http.PostAsync<BankLinesConfirmed>($"bank/{statementId}/confirm", new { lines = lineIds.ToArray() }, ct: ct);
 
     /// <summary>
     /// Returns the whole review again, not just the line.

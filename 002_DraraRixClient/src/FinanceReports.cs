@@ -1,6 +1,10 @@
 namespace DraraRix.Client;
 
-public sealed record CountAmount(int N, decimal Amount);
+public sealed record CountAmount(int N, decimal Amount)
+{
+    /// <summary>The bank pages send the count as "count", the challan totals as "n".</summary>
+    public int Count { init => N = value; }
+}
 
 /// <summary>
 /// AvgDays is nullable, so a report without paid challans can carry no average.

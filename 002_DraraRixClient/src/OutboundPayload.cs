@@ -55,7 +55,11 @@ public sealed record ChallanSummary(
     string ValidUntil,
     decimal AmountDue,
     string Status,
-    bool Expired,
     string? ClosedReason,
     string? SnapshotId,
-    bool Family);
+    string? FamilyId)
+{
+    /// <summary>An issued challan past its valid-until day, as the server's challan states count it.</summary>
+    public bool Expired => Status == "issued" && DateOnly.TryParse(ValidUntil, CultureInfo.InvariantCulture, out var d)
+        && d < DateOnly.FromDateTime(DateTime.Today);
+}
