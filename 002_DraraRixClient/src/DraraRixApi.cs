@@ -2108,8 +2108,9 @@ public sealed class DraraRixApi
     public Task<ReportCenter> ReportCenterAsync(CancellationToken ct = default) =>
         _http.GetAsync<ReportCenter>("reports", ct);
 
-    public Task<ReportMetrics> MetricsAsync(CancellationToken ct = default) =>
-        _http.GetAsync<ReportMetrics>("reports/metrics", ct);
+    /// <summary>The server sends the metric dictionary itself; the record wraps it.</summary>
+    public async Task<ReportMetrics> MetricsAsync(CancellationToken ct = default) =>
+        new(await _http.GetAsync<IReadOnlyDictionary<string, ReportMetric>>("reports/metrics", ct));
 
     public Task<ResolvedPeriod> ResolvePeriodAsync(ReportPeriodQuery q, CancellationToken ct = default) =>
         _http.GetAsync<ResolvedPeriod>("reports/period?" + RptPeriod(q), ct);
@@ -2221,7 +2222,7 @@ public sealed class DraraRixApi
 
     public Task<SavedViewResult> SaveViewAsync(string route, string name,
         IReadOnlyDictionary<string, string> parameters, CancellationToken ct = default) =>
-        _http.PostAsync<SavedViewResult>("reports/views", new { route, name, parameters }, ct: ct);
+        _http.PostAsync<SavedViewResult>("reports/views", new { route, name, @params = parameters }, ct: ct);
 
     /// <summary>
     /// Deletion is a POST to a "/delete" path rather than an HTTP DELETE.

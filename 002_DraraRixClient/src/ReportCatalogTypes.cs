@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Text.Json.Serialization;
 
 namespace DraraRix.Client;
 
@@ -18,7 +19,7 @@ public sealed record ReportPreset(string Key, string Label);
 /// <summary>A resolved period, its previous period where one exists, and
 /// the available presets.</summary>
 public sealed record ResolvedPeriod(
-    ReportPeriod Period,
+    [property: JsonPropertyName("current")] ReportPeriod Period,
     ReportPeriod? Previous,
     IReadOnlyList<ReportPreset> Presets);
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Text.Json.Serialization;
 
 namespace DraraRix.Client;
 
@@ -6,7 +7,7 @@ namespace DraraRix.Client;
 public sealed record SavedView(string Id, string Name, string Route, string Kind, IReadOnlyDictionary<string, string> Params);
 
 /// <summary>The report center: catalog of families + saved views.</summary>
-public sealed record ReportCenter(IReadOnlyList<ReportFamily> Catalog, IReadOnlyList<SavedView> Views);
+public sealed record ReportCenter(IReadOnlyList<ReportFamily> Catalog, [property: JsonPropertyName("saved_views")] IReadOnlyList<SavedView> Views);
 
 /// <summary>Result of restoring a saved view.</summary>
 public sealed record SavedViewResult(SavedView View, string Message, string Template, IReadOnlyDictionary<string, string> Args);

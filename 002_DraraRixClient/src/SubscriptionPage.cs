@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text.Json.Serialization;
 
 namespace DraraRix.Client;
 
@@ -15,4 +16,4 @@ public sealed record SubscriptionPage(
     string Edition = "cloud", bool Lifetime = false,
     IReadOnlyDictionary<string, string>? Addons = null,
     bool Reaches = true,
-    IReadOnlyList<SubscriptionAddon>? AddonChoices = null);
+    [property: JsonPropertyName("addon_catalogue")] IReadOnlyList<SubscriptionAddon>? AddonChoices = null);
