@@ -1059,7 +1059,7 @@ public sealed class DraraRixApi
                 copies = copies.ToArray(),
                 outcome = sent ? "sent" : "failed",
                 printer,
-                device = Environment.MachineName,
+                workstation = Environment.MachineName,
                 error,
             },
             ct: ct);
