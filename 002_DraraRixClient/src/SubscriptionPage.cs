@@ -1,6 +1,7 @@
 using System.Text.Json.Serialization;
 using System;
 using System.Collections.Generic;
+using System.Text.Json.Serialization;
 
 namespace DraraRix.Client;
 
