@@ -192,7 +192,10 @@ public static class BankEndpoints
             id = x.id, txn_date = D(x.txn_date), description = x.description, amount = M(x.amount), expected = M(x.expected),
             reference = x.reference, status = x.status, note = x.note, student_id = x.student_id, full_name = x.full_name,
             admission_no = x.admission_no, challan_no = x.challan_no, challan_id = x.challan_id, due_on = D(x.due_on),
-            receipt_no = x.receipt_no });
+            receipt_no = x.receipt_no, line_no = x.line_no, payment_id = x.payment_id,
+            // The actions Core takes on a line: confirming a matched one, ignoring or assigning any not yet recorded.
+            can_confirm = BankReconciliation.Confirmable.Contains(x.status),
+            can_ignore = x.status != "confirmed", can_assign = x.status != "confirmed" });
         return new { statement = StatementJson(r.Statement, r.Summary), records = page, list = page.Items,
             ready = r.Ready.Select(x => new { id = x.id, amount = M(x.amount) }) };
     }
