@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace DraraRix.Client;
 /// <param name="BForm">Civil-registry number (B-form).</param>
 /// <param name="FatherCnic">Guardian CNIC.</param>
@@ -24,6 +26,6 @@ public sealed record BoardCandidate(
 public sealed record BoardRegistrationPage(
     IReadOnlyList<BoardSection> Sections,
     IReadOnlyList<string> Chosen,
-    IReadOnlyList<BoardCandidate> Rows,
+    [property: JsonPropertyName("candidates")] IReadOnlyList<BoardCandidate> Rows,
     IReadOnlyDictionary<string, string> Religions,
-    int Ready);
+    [property: JsonPropertyName("ready_count")] int Ready);

@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using System;
 using System.Collections.Generic;
 
@@ -18,7 +19,7 @@ public sealed record ExamSectionChoice(string Id, string Class, string Name);
 /// with the date written against each cell (null = blank, the
 /// coordinator is still filling it in).</summary>
 public sealed record DateSheetPage(Exam Exam, IReadOnlyList<DateSheetClass> Classes, bool Complete, int Missing,
-    IReadOnlyList<ExamCandidate> Candidates, bool CanEdit, IReadOnlyList<ExamSectionChoice> Sections);
+    IReadOnlyList<ExamCandidate> Candidates, [property: JsonPropertyName("can_approve")] bool CanEdit, IReadOnlyList<ExamSectionChoice> Sections);
 /// <summary>
 /// Input for scheduling one class's paper in one subject; ClassId and SubjectId pick the cell of
 /// the date-sheet matrix. A null SitsOn leaves the date blank. StartsAt, EndsAt, Room and Note

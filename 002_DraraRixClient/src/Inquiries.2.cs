@@ -1,8 +1,10 @@
+using System.Text.Json.Serialization;
+
 namespace DraraRix.Client;
 
 /// <summary>The inquiries register. </summary>
 public sealed record InquiriesPage(
-    PagedList<InquiryListRow> List,
+    [property: JsonPropertyName("page")] PagedList<InquiryListRow> List,
     InquirySummary Summary,
     string View, string Status, string Source, string Q,
     IReadOnlyList<ClassOption> Classes,

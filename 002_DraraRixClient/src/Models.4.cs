@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace DraraRix.Client;
 
 /// <summary>
@@ -49,5 +51,5 @@ public sealed record CertificateForm(
     string Kind,
     IReadOnlyDictionary<string, string> Kinds,
     IReadOnlyList<string> Conduct,
-    bool CanWaive,
-    bool CanIssue);
+    [property: JsonPropertyName("can_file_fine")] bool CanWaive,
+    [property: JsonPropertyName("can_waive")] bool CanIssue);

@@ -1,6 +1,9 @@
+using System.Text.Json.Serialization;
+
 namespace DraraRix.Client;
 
-public sealed record ExamSummary(Exam Exam, IReadOnlyList<ExamSummaryRow> Rows, string Generated, string Campus);
+public sealed record ExamSummary(Exam Exam, [property: JsonPropertyName("papers")] IReadOnlyList<ExamSummaryRow> Rows,
+    [property: JsonPropertyName("clock")] string Generated, string Campus);
 
 /// <summary>
 /// Header of one subject's marks sheet. MaxMarks and PassMarks are decimal, so fractional marks

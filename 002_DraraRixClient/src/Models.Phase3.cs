@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using System.Collections.Generic;
 
 namespace DraraRix.Client;
@@ -30,5 +31,5 @@ public sealed record AttendanceSectionOption(string Id, string Label);
 /// section choices stay available whatever rows the filter shows.
 /// </summary>
 public sealed record SessionAttendancePage(
-    SessionAttendanceReport Report, bool OnlyBelow,
-    IReadOnlyList<AttendanceSectionOption> AllSections);
+    SessionAttendanceReport Report, [property: JsonPropertyName("threshold")] bool OnlyBelow,
+    [property: JsonPropertyName("sections")] IReadOnlyList<AttendanceSectionOption> AllSections);

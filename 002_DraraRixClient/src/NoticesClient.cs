@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace DraraRix.Client;
 
 /// <summary>A notice on a campus noticeboard, optionally needing acknowledgement.</summary>
@@ -11,12 +13,12 @@ public sealed record NoticeRow(Notice Notice, string? By, int Acks, int Audience
 /// One page of notice rows plus the section labels shipped alongside it, so a page can name
 /// sections without a separate lookup.
 /// </summary>
-public sealed record NoticesPage(PagedList<NoticeRow> List, IReadOnlyList<SectionLabel> Sections)
+public sealed record NoticesPage([property: JsonPropertyName("notices")] PagedList<NoticeRow> List, IReadOnlyList<SectionLabel> Sections)
 {
     /// <summary>
     /// Shortcut to the current page's rows only, not every notice.
     /// </summary>
-    public IReadOnlyList<NoticeRow> Notices => List.Items;
+    [JsonIgnore] public IReadOnlyList<NoticeRow> Notices => List.Items;
 }
 
 /// <summary>

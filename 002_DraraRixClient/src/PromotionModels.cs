@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace DraraRix.Client;
 
 /// <summary>
@@ -23,5 +25,6 @@ public sealed record PromotionPage(
     IReadOnlyList<PromotionSectionPlan> Sections, IReadOnlyList<PromotionSection> AllSections,
     int Saved, int Applied, bool CanFees,
     IReadOnlyDictionary<string, int> Totals,
-    string? ActiveSectionId = null, bool CanPlan = false,
+    [property: JsonPropertyName("section_id")] string? ActiveSectionId = null,
+    [property: JsonPropertyName("can_manage_fees")] bool CanPlan = false,
     IReadOnlyDictionary<string, string>? Actions = null);

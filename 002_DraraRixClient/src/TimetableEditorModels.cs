@@ -1,9 +1,11 @@
+using System.Text.Json.Serialization;
+
 namespace DraraRix.Client;
 /// <summary>
 /// RoomId defaults to null, so a need can be declared without a room.
 /// </summary>
 public sealed record PlacementNeed(string SubjectId,string TeacherId,int PerWeek,string? RoomId=null);
-public sealed record TimetableEditorPage(TimetableVersion Timetable,SectionLabel Section,IReadOnlyList<SectionLabel> Sections,TimetableGrid Grid,IReadOnlyList<Choice> Subjects,IReadOnlyList<Choice> Teachers,IReadOnlyList<Choice> Rooms,IReadOnlyList<string> Groups,bool Editable);
+public sealed record TimetableEditorPage(TimetableVersion Timetable,SectionLabel Section,IReadOnlyList<SectionLabel> Sections,TimetableGrid Grid,IReadOnlyList<Choice> Subjects,IReadOnlyList<Choice> Teachers,IReadOnlyList<Choice> Rooms,IReadOnlyList<string> Groups,[property: JsonPropertyName("can_edit")] bool Editable);
 public sealed record TimetableClash(string Type,int Weekday,int PeriodNo,string Message);
 /// <summary>
 /// CurrentVersion is nullable, so an impact can carry no current version.
