@@ -12,7 +12,8 @@ public sealed record IssuedCard(string Id, string Kind, string SubjectId, DateTi
 
 public sealed record CardCheck(string State, DateTimeOffset IssuedAt, JsonElement Data, JsonElement Branding);
 
-public sealed record CardsIssued(IReadOnlyList<string> SnapshotIds, int Cards);
+public sealed record CardsIssued([property: JsonPropertyName("ids")] IReadOnlyList<string> SnapshotIds,
+    [property: JsonPropertyName("count")] int Cards);
 
 public sealed record CardDesignPublished(int Version, string Message);
 

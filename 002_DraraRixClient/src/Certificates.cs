@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using System.Net.Http.Json;
 using System.Text.Json;
 
@@ -39,7 +40,8 @@ public sealed record NewCertificate(
 /// produce its own wording; SnapshotId names the record snapshot captured for this certificate.
 /// </summary>
 public sealed record CertificateIssued(string Id, string SerialNo, string SnapshotId,
-    string Message, string Template, IReadOnlyDictionary<string, string> Args);
+    string Message, [property: JsonPropertyName("flash")] string Template,
+    [property: JsonPropertyName("flash_params")] IReadOnlyDictionary<string, string> Args);
 
 /// <summary>
 /// Result of looking up a certificate by serial. Data and Branding stay raw JSON, so their shape

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace DraraRix.Client;
 
 public sealed record DateSheetSaved(
-    int Saved,
+    [property: JsonPropertyName("papers")] int Saved,
     string Message,
     string Template,
     IReadOnlyDictionary<string, string> Args);
@@ -15,7 +15,7 @@ public sealed record RollNumbersGiven(
     IReadOnlyDictionary<string, string> Args);
 
 public sealed record SlipsWithheld(
-    int Withheld,
+    [property: JsonPropertyName("released")] int Withheld,
     string Message,
     string Template,
     IReadOnlyDictionary<string, string> Args);

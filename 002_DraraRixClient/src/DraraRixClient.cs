@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net.Http;
@@ -26,7 +27,7 @@ public sealed record InquiryUpdated(
     string Message,
     string Template,
     IReadOnlyDictionary<string, string> Args,
-    InquiryPage Page);
+    [property: JsonPropertyName("inquiry")] InquiryPage Page);
 
 /// The Admit submission for an inquiry.
 public sealed record InquiryAdmission(

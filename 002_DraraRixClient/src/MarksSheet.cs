@@ -44,7 +44,7 @@ public sealed record PaperDecided(
 /// Results publish envelope.
 /// </summary>
 public sealed record ResultsPublished(
-    [property: JsonPropertyName("id")] string Id,
+    [property: JsonPropertyName("published")] string Id,
     [property: JsonPropertyName("version")] int Version,
     [property: JsonPropertyName("message")] string? Message,
     [property: JsonPropertyName("template")] string? Template,

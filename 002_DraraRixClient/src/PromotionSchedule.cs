@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using System.Net.Http.Json;
 
 namespace DraraRix.Client;
@@ -6,7 +7,7 @@ namespace DraraRix.Client;
 /// Planned end-of-session promotion: outcome counts and a summary message.
 /// </summary>
 public sealed record PromotionPlanned(
-    IReadOnlyDictionary<string, int> Counts,
+    [property: JsonPropertyName("totals")] IReadOnlyDictionary<string, int> Counts,
     string Message,
     string? Template = null,
     IReadOnlyDictionary<string, string>? Args = null);

@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using System.Collections.Generic;
 using System.Text.Json;
 
@@ -23,7 +24,7 @@ public sealed record GazettePage(
 public sealed record ResultCardsBatch(
     string Title,
     SectionLabel Section,
-    IReadOnlyList<FrozenDocument> Documents);
+    [property: JsonPropertyName("docs")] IReadOnlyList<FrozenDocument> Documents);
 
 /// <summary>One seating block in a date sheet, for one subject.</summary>
 public sealed record DateSheetSlot(

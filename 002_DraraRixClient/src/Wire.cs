@@ -12,7 +12,7 @@ public sealed record GuardianLinked([property: JsonPropertyName("link")] string 
 /// <summary>
 /// UserId and Login default to null; when Login is null, SignInWith falls back to Username.
 /// </summary>
-public sealed record FamilyLoginSet(string Username, string Message,
+public sealed record FamilyLoginSet([property: JsonPropertyName("phone")] string Username, string Message,
     string? UserId = null, string? Login = null)
 {
     // The credential the guardian signs in with — Login when it is set,
