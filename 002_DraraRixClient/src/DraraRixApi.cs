@@ -893,7 +893,7 @@ public sealed class DraraRixApi
         => _http.PostAsync<ImportPreview>("imports", new
             {
                 filename,
-                file = Convert.ToBase64String(content),
+                content_base64 = Convert.ToBase64String(content),
             }, ct: ct);
 
     /// <summary>
@@ -941,7 +941,7 @@ public sealed class DraraRixApi
         DateOnly? validUntil = null, CancellationToken ct = default)
         => _http.PostAsync<CardsIssued>("id-cards/issue", new
             {
-                student_ids = studentIds.ToArray(),
+                students = studentIds.ToArray(),
                 valid_until = validUntil?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
             }, ct: ct);
 
@@ -1495,7 +1495,7 @@ public sealed class DraraRixApi
             kind = exam.Kind,
             starts_on = Ymd(exam.StartsOn),
             pass_rule = exam.PassRule,
-            section_ids = exam.SectionIds,
+            sections = exam.SectionIds,
             grade_scale_id = exam.GradeScaleId,
             subjects = exam.Subjects.ToDictionary(
                 s => s.Key,
