@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Text.Json.Serialization;
 
 namespace DraraRix.Client;
 
@@ -14,4 +15,4 @@ public sealed record AutoFilledGrid(
     IReadOnlyList<GridPeriod> Periods,
     IReadOnlyDictionary<string, IReadOnlyList<GridCell>> Cells,
     IReadOnlyDictionary<string, IReadOnlyList<string>> Clashes,
-    AutoFillResult Result);
+    [property: JsonPropertyName("autofill")] AutoFillResult Result);
