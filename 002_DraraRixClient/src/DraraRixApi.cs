@@ -952,13 +952,13 @@ public sealed class DraraRixApi
     public Task<IReadOnlyList<IssuedCard>> CardsAsync(IEnumerable<string> snapshotIds,
         CancellationToken ct = default)
         => _http.PostAsync<IReadOnlyList<IssuedCard>>("id-cards/cards",
-            new { snapshot_ids = snapshotIds.ToArray() }, ct: ct);
+            new { ids = snapshotIds.ToArray() }, ct: ct);
 
     /// <summary>Uploads a registration photo.</summary>
     public Task<PhotoSaved> UploadPhotoAsync(string studentId, byte[] picture,
         CancellationToken ct = default)
         => _http.PostAsync<PhotoSaved>($"students/{studentId}/photo",
-            new { photo = Convert.ToBase64String(picture) }, ct: ct);
+            new { photo_base64 = Convert.ToBase64String(picture) }, ct: ct);
 
     /// <summary>A registration photo.</summary>
     public Task<byte[]> PhotoAsync(string studentId, CancellationToken ct = default)
@@ -1366,7 +1366,7 @@ public sealed class DraraRixApi
         IReadOnlyList<PlacementNeed> needs, CancellationToken ct = default) =>
         _http.PostAsync<AutoFilledGrid>($"timetable/{timetableId}/{sectionId}/autofill", new
         {
-            needs = needs.Select(n => new
+            requirements = needs.Select(n => new
             {
                 subject_id = n.SubjectId,
                 teacher_id = n.TeacherId,
