@@ -893,7 +893,7 @@ public sealed class DraraRixApi
         => _http.PostAsync<ImportPreview>("imports", new
             {
                 filename,
-                file = Convert.ToBase64String(content),
+                content_base64 = Convert.ToBase64String(content),
             }, ct: ct);
 
     /// <summary>
@@ -941,7 +941,7 @@ public sealed class DraraRixApi
         DateOnly? validUntil = null, CancellationToken ct = default)
         => _http.PostAsync<CardsIssued>("id-cards/issue", new
             {
-                student_ids = studentIds.ToArray(),
+                students = studentIds.ToArray(),
                 valid_until = validUntil?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
             }, ct: ct);
 
@@ -952,13 +952,13 @@ public sealed class DraraRixApi
     public Task<IReadOnlyList<IssuedCard>> CardsAsync(IEnumerable<string> snapshotIds,
         CancellationToken ct = default)
         => _http.PostAsync<IReadOnlyList<IssuedCard>>("id-cards/cards",
-            new { snapshot_ids = snapshotIds.ToArray() }, ct: ct);
+            new { ids = snapshotIds.ToArray() }, ct: ct);
 
     /// <summary>Uploads a registration photo.</summary>
     public Task<PhotoSaved> UploadPhotoAsync(string studentId, byte[] picture,
         CancellationToken ct = default)
         => _http.PostAsync<PhotoSaved>($"students/{studentId}/photo",
-            new { photo = Convert.ToBase64String(picture) }, ct: ct);
+            new { photo_base64 = Convert.ToBase64String(picture) }, ct: ct);
 
     /// <summary>A registration photo.</summary>
     public Task<byte[]> PhotoAsync(string studentId, CancellationToken ct = default)
@@ -1366,7 +1366,7 @@ public sealed class DraraRixApi
         IReadOnlyList<PlacementNeed> needs, CancellationToken ct = default) =>
         _http.PostAsync<AutoFilledGrid>($"timetable/{timetableId}/{sectionId}/autofill", new
         {
-            needs = needs.Select(n => new
+            requirements = needs.Select(n => new
             {
                 subject_id = n.SubjectId,
                 teacher_id = n.TeacherId,
@@ -1495,7 +1495,7 @@ public sealed class DraraRixApi
             kind = exam.Kind,
             starts_on = Ymd(exam.StartsOn),
             pass_rule = exam.PassRule,
-            section_ids = exam.SectionIds,
+            sections = exam.SectionIds,
             grade_scale_id = exam.GradeScaleId,
             subjects = exam.Subjects.ToDictionary(
                 s => s.Key,
