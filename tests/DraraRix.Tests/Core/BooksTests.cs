@@ -2,8 +2,6 @@ using DraraRix.Core;
 using DraraRix.Core.Academics;
 using DraraRix.Core.Accounts;
 using DraraRix.Core.Data;
-using DraraRix.Core.Onboarding;
-using Npgsql;
 using Xunit;
 
 namespace DraraRix.Tests.Core;
@@ -11,17 +9,7 @@ namespace DraraRix.Tests.Core;
 /// <summary>The books on PostgreSQL: a new school made by the provisioner, its owner signed in on the app role.</summary>
 public sealed class BooksTests
 {
-    static async Task<CampusSession> SchoolAsync()
-    {
-        var name = Environment.GetEnvironmentVariable("DRARARIX_TEST_DB") ?? "drararix_test";
-        await new Migrator($"Host=127.0.0.1;Username=eb_owner;Password=drararix;Database={name}").MigrateAsync();
-        var db = await CampusSession.OpenAsync(
-            NpgsqlDataSource.Create($"Host=127.0.0.1;Username=eb_app;Password=drararix;Database={name}"));
-        var tag = Guid.NewGuid().ToString("N")[..6];
-        await new SchoolProvisioner(db).ProvisionAsync(new SchoolProvisioner.Input(
-            "Books School " + tag, "Main", "M" + tag, "B" + tag, "primary", "Owner", "books" + tag, "secret-" + tag));
-        return db;
-    }
+    static async Task<CampusSession> SchoolAsync() => (await TestSchools.NewAsync("Books")).Db;
 
     static string Today => SchoolDates.Ymd(Clock.Today());
 

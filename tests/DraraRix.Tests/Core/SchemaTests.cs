@@ -1,7 +1,6 @@
 using Dapper;
 using DraraRix.Core.Access;
 using DraraRix.Core.Data;
-using DraraRix.Core.Onboarding;
 using Npgsql;
 using Xunit;
 
@@ -10,35 +9,22 @@ namespace DraraRix.Tests.Core;
 /// <summary>The schema scripts through the real Migrator, and the roles and functions they set up.</summary>
 public sealed class SchemaTests
 {
-    static string Db(string user, string? name = null) =>
-        $"Host=127.0.0.1;Username={user};Password=drararix;Database={name ?? Environment.GetEnvironmentVariable("DRARARIX_TEST_DB") ?? "drararix_test"}";
-
-    static async Task<(CampusSession Db, SchoolProvisioner.School School)> SchoolAsync()
-    {
-        await new Migrator(Db("eb_owner")).MigrateAsync();
-        var db = await CampusSession.OpenAsync(NpgsqlDataSource.Create(Db("eb_app")));
-        var tag = Guid.NewGuid().ToString("N")[..6];
-        var school = await new SchoolProvisioner(db).ProvisionAsync(new SchoolProvisioner.Input(
-            "Schema School " + tag, "Main", "S" + tag, "S" + tag, "primary", "Owner", "schema" + tag, "secret-" + tag));
-        return (db, school);
-    }
-
     [Fact]
     public async Task A_fresh_database_takes_every_script_once()
     {
         var name = "drararix_schema_" + Guid.NewGuid().ToString("N")[..8];
-        await using (var owner = new NpgsqlConnection(Db("eb_owner", "postgres")))
+        await using (var owner = new NpgsqlConnection(TestSchools.Connection("eb_owner", "postgres")))
             await owner.ExecuteAsync($"CREATE DATABASE {name}");
         try
         {
-            var applied = await new Migrator(Db("eb_owner", name)).MigrateAsync();
+            var applied = await new Migrator(TestSchools.Connection("eb_owner", name)).MigrateAsync();
             Assert.Equal(Migrator.Scripts().Count, applied.Count);
-            Assert.Empty(await new Migrator(Db("eb_owner", name)).MigrateAsync());
+            Assert.Empty(await new Migrator(TestSchools.Connection("eb_owner", name)).MigrateAsync());
         }
         finally
         {
             NpgsqlConnection.ClearAllPools();
-            await using var owner = new NpgsqlConnection(Db("eb_owner", "postgres"));
+            await using var owner = new NpgsqlConnection(TestSchools.Connection("eb_owner", "postgres"));
             await owner.ExecuteAsync($"DROP DATABASE IF EXISTS {name} WITH (FORCE)");
         }
     }
@@ -46,8 +32,8 @@ public sealed class SchemaTests
     [Fact]
     public async Task The_app_role_sees_its_own_school_only_and_a_token_resolves_to_it()
     {
-        var (a, schoolA) = await SchoolAsync();
-        var (b, schoolB) = await SchoolAsync();
+        var (a, schoolA) = await TestSchools.NewAsync("Schema");
+        var (b, schoolB) = await TestSchools.NewAsync("Schema");
         await using (a) await using (b)
         {
             await a.SetContextAsync(schoolA.TenantId, schoolA.CampusId, schoolA.OwnerId);
