@@ -1038,7 +1038,7 @@ public sealed class DraraRixApi
         CancellationToken ct = default) =>
         _http.PostAsync<ErrorReceived>("errors", new
             {
-                kind = error.GetType().FullName ?? "Exception",
+                exception = error.GetType().FullName ?? "Exception",
                 // The client clamps too — a report is sent precisely when things have gone wrong, and
                 // a refusal here for length would lose the one that mattered.
                 message = error.Message.Length > 2000 ? error.Message[..2000] : error.Message,
@@ -1877,12 +1877,12 @@ public sealed class DraraRixApi
         _http.GetAsync<StaffLeaveInbox>("staff/leave?" + (recent ?? new PageQuery()).ToQueryString(), ct);
 
     /// <summary>
-    /// Staff leave uses "approve" or "reject", sent as decision with the note beside it.
+    /// Staff leave uses "approve" or "reject", sent as action with the note beside it.
     /// </summary>
     public Task<StaffLeaveDecided> DecideStaffLeaveAsync(string requestId, bool approve, string note,
         CancellationToken ct = default) =>
         _http.PostAsync<StaffLeaveDecided>($"staff/leave/{requestId}",
-            new { decision = approve ? "approve" : "reject", note }, ct: ct);
+            new { action = approve ? "approve" : "reject", note }, ct: ct);
 
     public Task<StaffAction> CancelStaffLeaveAsync(string requestId, CancellationToken ct = default) =>
         _http.PostAsync<StaffAction>($"staff/leave/{requestId}/cancel", new { }, ct: ct);
@@ -1909,7 +1909,7 @@ public sealed class DraraRixApi
     /// </summary>
     public Task<RulesSaved> SavePayrollRulesAsync(decimal employeePct, decimal employerPct, CancellationToken ct = default) =>
         _http.PostAsync<RulesSaved>("payroll/rules",
-            new { employee_pct = Amt(employeePct), employer_pct = Amt(employerPct) }, ct: ct);
+            new { pf_employee_pct = Amt(employeePct), pf_employer_pct = Amt(employerPct) }, ct: ct);
 
     public Task<PayrollChanged> PreparePayrollAsync(string month, CancellationToken ct = default) =>
         _http.PostAsync<PayrollChanged>("payroll/prepare", new { month }, ct: ct);

@@ -14,19 +14,20 @@ public sealed record FamilyChildRights(
 
 /// <summary>When this page was derived, and whether it is current rather
 /// than last known.</summary>
-public sealed record Freshness(string Source, string DataCurrentAsOf, bool Live);
+public sealed record Freshness([property: JsonPropertyName("campus")] string Source,
+    [property: JsonPropertyName("as_of")] string DataCurrentAsOf, [property: JsonPropertyName("local")] bool Live);
 
 /// <summary>One child as this portal presents them -- with the rights the
 /// programme has granted for that specific child.</summary>
 public sealed record FamilyChild(
     string Id,
-    string Name,
-    string NameUr,
+    [property: JsonPropertyName("full_name")] string Name,
+    [property: JsonPropertyName("full_name_ur")] string NameUr,
     string AdmissionNo,
     string Campus,
-    string Class,
+    [property: JsonPropertyName("class_section")] string Class,
     string RollNo,
-    FamilyChildRights Rights,
+    [property: JsonPropertyName("permissions")] FamilyChildRights Rights,
     Freshness Freshness);
 
 /// <summary>One homework or diary entry for a child.</summary>

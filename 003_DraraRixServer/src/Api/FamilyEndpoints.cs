@@ -71,8 +71,10 @@ WHERE s.id = ANY(@ids) ORDER BY s.full_name", new { ids });
             // The student id comes from the body, not the route, and the link check runs on it
             // before acknowledging; a missing StudentId throws at Value.
             await new FamilyAccess(db).RequireLinkAsync(req.StudentId!.Value);
-            await new Diary(db).AcknowledgeAsync(id, req.StudentId!.Value);
-            return DomainJson.Data(new { ok = true });
+            var first = await new Diary(db).AcknowledgeAsync(id, req.StudentId!.Value);
+            var msg = Msg(first ? "Thank you. The school sees that you have read this notice." : "You had already acknowledged this notice.");
+            return DomainJson.Data(new { notice_id = id, student_id = req.StudentId, acknowledged = true, first_time = first,
+                msg.message, msg.template, msg.args });
         });
 
         fam.MapGet("family/children/{id:guid}/leave", async (Guid id, RequestContext rc) =>

@@ -257,16 +257,6 @@ public static class StaffEndpoints
                 args = note.args }, StatusCodes.Status201Created);
         });
 
-        // The office applying for a named staff member (Core checks the caller may act for them).
-        staff.MapPost("employees/{id:guid}/leave", async (Guid id, LeaveRequest req, RequestContext rc) =>
-        {
-            await using var db = await rc.DbAsync();
-            var result = await new StaffLeave(db).ApplyAsync(id, req.From, req.To, req.Kind ?? "leave", req.Reason);
-            var note = MonthlyFeesEndpoints.Msg("Leave request sent. You will see the decision here.");
-            return DomainJson.Data(new { request = result, message = note.message, template = note.template,
-                args = note.args }, StatusCodes.Status201Created);
-        });
-
         // The approver's inbox.
 
         staff.MapGet("staff/leave", async (HttpContext http, RequestContext rc) =>
