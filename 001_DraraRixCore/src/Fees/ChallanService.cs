@@ -222,7 +222,7 @@ public sealed class ChallanService
             // family challan pays the family's dues.
             var result = await new PaymentService(db).PostAsync(new PostPayment(
                 idempotencyKey, challan.student_id, amount, "bank_challan", WholeFamily: challan.family_id is not null, ChallanId: challan.id,
-                Reference: bankReference ?? $"Deposit slip {depositDate:yyyy-MM-dd} — challan {challan.challan_no}"));
+                Reference: bankReference ?? $"Deposit slip {depositDate:yyyy-MM-dd} — challan {challan.challan_no}", PostingDate: depositDate));
             return result;
         });
     }

@@ -279,7 +279,7 @@ ALTER TABLE subjects ADD FOREIGN KEY (tenant_id) REFERENCES tenants(id);
 ALTER TABLE subscription_invoices ADD FOREIGN KEY (tenant_id) REFERENCES tenants(id);
 ALTER TABLE substitutions ADD FOREIGN KEY (tenant_id) REFERENCES tenants(id);
 ALTER TABLE substitutions ADD FOREIGN KEY (campus_id) REFERENCES campuses(id);
-ALTER TABLE substitutions ADD FOREIGN KEY (substitute_id) REFERENCES staff(id);
+ALTER TABLE substitutions ADD FOREIGN KEY (substitute_id) REFERENCES users(id);
 ALTER TABLE substitutions ADD FOREIGN KEY (entry_id) REFERENCES timetable_entries(id);
 ALTER TABLE substitutions ADD FOREIGN KEY (room_id) REFERENCES rooms(id);
 ALTER TABLE support_messages ADD FOREIGN KEY (tenant_id) REFERENCES tenants(id);

@@ -295,7 +295,7 @@ VALUES (@id, @t, @route_id, @name, @sequence, @pickup_at::time, @drop_at::time, 
 
             // A stop sets the student’s fee when it has one; otherwise the route’s does
             // (see AssignAsync).
-            await new Audit(db).RecordAsync("transport.stops_set", "transport_route", routeId, null, clean.Count);
+            await new Audit(db).RecordAsync("transport.stops_set", "transport_route", routeId, null, new { stops = clean.Count });
             return clean.Count;
         }, IsolationLevel.ReadCommitted);
     }

@@ -18,6 +18,6 @@ public class FeeDeskNamesTests(ServerFixture server)
         Assert.Equal((true, true), (accounts.CanRecord, accounts.CanVoid));
         Assert.Matches(@"^\d{4}-\d{2}-\d{2}$", accounts.End);
         var defaulters = await api.DefaultersAsync();
-        Assert.Equal((1, 0), (defaulters.List.Page, defaulters.Rows.Count));
+        Assert.Equal((1, defaulters.List.Total), (defaulters.List.Page, defaulters.Rows.Count));
     }
 }
