@@ -1292,7 +1292,7 @@ public sealed class DraraRixApi
     public Task<Decided> DecideCorrectionAsync(string correctionId, bool approve,
         string? note = null, CancellationToken ct = default) =>
         _http.PostAsync<Decided>($"attendance/corrections/{correctionId}",
-            new { decision = approve ? "approve" : "reject", decision_note = note }, ct: ct);
+            new { decision = approve ? "approve" : "reject", note }, ct: ct);
 
     /// <summary>
     /// Same pattern as corrections: no paging means the defaults.
@@ -1310,7 +1310,7 @@ public sealed class DraraRixApi
     public Task<Decided> DecideStudentLeaveAsync(string leaveId, bool approve,
         string? note = null, CancellationToken ct = default) =>
         _http.PostAsync<Decided>($"attendance/leave/{leaveId}",
-            new { decision = approve ? "approve" : "decline", decision_note = note }, ct: ct);
+            new { decision = approve ? "approve" : "decline", note }, ct: ct);
 
     // ---- Timetable ------------------------------------------------------
 
@@ -2043,9 +2043,9 @@ public sealed class DraraRixApi
         _http.PostAsync<CounterPaired>("licence/pair", new
         {
             code,
-            fingerprint = device.Fingerprint,
-            hardware = device.Hardware,
-            name = device.Name,
+            device_fingerprint = device.Fingerprint,
+            device_hardware = device.Hardware,
+            device_name = device.Name,
             app_version = device.AppVersion,
         }, ct: ct);
 
@@ -2331,7 +2331,7 @@ public sealed class DraraRixApi
         IReadOnlyDictionary<string, string>? frequencies = null, CancellationToken ct = default) =>
         _http.PostAsync<FeeStructureSaved>("settings/fee-structure", new
         {
-            classes = grid.ToDictionary(c => c.Key,
+            grid = grid.ToDictionary(c => c.Key,
                 c => c.Value.ToDictionary(h => h.Key,
                     h => h.Value is { } v ? v.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) : null)),
             frequency,
@@ -2372,7 +2372,7 @@ public sealed class DraraRixApi
     public Task<HolidaysRemoved> RemoveHolidayAsync(string holidayId, IReadOnlyList<string>? alsoIds = null,
         CancellationToken ct = default) =>
         _http.PostAsync<HolidaysRemoved>($"settings/holidays/{holidayId}/delete",
-            new { snapshot_ids = alsoIds ?? Array.Empty<string>() }, ct: ct);
+            new { ids = alsoIds ?? Array.Empty<string>() }, ct: ct);
 
     public Task<SavedItem> SaveSessionAsync(string? id, string name, DateOnly startsOn, DateOnly endsOn,
         CancellationToken ct = default) =>
@@ -2445,6 +2445,8 @@ public sealed class DraraRixApi
             header = draft.Header,
             footer_text = draft.FooterText,
             signatures = draft.Signatures,
+            checklist = draft.Checklist,
+            fields = draft.Fields,
         }, ct: ct);
 
     public Task<DocumentDraftSaved> ResetDocumentDraftAsync(string kind, CancellationToken ct = default) =>
@@ -2529,8 +2531,8 @@ public sealed class DraraRixApi
         _http.PostAsync<TicketOpened>("support", new
         {
             subject, category, priority = urgent ? "urgent" : "normal", body,
-            file = file == null ? null : Convert.ToBase64String(file.Content),
-            file_name = file?.FileName,
+            attachment_base64 = file == null ? null : Convert.ToBase64String(file.Content),
+            attachment_name = file?.FileName,
         }, ct: ct);
 
     public Task<SupportThread> TicketAsync(string ticketId, CancellationToken ct = default) =>
@@ -2544,8 +2546,8 @@ public sealed class DraraRixApi
         _http.PostAsync<OpsMessage>($"support/{ticketId}/reply", new
         {
             body,
-            file = file == null ? null : Convert.ToBase64String(file.Content),
-            file_name = file?.FileName,
+            attachment_base64 = file == null ? null : Convert.ToBase64String(file.Content),
+            attachment_name = file?.FileName,
         }, ct: ct);
 
     public Task<OpsMessage> ResolveTicketAsync(string ticketId, bool reopen = false,

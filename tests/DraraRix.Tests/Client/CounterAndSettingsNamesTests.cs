@@ -1,0 +1,63 @@
+using System.Text.Json;
+using DraraRix.Tests.Server;
+
+namespace DraraRix.Client.Tests;
+
+/// <summary>Counter pairing and the settings pages send the names the campus server reads.</summary>
+[Collection(ServerCollection.Name)]
+public class CounterAndSettingsNamesTests(ServerFixture server)
+{
+    private async Task<DraraRixApi> ApiAsync()
+    {
+        var api = new DraraRixApi(new ApiClient(new HttpClient(server, false)) { BaseAddress = new Uri("http://127.0.0.1:8100/") });
+        api.Http.Token = (await server.SchoolAsync()).Token;
+        return api;
+    }
+
+    [Fact]
+    public async Task A_counter_pairing_reaches_the_device_checks()
+    {
+        var api = await ApiAsync();
+        var e = await Assert.ThrowsAsync<ApiException>(() =>
+            api.PairCounterAsync("123456", new DeviceInfo(new string('a', 64), "x64", "Counter 2", "1.0.0")));
+        Assert.Equal("device.is_main_pc", e.Code);
+    }
+
+    [Fact]
+    public async Task A_three_day_holiday_range_is_removed_whole()
+    {
+        var api = await ApiAsync();
+        var label = "Break " + Guid.NewGuid().ToString("N")[..8];
+        var monday = new DateOnly(2031, 3, 3).AddDays(7 * Random.Shared.Next(0, 200));
+        Assert.Equal(3, (await api.AddHolidayAsync(monday, monday.AddDays(2), label)).Added);
+        var ids = (await api.SettingsCalendarAsync()).Holidays.Where(h => h.Label == label).Select(h => h.Id).ToList();
+
+        Assert.Equal(3, (await api.RemoveHolidayAsync(ids[0], ids.Skip(1).ToList())).Removed);
+        Assert.DoesNotContain((await api.SettingsCalendarAsync()).Holidays, h => h.Label == label);
+    }
+
+    [Fact]
+    public async Task The_fee_grid_saves_its_amounts()
+    {
+        var api = await ApiAsync();
+        var page = await api.FeeSettingsAsync();
+        var (cls, head) = (page.Classes[0].Id, page.Heads[0].Id!);
+        var saved = await api.SaveFeeStructureAsync(new Dictionary<string, IReadOnlyDictionary<string, decimal?>>
+            { [cls] = new Dictionary<string, decimal?> { [head] = 1234.50m } }, DateOnly.FromDateTime(DateTime.Today));
+
+        Assert.True(saved.Changed > 0);
+        Assert.Contains((await api.FeeSettingsAsync()).Plans, p => p.ClassId == cls && p.FeeHeadId == head && p.Amount == 1234.50m);
+    }
+
+    [Fact]
+    public async Task A_document_draft_keeps_its_checklist_and_fields()
+    {
+        var api = await ApiAsync();
+        await api.SaveDocumentDraftAsync("admission_form", new DocumentDraft(Checklist: "B-form copy\nTwo photos", Fields: "Blood group"));
+
+        var layout = (await api.DocumentDesignAsync("admission_form")).State.Layout;
+        string[] Items(string key) => [.. layout.GetProperty(key).EnumerateArray().Select(i => i.GetString()!)];
+        Assert.Equal(["B-form copy", "Two photos"], Items("checklist"));
+        Assert.Equal(["Blood group"], Items("fields"));
+    }
+}
