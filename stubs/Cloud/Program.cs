@@ -4,10 +4,24 @@
 // are not rebuilt: nothing is paid or decided, and the licence server always refuses.
 using DraraRix.Cloud;
 
-var app = WebApplication.CreateBuilder(args).Build();
-var dataDir = Path.GetFullPath(app.Configuration["DataDir"] ?? "run/cloud");
-Directory.CreateDirectory(dataDir);
+CloudApp.Build(args).Run();
 
-app.MapRounds(dataDir);
+namespace DraraRix.Cloud
+{
+    /// <summary>The stand-in's app, built here so a test can start it in its own process.</summary>
+    public static class CloudApp
+    {
+        public static WebApplication Build(string[] args, Action<WebApplicationBuilder>? configure = null)
+        {
+            var builder = WebApplication.CreateBuilder(args);
+            configure?.Invoke(builder);
+            var app = builder.Build();
+            var dataDir = Path.GetFullPath(app.Configuration["DataDir"] ?? "run/cloud");
+            Directory.CreateDirectory(dataDir);
 
-app.Run();
+            app.MapSync(dataDir);
+            app.MapRounds(dataDir);
+            return app;
+        }
+    }
+}

@@ -28,18 +28,21 @@ namespace DraraRix.Tests.Server;
 public sealed class ServerFixture : HttpMessageHandler
 {
     /// <summary>The server's own database beside the shared test one, which other tests keep open.</summary>
-    public static string Database =>
-        (Environment.GetEnvironmentVariable("DRARARIX_TEST_DB") is { Length: > 0 } d ? d : "drararix_test") + "_server";
+    public static string Database => Named("_server");
+
+    /// <summary>A database of this run's tests: DRARARIX_TEST_DB (default drararix_test) and the suffix.</summary>
+    public static string Named(string suffix) =>
+        (Environment.GetEnvironmentVariable("DRARARIX_TEST_DB") is { Length: > 0 } d ? d : "drararix_test") + suffix;
 
     public static string Connection(string role, string database) =>
         $"Host=127.0.0.1;Port=5432;Database={database};Username={role};Password=drararix";
 
     /// <summary>The settings a test server runs with: this database, files under a fresh folder.</summary>
-    public static Dictionary<string, string?> Settings(string dir) => new()
+    public static Dictionary<string, string?> Settings(string dir, string? database = null) => new()
     {
-        ["DraraRix:AppConnection"] = Connection("eb_app", Database),
-        ["DraraRix:OwnerConnection"] = Connection("eb_owner", Database),
-        ["DraraRix:PlatformConnection"] = Connection("eb_owner", Database),
+        ["DraraRix:AppConnection"] = Connection("eb_app", database ?? Database),
+        ["DraraRix:OwnerConnection"] = Connection("eb_owner", database ?? Database),
+        ["DraraRix:PlatformConnection"] = Connection("eb_owner", database ?? Database),
         ["DraraRix:CloudUrl"] = "http://127.0.0.1:8100",
         ["DraraRix:DataDir"] = Path.Combine(dir, "data"),
         ["DraraRix:StoragePath"] = Path.Combine(dir, "storage"),
@@ -52,17 +55,20 @@ public sealed class ServerFixture : HttpMessageHandler
     public HttpClient Client { get; }
     private readonly RouteEndpoint[] _endpoints;
 
-    public ServerFixture()
+    public ServerFixture() : this(Database) { }
+
+    /// <summary>Another server on its own fresh database, e.g. a second installation.</summary>
+    internal ServerFixture(string database)
     {
         using (var admin = new NpgsqlConnection(Connection("eb_owner", "postgres")))
         {
             admin.Open();
-            var name = "\"" + Database.Replace("\"", "\"\"") + "\"";
+            var name = "\"" + database.Replace("\"", "\"\"") + "\"";
             new NpgsqlCommand($"DROP DATABASE IF EXISTS {name} WITH (FORCE)", admin).ExecuteNonQuery();
             new NpgsqlCommand($"CREATE DATABASE {name} OWNER eb_owner", admin).ExecuteNonQuery();
         }
         var dir = Directory.CreateTempSubdirectory("drararix-server-").FullName;
-        App = ServerApp.Build([], b => b.Configuration.AddInMemoryCollection(Settings(dir)));
+        App = ServerApp.Build([], b => b.Configuration.AddInMemoryCollection(Settings(dir, database)));
         _endpoints = ((IEndpointRouteBuilder)App).DataSources.SelectMany(d => d.Endpoints).OfType<RouteEndpoint>()
             .OrderBy(e => e.RoutePattern.Parameters.Count).ToArray();
         Client = new HttpClient(this, false) { BaseAddress = new Uri("http://127.0.0.1:8100/api/v1/") };
