@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using DraraRix.Core.Sync;
 
 namespace DraraRix.Cloud;
 
@@ -25,7 +24,7 @@ public static class Rounds
             if (Tenant(app, req) is not { } t) return Unknown();
             JsonObject body = await BodyAsync(req);
             Record(dataDir, t, "exchange.jsonl", body, MirrorKeys);
-            return Data(new JsonObject
+            return Sync.Data(new JsonObject
             {
                 ["invoices"] = new JsonArray(), ["plan_requests"] = new JsonArray(), ["announcements"] = new JsonArray(),
                 ["tickets"] = new JsonArray(), ["ticket_messages"] = new JsonArray(), ["leave_requests"] = new JsonArray(),
@@ -39,7 +38,7 @@ public static class Rounds
             if (Tenant(app, req) is not { } t) return Unknown();
             JsonObject body = await BodyAsync(req);
             Record(dataDir, t, "relay.jsonl", body, ["host_id", "status_ids"]);
-            return Data(new JsonObject
+            return Sync.Data(new JsonObject
             {
                 ["accepted"] = new JsonArray(), ["statuses"] = new JsonArray(),
                 ["account"] = new JsonObject { ["status"] = "inactive", ["sandbox"] = false, ["sms_enabled"] = false, ["whatsapp_enabled"] = false },
@@ -50,36 +49,15 @@ public static class Rounds
         // LicenceService.cs: no Bearer key is sent; the error's code and message are what the campus shows.
         foreach (string path in new[] { "/api/v1/licence/activate-code", "/api/v1/licence/check-in", "/api/v1/licence/counters" })
         {
-            app.MapPost(path, () => Results.Json(new JsonObject
-            {
-                ["error"] = new JsonObject { ["code"] = "licence.refused", ["message"] = "DraraRix online is a stand-in here; it issues no licence." },
-            }, statusCode: 403));
+            app.MapPost(path, () => Sync.Error(403, "licence.refused", "DraraRix online is a stand-in here; it issues no licence."));
         }
     }
 
     /// <summary>The school of the Bearer key, when the key is listed under Campuses.</summary>
-    private static string? Tenant(WebApplication app, HttpRequest req)
-    {
-        string auth = req.Headers.Authorization.ToString();
-        string key = auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? auth[7..].Trim() : "";
-        IConfigurationSection? campus = app.Configuration.GetSection("Campuses").GetChildren()
-            .FirstOrDefault(c => key != "" && c["key"] == key);
-        try
-        {
-            return campus is null ? null : HostJoin.Decode(campus["code"]).TenantId.ToString();
-        }
-        catch (DraraRix.Core.DomainError)
-        {
-            return null;
-        }
-    }
+    private static string? Tenant(WebApplication app, HttpRequest req) =>
+        Campuses.Find(app.Configuration, req.Headers.Authorization)?.TenantId.ToString();
 
-    private static IResult Unknown() => Results.Json(new JsonObject
-    {
-        ["error"] = new JsonObject { ["code"] = "unauthenticated", ["message"] = "This sync key is not known here." },
-    }, statusCode: 401);
-
-    private static IResult Data(JsonObject data) => Results.Json(new JsonObject { ["data"] = data });
+    private static IResult Unknown() => Sync.Error(401, "unauthenticated", "This sync key is not known here.");
 
     /// <summary>The request's JSON object; a body that is not one is taken as empty.</summary>
     private static async Task<JsonObject> BodyAsync(HttpRequest req)

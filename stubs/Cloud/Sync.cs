@@ -167,10 +167,10 @@ public static partial class Sync
     /// <summary>A row's id, or for a table without one, the row itself.</summary>
     private static string Id(JsonObject row) => PhpJson.Str(row, "id") ?? row.ToJsonString();
 
-    private static IResult Data(JsonNode data) =>
+    internal static IResult Data(JsonNode data) =>
         Results.Text(new JsonObject { ["data"] = data }.ToJsonString(), "application/json");
 
-    private static IResult Error(int status, string code, string message) => Results.Text(
+    internal static IResult Error(int status, string code, string message) => Results.Text(
         new JsonObject { ["error"] = new JsonObject { ["code"] = code, ["message"] = message } }.ToJsonString(),
         "application/json", statusCode: status);
 

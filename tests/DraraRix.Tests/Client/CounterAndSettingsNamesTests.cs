@@ -7,17 +7,10 @@ namespace DraraRix.Client.Tests;
 [Collection(ServerCollection.Name)]
 public class CounterAndSettingsNamesTests(ServerFixture server)
 {
-    private async Task<DraraRixApi> ApiAsync()
-    {
-        var api = new DraraRixApi(new ApiClient(new HttpClient(server, false)) { BaseAddress = new Uri("http://127.0.0.1:8100/") });
-        api.Http.Token = (await server.SchoolAsync()).Token;
-        return api;
-    }
-
     [Fact]
     public async Task A_counter_pairing_reaches_the_device_checks()
     {
-        var api = await ApiAsync();
+        var api = await server.OwnerApiAsync();
         var e = await Assert.ThrowsAsync<ApiException>(() =>
             api.PairCounterAsync("123456", new DeviceInfo(new string('a', 64), "x64", "Counter 2", "1.0.0")));
         Assert.Equal("device.is_main_pc", e.Code);
@@ -26,7 +19,7 @@ public class CounterAndSettingsNamesTests(ServerFixture server)
     [Fact]
     public async Task A_three_day_holiday_range_is_removed_whole()
     {
-        var api = await ApiAsync();
+        var api = await server.OwnerApiAsync();
         var label = "Break " + Guid.NewGuid().ToString("N")[..8];
         var monday = new DateOnly(2031, 3, 3).AddDays(7 * Random.Shared.Next(0, 200));
         Assert.Equal(3, (await api.AddHolidayAsync(monday, monday.AddDays(2), label)).Added);
@@ -39,7 +32,7 @@ public class CounterAndSettingsNamesTests(ServerFixture server)
     [Fact]
     public async Task The_fee_grid_saves_its_amounts()
     {
-        var api = await ApiAsync();
+        var api = await server.OwnerApiAsync();
         var page = await api.FeeSettingsAsync();
         var (cls, head) = (page.Classes[0].Id, page.Heads[0].Id!);
         var saved = await api.SaveFeeStructureAsync(new Dictionary<string, IReadOnlyDictionary<string, decimal?>>
@@ -52,7 +45,7 @@ public class CounterAndSettingsNamesTests(ServerFixture server)
     [Fact]
     public async Task A_document_draft_keeps_its_checklist_and_fields()
     {
-        var api = await ApiAsync();
+        var api = await server.OwnerApiAsync();
         await api.SaveDocumentDraftAsync("admission_form", new DocumentDraft(Checklist: "B-form copy\nTwo photos", Fields: "Blood group"));
 
         var layout = (await api.DocumentDesignAsync("admission_form")).State.Layout;

@@ -11,8 +11,7 @@ public class FamilyNamesTests(ServerFixture server)
     [Fact]
     public async Task A_family_sees_its_child_and_acknowledges_a_notice()
     {
-        var office = new DraraRixApi(new ApiClient(new HttpClient(server, false)) { BaseAddress = new Uri("http://127.0.0.1:8100/") });
-        office.Http.Token = (await server.SchoolAsync()).Token;
+        var office = await server.OwnerApiAsync();
         // Admissions are refused without a licence, so the child is put in as an admission would, in a class.
         await using var pg = new NpgsqlConnection(ServerFixture.Connection("eb_owner", ServerFixture.Database));
         var (student, classSection) = await pg.QuerySingleAsync<(Guid, string)>("""
@@ -34,7 +33,7 @@ public class FamilyNamesTests(ServerFixture server)
         await office.SetModuleAsync("portal", true);
         var notice = await office.PublishNoticeAsync(new NewNotice("Fee week", "Fees are due by Friday", NeedsAck: true));
 
-        var family = new DraraRixApi(new ApiClient(new HttpClient(server, false)) { BaseAddress = new Uri("http://127.0.0.1:8100/") });
+        var family = server.Api();
         family.Http.Token = (await family.SignInAsync(email, "family-pass-1", "Home phone")).Token;
         var child = Assert.Single(await family.FamilyChildrenAsync());
         Assert.Equal(("Ali Raza", "علی رضا", classSection), (child.Name, child.NameUr, child.Class));

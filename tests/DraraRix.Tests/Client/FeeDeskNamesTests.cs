@@ -10,7 +10,7 @@ public class FeeDeskNamesTests(ServerFixture server)
     public async Task The_accounts_and_defaulters_pages_read_what_the_server_writes()
     {
         await server.SchoolAsync();
-        var api = new DraraRixApi(new ApiClient(new HttpClient(server, false)) { BaseAddress = new Uri("http://127.0.0.1:8100/") });
+        var api = server.Api();
         api.Http.Token = (await api.SignInAsync(ServerFixture.OwnerEmail, ServerFixture.OwnerPassword, "Fee office")).Token;
         await api.SetModuleAsync("accounts", true);
 

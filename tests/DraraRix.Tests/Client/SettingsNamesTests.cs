@@ -9,8 +9,7 @@ public class SettingsNamesTests(ServerFixture server)
     [Fact]
     public async Task The_campuses_and_users_pages_read_the_server_lists()
     {
-        var api = new DraraRixApi(new ApiClient(new HttpClient(server, false)) { BaseAddress = new Uri("http://127.0.0.1:8100/") });
-        api.Http.Token = (await server.SchoolAsync()).Token;
+        var api = await server.OwnerApiAsync();
 
         Assert.Contains((await api.SettingsCampusesAsync()).Campuses, c => c.Name == "Main Campus");
         var users = await api.SettingsUsersAsync();

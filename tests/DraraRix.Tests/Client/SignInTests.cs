@@ -20,7 +20,7 @@ public class SignInTests(ServerFixture server)
     public async Task The_desktop_reads_hello_signs_in_reads_me_and_meets_a_refusal()
     {
         await server.SchoolAsync();
-        var api = new DraraRixApi(new ApiClient(new HttpClient(server, false)) { BaseAddress = new Uri("http://127.0.0.1:8100/") });
+        var api = server.Api();
 
         var hello = await api.HelloAsync();
         Assert.Equal(("DraraRix", "Green Valley School"), (hello.Product, hello.School));

@@ -8,17 +8,10 @@ namespace DraraRix.Client.Tests;
 [Collection(ServerCollection.Name)]
 public class StaffNamesTests(ServerFixture server)
 {
-    private async Task<DraraRixApi> OfficeAsync()
-    {
-        var api = new DraraRixApi(new ApiClient(new HttpClient(server, false)) { BaseAddress = new Uri("http://127.0.0.1:8100/") });
-        api.Http.Token = (await server.SchoolAsync()).Token;
-        return api;
-    }
-
     [Fact]
     public async Task Staff_leave_applied_for_a_member_is_approved()
     {
-        var api = await OfficeAsync();
+        var api = await server.OwnerApiAsync();
         // Adding staff is payroll's, which the licence guard refuses here; the member is put in as it would.
         var refused = await Assert.ThrowsAsync<ForbiddenException>(() => api.SaveStaffAsync(new StaffForm("Nadia", "Teacher", 30000m, "")));
         Assert.Equal("licence.restricted", refused.Code);
@@ -39,7 +32,7 @@ public class StaffNamesTests(ServerFixture server)
     [Fact]
     public async Task The_provident_fund_shares_read_back_as_saved()
     {
-        var api = await OfficeAsync();
+        var api = await server.OwnerApiAsync();
         await api.SetModuleAsync("payroll", true);
         await api.SavePayrollRulesAsync(5.5m, 7m);
         Assert.Equal(new PayrollRules(5.5m, 7m), (await api.PayrollAsync()).Rules);
@@ -48,7 +41,7 @@ public class StaffNamesTests(ServerFixture server)
     [Fact]
     public async Task A_crash_report_is_received()
     {
-        var api = await OfficeAsync();
+        var api = await server.OwnerApiAsync();
         Exception caught;
         try { throw new InvalidOperationException("The grid lost its row"); } catch (Exception e) { caught = e; }
         Assert.True((await api.ReportErrorAsync(caught, "1.0.0", "fees")).Received);

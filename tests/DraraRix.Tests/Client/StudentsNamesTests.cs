@@ -10,7 +10,7 @@ public class StudentsNamesTests(ServerFixture server)
     public async Task The_notices_and_promotion_pages_read_what_the_server_writes()
     {
         await server.SchoolAsync();
-        var api = new DraraRixApi(new ApiClient(new HttpClient(server, false)) { BaseAddress = new Uri("http://127.0.0.1:8100/") });
+        var api = server.Api();
         api.Http.Token = (await api.SignInAsync(ServerFixture.OwnerEmail, ServerFixture.OwnerPassword, "Front desk")).Token;
 
         await api.SetModuleAsync("portal", true);

@@ -7,17 +7,10 @@ namespace DraraRix.Client.Tests;
 [Collection(ServerCollection.Name)]
 public class SupportAndAttendanceNamesTests(ServerFixture server)
 {
-    private async Task<DraraRixApi> ApiAsync()
-    {
-        var api = new DraraRixApi(new ApiClient(new HttpClient(server, false)) { BaseAddress = new Uri("http://127.0.0.1:8100/") });
-        api.Http.Token = (await server.SchoolAsync()).Token;
-        return api;
-    }
-
     [Fact]
     public async Task A_tickets_attachments_download_back_identical()
     {
-        var api = await ApiAsync();
+        var api = await server.OwnerApiAsync();
         byte[] first = [0x89, 0x50, 0x4E, 0x47, 1, 2, 3], second = [0x25, 0x50, 0x44, 0x46, 4, 5];
         var opened = await api.OpenTicketAsync("Printer stops", "technical", false, "The challan printer stops halfway.",
             new SupportFile(first, "screen.png"));
@@ -31,7 +24,7 @@ public class SupportAndAttendanceNamesTests(ServerFixture server)
     [Fact]
     public async Task A_correction_and_a_leave_are_rejected_with_their_note()
     {
-        var api = await ApiAsync();
+        var api = await server.OwnerApiAsync();
         await api.SetModuleAsync("leave", true);
         // Students come only through admission, which the licence refuses here: a section, the
         // pending correction and the leave are written straight into the server's database (the

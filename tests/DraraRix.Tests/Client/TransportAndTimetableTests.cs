@@ -13,7 +13,7 @@ public class TransportAndTimetableTests(ServerFixture server)
     private async Task<DraraRixApi> SignInAsync(string email, string password)
     {
         await server.SchoolAsync();
-        var api = new DraraRixApi(new ApiClient(new HttpClient(server, false)) { BaseAddress = new Uri("http://127.0.0.1:8100/") });
+        var api = server.Api();
         api.Http.Token = (await api.SignInAsync(email, password, "Office PC")).Token;
         return api;
     }

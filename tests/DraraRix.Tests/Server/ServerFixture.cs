@@ -162,6 +162,18 @@ public sealed class ServerFixture : HttpMessageHandler
         return (hello, setup, token);
     }
 
+    /// <summary>The desktop's client (DraraRixApi) talking to this server, not signed in.</summary>
+    public DraraRix.Client.DraraRixApi Api() =>
+        new(new ApiClient(new HttpClient(this, false)) { BaseAddress = new Uri("http://127.0.0.1:8100/") });
+
+    /// <summary>The desktop's client with the owner's token.</summary>
+    public async Task<DraraRix.Client.DraraRixApi> OwnerApiAsync()
+    {
+        var api = Api();
+        api.Http.Token = (await SchoolAsync()).Token;
+        return api;
+    }
+
     /// <summary>A request with the owner's bearer token.</summary>
     public async Task<HttpResponseMessage> AsOwnerAsync(HttpMethod method, string path, object? body = null)
     {
