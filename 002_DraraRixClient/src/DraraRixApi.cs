@@ -2507,7 +2507,7 @@ public sealed class DraraRixApi
     public Task<SchoolJoined> JoinAsOwnerComputerAsync(string cloudUrl, string key,
         CancellationToken ct = default) =>
         _http.PostAsync<SchoolJoined>("setup/join",
-            new { cloud_url = cloudUrl, key, role = "owner" },
+            new { cloud_url = cloudUrl, key, mode = "owner" },
             ct: ct,
             requestTimeout: ApiClient.LongRequestTimeout);
 

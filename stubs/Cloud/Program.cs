@@ -1,7 +1,9 @@
 // Stand-in for the cloud platform, which is another program and not here: it answers the routes the
-// campus code calls (sync, join, the exchange and messaging rounds, licence), keeping what it
-// receives under its data folder. Billing, the helpdesk, the SMS gateway and the licence server
-// are not rebuilt: nothing is paid or decided, and the licence server always refuses.
+// campus code calls (sync, join, the exchange and messaging rounds, licence) and the first-run
+// screen's online account (sign-in, keys, sign-up), keeping what it receives under its data folder.
+// Billing, the helpdesk, the SMS gateway, the licence server and the account service are not
+// rebuilt: nothing is paid or decided, no new school is admitted, and the licence server always
+// refuses.
 using DraraRix.Cloud;
 
 CloudApp.Build(args).Run();
@@ -21,6 +23,7 @@ namespace DraraRix.Cloud
 
             app.MapSync(dataDir);
             app.MapRounds(dataDir);
+            app.MapComputer(dataDir);
             return app;
         }
     }

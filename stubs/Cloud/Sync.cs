@@ -6,7 +6,7 @@ using DraraRix.Core.Sync;
 namespace DraraRix.Cloud;
 
 /// <summary>A campus the stand-in knows: its sync key and what its registration code names.</summary>
-public sealed record Campus(string Key, Guid TenantId, Guid CampusId, string School, string Name);
+public sealed record Campus(string Key, Guid TenantId, Guid CampusId, string School, string Name, string? Code = null);
 
 /// <summary>The campuses in the "Campuses" settings section, each { "key": "eb_…", "code": "EBR-…" },
 /// the code read with the campus code's own HostJoin.Decode.</summary>
@@ -18,14 +18,23 @@ public static class Campuses
     {
         var key = (bearer ?? "").Trim();
         if (key.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)) key = key[7..].Trim();
-        var listed = config.GetSection("Campuses").GetChildren().FirstOrDefault(c => key.Length > 0 && c["key"] == key);
-        if (listed is null) return null;
-        try
+        return All(config).FirstOrDefault(c => key.Length > 0 && c.Key == key);
+    }
+
+    /// <summary>Every listed campus whose code reads, in the order listed.</summary>
+    public static IEnumerable<Campus> All(IConfiguration config)
+    {
+        foreach (var listed in config.GetSection("Campuses").GetChildren())
         {
-            var r = HostJoin.Decode(listed["code"]);
-            return new Campus(key, r.TenantId, r.CampusId, r.School, r.Campus);
+            Campus? campus = null;
+            try
+            {
+                var r = HostJoin.Decode(listed["code"]);
+                campus = new Campus(listed["key"] ?? "", r.TenantId, r.CampusId, r.School, r.Campus, r.Code);
+            }
+            catch (DomainError) { }
+            if (campus is not null) yield return campus;
         }
-        catch (DomainError) { return null; }
     }
 }
 
@@ -39,8 +48,8 @@ public static partial class Sync
 {
     private const int Page = 500;
     /// <summary>How long a host that stops pushing keeps its campus from another host.</summary>
-    private static readonly TimeSpan Held = TimeSpan.FromMinutes(10);
-    private static readonly SemaphoreSlim Files = new(1, 1);
+    internal static readonly TimeSpan Held = TimeSpan.FromMinutes(10);
+    internal static readonly SemaphoreSlim Files = new(1, 1);
 
     [GeneratedRegex("^[a-z][a-z0-9_]{0,62}$")]
     private static partial Regex TableName();
@@ -178,7 +187,7 @@ public static partial class Sync
 
     /// <summary>One school's folder: a file per table and _state.json with the change counter
     /// and which host holds each campus.</summary>
-    private sealed class School
+    internal sealed class School
     {
         public string Dir { get; }
         public JsonObject State { get; }

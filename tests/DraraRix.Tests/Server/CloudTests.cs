@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Dapper;
+using DraraRix.Client;
 using DraraRix.Cloud;
 using DraraRix.Core.Sync;
 using Microsoft.AspNetCore.Builder;
@@ -14,8 +15,9 @@ using Xunit;
 
 namespace DraraRix.Tests.Server;
 
-/// <summary>The Sync page's connect and sync now, and setup's join of an empty installation, over
-/// HTTP to the cloud's stand-in (stubs/Cloud) started on a free port.</summary>
+/// <summary>The Sync page's connect and sync now, and the first-run screen's online account, sign-up
+/// and joins of empty installations, over HTTP to the cloud's stand-in (stubs/Cloud) started on a
+/// free port.</summary>
 [Collection(ServerCollection.Name)]
 public class CloudTests(ServerFixture server)
 {
@@ -89,17 +91,26 @@ public class CloudTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task An_empty_installation_joins_with_the_key_and_gets_the_school()
+    public async Task The_owner_signs_in_online_and_empty_installations_join_with_the_branch_key_and_in_owner_mode_with_the_owner_key()
     {
         var (url, _, _) = await ConnectedAsync();
+        var cloud = new CloudSetup(new Uri(url));
+        Assert.Equal("invalid_credentials", (await Assert.ThrowsAsync<ApiException>(() =>
+            cloud.SignInAsync(ServerFixture.OwnerEmail, "not-the-password"))).Code);
+        var signedIn = await cloud.SignInAsync(ServerFixture.OwnerEmail, ServerFixture.OwnerPassword);
+        var school = Assert.Single(signedIn.Schools);
+        Assert.True(school.IsReady && school.MayOwn);
+        Assert.Equal("Green Valley School", school.Name);
+        var branch = school.Branches.Single(b => b.Name == "Main Campus");
+        // The fixture's server pushed, so it holds the branch until the key is handed over.
+        Assert.NotNull(branch.MainComputer);
+        Assert.Equal("host_exists", (await Assert.ThrowsAsync<ApiException>(() =>
+            cloud.BranchKeyAsync(signedIn.Ticket, school.Id, branch.Id, "New PC", false))).Code);
+        var key = await cloud.BranchKeyAsync(signedIn.Ticket, school.Id, branch.Id, "New PC", true);
+
         var database = ServerFixture.Named("_join");
         using (var second = new ServerFixture(database))
-        {
-            var join = await second.Client.PostAsJsonAsync("setup/join", new { cloud_url = url, key = Key });
-
-            Assert.Equal(HttpStatusCode.OK, join.StatusCode);
-            Assert.Equal("Main Campus", (await JsonAsync(join)).GetProperty("data").GetProperty("campus").GetString());
-        }
+            Assert.Equal("Main Campus", (await second.Api().JoinFromCloudAsync(url, key.Key)).Campus);
 
         static async Task<string[]> RowsAsync(string db)
         {
@@ -112,7 +123,34 @@ public class CloudTests(ServerFixture server)
         var first = await RowsAsync(ServerFixture.Database);
         Assert.Contains(first, r => r.StartsWith("section "));
         Assert.Equal(first, await RowsAsync(database));
+
+        var ownerDatabase = ServerFixture.Named("_owner");
+        using (var third = new ServerFixture(ownerDatabase))
+            await third.Api().JoinAsOwnerComputerAsync(url, (await cloud.OwnerKeyAsync(signedIn.Ticket, school.Id, "Owner PC")).Key);
+        await using (var c = new NpgsqlConnection(ServerFixture.Connection("eb_owner", ownerDatabase)))
+            Assert.Equal("replica", await c.QuerySingleAsync<string>("SELECT mode FROM host_links"));
         await using var admin = new NpgsqlConnection(ServerFixture.Connection("eb_owner", "postgres"));
         await admin.ExecuteAsync($"DROP DATABASE \"{database}\" WITH (FORCE)");
+        await admin.ExecuteAsync($"DROP DATABASE \"{ownerDatabase}\" WITH (FORCE)");
+    }
+
+    [Fact]
+    public async Task A_sign_up_is_checked_verified_with_the_code_written_for_it_and_its_school_waits()
+    {
+        var (url, dir, _) = await ConnectedAsync();
+        var cloud = new CloudSetup(new Uri(url));
+        var edition = (await cloud.ChoicesAsync()).Editions.Single(e => e.Edition == "cloud");
+        var school = new NewCloudSchool("Crescent Academy", "Main Campus", "Lahore", "primary", "2500", "Omar Farooq",
+            "omar@crescent.test", "", "secret-pass-2", edition.Edition, edition.DefaultPlan, edition.DefaultPeriod);
+
+        Assert.Equal("validation_failed", (await Assert.ThrowsAsync<ApiException>(() =>
+            cloud.SignUpAsync(school with { OwnerName = " " }))).Code);
+        var pending = await cloud.SignUpAsync(school);
+        Assert.Equal("bad_code", (await Assert.ThrowsAsync<ApiException>(() => cloud.VerifyAsync(pending.Id, "000000x"))).Code);
+        var signedIn = await cloud.VerifyAsync(pending.Id, File.ReadAllText(Path.Combine(dir, $"sign-up-{pending.Id}.code")));
+
+        Assert.Equal("Omar Farooq", signedIn.Person.Name);
+        var waiting = Assert.Single(await cloud.SchoolsAsync(signedIn.Ticket));
+        Assert.Equal(("Crescent Academy", "waiting"), (waiting.Name, waiting.Status));
     }
 }
