@@ -155,9 +155,7 @@ public static class Computer
             if ((PhpJson.Str(body, "code") ?? "").Trim() != PhpJson.Str(signUp, "code"))
                 throw new DomainError("bad_code", "That code is not right. Check the email and try again.", 422);
             signUp["verified"] = true;
-            var all = Load(dataDir, "computer-sign-ups");
-            all[id] = signUp.DeepClone();
-            Save(dataDir, "computer-sign-ups", all);
+            Keep(dataDir, id, signUp);
             return SignedIn(config, dataDir, new Person(PhpJson.Str(signUp, "name") ?? "", null, null, "", null, id));
         }));
     }
@@ -235,15 +233,20 @@ public static class Computer
             ?? throw new DomainError("not_found", "That sign-up is not known.", 404));
     }
 
+    private static void Keep(string dataDir, string id, JsonObject signUp)
+    {
+        var all = Load(dataDir, "computer-sign-ups");
+        all[id] = signUp.DeepClone();
+        Save(dataDir, "computer-sign-ups", all);
+    }
+
     /// <summary>Gives the sign-up a new code, writes it to its file and answers the pending sign-up.</summary>
     private static IResult Send(string dataDir, string id, JsonObject signUp)
     {
         var now = DateTimeOffset.UtcNow;
         signUp["code"] = RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
         signUp["sent_at"] = PhpJson.Iso(now);
-        var all = Load(dataDir, "computer-sign-ups");
-        all[id] = signUp.DeepClone();
-        Save(dataDir, "computer-sign-ups", all);
+        Keep(dataDir, id, signUp);
         File.WriteAllText(Path.Combine(dataDir, $"sign-up-{id}.code"), PhpJson.Str(signUp, "code"));
         return Answer(new
         {
@@ -276,17 +279,12 @@ public static class Computer
 
     private static IResult Answer(object data) => Sync.Data(JsonSerializer.SerializeToNode(data, Snake)!);
 
-    /// <summary>Runs <paramref name="handle"/> with the request's JSON body, one request at a time
-    /// over the files; a DomainError becomes the error answer.</summary>
-    private static async Task<IResult> Handle(HttpRequest request, Func<JsonNode?, IResult> handle)
-    {
-        JsonNode? body = null;
-        if (request.ContentLength > 0 || request.Headers.TransferEncoding.Count > 0)
-            try { body = await JsonNode.ParseAsync(request.Body); }
-            catch (JsonException) { return Sync.Error(422, "invalid", "The body is not JSON."); }
-        await Sync.Files.WaitAsync();
-        try { return handle(body); }
-        catch (DomainError e) { return Sync.Error(e.Status, e.Code, e.Message); }
-        finally { Sync.Files.Release(); }
-    }
+    /// <summary>Runs <paramref name="handle"/> through the sync routes' body and file lock; a
+    /// DomainError becomes the error answer.</summary>
+    private static Task<IResult> Handle(HttpRequest request, Func<JsonNode?, IResult> handle) =>
+        Sync.Locked(request, body =>
+        {
+            try { return Task.FromResult(handle(body)); }
+            catch (DomainError e) { return Task.FromResult(Sync.Error(e.Status, e.Code, e.Message)); }
+        });
 }

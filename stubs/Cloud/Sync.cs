@@ -49,7 +49,7 @@ public static partial class Sync
     private const int Page = 500;
     /// <summary>How long a host that stops pushing keeps its campus from another host.</summary>
     internal static readonly TimeSpan Held = TimeSpan.FromMinutes(10);
-    internal static readonly SemaphoreSlim Files = new(1, 1);
+    private static readonly SemaphoreSlim Files = new(1, 1);
 
     [GeneratedRegex("^[a-z][a-z0-9_]{0,62}$")]
     private static partial Regex TableName();
@@ -162,12 +162,19 @@ public static partial class Sync
     {
         var campus = Campuses.Find(request.HttpContext.RequestServices.GetRequiredService<IConfiguration>(), request.Headers.Authorization);
         if (campus is null) return Error(401, "unauthenticated", "Unknown sync key.");
+        return await Locked(request, body => handle(campus, body));
+    }
+
+    /// <summary>Runs <paramref name="handle"/> with the request's JSON body, one request at a time
+    /// over the files.</summary>
+    internal static async Task<IResult> Locked(HttpRequest request, Func<JsonNode?, Task<IResult>> handle)
+    {
         JsonNode? body = null;
         if (request.ContentLength > 0 || request.Headers.TransferEncoding.Count > 0)
             try { body = await JsonNode.ParseAsync(request.Body); }
             catch (System.Text.Json.JsonException) { return Error(422, "invalid", "The body is not JSON."); }
         await Files.WaitAsync();
-        try { return await handle(campus, body); }
+        try { return await handle(body); }
         finally { Files.Release(); }
     }
 
