@@ -564,9 +564,14 @@ public sealed class TimetableEditor(CampusSession db)
         // An override only makes sense on a date when that entry's period actually runs.
         if (SchoolDates.IsoWeekday(date) != entry.Value.weekday)
             throw new DomainError("wrong_day", "That period does not run on this date.");
-        // The chosen cover must appear in the free list for that date and period number. A teacher
-        // already covering another section in that period is refused as well.
-        if (substituteId is Guid sid && (await FreeTeachersAsync(date, entry.Value.period_no)).All(t => t.id != sid))
+        // The chosen cover must appear in the free list for that date and period number, unless they
+        // already cover this entry on that date. A teacher already covering another section in that
+        // period is refused as well.
+        if (substituteId is Guid sid
+            && !await db.ScalarAsync<bool>(
+                "SELECT EXISTS (SELECT 1 FROM substitutions WHERE entry_id = @e AND date = @d::date AND substitute_id = @s)",
+                new { e = entry.Value.id, d = SchoolDates.P(date), s = sid })
+            && (await FreeTeachersAsync(date, entry.Value.period_no)).All(t => t.id != sid))
             throw new DomainError("substitute_busy", "That teacher already has a class in this period.");
 
         await db.InTransactionAsync(async () =>
