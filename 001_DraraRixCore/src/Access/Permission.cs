@@ -178,7 +178,7 @@ public static class Permission
             ["accountant"] = new("Accountant",
             [
                 StudentsView, FeesView, FeesAssess, FeesCollect, FeesRefund,
-                FeesReverse, FeesApprove, ReceiptsReprint, ChallansIssue,
+                FeesReverse, ReceiptsReprint, ChallansIssue,
                 ChallansConfirm, CashierClose, ReportsFinance, ReportsFinanceCounter,
                 ReportsExport, StaffView, PayrollRun, AccountsView, AccountsRecord,
                 MessagesSend, StoreManage,
