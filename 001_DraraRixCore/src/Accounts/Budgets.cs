@@ -73,7 +73,7 @@ public sealed class Budgets(CampusSession db)
         var (lf, lt) = Range(fy - 1);
         Books.Statement lastYear = await books.StatementAsync(lf, lt);
 
-        Books.HeadLists heads = await books.HeadsAsync(all: false);
+        Books.HeadLists heads = await books.HeadsAsync(all: true);
 
         // Elapsed is fixed to six places here so every line uses the same share.
         decimal rounded = (decimal)Math.Round(elapsed, 6);
