@@ -17,8 +17,8 @@ public sealed class Audit(CampusSession db)
         if (details is not null)
         {
             var dict = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(json) ?? [];
-            foreach (var k in Redact)
-                if (dict.ContainsKey(k)) dict[k] = JsonSerializer.SerializeToElement("[redacted]");
+            foreach (var k in dict.Keys.ToList())
+                if (Redact.Any(r => string.Equals(r.Replace("_", ""), k.Replace("_", ""), StringComparison.OrdinalIgnoreCase))) dict[k] = JsonSerializer.SerializeToElement("[redacted]");
             json = JsonSerializer.Serialize(dict);
         }
 
