@@ -290,8 +290,16 @@ public sealed class BackupService
                 throw new DomainError("backup_key", "This backup is encrypted and no key is configured.", 422);
             // The decrypted copy goes to a temp file, which the finally block removes.
             plain = Path.Combine(Path.GetTempPath(), "eb-restore-" + Guid.NewGuid().ToString("N") + ".dump");
-            await DecryptAsync(path, plain, await File.ReadAllBytesAsync(keyFile, ct), ct);
             temp = true;
+            try
+            {
+                await DecryptAsync(path, plain, await File.ReadAllBytesAsync(keyFile, ct), ct);
+            }
+            catch
+            {
+                TryDelete(plain);
+                throw;
+            }
         }
 
         // The name is built only from a fixed prefix, digits, underscores and hex characters, so
@@ -299,12 +307,20 @@ public sealed class BackupService
         // second apart.
         var db = "eb_restorecheck_" + Clock.UtcNow.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture)
             + "_" + Guid.NewGuid().ToString("N")[..6];
+        try
+        {
         await using (var admin = new NpgsqlConnection(target.ConnectionString("postgres")))
         {
             await admin.OpenAsync(ct);
             await using var create = new NpgsqlCommand(
                 "CREATE DATABASE " + db + " OWNER " + DynamicIdent(target.User), admin) { CommandTimeout = 300 };
             await create.ExecuteNonQueryAsync(ct);
+        }
+        }
+        catch
+        {
+            if (temp) TryDelete(plain);
+            throw;
         }
         try
         {
