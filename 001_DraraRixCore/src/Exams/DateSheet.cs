@@ -103,6 +103,9 @@ public sealed class DateSheet(CampusSession db)
         // Two papers can never overlap for a class: a candidate who might be sitting both could
         // be presented for neither, and no schedule can show that.
         var byClass = new Dictionary<string, List<Clean>>();
+        foreach (var s in await SlotsAsync(examId))
+            if (!clean.ContainsKey($"{s.class_id}|{s.subject_id}"))
+                (byClass.TryGetValue($"{s.class_id}|{s.sits_on}", out var held) ? held : byClass[$"{s.class_id}|{s.sits_on}"] = []).Add(new Clean(s.class_id, s.subject_id, s.sits_on, s.starts_at, s.ends_at, s.room, s.note));
         foreach (var c in clean.Values)
         {
             // Papers are grouped by class and day. The overlap test is strict, so 09:00-12:00 and
@@ -112,7 +115,7 @@ public sealed class DateSheet(CampusSession db)
                 if (string.CompareOrdinal(c.starts_at, o.ends_at) < 0 && string.CompareOrdinal(o.starts_at, c.ends_at) < 0)
                 {
                     // Names are looked up only once a clash is found, so a clean save makes no
-                    // extra queries.
+                    // name queries.
                     var names = await db.QueryAsync<string>("SELECT name FROM subjects WHERE id = ANY(@ids)", new { ids = new[] { c.subject_id, o.subject_id } });
                     var cls = await db.ScalarAsync<string?>("SELECT name FROM school_classes WHERE id = @id", new { id = c.class_id });
                     throw DomainError.Of("clash", ":class would sit :papers at the same time on :date.",
@@ -233,9 +236,9 @@ public sealed class DateSheet(CampusSession db)
         {
             var done = 0;
             var ledger = new Ledger(db);
-            // Only eligible candidates are read, so a withheld candidate is not rewritten with a
-            // new amount, and a released one is never touched again.
-            foreach (var c in await db.QueryAsync<(Guid id, Guid student_id)>("SELECT id, student_id FROM exam_candidates WHERE exam_id = @e AND status = 'eligible'", new { e = examId }))
+            // Only eligible candidates no clerk has decided are read, so a withheld candidate is
+            // not rewritten with a new amount, and a released one is never touched again.
+            foreach (var c in await db.QueryAsync<(Guid id, Guid student_id)>("SELECT id, student_id FROM exam_candidates WHERE exam_id = @e AND status = 'eligible' AND decided_by IS NULL", new { e = examId }))
             {
                 var unpaid = (await ledger.SummaryAsync(c.student_id)).Payable;
                 // Dues must be strictly above the threshold. A balance exactly equal to it keeps
@@ -284,14 +287,17 @@ public sealed class DateSheet(CampusSession db)
     {
         await Auth.RequireAsync("timetable.view");
         // The LEFT JOIN keeps candidates with no active enrollment. Their class roll is then null
-        // and their subject groups default to "[]".
+        // and their subject groups default to "[]". One enrollment is taken per candidate, the one
+        // in the candidate's section first, so two active enrollments never list a student twice.
         return (await db.QueryAsync<Candidate>(
             """
             SELECT x.id, x.exam_id, x.student_id, x.section_id, x.roll_no, x.status, x.withheld_reason, s.full_name, s.full_name_ur, s.father_name, s.admission_no,
                    s.photo_path IS NOT NULL AS has_photo, c.id AS class_id, c.name AS class, sec.name AS section, e.roll_no AS class_roll,
                    coalesce(e.subject_groups::text, '[]') AS subject_groups
             FROM exam_candidates x JOIN exams ex ON ex.id = x.exam_id JOIN students s ON s.id = x.student_id JOIN sections sec ON sec.id = x.section_id
-            JOIN school_classes c ON c.id = sec.class_id LEFT JOIN enrollments e ON e.student_id = s.id AND e.status = 'active'
+            JOIN school_classes c ON c.id = sec.class_id
+            LEFT JOIN LATERAL (SELECT en.roll_no, en.subject_groups FROM enrollments en WHERE en.student_id = s.id AND en.status = 'active'
+                               ORDER BY (en.section_id IS NOT DISTINCT FROM x.section_id) DESC, en.created_at DESC LIMIT 1) e ON true
             WHERE x.exam_id = @e AND ex.campus_id = @c AND (@sec::uuid IS NULL OR x.section_id = @sec) ORDER BY x.roll_no
             """, new { e = examId, c = db.Campus, sec = sectionId })).ToList();
     }
