@@ -162,13 +162,13 @@ public sealed partial class MarksService
         var paper = await PaperAsync(paperId);
         await AuthorizeAsync(paper);
 
-        var roster = (await RosterAsync(paper)).Count;
-        var entered = await db.ScalarAsync<int>(
-            "SELECT count(*)::int FROM marks WHERE paper_id = @p", new { p = paperId });
+        var roster = (await RosterAsync(paper)).Select(r => r.id).ToHashSet();
+        var entered = (await db.QueryAsync<Guid>(
+            "SELECT student_id FROM marks WHERE paper_id = @p", new { p = paperId })).Count(roster.Contains);
         // A saved row counts as an entry whatever its status, so Absent, Exempt and Withheld fill
         // a place here. Rows deleted by a blanked mark lower the count. Example: a roster of 30
         // with 27 rows gives missing = 3.
-        var missing = roster - entered;
+        var missing = roster.Count - entered;
         if (missing > 0)
             throw DomainError.Of("marks_incomplete",
                 ":n student(s) have no entry. Enter marks, or mark them Absent, Exempt or Withheld.",
