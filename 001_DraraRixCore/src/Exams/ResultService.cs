@@ -225,7 +225,7 @@ public sealed class ResultService(CampusSession db)
                     : t.sat == 0 ? "exempt"
                     : exam.pass_rule == "subject_total" ? (Bc.Cmp(t.st.obtained, t.st.pass_marks) >= 0 ? "pass" : "fail")
                     : t.allPass ? "pass" : "fail";
-                t.st.grade = t.sat > 0 && Bc.Cmp(t.st.max, "0") > 0 && !t.incomplete
+                t.st.grade = t.sat > 0 && Bc.Cmp(t.st.max, "0") > 0 && !t.incomplete && !t.witheld
                     ? Grade((double)Bc.D(t.st.obtained) / (double)Bc.D(t.st.max) * 100, bands) : null;
             }
 
