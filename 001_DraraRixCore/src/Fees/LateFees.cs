@@ -117,8 +117,9 @@ public sealed class LateFees
             FROM fee_charges fc JOIN fee_heads fh ON fh.id = fc.fee_head_id JOIN students s ON s.id = fc.student_id
             WHERE fc.campus_id = @c AND fc.status = 'active' AND s.status = 'active' AND fc.period_month IS NOT NULL AND fh.code <> 'LATE'
               AND fc.due_on < @cut AND fc.amount - fc.concession_amount - coalesce((SELECT sum(pa.amount) FROM payment_allocations pa WHERE pa.fee_charge_id = fc.id), 0) > 0
-              AND NOT EXISTS (SELECT 1 FROM challan_lines cl JOIN challans ch ON ch.id = cl.challan_id
-                              WHERE cl.fee_charge_id = fc.id AND ch.status = 'issued' AND ch.late_fee > 0 AND ch.valid_until >= @today)
+              AND NOT EXISTS (SELECT 1 FROM challan_lines cl JOIN challans ch ON ch.id = cl.challan_id JOIN fee_charges fc2 ON fc2.id = cl.fee_charge_id
+                              WHERE fc2.student_id = fc.student_id AND fc2.period_month = fc.period_month AND fc2.campus_id = fc.campus_id
+                                AND ch.status = 'issued' AND ch.late_fee > 0 AND ch.valid_until >= @today)
             GROUP BY fc.student_id, fc.period_month ORDER BY fc.period_month, fc.student_id
             """, new
             {
