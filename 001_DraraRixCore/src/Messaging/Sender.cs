@@ -25,8 +25,8 @@ public sealed class Sender(CampusSession db, Gateways gateways)
         var ids = await db.QueryAsync<Guid>($"""
             SELECT id FROM messages m WHERE status = 'queued' {(tenantId is null ? "" : "AND tenant_id = @t")}
             {(Outbox.Edition == "campus" ? "AND NOT EXISTS (SELECT 1 FROM host_links h WHERE h.tenant_id = m.tenant_id AND h.campus_id = m.campus_id)" : "")}
-            AND (next_attempt_at IS NULL OR next_attempt_at <= @now) ORDER BY created_at LIMIT {limit}
-            """, new { t = tenantId, now = Clock.UtcNow.UtcDateTime });
+            AND (next_attempt_at IS NULL OR next_attempt_at <= @now) AND (batch_id IS NOT NULL OR created_at >= @since) ORDER BY created_at LIMIT {limit}
+            """, new { t = tenantId, now = Clock.UtcNow.UtcDateTime, since = Clock.UtcNow.UtcDateTime.AddHours(-StaleHours) });
         foreach (var id in ids)
         {
             var outcome = await OneAsync(id, ct);
@@ -165,6 +165,10 @@ public sealed class Sender(CampusSession db, Gateways gateways)
         foreach (var s in stale)
             await db.InTransactionAsync(async () =>
             {
+                // The row is locked and re-checked first, so a message another worker has claimed
+                // is left alone.
+                var still = await db.FirstOrDefaultAsync<Guid?>("SELECT id FROM messages WHERE id = @id AND status IN ('queued', 'held') FOR UPDATE", new { s.id });
+                if (still is null) return;
                 // The refund and the cancel share one transaction, so a message is never cancelled
                 // without its credit being returned.
                 await RefundAsync(s.id, s.tenant_id, "Not sent within a day, so it was dropped (a late alert would mislead).");
