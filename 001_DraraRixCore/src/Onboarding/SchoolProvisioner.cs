@@ -166,8 +166,9 @@ public sealed class SchoolProvisioner
 
             var session = Guid.CreateVersion7();
             // A caller-supplied start date also becomes effective_from on every fee plan below,
-            // while a default name and end date still follow the computed April-to-March year.
+            // while a default name and end date follow the April-to-March year the start falls in.
             var starts = input.SessionStarts ?? new DateOnly(fyStartYear, 4, 1);
+            fyStartYear = starts.Month >= 4 ? starts.Year : starts.Year - 1;
             await db.ExecuteAsync(
                 """
                 INSERT INTO academic_sessions (id, tenant_id, campus_id, name, starts_on, ends_on, is_current, created_at, updated_at)
