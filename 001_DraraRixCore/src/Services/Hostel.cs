@@ -130,7 +130,7 @@ public sealed class Hostel(CampusSession db)
             // The student's own open bed is excluded, so a move to another bed in the same room
             // does not count the bed they are leaving as taken.
             var taken = (await db.QueryAsync<short>(
-                "SELECT bed_no FROM hostel_stays WHERE room_id = @r AND ends_on IS NULL AND student_id <> @s", new { r = roomId, s = studentId })).Select(b => (int)b).ToHashSet();
+                "SELECT bed_no FROM hostel_stays WHERE room_id = @r AND (ends_on IS NULL OR ends_on >= @start::date) AND student_id <> @s", new { r = roomId, s = studentId, start = SchoolDates.P(start) })).Select(b => (int)b).ToHashSet();
             // When no bed is given, the lowest free bed number is chosen. With 4 beds and beds 1
             // and 2 held, bed 3 is picked; if all 4 are held, the room is full.
             int seat = bed ?? Enumerable.Range(1, room.beds).Cast<int?>().FirstOrDefault(x => !taken.Contains(x!.Value))
