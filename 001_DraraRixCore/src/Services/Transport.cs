@@ -261,6 +261,14 @@ VALUES (@id, @t, 'TRANSPORT', 'Transport fee', 'ٹرانسپورٹ فیس', 'inc
         return await db.InTransactionAsync(async () =>
         {
             var keep = clean.Where(c => c.id.HasValue).Select(c => c.id!.Value).ToArray();
+            // A stop that a student still rides (today or later) cannot be removed.
+            var still = await db.ScalarAsync<long>(
+                "SELECT count(*) FROM transport_assignments a JOIN transport_stops s ON s.id = a.stop_id WHERE s.route_id = @r AND s.id <> ALL(@keep) AND (a.ends_on IS NULL OR a.ends_on >= @d::date)",
+                new { r = routeId, keep, d = Clock.Today().P() });
+            if (still > 0)
+            {
+                throw new DomainError("invalid", $"{still} students still ride a stop being removed; move them to another stop first.", 422);
+            }
             // When no surviving ids are sent, keep is an empty array and "id <> ALL" is true for
             // every row. In that case every stop on the route is deleted.
             await db.ExecuteAsync("DELETE FROM transport_stops WHERE route_id = @r AND id <> ALL(@keep)", new { r = routeId, keep });
