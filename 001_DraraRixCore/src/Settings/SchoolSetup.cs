@@ -870,7 +870,7 @@ public sealed partial class SchoolSetup(CampusSession db)
                     // FOR UPDATE locks the open plan row for this transaction, so two saves of the
                     // same cell cannot both close it and each insert a successor. Only rows with
                     // effective_to IS NULL are considered; an already closed plan is never
-                    // reopened or replaced here.
+                    // reopened here.
                     var current = await db.FirstOrDefaultAsync<PlanNow>(
                         "SELECT id, amount, frequency, due_day::int AS due_day, effective_from FROM fee_plans\n" +
                         "WHERE session_id = @s AND class_id = @cls AND fee_head_id = @h AND effective_to IS NULL ORDER BY effective_from DESC LIMIT 1 FOR UPDATE",
@@ -897,6 +897,13 @@ public sealed partial class SchoolSetup(CampusSession db)
                             await db.ExecuteAsync("UPDATE fee_plans SET effective_to = @to, updated_at = now() WHERE id = @id",
                                 new { id = current.id, to = start.AddDays(-1) });
                     }
+                    // Closed plans of this cell that reach the new start are removed, or ended on
+                    // the day before it, so no two plans of the cell overlap.
+                    var cell = new { s = session.id, cls = classId, h = headId, start, to = start.AddDays(-1) };
+                    await db.ExecuteAsync(
+                        "DELETE FROM fee_plans WHERE session_id = @s AND class_id = @cls AND fee_head_id = @h AND effective_to IS NOT NULL AND effective_from >= @start", cell);
+                    await db.ExecuteAsync(
+                        "UPDATE fee_plans SET effective_to = @to, updated_at = now() WHERE session_id = @s AND class_id = @cls AND fee_head_id = @h AND effective_to >= @start", cell);
                     // A new row is written only for a positive amount. A blank or zero cell over
                     // an existing plan ends or removes that plan with no replacement, and it still
                     // counts as a change.
