@@ -143,7 +143,11 @@ public sealed class TaxAndFund(CampusSession db)
         return await db.InTransactionAsync(async () =>
         {
             // The duplicate check runs inside the transaction and locks any live row found. The
-            // voucher and the deposit are written only after it passes.
+            // voucher and the deposit are written only after it passes. A lock on the campus and
+            // month holds back a second entry for the same month until this one ends.
+            await db.ExecuteAsync(
+                "SELECT pg_advisory_xact_lock(hashtext('salary_tax_deposits:' || @c::text || ':' || @m::date::text))",
+                new { c = db.Campus, m = month.Value.P() });
             if (await db.ScalarAsync<Guid?>(
                     "SELECT id FROM salary_tax_deposits WHERE campus_id = @c AND month = @m::date AND voided_at IS NULL LIMIT 1 FOR UPDATE",
                     new { c = db.Campus, m = month.Value.P() }) != null)
