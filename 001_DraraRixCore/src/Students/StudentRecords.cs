@@ -283,6 +283,19 @@ public sealed partial class StudentRecords
                 await Outbox.UpsertAsync("guardians", guardian);
             }
 
+            // Other primary links of the same student are cleared first, under lock, so there is
+            // at most one primary guardian per student after the insert.
+            if (g.IsPrimary)
+            {
+                foreach (var other in await db.QueryAsync<Guid>(
+                             "SELECT id FROM guardian_student WHERE student_id = @s AND is_primary FOR UPDATE",
+                             new { s = studentId }))
+                {
+                    await db.ExecuteAsync("UPDATE guardian_student SET is_primary = false, updated_at = now() WHERE id = @id", new { id = other });
+                    await Outbox.UpsertAsync("guardian_student", other);
+                }
+            }
+
             var link = Guid.CreateVersion7();
             // approved_by and approved_at are filled in at creation, so a link made here already
             // counts as approved when a family login is checked for.
