@@ -139,7 +139,14 @@ public sealed class Mirror
             // fetched again next round.
             if (last.GetValueOrDefault("updated_at") is { } at)
             {
-                cursors[table] = new JsonArray(at.ToString(), last["id"]?.ToString());
+                cursors[table] = new JsonArray(
+                    at switch
+                    {
+                        DateTimeOffset dto => dto.ToString("O", CultureInfo.InvariantCulture),
+                        DateTime dt => dt.ToString("O", CultureInfo.InvariantCulture),
+                        _ => Convert.ToString(at, CultureInfo.InvariantCulture),
+                    },
+                    last["id"]?.ToString());
             }
         }
 
