@@ -128,6 +128,7 @@ public sealed class ReplicaRefresher
         // For columns a and b this gives "\"a\" = EXCLUDED.\"a\", \"b\" = EXCLUDED.\"b\"". The id
         // is the conflict key and generated columns cannot be assigned, so neither is listed.
         var set = string.Join(", ", columns.Select(c => $"\"{c}\" = EXCLUDED.\"{c}\""));
+        var cols = string.Join(", ", new[] { "id" }.Concat(columns).Select(c => $"\"{c}\""));
 
         await db.InTransactionAsync(async () =>
         {
@@ -153,7 +154,7 @@ public sealed class ReplicaRefresher
                 // Fields the table lacks are dropped by jsonb_populate_record, and absent fields
                 // become NULL.
                 await db.ExecuteAsync(
-                    $"INSERT INTO {table} SELECT * FROM jsonb_populate_record(NULL::{table}, @row::jsonb) ON CONFLICT (id) DO UPDATE SET {set}",
+                    $"INSERT INTO {table} ({cols}) SELECT {cols} FROM jsonb_populate_record(NULL::{table}, @row::jsonb) ON CONFLICT (id) DO UPDATE SET {set}",
                     new { row = row.ToJsonString() });
             }
         });
