@@ -137,15 +137,15 @@ public sealed class LeaveClient
         // person.person_id.lower() — the staff login, not the person record's code/display);
         // omitted/blank is the self-service /me/leave path the staff panel uses.
         string path = "me/leave";
-        // With no staffId, or when scoping resolves nothing, path stays me/leave and how stays
-        // null, so the post falls back to the self-service route.
+        // With no staffId, path stays me/leave and how stays null, so the post goes to the
+        // self-service route; a named staff member that scoping cannot resolve returns null.
         string? how = null;
         if (!string.IsNullOrWhiteSpace(staffId))
         {
             var scoped = await ResolveScope(staffId.Trim());
-            // Apply may rewrite both the path and the tag by ref; with a null scope neither
-            // changes.
-            scoped?.Apply(ref path, ref how);
+            // Apply may rewrite both the path and the tag by ref; a null scope sends nothing.
+            if (scoped is null) return null;
+            scoped.Apply(ref path, ref how);
         }
         var enveloped = await _api.PostAsJsonWithResponseAsync<MyLeaveApplyRequest, MyLeaveApplyEnvelope>(
             path, dto, how, null, cancellationToken);
