@@ -112,7 +112,7 @@ public sealed record IntegrityManifest
         if (!ReleaseStatement.IsVersion(Version)) return "no version";
         // An empty list of roots is rejected. FromJson turns a missing list into an empty one, so
         // an omitted roots field fails here.
-        if (Roots.Count == 0 || Roots.Any(r => !SafePath(r))) return "the folders it covers are not valid";
+        if (Roots.Count == 0 || Roots.Any(r => !SafePath(r) || r.Contains(','))) return "the folders it covers are not valid";
         if (Files.Count == 0) return "it lists no files";
 
         foreach (var (path, hash) in Files)
