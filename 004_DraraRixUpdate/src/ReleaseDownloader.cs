@@ -67,6 +67,13 @@ public sealed class ReleaseDownloader
             return new DownloadResult(DownloadOutcome.Interrupted, 0, Detail: "refused an installer name that could escape its folder: " + name);
         }
 
+        string version = release.Version;
+        // The version names the part file and the staged folder, so it must be a plain leaf as well.
+        if (version != Path.GetFileName(version) || version == "." || version == "..")
+        {
+            return new DownloadResult(DownloadOutcome.Interrupted, 0, Detail: "refused a version that could escape its folder: " + version);
+        }
+
         string part = PartPath(release.Version);
         // Read before the free-space check, so a part that was deleted as unusable counts as zero
         // held bytes.
