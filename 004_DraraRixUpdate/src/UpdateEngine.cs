@@ -1156,6 +1156,8 @@ public sealed partial class UpdateEngine
             TryDeleteDirectory(Path.GetDirectoryName(staged));
         }
         _state = _state with { Pending = null, Request = null };
+        // The request is gone, so the lock it held is let go too.
+        ReleaseHeldLock();
         // With no pending release there is nothing to close the app for.
         _closeAsked = false;
     }
