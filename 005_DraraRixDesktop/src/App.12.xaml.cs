@@ -104,7 +104,7 @@ public partial class App : Application
         var me = await client.MeAsync();
         // An existing session counts only when "user" is a JSON object; a null or missing user
         // falls through to the login page.
-        if (me.Ok && me.Data!.Value.GetProperty("user").ValueKind == System.Text.Json.JsonValueKind.Object)
+        if (me.Ok && me.Data!.Value.TryGetProperty("user", out var me_user) && me_user.ValueKind == System.Text.Json.JsonValueKind.Object)
         {
             shell.Session.ApplyMe(me.Data.Value);
             await shell.EnterWorkspaceAsync();
