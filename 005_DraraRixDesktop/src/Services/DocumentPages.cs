@@ -256,10 +256,10 @@ public static partial class DocumentPages
                 (AcTh("Account"), 1), (AcTh("Rs", true), 1),
             ], AcThPad, AcSign, 1, false, null, 0);
 
-        // This statement passes null for the header factory, so its pages carry only the column
-        // header row and no school header.
+        // Each page carries the school header with title and period, then the column header row.
         AcFlow(fixedDoc, false, 9.0 * 4 / 3d,
-            () => Irx(), null, blocks, signRow);
+            () => AcHead(doc.Branding, S(d, "title"), S(d, "period"), 14, 12, 8.5, 3, 5),
+            () => Irx(), blocks, signRow);
     }
 
     // The fixed-asset register: an 11-column table of code, asset, category
