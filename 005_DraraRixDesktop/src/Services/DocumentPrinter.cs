@@ -131,7 +131,7 @@ public sealed class DocumentPrinter
         catch (ApiException ex) { return new PrintOutcome(false, ApiErrorText.Text(ex)); }
 
         // The copies recorded: the caller's, else those the layout lists.
-        IReadOnlyCollection<string> recorded = copies ?? (doc.Layout.TryGetProperty("copies", out var c) && c.ValueKind == JsonValueKind.Array
+        IReadOnlyCollection<string> recorded = copies ?? (doc.Layout.ValueKind == JsonValueKind.Object && doc.Layout.TryGetProperty("copies", out var c) && c.ValueKind == JsonValueKind.Array
             ? c.EnumerateArray().Select(e => e.GetProperty("key").GetString()!).ToArray()
             : ["card"]);
 
@@ -185,7 +185,7 @@ public sealed class DocumentPrinter
         {
             // Same fallback as a single print, but a batch records "single" where a single print
             // records "card" when the layout lists no copies.
-            IReadOnlyCollection<string> recorded = copies ?? (doc.Layout.TryGetProperty("copies", out var c) && c.ValueKind == JsonValueKind.Array
+            IReadOnlyCollection<string> recorded = copies ?? (doc.Layout.ValueKind == JsonValueKind.Object && doc.Layout.TryGetProperty("copies", out var c) && c.ValueKind == JsonValueKind.Array
                 ? c.EnumerateArray().Select(e => e.GetProperty("key").GetString()!).ToArray()
                 : ["single"]);
             try
