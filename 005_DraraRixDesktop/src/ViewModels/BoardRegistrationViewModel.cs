@@ -128,6 +128,7 @@ public sealed partial class BoardRegistrationViewModel : ObservableObject, IPage
             await File.WriteAllBytesAsync(dialog.FileName, bytes);
         }
         catch (ApiException ex) { Error = ApiErrorText.Text(ex); }
+        catch (IOException ex) { Error = ex.Message; }
     }
 
     [RelayCommand]
@@ -142,6 +143,7 @@ public sealed partial class BoardRegistrationViewModel : ObservableObject, IPage
             await File.WriteAllBytesAsync(dialog.FileName, bytes);
         }
         catch (ApiException ex) { Error = ApiErrorText.Text(ex); }
+        catch (IOException ex) { Error = ex.Message; }
     }
 
     partial void OnPageChanged(BoardRegistrationPage? value)
