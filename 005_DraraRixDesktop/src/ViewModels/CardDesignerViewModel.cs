@@ -308,14 +308,14 @@ public sealed partial class CardDesignerViewModel(DraraRixApi api, IServiceProvi
         string id = NewId(type);
         var el = type switch
         {
-            "rect" => new JsonObject { ["id"] = id, ["type"] = type, ["x"] = 4, ["y"] = 4, ["w"] = cw - 8, ["h"] = 8, ["fill"] = primary, ["radius"] = 0 },
-            "photo" => new JsonObject { ["id"] = id, ["type"] = type, ["x"] = (cw - 22) / 2, ["y"] = 4, ["w"] = 22, ["h"] = 26, ["radius"] = 2, ["border"] = Accent },
-            "logo" => new JsonObject { ["id"] = id, ["type"] = type, ["x"] = 4, ["y"] = 4, ["w"] = 12, ["h"] = 12 },
-            "qr" => new JsonObject { ["id"] = id, ["type"] = type, ["x"] = (cw - 20) / 2, ["y"] = 4, ["w"] = 20, ["h"] = 20, ["color"] = primary },
+            "rect" => new JsonObject { ["id"] = id, ["type"] = type, ["x"] = 4.0, ["y"] = 4.0, ["w"] = cw - 8, ["h"] = 8.0, ["fill"] = primary, ["radius"] = 0.0 },
+            "photo" => new JsonObject { ["id"] = id, ["type"] = type, ["x"] = (cw - 22) / 2, ["y"] = 4.0, ["w"] = 22.0, ["h"] = 26.0, ["radius"] = 2.0, ["border"] = Accent },
+            "logo" => new JsonObject { ["id"] = id, ["type"] = type, ["x"] = 4.0, ["y"] = 4.0, ["w"] = 12.0, ["h"] = 12.0 },
+            "qr" => new JsonObject { ["id"] = id, ["type"] = type, ["x"] = (cw - 20) / 2, ["y"] = 4.0, ["w"] = 20.0, ["h"] = 20.0, ["color"] = primary },
             _ => new JsonObject
             {
-                ["id"] = id, ["type"] = "text", ["x"] = 4, ["y"] = 4, ["w"] = cw - 8, ["h"] = 5, ["text"] = text ?? "New text",
-                ["size"] = 7, ["weight"] = 400, ["color"] = "#344054", ["align"] = "left", ["font"] = "sans",
+                ["id"] = id, ["type"] = "text", ["x"] = 4.0, ["y"] = 4.0, ["w"] = cw - 8, ["h"] = 5.0, ["text"] = text ?? "New text",
+                ["size"] = 7.0, ["weight"] = 400.0, ["color"] = "#344054", ["align"] = "left", ["font"] = "sans",
                 ["upper"] = false, ["fit"] = false, ["wrap"] = false
             }
         };
@@ -468,7 +468,7 @@ public sealed partial class CardDesignerViewModel(DraraRixApi api, IServiceProvi
     /// Font size is kept between 4 and 28 pt.
     /// </summary>
     public double FontSizePt { get => Num("size"); set => Set("size", Math.Clamp(value, 4, 28)); }
-    public int Weight { get => (int)Num("weight"); set => Set("weight", value); }
+    public int Weight { get => (int)Num("weight"); set => Set("weight", (double)value); }
     /// <summary>
     /// Negative radius values are stored as 0.
     /// </summary>
