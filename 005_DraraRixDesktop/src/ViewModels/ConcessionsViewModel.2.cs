@@ -110,8 +110,11 @@ public sealed partial class ConcessionsViewModel : ObservableObject, IPage
     // A number in either culture reaches the server the same way.
     private static decimal? Number(string text) =>
         decimal.TryParse(text.Trim(),
+            System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands,
+            System.Globalization.CultureInfo.CurrentCulture, out var n)
+        || decimal.TryParse(text.Trim(),
             System.Globalization.NumberStyles.Number,
-            System.Globalization.CultureInfo.InvariantCulture, out var n)
+            System.Globalization.CultureInfo.InvariantCulture, out n)
             ? n : null;
 
     [RelayCommand]
