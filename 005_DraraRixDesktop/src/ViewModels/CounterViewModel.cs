@@ -237,12 +237,16 @@ public sealed partial class CounterViewModel : ObservableObject, IPage
         try
         {
             Posted = await attempt.PostAsync(api, default);
-            // The payment is done once the post returns; later refresh failures still land in the
-            // catch and send the step back to review.
+            // The payment is done once the post returns; later refresh failures only show an error
+            // and leave the step at done.
             Step = "done";
-            Account = await api.AccountAsync(Account!.Student.Id, default);
-            Extras = await api.AccountExtrasAsync(Account.Student.Id, default);
-            await LoadAsync();
+            try
+            {
+                Account = await api.AccountAsync(Account!.Student.Id, default);
+                Extras = await api.AccountExtrasAsync(Account.Student.Id, default);
+                await LoadAsync();
+            }
+            catch (ApiException exc) { Error = ApiErrorText.Text(exc); }
         }
         catch (ApiException exc)
         {
