@@ -112,12 +112,14 @@ public sealed partial class DiaryViewModel : ObservableObject, IPage
     {
         Error = null;
         _loading = true;
+        var date = Date;
         try
         {
-            Day = await _api.DiaryAsync(DateOnly.FromDateTime(Date), null);
+            Day = await _api.DiaryAsync(DateOnly.FromDateTime(date), null);
         }
         catch (ApiException e) { Error = ApiErrorText.Text(e); }
         finally { _loading = false; }
+        if (Date != date) await LoadAsync();
     }
 
     /// <summary>Step a day; the watch on <see cref="Date"/> loads again.</summary>
