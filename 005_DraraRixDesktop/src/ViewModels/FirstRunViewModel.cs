@@ -182,7 +182,8 @@ public sealed partial class FirstRunViewModel : ObservableObject
     catch (ApiException ex) when (ex.Code == "ticket_expired" && _password is not null)
     {
       // When the password is still in memory, signing in again quietly renews the list.
-      Accept(await _cloud.SignInAsync(Login.Trim(), _password));
+      try { Accept(await _cloud.SignInAsync(Login.Trim(), _password)); }
+      catch (ApiException again) { Error = ApiErrorText.Text(again); }
     }
     catch (ApiException ex) { Error = ApiErrorText.Text(ex); }
   }
