@@ -203,7 +203,7 @@ public sealed partial class GazetteViewModel : ObservableObject, IPage
             await File.WriteAllTextAsync(path, csv.ToString(), new System.Text.UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
             Status = L.Instance.Get("Saved") + " · " + Path.GetFileName(path) + " · " + L.Instance.Get("Excel export is a web feature; the Windows app saves CSV, which opens in Excel.");
         }
-        catch (IOException ex) { Error = ex.Message; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Error = ex.Message; }
     }
 
     /// <summary>
