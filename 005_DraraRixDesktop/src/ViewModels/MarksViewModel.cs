@@ -307,8 +307,10 @@ public sealed partial class MarksViewModel : ObservableObject, IPage
     /// </summary>
     public bool Paste(MarksRow from, string text)
     {
-        var lines = text.Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.Length > 0).ToList();
-        // Fewer than two non-empty lines returns false, so a single value pastes as an ordinary
+        var lines = text.Split('\n').Select(l => l.TrimEnd('\r')).ToList();
+        while (lines.Count > 0 && lines[^1].Length == 0) lines.RemoveAt(lines.Count - 1);
+        // Blank lines inside the paste stay as empty cells; only trailing blank lines are dropped.
+        // Fewer than two lines returns false, so a single value pastes as an ordinary
         // one-cell edit. Lines past the last row are dropped; filling starts at the row pasted
         // into, not at the top.
         if (lines.Count < 2) return false;
