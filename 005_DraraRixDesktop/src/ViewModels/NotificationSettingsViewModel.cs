@@ -316,12 +316,29 @@ public sealed partial class NotificationSettingsViewModel(DraraRixApi api, IServ
     /// just answered with. The row that was open stays open.</summary>
     private void Apply(NotificationSettings page, string? keepOpen)
     {
+        var before = new Dictionary<string, NotificationRuleItem>();
+        foreach (var r in Rules) before.TryAdd(r.R.Event, r);
         Data = page;
+        // A row the server left as it was keeps its open state and unsaved edits. Language is set
+        // before Text so that the language switch does not replace the edited wording.
+        foreach (var r in Rules)
+            if (before.TryGetValue(r.R.Event, out var old))
+            {
+                r.Open = old.Open;
+                if (Unchanged(old.R, r.R))
+                {
+                    r.On = old.On; r.Channel = old.Channel; r.Language = old.Language; r.Text = old.Text;
+                }
+            }
         // Rows are matched by event, because the open row object was discarded when Data rebuilt
         // Rules.
         if (keepOpen is not null && Rules.FirstOrDefault(r => r.R.Event == keepOpen) is { } row)
             row.Open = true;
     }
+
+    private static bool Unchanged(NotificationRule a, NotificationRule b) =>
+        a.Enabled == b.Enabled && a.Channel == b.Channel && a.Language == b.Language
+        && a.Template == b.Template;
 
     /// <summary>Saves one message's switch, channel and language (the toggle calls this the moment it
     /// changes, so a message goes live without a separate Save button). Reports what was saved, or
