@@ -157,9 +157,9 @@ public sealed partial class PayrollViewModel(DraraRixApi api, IServiceProvider s
         var perMonth = value.Runs.GroupBy(r => r.Month[..7]).ToDictionary(g => g.Key, g => g.First());
         foreach (var m in value.Months)
             Months.Add(new PayrollMonthCard(m, perMonth.GetValueOrDefault(m)));
-        // Runs after the first three are listed as earlier; the first three are taken to belong to
-        // the current month cards, so this relies on the server's run order.
-        foreach (var r in value.Runs.Skip(3))
+        // Runs whose month has no card are listed as earlier; runs in a carded month belong to
+        // that month's card.
+        foreach (var r in value.Runs.Where(r => !value.Months.Contains(r.Month[..7])))
             Earlier.Add(new PayrollRunRow(r));
 
         // Here a load overwrites any unsaved edits to the rates, so after saving, the boxes show
