@@ -214,30 +214,41 @@ public sealed partial class StudentsViewModel : ObservableObject, IPage
         var sb = new StringBuilder(
             "admission_no,full_name,full_name_ur,father_name,gender,class,roll_no,family_code,status,admitted_on,guardian,phone,attendance" +
             (CanFees ? ",overdue,outstanding" : "") + "\n");
-        // Fetches every page of the current filters 100 rows at a time, whatever page the screen
-        // shows.
-        for (var page = 1;; page++)
+        try
         {
-            var list = await api.StudentsAsync(Filters(page, 100));
-            foreach (var r in list.Rows)
+            // Fetches every page of the current filters 100 rows at a time, whatever page the screen
+            // shows.
+            for (var page = 1;; page++)
             {
-                sb.AppendJoin(',', new object?[]
+                var list = await api.StudentsAsync(Filters(page, 100));
+                foreach (var r in list.Rows)
                 {
-                    r.AdmissionNo, r.FullName, r.FullNameUr, r.FatherName, r.Gender, r.Class, r.RollNo, r.FamilyCode,
-                    r.Status, r.AdmittedOn, r.Guardian, r.Phone, r.Attendance,
-                }.Select(csv));
-                // Fee cells are written only when the header got the two fee columns, keeping
-                // every row the same width.
-                if (CanFees)
-                    sb.Append(',').Append(csv(r.Overdue)).Append(',').Append(csv(r.Outstanding));
-                sb.Append('\n');
+                    sb.AppendJoin(',', new object?[]
+                    {
+                        r.AdmissionNo, r.FullName, r.FullNameUr, r.FatherName, r.Gender, r.Class, r.RollNo, r.FamilyCode,
+                        r.Status, r.AdmittedOn, r.Guardian, r.Phone, r.Attendance,
+                    }.Select(csv));
+                    // Fee cells are written only when the header got the two fee columns, keeping
+                    // every row the same width.
+                    if (CanFees)
+                        sb.Append(',').Append(csv(r.Overdue)).Append(',').Append(csv(r.Outstanding));
+                    sb.Append('\n');
+                }
+                // Stops once the server's page count is reached; with 250 rows that is pages 1, 2 and
+                // 3.
+                if (page >= list.List.Pages) break;
             }
-            // Stops once the server's page count is reached; with 250 rows that is pages 1, 2 and
-            // 3.
-            if (page >= list.List.Pages) break;
+            // The byte order mark lets spreadsheet programs read the Urdu names as UTF-8.
+            await File.WriteAllTextAsync(dialog.FileName, sb.ToString(), new UTF8Encoding(true));
         }
-        // The byte order mark lets spreadsheet programs read the Urdu names as UTF-8.
-        await File.WriteAllTextAsync(dialog.FileName, sb.ToString(), new UTF8Encoding(true));
+        catch (ApiException e)
+        {
+            Error = ApiErrorText.Text(e);
+        }
+        catch (IOException e)
+        {
+            Error = e.Message;
+        }
     }
 
     /// <summary>
