@@ -298,6 +298,8 @@ public sealed partial class TimetableEditorViewModel : ObservableObject, IPage
         try
         {
             var page = await api.TimetableEditorAsync(TimetableId, SectionId);
+            TimetableId = page.Timetable.Id;
+            SectionId = page.Section.Id;
             Page = page;
             // Suppresses the section-change handler while the server's chosen section is written
             // back; without it the handler would see a new id and start a second load.
