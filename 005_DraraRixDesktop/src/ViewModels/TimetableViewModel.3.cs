@@ -239,7 +239,14 @@ public sealed partial class TimetableViewModel(DraraRixApi api, IServiceProvider
             if (caught.Code == "timetable_clashes")
             {
                 // The server's word is the truth — refresh rather than keep a stale picture.
-                Check = await api.CheckTimetableAsync(id);
+                try
+                {
+                    Check = await api.CheckTimetableAsync(id);
+                }
+                catch (ApiException)
+                {
+                    // The publish error already shown is kept when the re-check also fails.
+                }
             }
         }
         finally
