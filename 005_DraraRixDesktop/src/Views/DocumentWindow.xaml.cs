@@ -26,7 +26,7 @@ public partial class DocumentWindow : Window
         Status.Text = status is null ? "" : L.Instance.Get(status);
 
         // Ctrl+P runs the same handler as the Print button, including disabling it while printing.
-        InputBindings.Add(new KeyBinding(new Relay(() => Print_Click(this, new RoutedEventArgs())), Key.P, ModifierKeys.Control));
+        InputBindings.Add(new KeyBinding(new Relay(() => { if (PrintButton.IsEnabled) Print_Click(this, new RoutedEventArgs()); }), Key.P, ModifierKeys.Control));
     }
 
     public static async Task<DocumentWindow> OpenAsync(Window? owner, DocumentPrinter printer, string snapshotId,
