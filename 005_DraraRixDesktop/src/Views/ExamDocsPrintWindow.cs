@@ -104,8 +104,8 @@ public sealed class ExamDocsPrintWindow : Window
         dock.Children.Add(bar);
         dock.Children.Add(Viewer);
         Content = dock;
-        // Ctrl+P runs the same path as the button but bypasses its disabled state; PrintAsync
-        // returns early on an empty set instead.
+        // Ctrl+P runs the same path as the button; PrintAsync returns early on an empty set or
+        // while a print runs.
         InputBindings.Add(new KeyBinding(new Relay(async () => await PrintAsync()),
             System.Windows.Input.Key.P, ModifierKeys.Control));
     }
@@ -226,7 +226,7 @@ public sealed class ExamDocsPrintWindow : Window
 
     private async Task PrintAsync()
     {
-        if (_docs.Count == 0)
+        if (_docs.Count == 0 || !_print.IsEnabled)
         {
             return;
         }
