@@ -15,6 +15,7 @@ public partial class ExamSummaryView
         // triggers printing.
         DataContextChanged += (_, e) => { if (e.OldValue is ExamSummaryViewModel old) old.PrintRequested -= Print; if (e.NewValue is ExamSummaryViewModel model) model.PrintRequested += Print; };
         Unloaded += (_, _) => { if (DataContext is ExamSummaryViewModel model) model.PrintRequested -= Print; };
+        Loaded += (_, _) => { if (DataContext is ExamSummaryViewModel model) { model.PrintRequested -= Print; model.PrintRequested += Print; } };
     }
 
     private void Print(object? sender, EventArgs e)
