@@ -158,8 +158,11 @@ public partial class TimetableEditorView : UserControl
 
 	private void Slot_MouseMove(object sender, MouseEventArgs e)
 		{
+		// A press ends with the button's release, so it can't start a drag later.
+		if (e.LeftButton != MouseButtonState.Pressed) _pressed = null;
 		if (e.LeftButton != MouseButtonState.Pressed
 			|| _pressed is not { IsFree: false } slot
+			|| !ReferenceEquals(SlotOf(sender), slot)
 			|| Vm is not { Editable: true })
 			return;
 
