@@ -49,19 +49,22 @@ public sealed class ResultService(CampusSession db)
             "SELECT paper_id, status, count(*)::int AS n FROM marks WHERE paper_id = ANY(@ids) GROUP BY paper_id, status",
             new { ids = papers.Select(p => p.id).ToArray() });
         ILookup<Guid, (Guid paper_id, string status, int n)> counts_ = counts.ToLookup(c => c.paper_id);
+        // Who has a row on which paper, so a row left by a student no longer on the roster fills no place.
+        HashSet<(Guid, Guid)> marked = (await db.QueryAsync<(Guid, Guid)>(
+            "SELECT paper_id, student_id FROM marks WHERE paper_id = ANY(@ids)", new { ids = papers.Select(p => p.id).ToArray() })).ToHashSet();
 
         List<PaperProgress> out_ = [];
         foreach (ProgressPaper p in papers)
         {
-            int roster = (await this.Marks.RosterAsync(p.section_id, p.group_key)).Count;
+            var rosterRows = await this.Marks.RosterAsync(p.section_id, p.group_key);
+            int roster = rosterRows.Count;
             // The missing figure counts every status, not only "entered", so absent, exempt and
-            // withheld rows all count as present. It is clamped at zero in case more mark rows
-            // exist than current roster students.
+            // withheld rows all count as present. Only rows of students on the current roster
+            // count, as SubmitAsync counts them.
             Dictionary<string, int> got = counts_[p.id].ToDictionary(x => x.status, x => x.n);
-            int entered = got.Values.Sum();
             out_.Add(new PaperProgress(p.id, p.section, p.subject, p.component, p.teacher,
                 p.status, roster, got.GetValueOrDefault("entered"), got.GetValueOrDefault("absent"),
-                got.GetValueOrDefault("exempt"), got.GetValueOrDefault("withheld"), Math.Max(0, roster - entered), p.max_marks));
+                got.GetValueOrDefault("exempt"), got.GetValueOrDefault("withheld"), rosterRows.Count(s => !marked.Contains((p.id, s.id))), p.max_marks));
         }
         return out_;
     }
