@@ -35,8 +35,8 @@ public sealed class Relay(CampusSession pdb, IOutboundHttp http)
         // would only be verified again for nothing.
         var fresh = await o.RowsAsync(
 @"SELECT id, event, channel, to_phone, recipient_name, body, parts, dedupe_key, student_id, guardian_id, created_by, created_at FROM messages
-WHERE tenant_id = @t AND campus_id = @c AND status = 'queued' AND relayed_at IS NULL ORDER BY created_at LIMIT 500",
-            new NpgsqlParameter("t", link.tenant_id), new NpgsqlParameter("c", link.campus_id));
+WHERE tenant_id = @t AND campus_id = @c AND status = 'queued' AND relayed_at IS NULL AND (batch_id IS NOT NULL OR created_at >= @since) ORDER BY created_at LIMIT 500",
+            new NpgsqlParameter("t", link.tenant_id), new NpgsqlParameter("c", link.campus_id), new NpgsqlParameter("since", now.AddHours(-Sender.StaleHours)));
 
         // A sent notice stays waiting for three days while its delivery is unknown or 'delivered',
         // since 'read' may still follow; 'read' and 'undelivered' are final and drop out. Only
