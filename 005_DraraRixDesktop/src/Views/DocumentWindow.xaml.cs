@@ -40,7 +40,7 @@ public partial class DocumentWindow : Window
         // Explicit copies win; otherwise the layout's "copies" array length is used, and 1 when it
         // is absent or not an array.
         var copyCount = copies?.Count
-                        ?? (document.Layout.TryGetProperty("copies", out var arr) && arr.ValueKind == JsonValueKind.Array ? arr.GetArrayLength() : 1);
+                        ?? (document.Layout.ValueKind == JsonValueKind.Object && document.Layout.TryGetProperty("copies", out var arr) && arr.ValueKind == JsonValueKind.Array ? arr.GetArrayLength() : 1);
         // The first of these reference fields present is shown; when none is, the reference is an
         // empty string.
         var reference = document.Data.TryGetProperty("receipt_no", out var r) ? r.GetString()
