@@ -249,7 +249,7 @@ public sealed partial class BankStatementsViewModel : ObservableObject, IPage
         {
             Error = ApiErrorText.Text(e);
         }
-        catch (IOException e)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             Error = e.Message;
         }

@@ -128,7 +128,7 @@ public sealed partial class BoardRegistrationViewModel : ObservableObject, IPage
             await File.WriteAllBytesAsync(dialog.FileName, bytes);
         }
         catch (ApiException ex) { Error = ApiErrorText.Text(ex); }
-        catch (IOException ex) { Error = ex.Message; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Error = ex.Message; }
     }
 
     [RelayCommand]
@@ -143,7 +143,7 @@ public sealed partial class BoardRegistrationViewModel : ObservableObject, IPage
             await File.WriteAllBytesAsync(dialog.FileName, bytes);
         }
         catch (ApiException ex) { Error = ApiErrorText.Text(ex); }
-        catch (IOException ex) { Error = ex.Message; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Error = ex.Message; }
     }
 
     partial void OnPageChanged(BoardRegistrationPage? value)

@@ -246,7 +246,7 @@ public sealed partial class DefaultersViewModel : ObservableObject, IPage
         // The UTF-8 byte-order mark is written so spreadsheet apps detect the encoding of
         // non-ASCII names.
         try { await File.WriteAllTextAsync(dialog.FileName, csv.ToString(), new UTF8Encoding(true)); }
-        catch (IOException fail) { Error = fail.Message; }
+        catch (Exception fail) when (fail is IOException or UnauthorizedAccessException) { Error = fail.Message; }
     }
 
     /// <summary>RFC 4180: every cell quoted; quotes doubled.</summary>

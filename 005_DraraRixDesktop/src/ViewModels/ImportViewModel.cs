@@ -189,7 +189,7 @@ public sealed partial class ImportViewModel : ObservableObject, IPage
         if (dlg.ShowDialog() != true) return;
         try { await File.WriteAllBytesAsync(dlg.FileName, await _api.ImportTemplateAsync()); }
         catch (ApiException e) { Error = ApiErrorText.Text(e); }
-        catch (IOException e) { Error = e.Message; }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Error = e.Message; }
     }
 
     [RelayCommand]

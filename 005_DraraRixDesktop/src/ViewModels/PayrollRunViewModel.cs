@@ -342,7 +342,7 @@ public sealed partial class PayrollRunViewModel : ObservableObject, IPage
             Status = L.T("Saved :file", ("file", Path.GetFileName(dialog.FileName)));
         }
         catch (ApiException ex) { Error = ApiErrorText.Text(ex); }
-        catch (IOException ex) { Error = ex.Message; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Error = ex.Message; }
     }
 
     [RelayCommand]

@@ -245,7 +245,7 @@ public sealed partial class StudentsViewModel : ObservableObject, IPage
         {
             Error = ApiErrorText.Text(e);
         }
-        catch (IOException e)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             Error = e.Message;
         }
