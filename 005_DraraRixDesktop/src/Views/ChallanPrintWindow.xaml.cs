@@ -170,7 +170,7 @@ public sealed class ChallanPrintWindow : System.Windows.Window
     private async Task PrintAsync()
     {
         // With no documents there is nothing to print, and the button stays enabled.
-        if (_docs.Count == 0) return;
+        if (_docs.Count == 0 || !_print.IsEnabled) return;
         _print.IsEnabled = false;
         try
         {

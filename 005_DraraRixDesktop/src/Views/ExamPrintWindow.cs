@@ -163,7 +163,7 @@ public sealed class ExamPrintWindow : Window
 
     private async Task PrintAsync()
     {
-        if (_docs.Count == 0) return;
+        if (_docs.Count == 0 || !_print.IsEnabled) return;
         // The button stays disabled while the print is awaited, and the finally block enables it
         // again even if printing throws.
         _print.IsEnabled = false;

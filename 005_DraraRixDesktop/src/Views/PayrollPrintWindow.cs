@@ -192,7 +192,7 @@ public sealed class PayrollPrintWindow : Window
     private async Task PrintAsync()
     {
         // An empty batch never reaches the printer; the button and Ctrl+P do nothing.
-        if (_docs.Count == 0) return;
+        if (_docs.Count == 0 || !_print.IsEnabled) return;
         // Disabling the button while the print runs stops a second click starting another batch;
         // the finally re-enables it even if printing throws.
         _print.IsEnabled = false;
