@@ -33,8 +33,10 @@ public partial class CustomiseMenuView : UserControl
 
     void Handle_Move(object sender, MouseEventArgs e)
     {
+        // A press ends with the button's release, so it can't start a drag later.
+        if (e.LeftButton != MouseButtonState.Pressed) _picked = null;
         if (e.LeftButton != MouseButtonState.Pressed || _picked == null
-            || sender is not FrameworkElement box)
+            || sender is not FrameworkElement box || !ReferenceEquals(box.Tag, _picked))
             return;
         var now = e.GetPosition(this);
         // A drag starts only once the pointer passes the system threshold on either axis. A
