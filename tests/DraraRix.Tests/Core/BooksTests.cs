@@ -72,4 +72,16 @@ public sealed class BooksTests
         Assert.Contains((await books.BookAsync("bank", day, day)).lines, l => l.@out == 45000m);
         Assert.Equal(75000m, (await books.StatementAsync(day, day)).expense_total);
     }
+
+    [Fact]
+    public async Task A_secret_named_in_PascalCase_is_redacted_in_the_audit_log()
+    {
+        await using var db = await SchoolAsync();
+        var id = Guid.NewGuid();
+        await new Audit(db).RecordAsync("test.secret", "user", id, null, new { Password = "hunter2-x", ApiKey = "key-123", Name = "kept" });
+        var details = await db.ScalarAsync<string>("SELECT details::text FROM audit_log WHERE subject_id = @id", new { id });
+        Assert.DoesNotContain("hunter2-x", details);
+        Assert.DoesNotContain("key-123", details);
+        Assert.Contains("kept", details);
+    }
 }
