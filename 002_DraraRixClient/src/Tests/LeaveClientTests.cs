@@ -153,6 +153,15 @@ public class LeaveClientTests
         Assert.Empty(handler.Requests);
     }
 
+    [Fact]
+    public async Task ApplyLeaveAsync_for_a_named_staff_member_that_scoping_cannot_resolve_sends_nothing()
+    {
+        // PostBuild pins no session token, so scoping resolves nobody for stf_1.
+        var (api, handler) = PostBuild();
+        Assert.Null(await api.Leave.ApplyLeaveAsync("planned", "2026-07-01", null, null, staffId: "stf_1"));
+        Assert.Empty(handler.Requests);
+    }
+
     // ----- GET /v1/employees/{staffId}/leave --------------------------------
 
     [Fact]
