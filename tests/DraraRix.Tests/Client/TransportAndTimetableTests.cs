@@ -43,6 +43,10 @@ public class TransportAndTimetableTests(ServerFixture server)
         var student = (await StudentAsync("Rider " + tag)).ToString();
         await api.AssignTransportAsync(route.Id, student, stops[1].Id);
         Assert.Equal("Mall " + tag, (await api.StudentTransportAsync(student)).Stop);
+
+        // The stop the student rides from is not removed under them.
+        var refused = await Assert.ThrowsAsync<DraraRix.Client.Http.ApiException>(() => api.SaveStopsAsync(route.Id, [new(stops[0].Id, stops[0].Name)]));
+        Assert.Equal("invalid", refused.Code);
     }
 
     [Fact]
