@@ -43,6 +43,26 @@ public class CounterAndSettingsNamesTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task A_fee_saved_again_from_an_earlier_date_leaves_no_overlapping_plans()
+    {
+        var api = await server.OwnerApiAsync();
+        var cls = (await api.SaveClassAsync(null, "Fees " + Guid.NewGuid().ToString("N")[..6], null, 95)).Id;
+        var head = (await api.FeeSettingsAsync()).Heads[0].Id!;
+        var today = DateOnly.FromDateTime(DateTime.Today);
+        Task Save(decimal amount, int days) => api.SaveFeeStructureAsync(new Dictionary<string, IReadOnlyDictionary<string, decimal?>>
+            { [cls] = new Dictionary<string, decimal?> { [head] = amount } }, today.AddDays(days));
+        await Save(1000m, 10);
+        await Save(2000m, 40);   // the first plan now ends on day 39
+        await Save(3000m, 20);   // earlier than the last change
+
+        await using var db = new Npgsql.NpgsqlConnection(ServerFixture.Connection("eb_owner", ServerFixture.Database));
+        Assert.Equal(0L, await Dapper.SqlMapper.ExecuteScalarAsync<long>(db, """
+            SELECT count(*) FROM fee_plans a JOIN fee_plans b ON a.id < b.id AND a.session_id = b.session_id AND a.class_id = b.class_id AND a.fee_head_id = b.fee_head_id
+            WHERE a.class_id = @c AND daterange(a.effective_from, a.effective_to, '[]') && daterange(b.effective_from, b.effective_to, '[]')
+            """, new { c = Guid.Parse(cls) }));
+    }
+
+    [Fact]
     public async Task A_document_draft_keeps_its_checklist_and_fields()
     {
         var api = await server.OwnerApiAsync();
