@@ -26,7 +26,7 @@ public partial class DocumentWindow : Window
         Status.Text = status is null ? "" : L.Instance.Get(status);
 
         // Ctrl+P runs the same handler as the Print button, including disabling it while printing.
-        InputBindings.Add(new KeyBinding(new Relay(() => Print_Click(this, new RoutedEventArgs())), Key.P, ModifierKeys.Control));
+        InputBindings.Add(new KeyBinding(new Relay(() => { if (PrintButton.IsEnabled) Print_Click(this, new RoutedEventArgs()); }), Key.P, ModifierKeys.Control));
     }
 
     public static async Task<DocumentWindow> OpenAsync(Window? owner, DocumentPrinter printer, string snapshotId,
@@ -40,7 +40,7 @@ public partial class DocumentWindow : Window
         // Explicit copies win; otherwise the layout's "copies" array length is used, and 1 when it
         // is absent or not an array.
         var copyCount = copies?.Count
-                        ?? (document.Layout.TryGetProperty("copies", out var arr) && arr.ValueKind == JsonValueKind.Array ? arr.GetArrayLength() : 1);
+                        ?? (document.Layout.ValueKind == JsonValueKind.Object && document.Layout.TryGetProperty("copies", out var arr) && arr.ValueKind == JsonValueKind.Array ? arr.GetArrayLength() : 1);
         // The first of these reference fields present is shown; when none is, the reference is an
         // empty string.
         var reference = document.Data.TryGetProperty("receipt_no", out var r) ? r.GetString()
