@@ -35,7 +35,7 @@ public sealed class TimetableEditor(CampusSession db)
             "SELECT id FROM academic_sessions WHERE campus_id = @c AND is_current", new { c = campus })
             ?? throw new DomainError("no_session", "Set the current academic session first.");
 
-        var source = sourceId is null ? null : await db.FirstOrDefaultAsync<Tt>(
+        var source = sourceId is null ? null : await db.FirstOrDefaultAsync<TimetableRow>(
             "SELECT id, campus_id, session_id, shift, version, status FROM timetables WHERE id = @id AND campus_id = @c",
             new { id = sourceId, c = campus });
 
@@ -91,10 +91,10 @@ public sealed class TimetableEditor(CampusSession db)
     }
 
     /// <summary>A timetable's header, scoped to the caller's campus.</summary>
-    private async Task<Tt> DraftAsync(Guid timetableId)
+    private async Task<TimetableRow> DraftAsync(Guid timetableId)
     {
         await Auth.RequireAsync("timetable.edit");
-        var t = await db.FirstOrDefaultAsync<Tt>(
+        var t = await db.FirstOrDefaultAsync<TimetableRow>(
             "SELECT id, campus_id, session_id, shift, version, status FROM timetables WHERE id = @id AND campus_id = @c",
             new { id = timetableId, c = db.Campus }) ?? throw new DomainError("not_found", "Timetable not found.", 404);
         if (t.status != "draft")
@@ -238,10 +238,10 @@ public sealed class TimetableEditor(CampusSession db)
 
     public sealed record FreeTeacher(Guid id, string name);
 
-    private sealed record Tt(Guid id, Guid campus_id, Guid session_id, string shift, int version, string status);
+    private sealed record TimetableRow(Guid id, Guid campus_id, Guid session_id, string shift, int version, string status);
 
     /// <summary>A signature is subject|teacher|room: changing any one of the three is a change.</summary>
-    private sealed record Sig(int weekday, int period_no, Guid section_id, string? group_key,
+    private sealed record SlotSignature(int weekday, int period_no, Guid section_id, string? group_key,
         Guid subject_id, Guid teacher_id, Guid? room_id)
     {
         /// <summary>
@@ -438,23 +438,23 @@ public sealed class TimetableEditor(CampusSession db)
     public async Task<Impact> ImpactAsync(Guid draftId)
     {
         await Auth.RequireAsync("timetable.view");
-        var draft = await db.FirstOrDefaultAsync<Tt>(
+        var draft = await db.FirstOrDefaultAsync<TimetableRow>(
             "SELECT id, campus_id, session_id, shift, version, status FROM timetables WHERE id = @id AND campus_id = @c",
             new { id = draftId, c = db.Campus })
             ?? throw new DomainError("not_found", "Timetable not found.", 404);
 
-        var current = await db.FirstOrDefaultAsync<Tt>(
+        var current = await db.FirstOrDefaultAsync<TimetableRow>(
             "SELECT id, campus_id, session_id, shift, version, status FROM timetables WHERE campus_id = @c AND session_id = @s AND status = 'published' LIMIT 1",
             new { c = draft.campus_id, s = draft.session_id });
 
         // Rows come in creation order, so when two share a slot key, ByKey keeps the one created
         // last.
-        var ds = ByKey(await db.QueryAsync<Sig>(
+        var ds = ByKey(await db.QueryAsync<SlotSignature>(
             "SELECT weekday::int AS weekday, period_no::int AS period_no, section_id, group_key, subject_id, teacher_id, room_id FROM timetable_entries WHERE timetable_id = @tt ORDER BY created_at, id",
             new { tt = draftId }));
         // With no live timetable the comparison set is empty, so every draft cell counts as
         // changed and nothing as removed.
-        var cs = current is null ? new Dictionary<string, Sig>() : ByKey(await db.QueryAsync<Sig>(
+        var cs = current is null ? new Dictionary<string, SlotSignature>() : ByKey(await db.QueryAsync<SlotSignature>(
             "SELECT weekday::int AS weekday, period_no::int AS period_no, section_id, group_key, subject_id, teacher_id, room_id FROM timetable_entries WHERE timetable_id = @tt ORDER BY created_at, id",
             new { tt = current.id }));
 
@@ -485,9 +485,9 @@ public sealed class TimetableEditor(CampusSession db)
     }
 
     /// <summary>Cells by slot; a later row with the same key replaces an earlier one.</summary>
-    private static Dictionary<string, Sig> ByKey(IEnumerable<Sig> rows)
+    private static Dictionary<string, SlotSignature> ByKey(IEnumerable<SlotSignature> rows)
     {
-        var byKey = new Dictionary<string, Sig>();
+        var byKey = new Dictionary<string, SlotSignature>();
         foreach (var row in rows)
             byKey[row.Key] = row;
         return byKey;

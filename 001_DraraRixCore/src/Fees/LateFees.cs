@@ -22,8 +22,8 @@ namespace DraraRix.Core.Fees;
 /// </summary>
 public sealed class LateFees
 {
-    private readonly CampusSession fut;
-    public LateFees(CampusSession db) => fut = db;
+    private readonly CampusSession db;
+    public LateFees(CampusSession db) => this.db = db;
 
     /// <summary>The modes the rule can take — the Settings picker's contract.</summary>
     public static readonly IReadOnlyDictionary<string, string> Modes = new Dictionary<string, string>
@@ -46,9 +46,9 @@ public sealed class LateFees
     /// <summary>The campus's current rule.</summary>
     public async Task<Rule> RuleAsync()
     {
-        var (mode, amount, cap, grace) = await fut.FirstOrDefaultAsync<(string?, decimal, decimal?, int)>(
+        var (mode, amount, cap, grace) = await db.FirstOrDefaultAsync<(string?, decimal, decimal?, int)>(
             "SELECT late_fee_mode, late_fee_amount, late_fee_cap, late_fee_grace_days::int FROM campuses WHERE id = @c",
-            new { c = fut.Campus });
+            new { c = db.Campus });
         // A campus with no mode stored is treated as having no late fine.
         return new Rule(mode ?? "none", amount, cap, grace);
     }
@@ -68,7 +68,7 @@ public sealed class LateFees
     /// <summary>Saving the rule is a financial control — audited.</summary>
     public async Task SaveRuleAsync(string mode, decimal amount, decimal? cap, int grace)
     {
-        await new Authorizer(fut).RequireAsync("settings.manage");
+        await new Authorizer(db).RequireAsync("settings.manage");
         // Amount must be positive unless the mode is "none". Grace is 0 to 60 days, and a cap, if
         // given, is 0 to 1,000,000.
         if (!Modes.ContainsKey(mode) || amount < 0 || amount > 100_000m
@@ -83,14 +83,14 @@ public sealed class LateFees
         // The rule is read before and after the update, inside the same transaction, so the audit
         // records both.
         var before = await RuleAsync();
-        await fut.InTransactionAsync(async () =>
+        await db.InTransactionAsync(async () =>
         {
-            await fut.ExecuteAsync(
+            await db.ExecuteAsync(
                 "UPDATE campuses SET late_fee_mode = @m, late_fee_amount = @a, late_fee_cap = @c, late_fee_grace_days = @g, updated_at = now() WHERE id = @id",
                 new { m = mode, a = Money.Of(amount),
                       c = mode == "per_day" ? Money.Of(cap!.Value) : (decimal?)null,
-                      g = grace, id = fut.Campus });
-            await new Audit(fut).RecordAsync("fees.late_rule_saved", "campus", fut.Campus,
+                      g = grace, id = db.Campus });
+            await new Audit(db).RecordAsync("fees.late_rule_saved", "campus", db.Campus,
                 null, new { before, after = await RuleAsync() });
         });
     }
@@ -110,7 +110,7 @@ public sealed class LateFees
         // fines never draw fines. A month is skipped while one of its charges sits on an issued,
         // still-valid challan that already carries a late fee, so the same lateness is not charged
         // twice.
-        var owing = (await fut.QueryAsync<Owing>(
+        var owing = (await db.QueryAsync<Owing>(
             """
             SELECT fc.student_id, fc.period_month, min(fc.due_on) AS due_on,
                    sum(fc.amount - fc.concession_amount - coalesce((SELECT sum(pa.amount) FROM payment_allocations pa WHERE pa.fee_charge_id = fc.id), 0)) AS owed
@@ -123,7 +123,7 @@ public sealed class LateFees
             GROUP BY fc.student_id, fc.period_month ORDER BY fc.period_month, fc.student_id
             """, new
             {
-                c = fut.Campus,
+                c = db.Campus,
                 cut = today.AddDays(-rule.Grace).ToDateTime(TimeOnly.MinValue),
                 today = today.ToDateTime(TimeOnly.MinValue),
             })).ToList();
@@ -131,7 +131,7 @@ public sealed class LateFees
 
         // Existing fines are found by source key alone, not by campus. The key carries the student
         // id, so it only matches that student's fine for that month.
-        var existing = (await fut.QueryAsync<Existing>(
+        var existing = (await db.QueryAsync<Existing>(
             """
             SELECT fc.id, fc.source_key, fc.amount, fc.status,
                    EXISTS (SELECT 1 FROM payment_allocations pa WHERE pa.fee_charge_id = fc.id) AS paid_any,
@@ -159,7 +159,7 @@ public sealed class LateFees
     /// <summary>The totals a run would apply today, without applying them.</summary>
     public async Task<Plan> PreviewAsync(DateOnly today)
     {
-        await new Authorizer(fut).RequireAsync("fees.view");
+        await new Authorizer(db).RequireAsync("fees.view");
         return Summarise(await DueAsync(today));
     }
 
@@ -170,22 +170,22 @@ public sealed class LateFees
     /// </summary>
     public async Task<Plan> ApplyAsync(DateOnly today)
     {
-        await new Authorizer(fut).RequireAsync("fees.assess");
+        await new Authorizer(db).RequireAsync("fees.assess");
         // The LATE head is looked up before any work, so a campus without it fails with no changes
         // made.
-        var head = await fut.ScalarAsync<Guid?>("SELECT id FROM fee_heads WHERE code = 'LATE'")
+        var head = await db.ScalarAsync<Guid?>("SELECT id FROM fee_heads WHERE code = 'LATE'")
             ?? throw new DomainError("no_late_head", "Add a fee head with the code LATE (Settings → Fees) first.", 422);
         // May be null when the campus has no current session; the fine is then created without
         // one.
-        var session = await fut.ScalarAsync<Guid?>(
-            "SELECT id FROM academic_sessions WHERE campus_id = @c AND is_current", new { c = fut.Campus });
+        var session = await db.ScalarAsync<Guid?>(
+            "SELECT id FROM academic_sessions WHERE campus_id = @c AND is_current", new { c = db.Campus });
         // The arrears are read inside the transaction so the summary returned, the writes and the
         // audit all come from one snapshot of the data.
-        return await fut.InTransactionAsync(async () =>
+        return await db.InTransactionAsync(async () =>
         {
             var due = await DueAsync(today);
             var plan = Summarise(due);
-            var charges = new FeeCharges(fut);
+            var charges = new FeeCharges(db);
             foreach (var x in due)
             {
                 var label = $"Late fine — {x.Month.ToString("MMMM yyyy", CultureInfo.InvariantCulture)}";
@@ -195,17 +195,17 @@ public sealed class LateFees
                 else if (Grows(x.Existing, x.Fine))
                 {
                     // has its fine (so it is 'active'); restate it as the ladder has climbed
-                    await fut.ExecuteAsync(
+                    await db.ExecuteAsync(
                         "UPDATE fee_charges SET amount = @a, updated_at = now() WHERE id = @id AND status = 'active'",
                         new { a = x.Fine, id = x.Existing.id });
                     // Queues the changed charge for sync; new charges go through
                     // FeeCharges.CreateAsync instead.
-                    await new Outbox(fut).UpsertAsync("fee_charges", x.Existing.id);
+                    await new Outbox(db).UpsertAsync("fee_charges", x.Existing.id);
                 }
             }
             // A run that changes nothing writes no audit entry.
             if (plan.New + plan.Grown > 0)
-                await new Audit(fut).RecordAsync("fees.late_fines_applied", "campus", fut.Campus,
+                await new Audit(db).RecordAsync("fees.late_fines_applied", "campus", db.Campus,
                     null, new
                     {
                         students = plan.Students, new_fines = plan.New, grown = plan.Grown,

@@ -16,8 +16,8 @@ namespace DraraRix.Core.Fees;
 /// </summary>
 public sealed class OnlinePayments
 {
-    private readonly CampusSession fux;
-    public OnlinePayments(CampusSession db) => fux = db;
+    private readonly CampusSession db;
+    public OnlinePayments(CampusSession db) => this.db = db;
 
     /// <summary>Every online attempt at this campus over the given days, newest first.</summary>
     public async Task<IReadOnlyList<IntentRow>> RecentAsync(int days = 30)
@@ -29,14 +29,14 @@ public sealed class OnlinePayments
     /// </summary>
     public async Task<Page> PageAsync(int days, string? q, PageRequest request)
     {
-        await new Authorizer(fux).RequireAsync("fees.view");
-        var campus = fux.Campus;
+        await new Authorizer(db).RequireAsync("fees.view");
+        var campus = db.Campus;
         var args = new
         {
             c = campus,
             since = Clock.UtcNow.AddDays(-Math.Clamp(days, 1, 366)).UtcDateTime
         };
-        var t = await fux.FirstOrDefaultAsync<(decimal Received, int Paid, int Waiting, int Declined)>(
+        var t = await db.FirstOrDefaultAsync<(decimal Received, int Paid, int Waiting, int Declined)>(
             """
             SELECT coalesce(sum(i.amount) FILTER (WHERE i.status = 'paid'), 0), count(*) FILTER (WHERE i.status = 'paid')::int,
                    count(*) FILTER (WHERE i.status = 'paid' AND i.payment_id IS NULL)::int, count(*) FILTER (WHERE i.status IN ('failed', 'expired'))::int
@@ -44,7 +44,7 @@ public sealed class OnlinePayments
             """, args);
 
         var p = new DynamicParameters(args);
-        var list = await Paging.OffsetAsync<IntentRow>(fux,
+        var list = await Paging.OffsetAsync<IntentRow>(db,
             """
             i.id, i.campus_id, i.student_id, i.provider, i.txn_ref, i.amount, i.whole_family, i.status, i.provider_txn, i.response_code, i.response_message,
             i.created_by, i.paid_at, i.expires_at, i.payment_id, i.receipt_no, i.created_at, i.updated_at, s.full_name, s.admission_no, u.name AS parent
@@ -114,20 +114,20 @@ public sealed class OnlinePayments
     /// <summary>Copy straight-across intents, then settle every paid one that still awaits a receipt.</summary>
     public async Task<Taken> TakePaidAsync(IEnumerable<PaidIntent> intents)
     {
-        var campus = fux.Campus;
+        var campus = db.Campus;
         var copied = 0;
         var list = intents.Take(1000).ToList();
-        await fux.InTransactionAsync(async () =>
+        await db.InTransactionAsync(async () =>
         {
             foreach (var i in list)
             {
                 if (i.CampusId != campus || i.Status != "paid" || i.PaidAt is null || i.Amount <= 0
                     || !Labels.ContainsKey(i.Provider)
-                    || !await fux.ScalarAsync<bool>("SELECT EXISTS (SELECT 1 FROM students WHERE id = @id AND tenant_id = @t)",
-                        new { id = i.StudentId, t = fux.Tenant }))
+                    || !await db.ScalarAsync<bool>("SELECT EXISTS (SELECT 1 FROM students WHERE id = @id AND tenant_id = @t)",
+                        new { id = i.StudentId, t = db.Tenant }))
                     continue;
 
-                copied += await fux.ExecuteAsync(
+                copied += await db.ExecuteAsync(
                     """
                     INSERT INTO payment_intents (id, tenant_id, campus_id, student_id, provider, txn_ref, amount, whole_family, status, provider_txn, response_code,
                                                  response_message, created_by, paid_at, expires_at, created_at, updated_at)
@@ -137,7 +137,7 @@ public sealed class OnlinePayments
                     new
                     {
                         id = i.Id,
-                        t = fux.Tenant,
+                        t = db.Tenant,
                         c = campus,
                         s = i.StudentId,
                         p = i.Provider,
@@ -169,10 +169,10 @@ public sealed class OnlinePayments
     /// <summary>Settle the paid intents that still have no receipt.</summary>
     public async Task<Taken> SettleWaitingAsync()
     {
-        await new Authorizer(fux).RequireAsync("fees.collect");
-        var ids = (await fux.QueryAsync<(Guid Id, string TxnRef)>(
+        await new Authorizer(db).RequireAsync("fees.collect");
+        var ids = (await db.QueryAsync<(Guid Id, string TxnRef)>(
             "SELECT id, txn_ref FROM payment_intents WHERE campus_id = @c AND status = 'paid' AND payment_id IS NULL ORDER BY paid_at LIMIT 500",
-            new { c = fux.Campus }));
+            new { c = db.Campus }));
         var receipts = 0;
         var errors = new List<string>();
         foreach (var i in ids)
@@ -192,21 +192,21 @@ public sealed class OnlinePayments
     /// </summary>
     public async Task<string?> SettleAsync(Guid intentId)
     {
-        var intent = await fux.FirstOrDefaultAsync<IntentRow>("SELECT * FROM payment_intents WHERE id = @id AND campus_id = @c", new { id = intentId, c = fux.Campus });
+        var intent = await db.FirstOrDefaultAsync<IntentRow>("SELECT * FROM payment_intents WHERE id = @id AND campus_id = @c", new { id = intentId, c = db.Campus });
         if (intent is null || intent.status != "paid") return null;
         if (intent.payment_id is Guid already)
             return intent.receipt_no; // idempotent: the same paying asked twice
 
-        var was = fux.UserId;
-        var parent = await fux.ScalarAsync<string?>("SELECT name FROM users WHERE id = @id", new { id = intent.created_by });
+        var was = db.UserId;
+        var parent = await db.ScalarAsync<string?>("SELECT name FROM users WHERE id = @id", new { id = intent.created_by });
         var memo = Labels[intent.provider] + " " + (intent.provider_txn ?? intent.txn_ref);
-        await fux.SetContextAsync(fux.TenantId, fux.CampusId, intent.created_by);
+        await db.SetContextAsync(db.TenantId, db.CampusId, intent.created_by);
         try
         {
-            PostedPayment posted = await new PaymentService(fux).PostVerifiedOnlineAsync(
+            PostedPayment posted = await new PaymentService(db).PostVerifiedOnlineAsync(
                 new PostPayment(intent.id, intent.student_id, Money.Of(intent.amount), "online", intent.whole_family, null, null, memo.Length > 60 ? memo[..60] : memo, parent));
 
-            await fux.InTransactionAsync(() => fux.ExecuteAsync(
+            await db.InTransactionAsync(() => db.ExecuteAsync(
                 "UPDATE payment_intents SET payment_id = @p, receipt_no = @r, updated_at = now() WHERE id = @id AND payment_id IS NULL",
                 new { id = intent.id, p = posted.Payment.id, r = posted.Payment.receipt_no }));
 
@@ -214,7 +214,7 @@ public sealed class OnlinePayments
         }
         finally
         {
-            await fux.SetContextAsync(fux.TenantId, fux.CampusId, was);
+            await db.SetContextAsync(db.TenantId, db.CampusId, was);
         }
     }
 }

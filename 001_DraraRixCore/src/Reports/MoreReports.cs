@@ -44,7 +44,7 @@ public sealed class MoreReports
 
 		// Running totals keyed by "subject|section"; pct holds the sum of percentages, which is
 		// divided by appeared only at the end.
-		var acc = new Dictionary<string, Acc>();
+		var acc = new Dictionary<string, SubjectAccumulator>();
 		foreach (ResultCardData card in cards)
 		{
 			foreach (ResultLine line in card.lines)
@@ -52,7 +52,7 @@ public sealed class MoreReports
 				// One bucket per subject and section pair; the same subject in two sections stays
 				// separate until the per-subject totals are built.
 				string key = line.subject + "|" + card.section;
-				if (!acc.TryGetValue(key, out Acc? a)) { acc[key] = a = new Acc { subject = line.subject, section = card.section }; }
+				if (!acc.TryGetValue(key, out SubjectAccumulator? a)) { acc[key] = a = new SubjectAccumulator { subject = line.subject, section = card.section }; }
 
 				// A line with no marks is left out of appeared, pass rate and average. It adds to
 				// absent only when its status is "absent", so other unmarked lines are counted
@@ -249,7 +249,7 @@ public sealed class MoreReports
 		public int published_version { get; set; }
 	}
 
-	private sealed class Acc
+	private sealed class SubjectAccumulator
 	{
 		public int appeared;
 		public int passed;

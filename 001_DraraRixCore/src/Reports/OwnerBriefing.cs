@@ -136,10 +136,10 @@ public sealed partial class OwnerBriefing
                 asOf: DateOnly.FromDateTime(now.DateTime));
             // Counts students with any amount in the over-90-day bucket. The amber line below is
             // used only when no student has one, so a school gets one defaulters alert, never two.
-            var m90 = dues.Rows.Count(r => r.Buckets["d90p"] > 0);
-            if (m90 > 0)
+            var over90Days = dues.Rows.Count(r => r.Buckets["d90p"] > 0);
+            if (over90Days > 0)
             {
-                alerts.Add(Counted("red", "ph-warning-octagon", "app.reports.defaulters", m90,
+                alerts.Add(Counted("red", "ph-warning-octagon", "app.reports.defaulters", over90Days,
                     ":n student owes fees older than 90 days", ":n students owe fees older than 90 days",
                     $"{Money.Format(dues.Totals["d90p"], true)} over 90 days · {Money.Format(dues.Totals["overdue"], true)} overdue in total"));
             }

@@ -3,15 +3,15 @@ using DraraRix.Core.Data;
 
 namespace DraraRix.Core.Settings;
 
-/// <summary>Staff sign-ins, the people and roles they hold, and who may grant what (SETTINGS.md)</summary>
+/// <summary>Staff sign-ins, the people and roles they hold, and who may grant what</summary>
 public sealed class UsersAndRoles
 {
-    private readonly CampusSession fpr;
+    private readonly CampusSession db;
 
     public UsersAndRoles(CampusSession db)
     {
-        fpr = db;
-        Auth = new Authorizer(fpr);
+        this.db = db;
+        Auth = new Authorizer(db);
     }
 
     private Authorizer Auth { get; }
@@ -20,12 +20,12 @@ public sealed class UsersAndRoles
     public async Task<IReadOnlyList<UserRow>> UsersAsync()
     {
         await Auth.RequireAsync("roles.manage");
-        var assign = (await fpr.QueryAsync<UserRole>("""
+        var assign = (await db.QueryAsync<UserRole>("""
             SELECT ra.user_id, ra.role_id, ra.campus_id, r.name AS role, r.key, c.name AS campus
             FROM role_assignments ra JOIN roles r ON r.id = ra.role_id LEFT JOIN campuses c ON c.id = ra.campus_id
             ORDER BY r.name, c.name NULLS FIRST
             """)).ToLookup(a => a.user_id);
-        var users = (await fpr.QueryAsync<UserRow>("""
+        var users = (await db.QueryAsync<UserRow>("""
             SELECT u.id, u.name, u.username, u.phone, u.email, u.login_email, u.login_mobile, m.is_active, m.created_at,
                    (SELECT max(d.last_used_at) FROM device_tokens d WHERE d.user_id = u.id) AS last_device
             FROM memberships m JOIN users u ON u.id = m.user_id WHERE m.kind = 'staff'
@@ -43,14 +43,14 @@ public sealed class UsersAndRoles
         await Auth.RequireAsync("roles.manage");
         var args = new Dapper.DynamicParameters();
         var search = ListSearch.Parse(q).Sql(args, ["u.name", "u.username", "u.email"], null, ["u.phone"]);
-        var page = await Paging.OffsetAsync<UserRow>(fpr, """
+        var page = await Paging.OffsetAsync<UserRow>(db, """
             u.id, u.name, u.username, u.phone, u.email, u.login_email, u.login_mobile, m.is_active, m.created_at,
             (SELECT max(d.last_used_at) FROM device_tokens d WHERE d.user_id = u.id) AS last_device
             """, "FROM memberships m JOIN users u ON u.id = m.user_id WHERE m.kind = 'staff' AND " + search,
             "m.is_active DESC, u.name, u.id", args, request);
         // Roles are fetched only for the people on this page, not for all staff.
         var ids = page.Items.Select(u => u.id).ToArray();
-        var assign = (await fpr.QueryAsync<UserRole>("""
+        var assign = (await db.QueryAsync<UserRole>("""
             SELECT ra.user_id, ra.role_id, ra.campus_id, r.name AS role, r.key, c.name AS campus
             FROM role_assignments ra JOIN roles r ON r.id = ra.role_id LEFT JOIN campuses c ON c.id = ra.campus_id
             WHERE ra.user_id = ANY(@ids) ORDER BY r.name, c.name NULLS FIRST
@@ -62,7 +62,7 @@ public sealed class UsersAndRoles
     public async Task<IReadOnlyList<RoleChoice>> RoleChoicesAsync()
     {
         await Auth.RequireAsync("roles.manage");
-        return [.. await fpr.QueryAsync<RoleChoice>("SELECT id, name, key FROM roles ORDER BY name, id")];
+        return [.. await db.QueryAsync<RoleChoice>("SELECT id, name, key FROM roles ORDER BY name, id")];
     }
 
     public async Task<IReadOnlyList<CampusChoice>> CampusChoicesAsync()
@@ -70,7 +70,7 @@ public sealed class UsersAndRoles
         await Auth.RequireAsync("roles.manage");
         // Only active campuses are offered here, although CleanRolesAsync accepts any campus id in
         // the campuses table.
-        return [.. await fpr.QueryAsync<CampusChoice>("SELECT id, name FROM campuses WHERE is_active ORDER BY created_at, id")];
+        return [.. await db.QueryAsync<CampusChoice>("SELECT id, name FROM campuses WHERE is_active ORDER BY created_at, id")];
     }
 
     /// <summary>Creates a staff sign-in with one or more roles</summary>
@@ -86,19 +86,19 @@ public sealed class UsersAndRoles
         AssertPassword(password);
         var clean = await CleanRolesAsync(roles);
         await AssertCanGrantAsync(clean);
-        await LoginIdentifier.AssertFreeAsync(fpr, contact);
+        await LoginIdentifier.AssertFreeAsync(db, contact);
 
-        return await fpr.InTransactionAsync(async () =>
+        return await db.InTransactionAsync(async () =>
         {
             // Version 7 ids are time-ordered, so newer users sort after older ones by id.
             var user = Guid.CreateVersion7();
-            await fpr.ExecuteAsync("INSERT INTO users (id, name, email, password, phone, created_at, updated_at) VALUES (@id, @n, @e, @p, @phone, now(), now())",
+            await db.ExecuteAsync("INSERT INTO users (id, name, email, password, phone, created_at, updated_at) VALUES (@id, @n, @e, @p, @phone, now(), now())",
                 new { id = user, n = Cut(n, 255), e = contact.Email, p = SignIn.HashPassword(password!), phone = contact.Phone });
-            await fpr.ExecuteAsync("INSERT INTO memberships (tenant_id, user_id, kind, created_at, updated_at) VALUES (@t, @u, 'staff', now(), now())",
-                new { t = fpr.Tenant, u = user });
-            await LoginIdentifier.AssertKeyedAsync(fpr, user, contact);
+            await db.ExecuteAsync("INSERT INTO memberships (tenant_id, user_id, kind, created_at, updated_at) VALUES (@t, @u, 'staff', now(), now())",
+                new { t = db.Tenant, u = user });
+            await LoginIdentifier.AssertKeyedAsync(db, user, contact);
             await InsertRolesAsync(user, clean);
-            await new Audit(fpr).RecordAsync("user.created", "user", user, null, new { roles = clean.Select(r => r.role_id).ToArray() });
+            await new Audit(db).RecordAsync("user.created", "user", user, null, new { roles = clean.Select(r => r.role_id).ToArray() });
             return user;
         }, System.Data.IsolationLevel.ReadCommitted);
     }
@@ -109,7 +109,7 @@ public sealed class UsersAndRoles
         await Auth.RequireAsync("roles.manage");
         AssertPhone(phone);
         var clean = await CleanRolesAsync(roles);
-        await fpr.InTransactionAsync(async () =>
+        await db.InTransactionAsync(async () =>
         {
             await StaffMemberAsync(userId);
             // The target's current roles are checked before anything changes. An admin cannot
@@ -119,30 +119,30 @@ public sealed class UsersAndRoles
             // The new grants are checked at their own campuses. A role the granter holds only at
             // campus A can be given at A but not school-wide.
             await AssertCanGrantAsync(clean);
-            var before = await fpr.FirstOrDefaultAsync<LoginIdentifier.Contact>("SELECT email AS \"Email\", phone AS \"Phone\" FROM users WHERE id = @id", new { id = userId });
+            var before = await db.FirstOrDefaultAsync<LoginIdentifier.Contact>("SELECT email AS \"Email\", phone AS \"Phone\" FROM users WHERE id = @id", new { id = userId });
             // A null email keeps the stored one, but a null phone is passed through as null, so
             // leaving the phone out clears it.
             var contact = LoginIdentifier.Clean(email ?? before?.Email, phone, null);
-            await LoginIdentifier.AssertFreeAsync(fpr, contact, userId, before);
+            await LoginIdentifier.AssertFreeAsync(db, contact, userId, before);
             // The old assignments are deleted and the new ones inserted before the owner check.
             // Inside the transaction, the check then sees the final state, and a failure rolls the
             // deletion back too.
-            await fpr.ExecuteAsync("DELETE FROM role_assignments WHERE user_id = @u", new { u = userId });
+            await db.ExecuteAsync("DELETE FROM role_assignments WHERE user_id = @u", new { u = userId });
             await InsertRolesAsync(userId, clean);
             // This must run after InsertRolesAsync. Otherwise taking the owner role off the last
             // school-wide owner would pass, because the count would still include the old row.
             await AssertOwnerRemainsAsync();
-            await fpr.ExecuteAsync("UPDATE users SET name = @n, email = @e, phone = @p, updated_at = now() WHERE id = @id",
+            await db.ExecuteAsync("UPDATE users SET name = @n, email = @e, phone = @p, updated_at = now() WHERE id = @id",
                 new { id = userId, n = Cut((name ?? "").Trim(), 255), e = contact.Email, p = contact.Phone });
             // Only identifiers that actually changed are re-keyed. An unchanged email or mobile is
             // passed as null so its existing key is left alone.
             if (LoginIdentifier.Email(before?.Email) != contact.Email || LoginIdentifier.Mobile(before?.Phone) != LoginIdentifier.Mobile(contact.Phone))
             {
-                await LoginIdentifier.AssertKeyedAsync(fpr, userId, new LoginIdentifier.Contact(
+                await LoginIdentifier.AssertKeyedAsync(db, userId, new LoginIdentifier.Contact(
                     LoginIdentifier.Email(before?.Email) != contact.Email ? contact.Email : null,
                     LoginIdentifier.Mobile(before?.Phone) != LoginIdentifier.Mobile(contact.Phone) ? contact.Phone : null));
             }
-            await new Audit(fpr).RecordAsync("user.roles_changed", "user", userId, null, new { roles = clean.Select(r => r.role_id).ToArray() });
+            await new Audit(db).RecordAsync("user.roles_changed", "user", userId, null, new { roles = clean.Select(r => r.role_id).ToArray() });
         });
         // This runs only after the transaction has committed. A thrown error skips it.
         Auth.Flush();
@@ -153,23 +153,23 @@ public sealed class UsersAndRoles
     {
         await Auth.RequireAsync("roles.manage");
         // Self-deactivation is refused up front, before any transaction, whatever the owner count.
-        if (!active && userId == fpr.UserId)
+        if (!active && userId == db.UserId)
             throw new DomainError("self", "You cannot deactivate your own sign-in.", 422);
-        await fpr.InTransactionAsync(async () =>
+        await db.InTransactionAsync(async () =>
         {
             var member = await StaffMemberAsync(userId);
             await AssertMayChangeAsync(userId);
             // Reactivating does not restore revoked device tokens, so a reactivated person signs
             // in again.
-            await fpr.ExecuteAsync("UPDATE memberships SET is_active = @a, updated_at = now() WHERE id = @id", new { a = active, id = member });
+            await db.ExecuteAsync("UPDATE memberships SET is_active = @a, updated_at = now() WHERE id = @id", new { a = active, id = member });
             if (!active)
             {
                 // This runs after the membership update so the count already excludes this person.
                 // Reactivating never needs it, because it cannot lower the count.
                 await AssertOwnerRemainsAsync();
-                await fpr.ExecuteAsync("UPDATE device_tokens SET revoked_at = now() WHERE user_id = @u AND revoked_at IS NULL", new { u = userId });
+                await db.ExecuteAsync("UPDATE device_tokens SET revoked_at = now() WHERE user_id = @u AND revoked_at IS NULL", new { u = userId });
             }
-            await new Audit(fpr).RecordAsync(active ? "user.reactivated" : "user.deactivated", "user", userId);
+            await new Audit(db).RecordAsync(active ? "user.reactivated" : "user.deactivated", "user", userId);
         });
     }
 
@@ -177,17 +177,17 @@ public sealed class UsersAndRoles
     {
         await Auth.RequireAsync("roles.manage");
         AssertPassword(password);
-        await fpr.InTransactionAsync(async () =>
+        await db.InTransactionAsync(async () =>
         {
             var member = await StaffMemberAsync(userId);
             await AssertMayChangeAsync(userId);
-            await fpr.ExecuteAsync("UPDATE users SET password = @p, updated_at = now() WHERE id = @id",
+            await db.ExecuteAsync("UPDATE users SET password = @p, updated_at = now() WHERE id = @id",
                 new { p = SignIn.HashPassword(password), id = userId });
             // The membership row is touched as well as the user row, so the change shows on both.
-            await fpr.ExecuteAsync("UPDATE memberships SET updated_at = now() WHERE id = @id", new { id = member });
+            await db.ExecuteAsync("UPDATE memberships SET updated_at = now() WHERE id = @id", new { id = member });
             // everyone signs in again — a forgotten password must stop whoever had it
-            await fpr.ExecuteAsync("UPDATE device_tokens SET revoked_at = now() WHERE user_id = @u AND revoked_at IS NULL", new { u = userId });
-            await new Audit(fpr).RecordAsync("user.password_reset", "user", userId);
+            await db.ExecuteAsync("UPDATE device_tokens SET revoked_at = now() WHERE user_id = @u AND revoked_at IS NULL", new { u = userId });
+            await new Audit(db).RecordAsync("user.password_reset", "user", userId);
         });
     }
 
@@ -197,12 +197,12 @@ public sealed class UsersAndRoles
     public async Task<IReadOnlyList<RoleRow>> RolesAsync()
     {
         await Auth.RequireAsync("roles.manage");
-        var perms = (await fpr.QueryAsync<(Guid role_id, string permission)>("SELECT role_id, permission FROM role_permissions")).ToLookup(p => p.role_id, p => p.permission);
-        var counts = (await fpr.QueryAsync<(Guid role_id, int n)>("SELECT role_id, count(DISTINCT user_id)::int AS n FROM role_assignments GROUP BY role_id")).ToDictionary(c => c.role_id, c => c.n);
+        var perms = (await db.QueryAsync<(Guid role_id, string permission)>("SELECT role_id, permission FROM role_permissions")).ToLookup(p => p.role_id, p => p.permission);
+        var counts = (await db.QueryAsync<(Guid role_id, int n)>("SELECT role_id, count(DISTINCT user_id)::int AS n FROM role_assignments GROUP BY role_id")).ToDictionary(c => c.role_id, c => c.n);
         var order = Permission.All().Select((p, i) => (p, i)).ToDictionary(x => x.p, x => x.i);
         // A boolean sorts true after false, so DESC puts the owner role first and the rest by
         // name.
-        var rows = (await fpr.QueryAsync<RoleRow>("SELECT id, key, name, is_system FROM roles ORDER BY key = 'owner' DESC, name, id")).ToList();
+        var rows = (await db.QueryAsync<RoleRow>("SELECT id, key, name, is_system FROM roles ORDER BY key = 'owner' DESC, name, id")).ToList();
         foreach (var r in rows)
         {
             // Permissions follow the order of Permission.All(). Any name not in that list sorts
@@ -221,7 +221,7 @@ public sealed class UsersAndRoles
         // Distinct keeps a repeated permission from being inserted twice into role_permissions.
         var wanted = permissions.Distinct().ToList();
         var n = (name ?? "").Trim();
-        return await fpr.InTransactionAsync(async () =>
+        return await db.InTransactionAsync(async () =>
         {
             if (roleId is { } id)
             {
@@ -229,15 +229,15 @@ public sealed class UsersAndRoles
                 // that set. Two admins granting each other's permissions at the same time cannot
                 // both succeed: the second waits for the first, whose escalation check then runs
                 // against a set that already contains its changes.
-                var key = await fpr.ScalarAsync<string>("SELECT key FROM roles WHERE id = @id FOR UPDATE", new { id })
+                var key = await db.ScalarAsync<string>("SELECT key FROM roles WHERE id = @id FOR UPDATE", new { id })
                     ?? throw new DomainError("not_found", "Role not found.", 404);
                 if (key == "owner") throw new DomainError("owner_fixed", "The owner role always has every permission.", 422);
-                var current = (await fpr.QueryAsync<string>("SELECT permission FROM role_permissions WHERE role_id = @id", new { id })).ToList();
+                var current = (await db.QueryAsync<string>("SELECT permission FROM role_permissions WHERE role_id = @id", new { id })).ToList();
                 // Only permissions this save adds are checked against the granter. Permissions the
                 // role already holds may stay even when the granter lacks them, so editing a
                 // role's name does not force anyone to strip it.
                 await AssertHoldsAsync(wanted.Except(current), null);
-                await fpr.ExecuteAsync("UPDATE roles SET name = @n, updated_at = now() WHERE id = @id", new { n = Cut(n, 255), id });
+                await db.ExecuteAsync("UPDATE roles SET name = @n, updated_at = now() WHERE id = @id", new { n = Cut(n, 255), id });
             }
             else
             {
@@ -245,16 +245,16 @@ public sealed class UsersAndRoles
                 // means the granter's school-wide holding is what counts.
                 await AssertHoldsAsync(wanted, null);
                 id = Guid.CreateVersion7();
-                await fpr.ExecuteAsync("INSERT INTO roles (id, tenant_id, key, name, is_system, created_at, updated_at) VALUES (@id, @t, @k, @n, false, now(), now())",
-                    new { id, t = fpr.Tenant, k = $"custom_{RandomKey()}", n = Cut(n, 255) });
+                await db.ExecuteAsync("INSERT INTO roles (id, tenant_id, key, name, is_system, created_at, updated_at) VALUES (@id, @t, @k, @n, false, now(), now())",
+                    new { id, t = db.Tenant, k = $"custom_{RandomKey()}", n = Cut(n, 255) });
             }
             // Permissions are replaced wholesale. Any permission left out of the list is removed
             // from the role.
-            await fpr.ExecuteAsync("DELETE FROM role_permissions WHERE role_id = @id", new { id });
+            await db.ExecuteAsync("DELETE FROM role_permissions WHERE role_id = @id", new { id });
             foreach (var p in wanted)
-                await fpr.ExecuteAsync("INSERT INTO role_permissions (id, tenant_id, role_id, permission) VALUES (@id, @t, @r, @p)",
-                    new { id = Guid.CreateVersion7(), t = fpr.Tenant, r = id, p });
-            await new Audit(fpr).RecordAsync("role.saved", "role", id, null, new { permissions = wanted });
+                await db.ExecuteAsync("INSERT INTO role_permissions (id, tenant_id, role_id, permission) VALUES (@id, @t, @r, @p)",
+                    new { id = Guid.CreateVersion7(), t = db.Tenant, r = id, p });
+            await new Audit(db).RecordAsync("role.saved", "role", id, null, new { permissions = wanted });
             return id;
         });
     }
@@ -316,8 +316,8 @@ public sealed class UsersAndRoles
     /// campus ids ignored — the form is not trusted)</summary>
     private async Task<IReadOnlyList<CleanRole>> CleanRolesAsync(IEnumerable<RoleGrant> roles)
     {
-        var valid = (await fpr.QueryAsync<Guid>("SELECT id FROM roles")).ToHashSet();
-        var campuses = (await fpr.QueryAsync<Guid>("SELECT id FROM campuses")).ToHashSet();
+        var valid = (await db.QueryAsync<Guid>("SELECT id FROM roles")).ToHashSet();
+        var campuses = (await db.QueryAsync<Guid>("SELECT id FROM campuses")).ToHashSet();
         var seen = new Dictionary<string, CleanRole>();
         foreach (var g in roles ?? [])
         {
@@ -344,8 +344,8 @@ public sealed class UsersAndRoles
     private async Task InsertRolesAsync(Guid user, IEnumerable<CleanRole> roles)
     {
         foreach (var r in roles)
-            await fpr.ExecuteAsync("INSERT INTO role_assignments (id, tenant_id, user_id, role_id, campus_id, created_at, updated_at) VALUES (@id, @t, @u, @r, @c, now(), now())",
-                new { id = Guid.CreateVersion7(), t = fpr.Tenant, u = user, r = r.role_id, c = r.campus_id });
+            await db.ExecuteAsync("INSERT INTO role_assignments (id, tenant_id, user_id, role_id, campus_id, created_at, updated_at) VALUES (@id, @t, @u, @r, @c, now(), now())",
+                new { id = Guid.CreateVersion7(), t = db.Tenant, u = user, r = r.role_id, c = r.campus_id });
     }
 
     /// <summary>Permissions must be within the granter's own holding at the granted campus
@@ -353,7 +353,7 @@ public sealed class UsersAndRoles
     private async Task AssertHoldsAsync(IEnumerable<string> permissions, Guid? campus)
     {
         // A session with no user id is treated as lacking roles.manage.
-        var me = fpr.UserId ?? throw DomainError.Forbidden("roles.manage");
+        var me = db.UserId ?? throw DomainError.Forbidden("roles.manage");
         var mine = await Auth.PermissionsForAsync(me, campus);
         var missing = permissions.Where(p => !mine.Contains(p)).ToList();
         if (missing.Count > 0)
@@ -366,7 +366,7 @@ public sealed class UsersAndRoles
     {
         foreach (var r in roles)
         {
-            var permissions = await fpr.QueryAsync<string>("SELECT permission FROM role_permissions WHERE role_id = @r", new { r = r.role_id });
+            var permissions = await db.QueryAsync<string>("SELECT permission FROM role_permissions WHERE role_id = @r", new { r = r.role_id });
             await AssertHoldsAsync(permissions, r.campus_id);
         }
     }
@@ -374,7 +374,7 @@ public sealed class UsersAndRoles
     /// <summary>Changing or removing a person's sign-in needs every permission they hold</summary>
     private async Task AssertMayChangeAsync(Guid userId)
     {
-        var roles = (await fpr.QueryAsync<CleanRole>("SELECT role_id, campus_id FROM role_assignments WHERE user_id = @u", new { u = userId })).ToList();
+        var roles = (await db.QueryAsync<CleanRole>("SELECT role_id, campus_id FROM role_assignments WHERE user_id = @u", new { u = userId })).ToList();
         // The escalation error is rethrown with a message about the target person, since the
         // listed permissions belong to them and not to a role being granted.
         try { await AssertCanGrantAsync(roles); }
@@ -392,7 +392,7 @@ public sealed class UsersAndRoles
 
     private async Task<Guid> StaffMemberAsync(Guid userId)
     {
-        var member = await fpr.ScalarAsync<Guid?>("SELECT id FROM memberships WHERE user_id = @u AND kind = 'staff'", new { u = userId });
+        var member = await db.ScalarAsync<Guid?>("SELECT id FROM memberships WHERE user_id = @u AND kind = 'staff'", new { u = userId });
         if (member == null) throw new DomainError("not_found", "That person is not on this school’s staff.", 404);
         return member.Value;
     }
@@ -402,7 +402,7 @@ public sealed class UsersAndRoles
     {
         // This counts assignment rows of active staff. An owner held only at a campus does not
         // count, so the school needs at least one school-wide owner assignment.
-        var owners = await fpr.ScalarAsync<int>("""
+        var owners = await db.ScalarAsync<int>("""
             SELECT count(*)::int FROM role_assignments ra JOIN roles r ON r.id = ra.role_id
             JOIN memberships m ON m.user_id = ra.user_id AND m.kind = 'staff' AND m.is_active
             WHERE r.key = 'owner' AND ra.campus_id IS NULL

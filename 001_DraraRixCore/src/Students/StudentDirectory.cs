@@ -103,10 +103,10 @@ public sealed class StudentDirectory(CampusSession db)
                 // fees are hidden.
                 foreach (var r in rows)
                 {
-                    if (fees.TryGetValue(r.id, out var f0))
+                    if (fees.TryGetValue(r.id, out var fee))
                     {
-                        r.outstanding = Money.Of(f0.outstanding ?? 0);
-                        r.overdue = Money.Of(f0.overdue ?? 0);
+                        r.outstanding = Money.Of(fee.outstanding ?? 0);
+                        r.overdue = Money.Of(fee.overdue ?? 0);
                     }
                 }
             }

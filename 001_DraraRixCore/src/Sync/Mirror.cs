@@ -7,7 +7,7 @@ using Npgsql;
 namespace DraraRix.Core.Sync;
 
 /// <summary>
-/// SPECIFICATION &sect;34.5. Outgoing batches: each <see cref="Tables"/> row scoped and
+/// Outgoing batches: each <see cref="Tables"/> row scoped and
 /// carrying per-table cursors, <code>bell_slots</code> regardless of cursor,
 /// <code>users</code> for every id the membership and assignment rows carry (no secrets
 /// but the password hash), <code>role_permissions</code> of sent roles, and a page of the
@@ -24,7 +24,7 @@ public sealed class Mirror
     /// <summary>Rows fetched per table, and per deletion page, in one round.</summary>
     public const int Chunk = 3000;
     /// <summary>
-    /// SPECIFICATION &sect;34.5. Tables shipped, with their scope: the campus column name,
+    /// Tables shipped, with their scope: the campus column name,
     /// <code>via:table.col</code> reaching campus through a parent, or null for tenant-wide
     /// tables.
     /// </summary>
@@ -55,14 +55,14 @@ public sealed class Mirror
         ("library_copies", "campus_id"),
         ("library_loans", "campus_id"),
     ];
-    /// <summary>§34.5: users columns sent.</summary>
+    /// <summary>The users columns sent.</summary>
     public static readonly string[] UserColumns =
     [
         "id", "name", "username", "email", "phone", "password",
         "locale", "is_active", "created_at", "updated_at",
     ];
 
-    public Mirror(CampusSession pdb) => db = pdb;
+    public Mirror(CampusSession db) => this.db = db;
 
     /// <summary>One outgoing round, as the fields of a host sync body.</summary>
     public sealed record Outgoing(
@@ -206,7 +206,7 @@ public sealed class Mirror
     }
 
     /// <summary>
-    /// Advance cursors (spec &sect;34.5.3): keys present are replaced, absent keys kept.
+    /// Advance cursors: keys present are replaced, absent keys kept.
     /// </summary>
     public async Task AdvanceAsync(HostLinkRow link, JsonObject cursors)
     {
@@ -235,7 +235,7 @@ public sealed class Mirror
     }
 
     /// <summary>
-    /// SPECIFICATION &sect;34.5: the tenant-wide deletion log pruned after six months.
+    /// The tenant-wide deletion log pruned after six months.
     /// </summary>
     public Task<int> PruneDeletionsAsync() => db.ExecuteAsync(
         "DELETE FROM mirror_deletions WHERE deleted_at < @before",
