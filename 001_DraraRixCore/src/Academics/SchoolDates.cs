@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 namespace DraraRix.Core.Academics;
 
 /// <summary>
-/// PDT §4.3 — school dates & terms. Day-of-week, labels, and a handful of
+/// School dates & terms. Day-of-week, labels, and a handful of
 /// date-range helpers.
 /// </summary>
 public static class SchoolDates
@@ -90,7 +90,7 @@ public static class SchoolDates
         return s.EndsWith('Z') || Regex.IsMatch(s, @"[+-]\d{2}:?\d{2}$");
     }
 
-    /// <summary>"Monday, 14 Apr" — PDT Appendix A label style.</summary>
+    /// <summary>"Monday, 14 Apr".</summary>
     public static string DayLabel(DateOnly d)
     {
         return d.ToString("dddd, dd MMM", CultureInfo.InvariantCulture);
@@ -102,7 +102,7 @@ public static class SchoolDates
         return d.ToString("dd MMM", CultureInfo.InvariantCulture);
     }
 
-    /// <summary>PDT §0.4: round only for display; stored values are never
+    /// <summary>Round only for display; stored values are never
     /// rounded.</summary>
     public static double Round1(double v)
     {

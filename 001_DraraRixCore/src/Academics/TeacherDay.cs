@@ -14,7 +14,7 @@ public sealed class TeacherDay
     private readonly CampusSession db;
     public TeacherDay(CampusSession db) { this.db = db; }
 
-    /// PDT 11.2 Teacher Home: today's timetable, the registers already taken
+    /// Teacher Home: today's timetable, the registers already taken
     /// for its entries, and the sections this teacher is class teacher of.
     public sealed record View(
         TimetableResolver.Day day,
@@ -60,7 +60,7 @@ WHERE s.session_id = @s AND s.class_teacher_id = @u ORDER BY c.level_order, s.na
         var weekend = SchoolDates.IsWeekend(d);
         // Only reported to the client here; correction itself is not gated in this method.
         var canCorrect = await auth.CanAsync("attendance.correct");
-        // PDT 9.2: the day is Morning or Daily; the mode arrives as data.
+        // The day is Morning or Daily; the mode arrives as data.
         var mode = await new AttendanceMode(db).GetAsync();
         return new View(
             day, regs, classes,

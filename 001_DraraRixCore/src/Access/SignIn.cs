@@ -6,7 +6,7 @@ using DraraRix.Core.Data;
 namespace DraraRix.Core.Access;
 
 /// <summary>
-/// phase 2 — the sign-in seam: email or mobile -> user -> memberships -> session contexts.
+/// The sign-in seam: email or mobile -> user -> memberships -> session contexts.
 ///
 /// the lookup crosses tenants, and <c>eb_auth_lookup()</c> (SECURITY DEFINER) is what lets it.
 /// </summary>

@@ -6,8 +6,8 @@ using DraraRix.Core.Sync;
 namespace DraraRix.Core.Fees;
 
 /// <summary>
-/// The counter cashier's cash drawer (mobile spec, 05 §Cash collection; 00-SPEC.md §6.2): open a drawer with
-/// a counted opening float, take payments in cash (a cash receipt — 99-CONVENTIONS.md), and close it at the
+/// The counter cashier's cash drawer: open a drawer with
+/// a counted opening float, take payments in cash (a cash receipt), and close it at the
 /// end of the shift with a counted total. Close reconciles the drawer: expected cash = opening + cash
 /// payments − cash refunds and reversals; a difference needs a note before it’s accepted.
 /// </summary>
@@ -37,13 +37,13 @@ public sealed class CashierService
         "SELECT * FROM cashier_sessions WHERE campus_id = @c AND user_id = @u AND status = 'open' LIMIT 1",
         new { c = db.Campus, u = userId ?? db.UserId });
 
-    /// <summary>The user's last closed drawer — the one Print Daily Report reprints (friday-backlog.md).</summary>
+    /// <summary>The user's last closed drawer — the one Print Daily Report reprints.</summary>
     public Task<Session?> LastClosedAsync() => db.FirstOrDefaultAsync<Session>(
         "SELECT * FROM cashier_sessions WHERE campus_id = @c AND user_id = @u AND status = 'closed' "
         + "ORDER BY closed_at DESC LIMIT 1", new { c = db.Campus, u = db.UserId });
 
     /// <summary>
-    /// The colleagues a closing drawer can be handed over to (friday-backlog.md): staff who may approve fees,
+    /// The colleagues a closing drawer can be handed over to: staff who may approve fees,
     /// sorted by name. Never the cashier themselves; handing a drawer to yourself reconciles nothing.
     /// </summary>
     public async Task<IReadOnlyList<(Guid Id, string Name)>> HandoverAsync() =>
@@ -103,7 +103,7 @@ VALUES (@t, @c, @u, @at, @f, now(), now()) RETURNING id",
         var expected = s.opening_float + cashIn - cashOut;
 
         // Everything else the counter took in this shift — challans, transfers, cheques, payment links. A
-        // drawer is reconciled in cash; the rest lands in the bank on its own (fillable-departures.md §9).
+        // drawer is reconciled in cash; the rest lands in the bank on its own.
         // Only money posted *at the counter* counts: a parent's own link to a child's fee is a payment
         // too, but it wasn't taken at this cashier's desk and shouldn't be reconciled here.
         var to = s.closed_at ?? Clock.UtcNow.UtcDateTime;
@@ -159,7 +159,7 @@ WHERE campus_id = @c AND posted_by = @u AND method <> 'cash' AND posted_at BETWE
         if (counted < 0)
             throw new DomainError("invalid_amount", "Counted cash cannot be negative.", 422);
 
-        // The cashier may have counted notes and coins instead (departures-tier improvement #15): their sum must
+        // The cashier may have counted notes and coins instead: their sum must
         // agree with the total they typed, or the count means nothing.
         if (denominations is { Count: > 0 })
         {
@@ -244,7 +244,7 @@ WHERE id = @id",
         IReadOnlyList<NonCash> NonCash);
 
     /// <summary>What the counter took in over the shift on a method the drawer doesn’t count — the money that
-    /// lands in the bank on its own, reconciled against the statement instead (improvement #10).</summary>
+    /// lands in the bank on its own, reconciled against the statement instead.</summary>
     public sealed record NonCash(string Method, decimal Net, int Entries);
 
     private sealed record KindTotal(string kind, int n, decimal total);

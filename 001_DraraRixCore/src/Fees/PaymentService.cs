@@ -8,7 +8,7 @@ using Npgsql;
 
 namespace DraraRix.Core.Fees;
 
-// Phase 6 §13.2 — takes a payment.
+// Takes a payment.
 public sealed class PaymentService(CampusSession db)
 {
     public async Task<PostedPayment> PostAsync(PostPayment cmd)
@@ -42,7 +42,7 @@ public sealed class PaymentService(CampusSession db)
         // zero is refused.
         if (amount <= 0) throw new DomainError("invalid_amount", "Enter an amount greater than zero.", 422);
 
-        // Idempotency replay (§0.4): the same key returns the original payment, byte for byte.
+        // Idempotency replay: the same key returns the original payment, byte for byte.
         if (await FindReplayAsync(cmd, amount) is { } replay) return replay;
 
         // Two first submits with one key can both miss the replay check. The unique key on the
@@ -69,7 +69,7 @@ public sealed class PaymentService(CampusSession db)
         var prior = await db.FirstOrDefaultAsync<PaymentRow>(
             "SELECT * FROM payments WHERE idempotency_key = @k", new { k = cmd.IdempotencyKey });
         if (prior is null) return null;
-        // A reused key with a different payload is the client's bug; refuse it (§19.2 code
+        // A reused key with a different payload is the client's bug; refuse it (code
         // idempotency_conflict).
         if (prior.amount != amount || prior.student_id != cmd.StudentId || prior.kind != "payment")
             throw new DomainError(
@@ -107,7 +107,7 @@ public sealed class PaymentService(CampusSession db)
         await db.QueryAsync<Guid>(
             "SELECT id FROM students WHERE id = ANY(@ids) ORDER BY id FOR UPDATE", new { ids = scope.ToArray() });
 
-        // Oldest unpaid dues first (§13.2 step 1). A challan payment goes first against the lines it
+        // Oldest unpaid dues first. A challan payment goes first against the lines it
         // printed — including the late-fee lines minted for it — before any older dues.
         var dues = await new Ledger(db).DuesAsync(scope, forUpdate: true);
         if (cmd.ChallanId is { } challan)
@@ -128,7 +128,7 @@ public sealed class PaymentService(CampusSession db)
         var allocations = Allocate(dues, amount, cmd, scope, student.id);
 
         var now = Clock.UtcNow;
-        // The posting date has no time of day (migrate-data-and-cut-over.md "Model time by case"),
+        // The posting date has no time of day,
         // so it is cut in Karachi — a payment at 1am Thursday Karachi is Thursday's revenue even
         // though it is still Wednesday in UTC.
         var posting = cmd.PostingDate
@@ -179,7 +179,7 @@ public sealed class PaymentService(CampusSession db)
         var payment = await db.FirstOrDefaultAsync<PaymentRow>("SELECT * FROM payments WHERE id = @id", new { id = paymentId });
 
         // The receipt document is an immutable fact: print "Paid Ledger" from this, never live
-        // balance (§13.2 step 4).
+        // balance.
         var receiptSnapshot = await new Snapshots(db).FreezeAsync(
             "cash_receipt", "payment", paymentId, await ReceiptDataAsync(payment, scope));
 
@@ -197,9 +197,9 @@ public sealed class PaymentService(CampusSession db)
         return new PostedPayment(payment!, receiptSnapshot.Id, Replayed: false);
     }
 
-    // Allocation (§13.2 step 1). Dues are settled in the order given; under a split each child's
+    // Allocation. Dues are settled in the order given; under a split each child's
     // dues take only that child's share. What is left over becomes an advance — one per ticked
-    // child for a split, otherwise one for the payer (§13.1).
+    // child for a split, otherwise one for the payer.
     private static List<Allocation> Allocate(List<Ledger.DueRow> dues, decimal amount, PostPayment cmd,
         List<Guid> scope, Guid primary)
     {
@@ -263,7 +263,7 @@ public sealed class PaymentService(CampusSession db)
         return result;
     }
 
-    // The campus cash desk (§13.2 step 2). Cash belongs to a cashier at a terminal, so every posting
+    // The campus cash desk. Cash belongs to a cashier at a terminal, so every posting
     // is attributed to one: the session already open for this user, else a new one with a zero float.
     private async Task<Guid> OpenCashierSessionAsync(Guid campus)
     {
@@ -278,7 +278,7 @@ public sealed class PaymentService(CampusSession db)
     }
 
     // The immutable snapshot id of a payment's receipt — a replay returns the ORIGINAL document
-    // verbatim (phase-6.md P19), so this looks up what was frozen, never re-derives it.
+    // verbatim, so this looks up what was frozen, never re-derives it.
     public Task<Guid?> ReceiptSnapshotAsync(Guid paymentId) =>
         db.ScalarAsync<Guid?>(
             "SELECT id FROM document_snapshots WHERE subject_type = 'payment' AND subject_id = @p ORDER BY created_at LIMIT 1",
@@ -296,7 +296,7 @@ public sealed class PaymentService(CampusSession db)
     }
 
     // Frozen receipt content: each student's card (names, class, lines, balance after) as it
-    // looked at this moment (§13.2 step 4, §16.3).
+    // looked at this moment.
     public async Task<Dictionary<string, object?>> ReceiptDataAsync(PaymentRow p, IReadOnlyCollection<Guid> scope)
     {
         var lines = (await db.QueryAsync<AllocLine>(

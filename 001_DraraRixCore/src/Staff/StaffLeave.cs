@@ -6,16 +6,16 @@ using DraraRix.Core.Data;
 namespace DraraRix.Core.Staff;
 
 /// <summary>
-/// Staff leave (task 22 #4): a staff member asks for paid or unpaid days off; the office approves or
-/// rejects. Approving stamps the working days on the register, where they pay at the next run (0004).
+/// Staff leave: a staff member asks for paid or unpaid days off; the office approves or
+/// rejects. Approving stamps the working days on the register, where they pay at the next run.
 ///
 /// A request cannot overlap another waiting or approved request of the same person. Approving never
 /// overwrites a presence mark (present, late, half day); those days are kept and counted. Paid days past
 /// the plan's days per year are counted and reported with the approval. And once a day's month is
 /// approved in payroll, leave for that month can no longer be approved, so the run that paid it is never
-/// silently changed (0008). An approved request can be cancelled only before it starts.
+/// silently changed. An approved request can be cancelled only before it starts.
 ///
-/// Every write runs on the request's own campus session (ADR-0002).
+/// Every write runs on the request's own campus session.
 /// </summary>
 public sealed class StaffLeave
 {
@@ -145,7 +145,7 @@ VALUES (@id, @tn, @c, @s, @f::date, @t::date, @k, @d, @r, 'pending', @u, now(), 
             // The status is checked after LockAsync has taken the row lock, so two approvers
             // acting at once cannot both approve the request or apply its marks twice.
             if (r.status != "pending") throw new DomainError("not_pending", "This request has already been decided.");
-            // The one gate that no role replaces (0012): someone else signs your leave off.
+            // The one gate that no role replaces: someone else signs your leave off.
             if (r.staff_id == (await MeAsync())?.id)
                 throw new DomainError("own_request", "Someone else approves your own leave.");
             // Working days are worked out again here from the holidays in force now, so they can
@@ -282,9 +282,9 @@ VALUES (@id, @t, @c, @s, @d::date, @k, 'office', @n, @u, @r, now(), now())",
     public Task<Inbox> InboxAsync(int recent = 30) =>
         InboxAsync(q: null, new PageRequest(1, Math.Clamp(recent, 1, 100)));
 
-    /// <summary>The office inbox with the search and pagination contract (task 53, ADR-0017): the pending
+    /// <summary>The office inbox with the search and pagination contract: the pending
     /// queue stays whole — it is the action list, and paginating it would hide work from the office
-    /// (ADR-0008 carve-out) — while the decision history, which only grows, is the region paginated,
+    /// — while the decision history, which only grows, is the region paginated,
     /// newest first.</summary>
     public async Task<Inbox> InboxAsync(string? q, PageRequest decided)
     {
@@ -301,7 +301,7 @@ WHERE r.campus_id = @c AND r.status = 'pending' ORDER BY r.from_date, r.id",
         // The search clause is joined on with AND, so it must yield a valid predicate even when q
         // is empty. The staff number is passed in the second list.
         var criteria = ListSearch.Parse(q).Sql(p, ["s.full_name", "s.full_name_ur", "s.designation", "r.reason", "u.name"],
-            // The staff number is searched too, as in the staff people search (task 59).
+            // The staff number is searched too, as in the staff people search.
             ["s.employee_no"]);
         var list = await Paging.OffsetAsync<InboxRow>(db,
             @"r.id, r.staff_id, r.from_date, r.to_date, r.kind, r.days, r.reason, r.status, r.requested_by, r.decided_by, r.decided_at, r.decision_note, r.created_at,
@@ -383,11 +383,11 @@ FROM staff_leave_requests r LEFT JOIN users u ON u.id = r.decided_by WHERE r.sta
             balance is null ? null : kind == "leave" ? Math.Max(0, days - balance.left) : 0;
     }
 
-    /// <summary>The office inbox (ADR-0017): the pending queue whole — the action list — with the
+    /// <summary>The office inbox: the pending queue whole — the action list — with the
     /// decision history as the paginated region.</summary>
     public sealed record Inbox(IReadOnlyList<InboxRow> pending, Paged<InboxRow> list)
     {
-        /// <summary>The page's records, for the overview count (ADR-0017).</summary>
+        /// <summary>The page's records, for the overview count.</summary>
         [System.Text.Json.Serialization.JsonIgnore]
         public IReadOnlyList<InboxRow> recent => list.Items;
     }

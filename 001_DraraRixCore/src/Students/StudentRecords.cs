@@ -6,7 +6,7 @@ using DraraRix.Core.Sync;
 namespace DraraRix.Core.Students;
 
 /// <summary>
-/// Student records and guardians — the spec §22/§23. People keep one record
+/// Student records and guardians. People keep one record
 /// across transfers and years; a guardian’s contact details are theirs, while
 /// which children each of them may see is set — per child, per guardian — by
 /// the rights on the link.
@@ -243,7 +243,7 @@ public sealed partial class StudentRecords
 
     /// <summary>
     /// Link a guardian to this student, creating the guardian when no
-    /// existing one is given. The link carries the per-child rights (§23).
+    /// existing one is given. The link carries the per-child rights.
     /// </summary>
     public async Task<Guid> LinkGuardianAsync(Guid studentId, GuardianLink g)
     {
@@ -379,7 +379,7 @@ public sealed partial class StudentRecords
     }
 
     /// <summary>Revoke the link — guardians leave families. The row is kept
-    /// with the reason (§23).</summary>
+    /// with the reason.</summary>
     public async Task RevokeGuardianAsync(Guid linkId, string reason)
     {
         // The reason is checked before authorization, so a short reason is refused even for a

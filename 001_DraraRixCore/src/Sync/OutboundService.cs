@@ -54,7 +54,7 @@ public sealed record OutboundResponse(
 }
 
 /// <summary>
-/// SPECIFICATION &sect;34.4. Sends one request with a time limit, turning transport
+/// Sends one request with a time limit, turning transport
 /// failures and timeouts into <see cref="OutboundUnreachable"/>.
 /// </summary>
 public sealed class HttpOutbound(HttpClient http) : IOutboundHttp
