@@ -18,7 +18,7 @@ public static class ConcessionsEndpoints
     /// <summary>A request to end a concession; a blank <c>On</c> ends it today.</summary>
     public sealed record EndRequest(string? On);
     // Amount → text; null stays null.
-    private static string? M(decimal? v) => v is { } x ? Money.Text(x) : (string?)null;
+    private static string? M(decimal? v) => v is { } x ? Money.Text(x) : null;
     private static string? D(DateOnly? d) => d?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
     public static void Map(RouteGroupBuilder api)

@@ -64,7 +64,7 @@ public static class FeesEndpoints
     }
 
     private sealed record Recent(Guid id, string receipt_no, string kind, string method, decimal amount, DateOnly posting_date, DateTime posted_at);
-    private sealed record Sib(Guid id, string admission_no, string full_name);
+    private sealed record SiblingRow(Guid id, string admission_no, string full_name);
 
     public static void Map(RouteGroupBuilder api)
     {
@@ -140,7 +140,7 @@ public static class FeesEndpoints
         });
 
         // Every print is recorded. A second successful print of the same snapshot is a reprint: it needs
-        // its own permission and is written to the audit log. [AT-DOC-01][AT-CON-01]
+        // its own permission and is written to the audit log.
         g.MapPost("documents/{snapshot:guid}/prints", async (Guid snapshot, PrintRequest req, RequestContext rc) =>
         {
             // At least one copy must be named, and the outcome must be exactly "sent" or "failed".
@@ -254,7 +254,7 @@ public static class FeesEndpoints
             return ApiResults.Data(new { id, status = "cancelled" });
         });
 
-        // The desk's drawer: the session that is open now, if any. [AT-FEES-01]
+        // The desk's drawer: the session that is open now, if any.
         g.MapGet("cashier/current", async (RequestContext rc) =>
         {
             var db = await rc.DbAsync();
@@ -264,7 +264,7 @@ public static class FeesEndpoints
             return ApiResults.Data(current is null ? null : DrawerJson(await cashier.SummaryAsync(current)));
         });
 
-        // The last closed drawer, with the users it may be handed over to. [AT-FEES-01]
+        // The last closed drawer, with the users it may be handed over to.
         g.MapGet("cashier/closing", async (RequestContext rc) =>
         {
             var db = await rc.DbAsync();
@@ -424,7 +424,7 @@ public static class FeesEndpoints
         {
             // Only active siblings are listed. The student being viewed is excluded, so its own
             // payable is not counted twice in family_payable.
-            var others = await db.QueryAsync<Sib>(
+            var others = await db.QueryAsync<SiblingRow>(
                 "SELECT id, admission_no, full_name FROM students WHERE family_id = @f AND id <> @id AND status = 'active' ORDER BY admission_no",
                 new { f = family, id });
             foreach (var o in others)

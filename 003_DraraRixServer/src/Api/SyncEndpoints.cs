@@ -34,10 +34,10 @@ public static class SyncEndpoints
             // An assumed licence sends no device details, which also skips taking a licence from
             // the join below.
             var node = licence.Assumed ? null : SetupEndpoints.Device(licence, so.Version);
-            var db0 = await rc.DbAsync();
-            await new Authorizer(db0).RequireAsync("sync.manage");
+            var campusDb = await rc.DbAsync();
+            await new Authorizer(campusDb).RequireAsync("sync.manage");
             // Missing URL or key become empty strings here rather than failing model binding.
-            var who = await new HostLinks(db0, http).ConnectAsync(req.CloudUrl ?? "", req.Key ?? "", node);
+            var who = await new HostLinks(campusDb, http).ConnectAsync(req.CloudUrl ?? "", req.Key ?? "", node);
             // A failure to take the licence never fails the pairing.
             if (node is not null && platform.Source is not null && who.LicenceToken is not null)
             {

@@ -33,7 +33,7 @@ FROM timetables t LEFT JOIN users u ON u.id = t.published_by ";
             await auth.RequireAsync("timetable.view");
             // Newest version first, so the FirstOrDefault calls below pick the highest-numbered
             // draft and published versions.
-            var versions = (await db.QueryAsync<V>(VersionColumns + "WHERE t.campus_id = @c ORDER BY t.version DESC", new { c = db.Campus })).ToList();
+            var versions = (await db.QueryAsync<VersionRow>(VersionColumns + "WHERE t.campus_id = @c ORDER BY t.version DESC", new { c = db.Campus })).ToList();
             var sections = await SectionsAsync(db);
             var canEdit = await auth.CanAsync("timetable.edit");
             var canPublish = await auth.CanAsync("timetable.publish");
@@ -246,10 +246,10 @@ WHERE s.campus_id = @c AND a.is_current ORDER BY c.level_order, s.name", new { c
         return rows.ToList();
     }
 
-    static async Task<V> TimetableAsync(CampusSession db, Guid id)
+    static async Task<VersionRow> TimetableAsync(CampusSession db, Guid id)
     {
         // Filtering on campus as well as id means another campus's timetable id returns 404.
-        var v = await db.FirstOrDefaultAsync<V>(VersionColumns + "WHERE t.id = @id AND t.campus_id = @c", new { id, c = db.Campus });
+        var v = await db.FirstOrDefaultAsync<VersionRow>(VersionColumns + "WHERE t.id = @id AND t.campus_id = @c", new { id, c = db.Campus });
         return v ?? throw new DomainError("not_found", "Timetable not found.", 404);
     }
 
@@ -273,7 +273,7 @@ WHERE s.campus_id = @c AND a.is_current ORDER BY c.level_order, s.name", new { c
     public sealed record SectionOption(Guid id, string label);
     public sealed record Choice(Guid id, string name, string? code = null);
 
-    sealed class V
+    sealed class VersionRow
     {
         public Guid id { get; set; }
         public int version { get; set; }

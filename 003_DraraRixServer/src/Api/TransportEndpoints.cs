@@ -19,7 +19,7 @@ public static class TransportEndpoints
         // route below.
         var group = api.MapGroup("").AddEndpointFilter(new DeviceAuth("staff_device"));
 
-        group.MapGet("transport/routes", // K-4: the registry
+        group.MapGet("transport/routes", // the registry
             async (HttpContext http, RequestContext rc) =>
             {
                 var rows = await new Transport(await rc.DbAsync()).RoutesAsync();
@@ -64,9 +64,9 @@ public static class TransportEndpoints
                 // A blank or null trip is sent as "both", and a blank start date is passed on as
                 // null. A non-blank start date that doesn't parse stops the request here with
                 // "Enter a valid date." before anything is saved.
-                var id2 = await new Transport(await rc.DbAsync()).AssignAsync(student, stop, string.IsNullOrEmpty(req.Trip) ? "both" : req.Trip, string.IsNullOrWhiteSpace(req.StartsOn) ? null : SchoolDates.Require(req.StartsOn, "Enter a valid date."), req.MonthlyFee);
+                var assignmentId = await new Transport(await rc.DbAsync()).AssignAsync(student, stop, string.IsNullOrEmpty(req.Trip) ? "both" : req.Trip, string.IsNullOrWhiteSpace(req.StartsOn) ? null : SchoolDates.Require(req.StartsOn, "Enter a valid date."), req.MonthlyFee);
                 var m = MonthlyFeesEndpoints.Msg("Student added to the route. The transport fee is raised with the month’s dues.");
-                return DomainJson.Data(new { id = id2, message = m.message, template = m.template, args = m.args }, 201);
+                return DomainJson.Data(new { id = assignmentId, message = m.message, template = m.template, args = m.args }, 201);
             });
         group.MapPost("transport/assignments/{id:guid}/end", // stop riding
             async (Guid id, EndRequest req, RequestContext rc) =>
