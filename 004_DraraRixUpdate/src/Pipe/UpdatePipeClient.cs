@@ -39,8 +39,7 @@ public sealed class UpdatePipeClient : IUpdateServiceClient
             deadline.CancelAfter(TimeSpan.FromSeconds(30));
 
             await PipeFraming.WriteAsync(pipe, request, deadline.Token).ConfigureAwait(false);
-            PipeResponse? response = await PipeFraming.ReadAsync<PipeResponse>(pipe, deadline.Token).ConfigureAwait(false);
-            return response;
+            return await PipeFraming.ReadAsync<PipeResponse>(pipe, deadline.Token).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is TimeoutException or IOException or UnauthorizedAccessException
             or InvalidDataException or JsonException or OperationCanceledException
