@@ -25,7 +25,7 @@ public sealed record SubjectsPage(
     [property: JsonPropertyName("rooms")] IReadOnlyList<SettingsRoom> Rooms);
 
 /// <summary>
-/// Fee head — mirrors <c>CreateFeeHeadDto</c> (Phase 2.11'). Code is
+/// Fee head — mirrors <c>CreateFeeHeadDto</c>. Code is
 /// unique per school; Kind is a free string ("Monthly" / "OneTime" /
 /// "Annual" — free-form so a new kind doesn't require a migration).
 /// </summary>

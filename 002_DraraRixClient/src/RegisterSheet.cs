@@ -6,7 +6,7 @@ namespace DraraRix.Client;
 /// the class/section/subject/room header, the already-marked statuses (empty
 /// for a fresh register—the opening sheet's pattern), the date, whether the
 /// signed-in teacher owns it, and whether it's locked (past the correction
-/// window / closed day—locked rows paint greyed and unselectable, UI-SPEC §8).
+/// window / closed day—locked rows paint greyed and unselectable).
 /// Pure data; unit-testable without UI or network.</summary>
 public sealed record RegisterSheet(
     string Kind,                  // "opening" | "daily" | "period"

@@ -25,9 +25,9 @@ using System.Threading.RateLimiting;
 
 namespace DraraRix.Server;
 
-// The campus server (MIGRATION.md §5): the whole school's data in one PostgreSQL database,
+// The campus server: the whole school's data in one PostgreSQL database,
 // upgraded by the server itself and served to every desktop on the campus over HTTPS, with the
-// licence checked here — not per copy (§9.3). Same handlers as the cloud platform, a different
+// licence checked here — not per copy. Same handlers as the cloud platform, a different
 // front door: this one is installed in the school and keeps running when the internet is down.
 public static class ServerApp
 {
@@ -54,17 +54,17 @@ public static class ServerApp
         b.Services.AddSingleton(options);
         // The links in certificates and QR codes: set them once, here, from the saved setting.
         PublicLinks.CloudUrl = options.CloudUrl;
-        // Where the photos live: the setting wins, or whatever each machine has chosen (§7.2) —
+        // Where the photos live: the setting wins, or whatever each machine has chosen —
         // not the build machine's own paths, which would look right here and be wrong in every school.
         if (!string.IsNullOrWhiteSpace(options.StoragePath))
             StudentPhotos.Root = options.StoragePath;
 
         b.Services.AddSingleton(_ => AppDataSource(options.AppConnection));
         // Everyone in the school talks to this one server, so the permission answers it gives can
-        // be remembered for a few seconds instead of asked of the database on every click (§6.1.2).
+        // be remembered for a few seconds instead of asked of the database on every click.
         AccessCache.Enabled = true;
         // Checked before anything else, so the licence below already knows whether the program
-        // files have been changed (MIGRATION.md §9.4).
+        // files have been changed.
         IntegrityMonitor integrity = Integrity(b.Configuration);
         // Run before the licence is built so that the report handed to it further down is already
         // filled in.
@@ -83,7 +83,7 @@ public static class ServerApp
         if (b.Configuration.GetValue("DraraRix:RunWorkers", true))
         {
             b.Services.AddHostedService<LicenceWorker>();
-            b.Services.AddHostedService<IntegrityWorker>(); // re-checks the machine (§9.4)
+            b.Services.AddHostedService<IntegrityWorker>(); // re-checks the machine
         }
 
         b.Services.ConfigureHttpJsonOptions(j =>
@@ -99,7 +99,7 @@ public static class ServerApp
         // Wi-Fi and no one has internet.
         b.Services.AddResponseCompression(c =>
         {
-            c.EnableForHttps = true;                 // the campus puts HTTPS in front (MIGRATION.md §9)
+            c.EnableForHttps = true;                 // the campus puts HTTPS in front
             c.Providers.Add<BrotliCompressionProvider>();
             c.Providers.Add<GzipCompressionProvider>();
             c.MimeTypes = new[] { "application/json", "text/plain", "text/csv", "text/html", "image/svg+xml" };
@@ -110,7 +110,7 @@ public static class ServerApp
 
         // One clerk mistyping the wrong pair of passwords must not be able to ask an hour of scrypt work.
         // The device's pairing code is the only thing standing between the network and the student's
-        // photo, date of birth and problems (§7.10.11), so it is not a guess an attacker gets to keep.
+        // photo, date of birth and problems, so it is not a guess an attacker gets to keep.
         b.Services.AddRateLimiter(r =>
         {
             r.RejectionStatusCode = StatusCodes.Status429TooManyRequests;
@@ -137,7 +137,7 @@ public static class ServerApp
 
         app.UseResponseCompression();
 
-        // A write changes whatever a remembered answer was saved against (§6.1.2): here, after the
+        // A write changes whatever a remembered answer was saved against: here, after the
         // write has happened, for the whole campus.
         app.Use(async (http, next) =>
         {
@@ -162,7 +162,7 @@ public static class ServerApp
         app.UseMiddleware<CampusActivityMiddleware>();   // feeds the Ops screen's "in use now" count
         app.UseMiddleware<LicenceGate>();
         // A copy that contains the authoritative database must not help staff sign in until
-        // that database has actually arrived (MIGRATION.md §5.4.1).
+        // that database has actually arrived.
         app.UseMiddleware<ReplicaGate>();
 
         // Every route mapped on api below is served under /api/v1.
@@ -171,13 +171,13 @@ public static class ServerApp
         SetupEndpoints.Map(api, options);
         LicenceEndpoints.Map(api);
 
-        // The attendance device reads the roll, resolves fingerprints and writes the scans (§7.10.11).
+        // The attendance device reads the roll, resolves fingerprints and writes the scans.
         // These handlers sit behind the `staff_device` filter.
         RouteGroupBuilder device = api.MapGroup("").AddEndpointFilter(new DeviceAuth("staff_device"));
         ModuleEndpoints.Map(device);
         AttendanceModeEndpoints.Map(device);
 
-        // Everything from here on is staff only (§6.6): fees, students, attendance, classes, the
+        // Everything from here on is staff only: fees, students, attendance, classes, the
         // school settings, staff users, and the marks.
         FeesEndpoints.Map(api);
         StudentsEndpoints.Map(api);
@@ -193,24 +193,24 @@ public static class ServerApp
         PromotionEndpoints.Map(api);
         ClassesEndpoints.Map(api);
         SettingsEndpoints.Map(api);
-        UsersEndpoints.Map(api);          // staff logins (§6.6): who is administrating on this campus
+        UsersEndpoints.Map(api);          // staff logins: who is administrating on this campus
         DocumentDesignEndpoints.Map(api);
-        ExamsEndpoints.Map(api);   // the term's exams, subject by subject (§7.14.2)
+        ExamsEndpoints.Map(api);   // the term's exams, subject by subject
         MarksEndpoints.Map(api);
         ResultsEndpoints.Map(api);
         DateSheetEndpoints.Map(api);
         // HR: the staff register and its salaries.
         StaffEndpoints.Map(api, app);
         PayrollEndpoints.Map(api);
-        InquiriesEndpoints.Map(api); // enquiries and the follow-ups on them (§7.8.6)
+        InquiriesEndpoints.Map(api); // enquiries and the follow-ups on them
         BoardRegistrationEndpoints.Map(api);
         TransportEndpoints.Map(api); // routes, vehicles, seats, stops and the rides taken
         LibraryEndpoints.Map(api);   // catalogue, copies, issues, fines
         StoreEndpoints.Map(api);     // uniform, books, items, stock, issues
         HostelEndpoints.Map(api);    // buildings, rooms, beds, stays, leaving
-        // Accounting (§12): double-entry, separate from the fee ledger that already exists.
+        // Accounting: double-entry, separate from the fee ledger that already exists.
         AccountsEndpoints.Map(api);
-        ReportsEndpoints.Map(api);  // the printed letters — certificate, leaving, no-objection (§7.5.9)
+        ReportsEndpoints.Map(api);  // the printed letters — certificate, leaving, no-objection
         SupportEndpoints.Map(api);
         CampusOps.Map(api);
         UpdateEndpoints.Map(api);

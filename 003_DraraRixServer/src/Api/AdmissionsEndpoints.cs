@@ -4,9 +4,8 @@ using Microsoft.AspNetCore.Http;
 
 namespace DraraRix.Server.Api;
 
-/// <summary>Admission register and staff CSV import (item-1 §1.3, §1.4) over
-/// HTTP — they sit behind the device check like the rest of the staff portal
-/// (item-2 §2.4).</summary>
+/// <summary>Admission register and staff CSV import over
+/// HTTP — they sit behind the device check like the rest of the staff portal.</summary>
 public static class AdmissionsEndpoints
 {
     public record GuardianInput(string FullName, string Relation, string Phone, string Cnic);
@@ -39,7 +38,7 @@ public static class AdmissionsEndpoints
                 return DomainJson.Data(data);
             });
 
-        // The admit form's guardian & reference options (item-1 §1.11)
+        // The admit form's guardian & reference options
         group.MapGet("admissions/form", async (string? family, RequestContext rc) =>
         {
             var data = await new AdmissionService(await rc.DbAsync()).FormAsync(family);
@@ -69,7 +68,7 @@ public static class AdmissionsEndpoints
             }, StatusCodes.Status201Created);
         });
 
-        // The student's admitted-state page (item-1 §1.10): who admitted
+        // The student's admitted-state page: who admitted
         // them and with which rights, plus their current fee challan
         group.MapGet("admissions/{id:guid}",
             async (Guid id, RequestContext rc) =>
@@ -79,7 +78,7 @@ public static class AdmissionsEndpoints
             });
 
         // The first challan: a challan built from the admission slip's fee
-        // snapshot (item-1 §1.10, item-3)
+        // snapshot
         group.MapPost("admissions/{id:guid}/challan", async (Guid id, RequestContext rc) =>
         {
             var db = await rc.DbAsync();
@@ -98,7 +97,7 @@ public static class AdmissionsEndpoints
         });
 
         // ----- Bulk student import ----------------------------------------
-        // The CSV template a roll is filled from (item-1 §1.3)
+        // The CSV template a roll is filled from
         group.MapGet("imports/template", () =>
             Results.File(new System.Text.UTF8Encoding(false).GetBytes(StudentImport.Template()),
                 "text/csv; charset=UTF-8",
@@ -124,7 +123,7 @@ public static class AdmissionsEndpoints
                 // With no "file" part, name and content both stay null and are still passed on to
                 // UploadAsync.
                 name = file?.FileName;
-                // StudentImport::importRules — max:5120 means kilobytes (item-11 §11.5)
+                // StudentImport::importRules — max:5120 means kilobytes
                 if (file is not null && file.Length > 5 * 1024 * 1024)
                 {
                     throw new DomainError("validation_failed",

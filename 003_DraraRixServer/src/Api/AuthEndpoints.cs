@@ -16,7 +16,7 @@ namespace DraraRix.Server.Api;
 
 public static class AuthEndpoints
 {
-    /// One campus, one counted school (spec §9.2): a staff sign-in on a machine not added yet claims a
+    /// One campus, one counted school: a staff sign-in on a machine not added yet claims a
     /// device counter — fingerprint, plus the machine's name and model — when the school has a licence
     /// and the person may manage settings. With no fingerprint, no licence or no such right, the
     /// refusal stands.
@@ -112,13 +112,13 @@ public static class AuthEndpoints
                 needsSetup,
                 schoolName = school,
                 campus,
-                // True only on a cloud copy of the school (spec §8.2).
+                // True only on a cloud copy of the school.
                 cloudMirror = dbOk && !needsSetup && options.Edition == "campus"
                     && await ReplicaGate.IsReplicaAsync(platform),
             });
         });
 
-        // Login. One entry point for everyone (spec §3.5): `login` is whichever of login, identifier or
+        // Login. One entry point for everyone: `login` is whichever of login, identifier or
         // username was filled in. The kind of token minted follows from who signed in, and the sign-in
         // rate limit applies to both kinds.
         api.MapPost("auth/token", async (TokenRequest req, RequestContext rc, HttpContext http) =>
@@ -137,11 +137,11 @@ public static class AuthEndpoints
             var signIn = new SignIn(db);
             var who = await signIn.AttemptAsync(login, req.Password, req.TenantId);
 
-            // The kind of token a device mints is what tells who it is (spec §3.5): `staff_device` for
+            // The kind of token a device mints is what tells who it is: `staff_device` for
             // staff, `family_device` for a parent or student.
             var kind = who.Kind == "staff" ? "staff_device" : "family_device";
 
-            // A staff sign-in on a machine not added yet claims a device counter first (spec §9.2).
+            // A staff sign-in on a machine not added yet claims a device counter first.
             if (kind == "staff_device")
             {
                 // Runs before the token is issued, so a staff machine that cannot claim a counter
@@ -179,7 +179,7 @@ public static class AuthEndpoints
             return Results.NoContent();
         });
 
-        // The per-person language (spec §28): 'ur', anything else is 'en'.
+        // The per-person language: 'ur', anything else is 'en'.
         authed.MapPost("me/locale", async (LocaleRequest req, RequestContext rc) =>
         {
             // Any value other than exactly "ur", including null or "UR", is stored as "en".
@@ -191,7 +191,7 @@ public static class AuthEndpoints
             return ApiResults.Data(new { locale }, 200);
         });
 
-        // The per-person Menu layout (spec §26.7).
+        // The per-person Menu layout.
         authed.MapGet("me/menu", async (RequestContext rc) =>
         {
             var db = await rc.DbAsync();

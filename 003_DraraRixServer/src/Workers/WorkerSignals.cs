@@ -10,7 +10,7 @@ namespace DraraRix.Server.Workers;
 public sealed class WorkerSignals
 {
     // Only one reconcile may run at a time: the button and the timer must
-    // not modify the same synchronized projections concurrently (MIGRATION.md §10.4).
+    // not modify the same synchronized projections concurrently.
     public SemaphoreSlim SyncGate { get; } = new(1, 1);
 
     // Same idea for sending: the worker and the Settings button must never dial the gateway with
@@ -67,7 +67,7 @@ public sealed class SyncWorker(IServiceProvider sp, DraraRix.Server.Api.CampusOp
         // interval is never below 10 seconds, so a setting of 3 means every 10.
         do
         {
-            // No internet is the common case (MIGRATION.md §5.3.3), so a failure is one short log
+            // No internet is the common case, so a failure is one short log
             // line and a wait — never a crash, and never a reason to give up until the next tick.
             // "Sync now" also holds this gate, so the two never reconcile a campus at the same time.
             if (!await signals.SyncGate.WaitAsync(0, ct)) continue;
@@ -86,7 +86,7 @@ public sealed class SyncWorker(IServiceProvider sp, DraraRix.Server.Api.CampusOp
 }
 
 // Sends what the reminder worker has queued — to the cloud in cloud mode, straight out of this
-// campus in self-connect mode (MIGRATION.md §8.3).
+// campus in self-connect mode.
 public sealed class MessageWorker(DraraRix.Server.Api.PlatformDb platform,
     DraraRix.Core.Sync.IOutboundHttp http, DraraRix.Server.Api.CampusOpsOptions o,
     WorkerSignals signals, ILogger<MessageWorker> log) : BackgroundService

@@ -6,7 +6,7 @@ using System.Text.Json.Serialization;
 namespace DraraRix.Update.Signing;
 
 /// <summary>
-/// The release key (design §14). The seed that signs updates is only ever written to disk sealed
+/// The release key. The seed that signs updates is only ever written to disk sealed
 /// with a passphrase: PBKDF2-SHA-256 turns the passphrase into an AES-256-GCM key, so a copied key
 /// file on its own is of no use.
 /// </summary>

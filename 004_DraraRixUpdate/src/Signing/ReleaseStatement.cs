@@ -8,7 +8,7 @@ using System.Text.RegularExpressions;
 namespace DraraRix.Update.Signing;
 
 /// <summary>
-/// A statement about one release (design §10.6): which product, which version, how big and how to
+/// A statement about one release: which product, which version, how big and how to
 /// tell the package apart. The update check reads this next to the files and comes empty-handed
 /// when it cannot verify them.
 /// </summary>
@@ -33,7 +33,7 @@ public sealed partial record ReleaseStatement(
     public static string SetupFileName(string version) => $"DraraRix-Campus-Setup-{version}.exe";
 
     /// <summary>
-    /// The exact bytes that are signed (§10.6): the format line and seven fields, as UTF-8, joined
+    /// The exact bytes that are signed: the format line and seven fields, as UTF-8, joined
     /// by newlines, with no trailing newline. The receiving end rebuilds these bytes from the parsed
     /// fields, so the text of two files may vary while these cannot.
     /// </summary>
