@@ -6,7 +6,7 @@ using System.Windows;
 namespace DraraRix.Desktop.Help;
 
 /// <summary>
-/// The help content (§15d): articles compiled into the exe as markdown
+/// The help content: articles compiled into the exe as markdown
 /// resources, and the screen shots that travel with them.
 /// </summary>
 public static class HelpLibrary

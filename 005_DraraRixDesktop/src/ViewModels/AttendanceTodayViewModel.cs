@@ -77,7 +77,7 @@ public sealed class AttendanceAbsentRow(Absentee a)
     public string Periods => Math.Abs(a.PeriodsAbsent) == 1 ? L.T(":n period", ("n", a.PeriodsAbsent)) : L.T(":n periods", ("n", a.PeriodsAbsent));
 }
 
-/// <summary>Today / a past day — where the school is now and who still owes (§30).</summary>
+/// <summary>Today / a past day — where the school is now and who still owes.</summary>
 public sealed partial class AttendanceTodayViewModel(DraraRixApi api) : ObservableObject, IPage
 {
     public string Key => "attendance-today";
@@ -115,7 +115,7 @@ public sealed partial class AttendanceTodayViewModel(DraraRixApi api) : Observab
     public bool HasDay => Report is { Holiday: null, Schedule: not null };
     public string HolidayText => L.T("Holiday — :reason", ("reason", Report?.Holiday ?? ""));
 
-    // Totals are the daemon's job; the client counts nothing up — it only reads (§30.2).
+    // Totals are the daemon's job; the client counts nothing up — it only reads.
     private int T(string k) => Report?.Totals.GetValueOrDefault(k) ?? 0;
 
     /// <summary>

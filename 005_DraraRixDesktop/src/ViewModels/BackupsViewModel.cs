@@ -78,7 +78,7 @@ public sealed class BackupTExtension(string key) : MarkupExtension
 }
 
 /// <summary>
-/// Which wing a string's first strong letter lives in — the #8 rule in one place. Arabic/Urdu script
+/// Which wing a string's first strong letter lives in. Arabic/Urdu script
 /// is RTL; a Latin first letter is LTR; otherwise the interface's own direction.
 /// </summary>
 public sealed class AutoDirection : System.Windows.Data.IValueConverter

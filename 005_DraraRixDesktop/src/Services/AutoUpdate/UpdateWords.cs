@@ -5,7 +5,7 @@ using DraraRix.Desktop.Support;
 namespace DraraRix.Desktop.Services.AutoUpdate;
 
 /// <summary>
-/// User words for the update banner, the dialog and the settings group (§15c).
+/// User words for the update banner, the dialog and the settings group.
 /// Urdu wins whenever Urdu is chosen; in English the key itself is the
 /// sentence.
 /// </summary>
@@ -116,7 +116,7 @@ public static class UpdateWords
 
     /// <summary>
     /// The sentence for a key with its <c>:name</c> markers filled in, eg
-    /// <c>DraraRix :version is ready to install</c> (§15c). Longest name
+    /// <c>DraraRix :version is ready to install</c>. Longest name
     /// first, so <c>:version</c> is never clipped.
     /// </summary>
     public static string T(string key, params (string Name, object? Value)[] args)
@@ -134,7 +134,7 @@ public static class UpdateWords
 }
 
 /// <summary>
-/// <c>{u:UpdT <key>}</c> (§15c): a user sentence for the XAML, bound to the
+/// <c>{u:UpdT <key>}</c>: a user sentence for the XAML, bound to the
 /// locale so the window re-words the moment the user changes language.
 /// </summary>
 [MarkupExtensionReturnType(typeof(BindingExpression))]
