@@ -15,7 +15,7 @@ namespace DraraRix.Desktop;
 
 public partial class App : Application {
 
-    private sealed partial class bw {
+    private sealed partial class ServiceShots {
 
         internal async Task InquiriesAsync() {
             await shell.OpenAsync("inquiries");
@@ -64,9 +64,9 @@ public partial class App : Application {
         }
 
         internal Task InquiriesUrduAsync() {
-            // The Urdu page run is cached in a field, so the same delegate is passed to cxh every
+            // The Urdu page run is cached in a field, so the same delegate is passed to inUrdu every
             // time.
-            return cxh(cxd ??= new Func<Task>(InquiriesUrduPageAsync));
+            return inUrdu(inquiriesUrduPage ??= new Func<Task>(InquiriesUrduPageAsync));
         }
 
         internal async Task InquiriesUrduPageAsync() {
@@ -122,7 +122,7 @@ public partial class App : Application {
         }
 
         internal Task TransportUrduAsync() {
-            return cxh(cxe ??= new Func<Task>(TransportUrduPageAsync));
+            return inUrdu(transportUrduPage ??= new Func<Task>(TransportUrduPageAsync));
         }
 
         internal async Task TransportUrduPageAsync() {
@@ -220,7 +220,7 @@ public partial class App : Application {
         }
 
         internal Task LibraryUrduAsync() {
-            return cxh(cxf ??= new Func<Task>(LibraryUrduPageAsync));
+            return inUrdu(libraryUrduPage ??= new Func<Task>(LibraryUrduPageAsync));
         }
 
         internal async Task LibraryUrduPageAsync() {
@@ -305,7 +305,7 @@ public partial class App : Application {
         }
     }
 
-    private sealed partial class bx {
+    private sealed partial class SettingsShots {
         public string[] pick = null!;
         public string dir = null!;
         public ShellViewModel shell = null!;

@@ -13,7 +13,7 @@ namespace DraraRix.Desktop;
 
 public partial class App : Application
 {
-    private sealed partial class bx
+    private sealed partial class SettingsShots
     {
         internal async System.Threading.Tasks.Task OnlineSettingsAsync()
         {
@@ -482,7 +482,7 @@ public partial class App : Application
             => SignInAsAsync(owner);
     }
 
-    private sealed partial class cc
+    private sealed partial class BooksShots
     {
         public string dir = null!;
         public ShellViewModel shell = null!;

@@ -27,11 +27,10 @@ public static partial class DocumentPages
         var subjects = Arr(data, "subjects").ToList();
 
         // Sizes are in millimetres, converted to device-independent pixels.
-        const double mm = 96 / 25.4;
         // 297 mm less 2 × 11 mm; this must agree with the 11 mm left margin passed to Place below.
-        const double page = 275 * mm;    // A4 landscape width less 11mm margins
+        const double page = 275 * Dip;    // A4 landscape width less 11mm margins
         // 210 mm less 2 × 10 mm; this must agree with the 10 mm top margin passed to Place below.
-        const double pageH = 190 * mm;   // A4 landscape height less 10mm margins
+        const double pageH = 190 * Dip;   // A4 landscape height less 10mm margins
         var blocks = new List<FrameworkElement>();
 
         // Header, then a thin rule.
@@ -39,10 +38,10 @@ public static partial class DocumentPages
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         grid.ColumnDefinitions.Add(new ColumnDefinition());
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        var logo = Logo(b, 13 * mm, 2 * mm, SheetNavy, 15, Display);
+        var logo = Logo(b, 13 * Dip, 2 * Dip, SheetNavy, 15, Display);
         logo.VerticalAlignment = VerticalAlignment.Center;
         grid.Children.Add(logo);
-        var school = new StackPanel { Margin = new Thickness(5 * mm, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+        var school = new StackPanel { Margin = new Thickness(5 * Dip, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
         school.Children.Add(Text(S(b, "school_name"), 15, SheetNavy, FontWeights.Bold, TextAlignment.Left, Display, true));
         // The separator and address are appended only when the campus address is non-empty.
         school.Children.Add(Text(S(b, "campus_name") + (S(b, "campus_address") is { Length: > 0 } a ? " · " + a : ""),
@@ -59,13 +58,13 @@ public static partial class DocumentPages
         blocks.Add(new Border
         {
             BorderBrush = SheetNavy,
-            BorderThickness = new Thickness(0, 0, 0, 0.6 * mm),
-            Padding = new Thickness(0, 0, 0, 3.5 * mm),
+            BorderThickness = new Thickness(0, 0, 0, 0.6 * Dip),
+            Padding = new Thickness(0, 0, 0, 3.5 * Dip),
             Child = grid,
         });
 
         // Class snapshot.
-        var snap = new Grid { Margin = new Thickness(0, 4 * mm, 0, 4 * mm) };
+        var snap = new Grid { Margin = new Thickness(0, 4 * Dip, 0, 4 * Dip) };
         // Grade counts are sorted by ordinal name so the order is the same on every print. If
         // there is no grades object, the cell shows a dash.
         string gradesOut = Obj(stats, "grades").ValueKind == JsonValueKind.Object
@@ -93,12 +92,12 @@ public static partial class DocumentPages
             var cb = new Border
             {
                 BorderBrush = GzLine,
-                BorderThickness = new Thickness(0.25 * mm),
-                CornerRadius = new CornerRadius(2 * mm),
-                Padding = new Thickness(3 * mm, 2 * mm, 3 * mm, 2 * mm),
+                BorderThickness = new Thickness(0.25 * Dip),
+                CornerRadius = new CornerRadius(2 * Dip),
+                Padding = new Thickness(3 * Dip, 2 * Dip, 3 * Dip, 2 * Dip),
                 Child = cell,
-                Margin = new Thickness(ci == 0 ? 0 : 1.25 * mm,
-                    0, ci == cells.Length - 1 ? 0 : 1.25 * mm, 0),
+                Margin = new Thickness(ci == 0 ? 0 : 1.25 * Dip,
+                    0, ci == cells.Length - 1 ? 0 : 1.25 * Dip, 0),
             };
             Grid.SetColumn(cb, ci);
             snap.Children.Add(cb);
@@ -129,7 +128,7 @@ public static partial class DocumentPages
             // A missing, zero or negative position shows a dash instead of a badge.
             if (pos is > 0)
             {
-                var badge = new Grid { MinWidth = 6 * mm, Height = 6 * mm, HorizontalAlignment = HorizontalAlignment.Center };
+                var badge = new Grid { MinWidth = 6 * Dip, Height = 6 * Dip, HorizontalAlignment = HorizontalAlignment.Center };
                 // Only positions found in Medal get a filled circle, and those numbers are drawn
                 // in white to stand out on it.
                 if (Medal.TryGetValue(pos.Value, out var medalBrush))
@@ -190,7 +189,7 @@ public static partial class DocumentPages
             cellsOut.Add(GzBadge(S(r, "result")));
             for (var ci = 0; ci < cellsOut.Count; ci++)
             {
-                var cell = new Border { Padding = new Thickness(1.4 * mm), Child = cellsOut[ci], VerticalAlignment = VerticalAlignment.Center };
+                var cell = new Border { Padding = new Thickness(1.4 * Dip), Child = cellsOut[ci], VerticalAlignment = VerticalAlignment.Center };
                 // Column 2 is the student name, which stays left-aligned; every other cell is
                 // centred.
                 if (ci != 2) cellsOut[ci].HorizontalAlignment = HorizontalAlignment.Center;
@@ -207,7 +206,7 @@ public static partial class DocumentPages
         // Averages footer row.
         var foot = Columns(cols2);
         foot.Background = GzAvg;
-        var footLabel = new Border { Padding = new Thickness(1.4 * mm), VerticalAlignment = VerticalAlignment.Center };
+        var footLabel = new Border { Padding = new Thickness(1.4 * Dip), VerticalAlignment = VerticalAlignment.Center };
         footLabel.Child = Text("Subject average · pass rate", 8, SheetNavy, FontWeights.SemiBold, TextAlignment.Left, null, true);
         Grid.SetColumnSpan(footLabel, 3);
         foot.Children.Add(footLabel);
@@ -236,7 +235,7 @@ public static partial class DocumentPages
                 { FontWeight = FontWeights.Normal, FontSize = 9.066666666666666 });
             }
             else block.Inlines.Add(new Run("—"));
-            var cell = new Border { Padding = new Thickness(1.4 * mm), Child = block };
+            var cell = new Border { Padding = new Thickness(1.4 * Dip), Child = block };
             // The first three columns are covered by the spanned label, so subject i sits in
             // column 3 + i, the same column as in the body rows.
             Grid.SetColumn(cell, 3 + i);
@@ -247,7 +246,7 @@ public static partial class DocumentPages
         blocks.Add(foot);
 
         // Footnote and signature lines on the final page.
-        var tail = new Grid { Margin = new Thickness(0, 8 * mm, 0, 0) };
+        var tail = new Grid { Margin = new Thickness(0, 8 * Dip, 0, 0) };
         tail.ColumnDefinitions.Add(new ColumnDefinition());
         tail.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         var foot2 = S(data, "footnote");
@@ -258,12 +257,12 @@ public static partial class DocumentPages
         // Times are always shown at a fixed UTC+5 offset, whatever the machine's own time zone.
         tail.Children.Add(Text("Generated " + doc.CreatedAt.ToOffset(TimeSpan.FromHours(5))
                 .ToString("dd MMM yyyy, hh:mm tt", En) + " " + foot2, 7.5, GzSub, null, TextAlignment.Left, null, true));
-        var sigs = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(6 * mm, 0, 0, 0), VerticalAlignment = VerticalAlignment.Top };
+        var sigs = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(6 * Dip, 0, 0, 0), VerticalAlignment = VerticalAlignment.Top };
         var signatures = Arr(data, "signatures").Select(x => x.GetString() ?? "").ToList();
         for (var si = 0; si < signatures.Count; si++)
         {
-            var sig = SignSpan(signatures[si], 7.5, GzSub, GzSign, 0.25 * mm);
-            sig.Margin = new Thickness(si == 0 ? 0 : 12 * mm, 0, 0, 0);
+            var sig = SignSpan(signatures[si], 7.5, GzSub, GzSign, 0.25 * Dip);
+            sig.Margin = new Thickness(si == 0 ? 0 : 12 * Dip, 0, 0, 0);
             sigs.Children.Add(sig);
         }
         Grid.SetColumn(sigs, 1);
@@ -275,7 +274,7 @@ public static partial class DocumentPages
         // can have only one parent.
         foreach (var pageContent in Flow(blocks, page, pageH, tableRows.Contains,
                      () => GazetteHeaderRow(subjects)))
-            Place(NewPage(fixedDoc, true), pageContent, 11 * mm, 10 * mm);
+            Place(NewPage(fixedDoc, true), pageContent, 11 * Dip, 10 * Dip);
     }
 
     private static Grid Columns(GridLength[] cols)
@@ -290,7 +289,7 @@ public static partial class DocumentPages
     {
         var rule = new System.Windows.Shapes.Rectangle
         {
-            Height = 0.2 * 96 / 25.4,
+            Height = 0.2 * Dip,
             Fill = GzLine,
             VerticalAlignment = VerticalAlignment.Bottom,
         };
@@ -331,8 +330,8 @@ public static partial class DocumentPages
             Background = Hex(t.Fill),
             BorderBrush = ring,
             BorderThickness = new Thickness(1.2),
-            CornerRadius = new CornerRadius(3 * 96 / 25.4),
-            Padding = new Thickness(2 * 96 / 25.4, 0.2 * 96 / 25.4, 2 * 96 / 25.4, 0.2 * 96 / 25.4),
+            CornerRadius = new CornerRadius(3 * Dip),
+            Padding = new Thickness(2 * Dip, 0.2 * Dip, 2 * Dip, 0.2 * Dip),
             HorizontalAlignment = HorizontalAlignment.Center,
             Child = Text(Ucfirst(result).ToUpperInvariant(), 7, ring,
                 FontWeights.Bold, TextAlignment.Center, null, false),

@@ -44,8 +44,7 @@ public static partial class DocumentPages
             Grid.SetColumn(right, 1);
             root.Children.Add(right);
 
-            var head = new Border { BorderBrush = Navy, BorderThickness = new Thickness(0, 0, 0, 2), Padding = new Thickness(0, 0, 0, 11.338582677165356), Margin = new Thickness(0, 0, 0, 18.897637795275593), Child = root };
-            return head;
+            return new Border { BorderBrush = Navy, BorderThickness = new Thickness(0, 0, 0, 2), Padding = new Thickness(0, 0, 0, 11.338582677165356), Margin = new Thickness(0, 0, 0, 18.897637795275593), Child = root };
         }
 
         /// <summary>

@@ -40,14 +40,14 @@ public static partial class DocumentPages
         var titleRow = new WrapPanel();
         titleRow.Children.Add(T("ADMISSION FORM", 17, FontWeights.ExtraBold, school));
         if (urdu)
-            titleRow.Children.Add(new TextBlock { Text = "داخلہ فارم", FontFamily = Urdu, FontSize = 16, Foreground = Ink, Margin = new Thickness(4 * Mm, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, FlowDirection = FlowDirection.RightToLeft });
+            titleRow.Children.Add(new TextBlock { Text = "داخلہ فارم", FontFamily = Urdu, FontSize = 16, Foreground = Ink, Margin = new Thickness(4 * Dip, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, FlowDirection = FlowDirection.RightToLeft });
         titles.Children.Add(titleRow);
         // The issue date is shown at a fixed +5 hours offset, so the printed day does not depend
         // on the local time zone of the printing machine.
         titles.Children.Add(T("Issued " + doc.CreatedAt.ToOffset(TimeSpan.FromHours(5)).ToString("dd MMM yyyy", System.Globalization.CultureInfo.InvariantCulture), 8.0, FontWeights.Normal, Muted));
 
         // Identity block
-        var grid = new System.Windows.Controls.Primitives.UniformGrid { Columns = 3, Margin = new Thickness(0, 2 * Mm, 0, 0) };
+        var grid = new System.Windows.Controls.Primitives.UniformGrid { Columns = 3, Margin = new Thickness(0, 2 * Dip, 0, 0) };
         foreach (var (lh, value, mono) in new[] {
             ("ADMISSION NO", S(data, "admission_no"), true),
             ("DATE OF ADMISSION", Date(S(data, "admitted_on")), false),
@@ -63,19 +63,19 @@ public static partial class DocumentPages
             // A monospaced font keeps the digits of the admission number aligned.
             if (mono) v.FontFamily = new FontFamily("Cascadia Code, Consolas");
             cell.Children.Add(v);
-            grid.Children.Add(new Border { BorderBrush = Line, BorderThickness = new Thickness(0.5), Padding = new Thickness(2 * Mm, 1.2 * Mm, 2 * Mm, 1.2 * Mm), Child = cell });
+            grid.Children.Add(new Border { BorderBrush = Line, BorderThickness = new Thickness(0.5), Padding = new Thickness(2 * Dip, 1.2 * Dip, 2 * Dip, 1.2 * Dip), Child = cell });
         }
         titles.Children.Add(new Border { BorderBrush = Line, BorderThickness = new Thickness(0.5), CornerRadius = new CornerRadius(3), Child = grid });
         top.Children.Add(titles);
 
         if (AdmissionShows(doc, "photo"))
         {
-            var photo = new Grid { Width = 27 * Mm, Height = 33 * Mm, Margin = new Thickness(5 * Mm, 0, 0, 0), VerticalAlignment = VerticalAlignment.Top };
+            var photo = new Grid { Width = 27 * Dip, Height = 33 * Dip, Margin = new Thickness(5 * Dip, 0, 0, 0), VerticalAlignment = VerticalAlignment.Top };
             photo.Children.Add(new System.Windows.Shapes.Rectangle { Stroke = Muted, StrokeThickness = 0.8, StrokeDashArray = new DoubleCollection { 4, 3 }, RadiusX = 6, RadiusY = 6 });
             var ph = new StackPanel { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center };
             var hint = T("Paste a recent photograph here", 7, FontWeights.Normal, Muted);
             hint.TextAlignment = TextAlignment.Center;
-            hint.Width = 22 * Mm;
+            hint.Width = 22 * Dip;
             ph.Children.Add(hint);
             if (urdu) ph.Children.Add(new TextBlock { Text = "تصویر", FontFamily = Urdu, FontSize = 10.666666666666666, Foreground = Muted, HorizontalAlignment = HorizontalAlignment.Center });
             photo.Children.Add(ph);
@@ -87,10 +87,10 @@ public static partial class DocumentPages
         // The student form
         var student = new Grid();
         student.ColumnDefinitions.Add(new ColumnDefinition());
-        student.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(6 * Mm) /* gutter */ });
+        student.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(6 * Dip) /* gutter */ });
         student.ColumnDefinitions.Add(new ColumnDefinition());
         // Full name spans the sheet; data moves in pairs from there.
-        var nameCell = F("Name", "نام", S(data, "name"), true);
+        var nameCell = AdmissionField("Name", "نام", S(data, "name"), true);
         // The Urdu name is appended to the text block inside the field only when the cell has the
         // expected Border → Grid → TextBlock shape. Any other shape leaves the name in English
         // only.
@@ -101,12 +101,12 @@ public static partial class DocumentPages
         student.Children.Add(nameCell);
 
         var pairs = new[] {
-            F("Father’s name", "والد کا نام", Or(S(data, "father_name")), false),
-            F("Gender", "جنس", S(data, "gender") switch { "M" => "Male", "F" => "Female", _ => "—" }, false),
-            F("Date of birth", "تاریخ پیدائش", Date(S(data, "dob")), false),
-            F("B-Form no", "ب فارم نمبر", Or(S(data, "b_form")), false),
-            F("Previous school", "سابقہ اسکول", Or(S(data, "previous_school")), false),
-            F("Campus", "کیمپس", S(data, "campus"), false),
+            AdmissionField("Father’s name", "والد کا نام", Or(S(data, "father_name")), false),
+            AdmissionField("Gender", "جنس", S(data, "gender") switch { "M" => "Male", "F" => "Female", _ => "—" }, false),
+            AdmissionField("Date of birth", "تاریخ پیدائش", Date(S(data, "dob")), false),
+            AdmissionField("B-Form no", "ب فارم نمبر", Or(S(data, "b_form")), false),
+            AdmissionField("Previous school", "سابقہ اسکول", Or(S(data, "previous_school")), false),
+            AdmissionField("Campus", "کیمپس", S(data, "campus"), false),
         };
         // The six fields fill rows two at a time after the name row. Even indexes go to column 0
         // and odd ones to column 2, skipping the gutter. For example, index 3 lands in row 2,
@@ -197,7 +197,7 @@ public static partial class DocumentPages
                 // list fills the whole width.
                 if (checklist.Count > 0 && blanks.Count > 0)
                 {
-                    second.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(6 * Mm) /* gutter */ });
+                    second.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(6 * Dip) /* gutter */ });
                     second.ColumnDefinitions.Add(new ColumnDefinition());
                 }
                 int box = 0;
@@ -206,8 +206,8 @@ public static partial class DocumentPages
                     var col = new StackPanel();
                     foreach (var it in checklist)
                     {
-                        var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0.5 * Mm, 0, 0.5 * Mm) };
-                        row.Children.Add(new System.Windows.Shapes.Rectangle { Width = 3 * Mm, Height = 3 * Mm, Stroke = Muted, StrokeThickness = 0.8, Margin = new Thickness(0, 0, 2 * Mm, 0), VerticalAlignment = VerticalAlignment.Center });
+                        var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0.5 * Dip, 0, 0.5 * Dip) };
+                        row.Children.Add(new System.Windows.Shapes.Rectangle { Width = 3 * Dip, Height = 3 * Dip, Stroke = Muted, StrokeThickness = 0.8, Margin = new Thickness(0, 0, 2 * Dip, 0), VerticalAlignment = VerticalAlignment.Center });
                         row.Children.Add(T(it, 8.0, FontWeights.Normal, Ink));
                         col.Children.Add(row);
                     }
@@ -241,13 +241,13 @@ public static partial class DocumentPages
                     new Border
                     {
                         BorderBrush = Line, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(4),
-                        Padding = new Thickness(3 * Mm, 1.8 * Mm, 3 * Mm, 1.8 * Mm), Background = new SolidColorBrush(Color.FromRgb(250, 251, 252)),
+                        Padding = new Thickness(3 * Dip, 1.8 * Dip, 3 * Dip, 1.8 * Dip), Background = new SolidColorBrush(Color.FromRgb(250, 251, 252)),
                         Child = T(text, 8.0, FontWeights.Normal, Ink),
                     }));
         }
 
         // Signatures and office block
-        var sig = new StackPanel { Margin = new Thickness(0, 6.5 * Mm, 0, 0) };
+        var sig = new StackPanel { Margin = new Thickness(0, 6.5 * Dip, 0, 0) };
         var signatures = PageLayout.Signatures("admission_form", doc.Layout);
         // Signature lines appear only when the layout enables them and the list has entries.
         // Columns equal the signature count, so the lines share the width evenly.
@@ -266,20 +266,20 @@ public static partial class DocumentPages
             foreach (var it in new[] { "Form checked by", "Admission fee receipt no", "Entered in the admission register", "Date" })
                 left.Children.Add(FillLine(it));
             office.Children.Add(left);
-            var boxed = new Grid { Margin = new Thickness(0, 2 * Mm, 0, 0) };
+            var boxed = new Grid { Margin = new Thickness(0, 2 * Dip, 0, 0) };
             boxed.Children.Add(new System.Windows.Shapes.Rectangle { Stroke = Muted, StrokeThickness = 1.2, StrokeDashArray = new DoubleCollection { 4, 3 }, RadiusX = 5, RadiusY = 5 });
-            boxed.Children.Add(new Border { Padding = new Thickness(3 * Mm, 1.6 * Mm, 3 * Mm, 2.2 * Mm), Child = office });
+            boxed.Children.Add(new Border { Padding = new Thickness(3 * Dip, 1.6 * Dip, 3 * Dip, 2.2 * Dip), Child = office });
             sig.Children.Add(boxed);
         }
 
         var footer = PageLayout.FooterText(doc.Layout);
         if (!string.IsNullOrEmpty(footer))
-            sig.Children.Add(new TextBlock { Text = footer, FontSize = 9.866666666666667, Foreground = Ink, FontFamily = Sans, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center, Margin = new Thickness(0, 2 * Mm, 0, 0) });
+            sig.Children.Add(new TextBlock { Text = footer, FontSize = 9.866666666666667, Foreground = Ink, FontFamily = Sans, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center, Margin = new Thickness(0, 2 * Dip, 0, 0) });
         if (PageLayout.Shows(doc.Layout, "footer_note"))
             sig.Children.Add(Footer("DraraRix · admission form", $"{S(data, "admission_no")} · {copyKey}"));
 
         // The form, fitted to the copy's body.
-        double innerW = width - 10 * Mm;
+        double innerW = width - 10 * Dip;
         var body = new Grid { Width = innerW, Tag = "admission-form" };
         // The star row holds the form and the auto row holds signatures and the office box, so any
         // spare height falls between them.
@@ -288,7 +288,7 @@ public static partial class DocumentPages
         body.Children.Add(page);
         Grid.SetRow(sig, 1);
         body.Children.Add(sig);
-        double copyBody = height - 8 * Mm;
+        double copyBody = height - 8 * Dip;
         // Measuring with unlimited height gives the form's natural height at the fixed inner
         // width, which is what the fit test compares against.
         body.Measure(new Size(innerW, double.PositiveInfinity));
@@ -301,6 +301,6 @@ public static partial class DocumentPages
             Stretch = Stretch.Uniform, StretchDirection = StretchDirection.DownOnly,
             Width = innerW, Height = copyBody, VerticalAlignment = VerticalAlignment.Top, Child = body, Tag = "fitted",
         };
-        return new Border { Padding = new Thickness(5 * Mm, 4 * Mm, 5 * Mm, 4 * Mm), Background = Brushes.White, Child = fitted };
+        return new Border { Padding = new Thickness(5 * Dip, 4 * Dip, 5 * Dip, 4 * Dip), Background = Brushes.White, Child = fitted };
     }
 }

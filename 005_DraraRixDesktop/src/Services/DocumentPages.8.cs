@@ -44,20 +44,20 @@ public static partial class DocumentPages
 
             foreach (var ln in lines)
             {
-                var cells = new List<FrameworkElement> { ceg(ln) }; var part = Obj(ln, "parts");
+                var cells = new List<FrameworkElement> { MarksSubjectCell(ln) }; var part = Obj(ln, "parts");
                 foreach (var sp in parts)
-                    cells.Add(ceh(Dbl(part, S(sp, "exam_id")) is double p ? Trim2(p) + "%" : "—", align: TextAlignment.Right));
+                    cells.Add(MarksValueCell(Dbl(part, S(sp, "exam_id")) is double p ? Trim2(p) + "%" : "—", align: TextAlignment.Right));
                 // An empty obtained value means no combined mark exists, so the whole "obtained /
                 // max" cell becomes "—" rather than showing a bare max.
-                cells.Add(ceh(S(ln, "obtained").Length > 0 ? Fmt(ln, "obtained") + " / " + Fmt(ln, "max") : "—", align: TextAlignment.Right, v: true));
-                cells.AddRange([ceh(Fmt(ln, "pass_marks"), align: TextAlignment.Right), ceh(S(ln, "grade") is { Length: > 0 } lg ? lg : "—", align: TextAlignment.Center), ceh(Res(S(ln, "result")))]);
+                cells.Add(MarksValueCell(S(ln, "obtained").Length > 0 ? Fmt(ln, "obtained") + " / " + Fmt(ln, "max") : "—", align: TextAlignment.Right, v: true));
+                cells.AddRange([MarksValueCell(Fmt(ln, "pass_marks"), align: TextAlignment.Right), MarksValueCell(S(ln, "grade") is { Length: > 0 } lg ? lg : "—", align: TextAlignment.Center), MarksValueCell(Res(S(ln, "result")))]);
                 panel.Children.Add(LinesRow(cols, cells));
             }
 
             // Footer cells must line up one-to-one with cols: an empty TextBlock is placed under
             // every part column and under Passing, so the grade and percentage land in the right
             // columns.
-            panel.Children.Add(LinesRow(cols, [cei("Total"), .. parts.Select(_ => new TextBlock()), cei(Fmt(d, "obtained") + " / " + Fmt(d, "max"), align: TextAlignment.Right), new TextBlock(), cei(S(d, "grade") is { Length: > 0 } g ? g : "—", align: TextAlignment.Center), cei(sv)], foot: true));
+            panel.Children.Add(LinesRow(cols, [MarksFootCell("Total"), .. parts.Select(_ => new TextBlock()), MarksFootCell(Fmt(d, "obtained") + " / " + Fmt(d, "max"), align: TextAlignment.Right), new TextBlock(), MarksFootCell(S(d, "grade") is { Length: > 0 } g ? g : "—", align: TextAlignment.Center), MarksFootCell(sv)], foot: true));
 
             // Weights are printed as they come from the data, so the listed percentages are not
             // checked to add up to 100.
@@ -70,8 +70,8 @@ public static partial class DocumentPages
             // The primary sheet prefers per-subject rows and only falls back to raw lines when no
             // subjects array exists.
             foreach (var c in (subjects ?? lines))
-                panel.Children.Add(LinesRow(cols, [ceg(c), ceh(S(c, "grade") is { Length: > 0 } cg ? cg : "—", align: TextAlignment.Center, v: true), ceh(Res(S(c, "result")))]));
-            panel.Children.Add(LinesRow(cols, [cei("Overall"), cei(S(d, "grade") is { Length: > 0 } og ? og : "—", align: TextAlignment.Center), cei(Res(S(d, "result")))], foot: true));
+                panel.Children.Add(LinesRow(cols, [MarksSubjectCell(c), MarksValueCell(S(c, "grade") is { Length: > 0 } cg ? cg : "—", align: TextAlignment.Center, v: true), MarksValueCell(Res(S(c, "result")))]));
+            panel.Children.Add(LinesRow(cols, [MarksFootCell("Overall"), MarksFootCell(S(d, "grade") is { Length: > 0 } og ? og : "—", align: TextAlignment.Center), MarksFootCell(Res(S(d, "result")))], foot: true));
         }
         else if (subjects != null && style == "board" || combined)
         {
@@ -82,9 +82,9 @@ public static partial class DocumentPages
                 // A subject with no separate theory line falls back to its "total" line, so
                 // single-paper subjects still fill the Theory column.
                 var th = Comp(S(c, "subject"), "theory") ?? Comp(S(c, "subject"), "total"); var pr = Comp(S(c, "subject"), "practical");
-                panel.Children.Add(LinesRow(cols, [ceg(c), ceh(Cell(th), align: TextAlignment.Right), ceh(pr is null ? "—" : Cell(pr), align: TextAlignment.Right), ceh(Fmt(c, "obtained") + " / " + Fmt(c, "max"), align: TextAlignment.Right, v: true), ceh(Fmt(c, "pass_marks"), align: TextAlignment.Right), ceh(S(c, "grade") is { Length: > 0 } cg ? cg : "—", align: TextAlignment.Center), ceh(Res(S(c, "result")))]));
+                panel.Children.Add(LinesRow(cols, [MarksSubjectCell(c), MarksValueCell(Cell(th), align: TextAlignment.Right), MarksValueCell(pr is null ? "—" : Cell(pr), align: TextAlignment.Right), MarksValueCell(Fmt(c, "obtained") + " / " + Fmt(c, "max"), align: TextAlignment.Right, v: true), MarksValueCell(Fmt(c, "pass_marks"), align: TextAlignment.Right), MarksValueCell(S(c, "grade") is { Length: > 0 } cg ? cg : "—", align: TextAlignment.Center), MarksValueCell(Res(S(c, "result")))]));
             }
-            panel.Children.Add(LinesRow(cols, [cei("Total"), new TextBlock(), new TextBlock(), cei(Fmt(d, "obtained") + " / " + Fmt(d, "max"), align: TextAlignment.Right), new TextBlock(), cei(S(d, "grade") is { Length: > 0 } g ? g : "—", align: TextAlignment.Center), cei(sv)], foot: true));
+            panel.Children.Add(LinesRow(cols, [MarksFootCell("Total"), new TextBlock(), new TextBlock(), MarksFootCell(Fmt(d, "obtained") + " / " + Fmt(d, "max"), align: TextAlignment.Right), new TextBlock(), MarksFootCell(S(d, "grade") is { Length: > 0 } g ? g : "—", align: TextAlignment.Center), MarksFootCell(sv)], foot: true));
             // Only one rule line is added: "subject_total" wins, and the separate-pass line
             // appears only for combined sheets, so a plain board sheet gets neither.
             if (S(d, "pass_rule") == "subject_total") explain.Add("A subject is passed on its total (theory + practical together reaching the combined passing marks).");
@@ -97,8 +97,8 @@ public static partial class DocumentPages
             // A "total" component is not named in brackets, so only real sub-papers such as theory
             // get a suffix after the subject.
             foreach (var c in lines)
-                panel.Children.Add(LinesRow(cols, [ceg(c, S(c, "component") is { Length: > 0 } cp && cp != "total" ? " (" + cp + ")" : ""), ceh(Fmt(c, "max"), align: TextAlignment.Right), ceh(Fmt(c, "pass_marks"), align: TextAlignment.Right), ceh(S(c, "status") == "entered" ? Fmt(c, "obtained") : "—", align: TextAlignment.Right, v: true), ceh(S(c, "grade") is { Length: > 0 } cg ? cg : "—", align: TextAlignment.Center), ceh(Res(S(c, "result")))]));
-            panel.Children.Add(LinesRow(cols, [cei("Total"), cei(Fmt(d, "max"), align: TextAlignment.Right), new TextBlock(), cei(Fmt(d, "obtained"), align: TextAlignment.Right), cei(S(d, "grade") is { Length: > 0 } g ? g : "—", align: TextAlignment.Center), cei(sv)], foot: true));
+                panel.Children.Add(LinesRow(cols, [MarksSubjectCell(c, S(c, "component") is { Length: > 0 } cp && cp != "total" ? " (" + cp + ")" : ""), MarksValueCell(Fmt(c, "max"), align: TextAlignment.Right), MarksValueCell(Fmt(c, "pass_marks"), align: TextAlignment.Right), MarksValueCell(S(c, "status") == "entered" ? Fmt(c, "obtained") : "—", align: TextAlignment.Right, v: true), MarksValueCell(S(c, "grade") is { Length: > 0 } cg ? cg : "—", align: TextAlignment.Center), MarksValueCell(Res(S(c, "result")))]));
+            panel.Children.Add(LinesRow(cols, [MarksFootCell("Total"), MarksFootCell(Fmt(d, "max"), align: TextAlignment.Right), new TextBlock(), MarksFootCell(Fmt(d, "obtained"), align: TextAlignment.Right), MarksFootCell(S(d, "grade") is { Length: > 0 } g ? g : "—", align: TextAlignment.Center), MarksFootCell(sv)], foot: true));
         }
 
         // Only the first line matching both subject and component is used; a missing component

@@ -17,9 +17,6 @@ namespace DraraRix.Desktop.Services;
 /// </summary>
 public static partial class DocumentPages
 {
-    /// <summary>Millimetres, as the admission form measures them.</summary>
-    private const double Mm = Dip;
-
     /// <summary>A JSON true; anything else is false.</summary>
     private static bool B(JsonElement e, string name) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.True;
@@ -64,23 +61,23 @@ public static partial class DocumentPages
     }
 
     /// <summary>A register cell: small ink text, right-aligned for amounts, bold for totals, unwrapped for codes and dates.</summary>
-    private static TextBlock Cdu(string text, bool right = false, bool bold = false, bool nowrap = false) =>
+    private static TextBlock RegisterCell(string text, bool right = false, bool bold = false, bool nowrap = false) =>
         X(text, 8, AcInk, bold ? FontWeights.Bold : FontWeights.Normal, right ? TextAlignment.Right : TextAlignment.Left, null, !nowrap);
 
     /// <summary>A register heading cell: small muted capitals.</summary>
-    private static TextBlock Cdt(string text, bool right = false) =>
+    private static TextBlock RegisterHeadCell(string text, bool right = false) =>
         X(text.ToUpperInvariant(), 7, AcMuted, FontWeights.SemiBold, right ? TextAlignment.Right : TextAlignment.Left);
 
     /// <summary>A marks-table subject cell, with an optional suffix such as the paper.</summary>
-    private static TextBlock ceg(JsonElement line, string suffix = "") =>
+    private static TextBlock MarksSubjectCell(JsonElement line, string suffix = "") =>
         X(S(line, "subject") + suffix, 8.5, CssInk, FontWeights.SemiBold);
 
     /// <summary>A marks-table value cell; <paramref name="v"/> sets the main value in bold.</summary>
-    private static TextBlock ceh(string text, TextAlignment align = TextAlignment.Left, bool v = false) =>
+    private static TextBlock MarksValueCell(string text, TextAlignment align = TextAlignment.Left, bool v = false) =>
         X(text, 8.5, CssInk, v ? FontWeights.Bold : FontWeights.Normal, align);
 
     /// <summary>A marks-table foot cell: bold.</summary>
-    private static TextBlock cei(string text, TextAlignment align = TextAlignment.Left) =>
+    private static TextBlock MarksFootCell(string text, TextAlignment align = TextAlignment.Left) =>
         X(text, 8.5, CssInk, FontWeights.Bold, align);
 
     /// <summary>Text on the gazette.</summary>
@@ -239,7 +236,7 @@ public static partial class DocumentPages
         X(text, pt, color ?? Ink, weight, align);
 
     /// <summary>An admission-form field: the English and Urdu label over the value.</summary>
-    private static FrameworkElement F(string label, string ur, string value, bool wide)
+    private static FrameworkElement AdmissionField(string label, string ur, string value, bool wide)
     {
         var g = new Grid();
         g.RowDefinitions.Add(new RowDefinition());
@@ -248,16 +245,16 @@ public static partial class DocumentPages
         var v = new TextBlock { Text = value, FontFamily = Sans, FontSize = (wide ? 11 : 9.5) * Pt, FontWeight = FontWeights.SemiBold, Foreground = Ink, TextWrapping = TextWrapping.Wrap };
         Grid.SetRow(v, 1);
         g.Children.Add(v);
-        return new Border { BorderBrush = Line, BorderThickness = new Thickness(0, 0, 0, 0.5), Padding = new Thickness(0, 1.2 * Mm, 0, 1.2 * Mm), Child = g };
+        return new Border { BorderBrush = Line, BorderThickness = new Thickness(0, 0, 0, 0.5), Padding = new Thickness(0, 1.2 * Dip, 0, 1.2 * Dip), Child = g };
     }
 
     /// <summary>An admission-form section: its English and Urdu heading over the content.</summary>
     private static FrameworkElement Section(string title, string ur, FrameworkElement content)
     {
-        var panel = new StackPanel { Margin = new Thickness(0, 4 * Mm, 0, 0) };
+        var panel = new StackPanel { Margin = new Thickness(0, 4 * Dip, 0, 0) };
         panel.Children.Add(new Border
         {
-            BorderBrush = Navy, BorderThickness = new Thickness(0, 0, 0, 1), Padding = new Thickness(0, 0, 0, 0.8 * Mm), Margin = new Thickness(0, 0, 0, 1.5 * Mm),
+            BorderBrush = Navy, BorderThickness = new Thickness(0, 0, 0, 1), Padding = new Thickness(0, 0, 0, 0.8 * Dip), Margin = new Thickness(0, 0, 0, 1.5 * Dip),
             Child = BiRow(title.ToUpperInvariant(), ur, 8.5, Navy, FontWeights.Bold),
         });
         panel.Children.Add(content);

@@ -278,7 +278,7 @@ public static partial class DocumentPages
         foreach (var r in Arr(d, "rows"))
         {
             var name = new StackPanel();
-            name.Children.Add(Cdu(S(r, "name")));
+            name.Children.Add(RegisterCell(S(r, "name")));
             var dis = Obj(r, "disposal");
             if (dis.ValueKind == JsonValueKind.Object)
                 name.Children.Add(X(S(dis, "line"), 7.5, AcOff));
@@ -288,21 +288,21 @@ public static partial class DocumentPages
             string Dash(string v) => v.Length > 0 ? Mf(v) : "—";
             rows.Add(AcRow(cols,
             [
-                (Cdu(S(r, "code"), false, false, true), 1), (name, 1),
-                (Cdu(S(r, "category_line")), 1), (Cdu(S(r, "bought"), false, false, true), 1),
-                (Cdu(Mf(S(r, "cost")), true), 1), (Cdu(S(r, "rate_label"), false, false, true), 1),
-                (Cdu(Mf(S(r, "opening")), true), 1), (Cdu(Dash(S(r, "additions")), true), 1),
-                (Cdu(Mf(S(r, "depreciation")), true), 1), (Cdu(Dash(S(r, "disposed")), true), 1),
-                (Cdu(Mf(S(r, "closing")), true), 1),
+                (RegisterCell(S(r, "code"), false, false, true), 1), (name, 1),
+                (RegisterCell(S(r, "category_line")), 1), (RegisterCell(S(r, "bought"), false, false, true), 1),
+                (RegisterCell(Mf(S(r, "cost")), true), 1), (RegisterCell(S(r, "rate_label"), false, false, true), 1),
+                (RegisterCell(Mf(S(r, "opening")), true), 1), (RegisterCell(Dash(S(r, "additions")), true), 1),
+                (RegisterCell(Mf(S(r, "depreciation")), true), 1), (RegisterCell(Dash(S(r, "disposed")), true), 1),
+                (RegisterCell(Mf(S(r, "closing")), true), 1),
             ], pad, AcRule, 1, false, null, 0));
         }
         var tot = Obj(d, "totals");
         var foot = new StackPanel();
         foot.Children.Add(AcRow(cols,
         [
-            (Cdu("Total", false, true), 6), (Cdu(Mf(S(tot, "opening")), true, true), 1),
-            (Cdu(Mf(S(tot, "additions")), true, true), 1), (Cdu(Mf(S(tot, "depreciation")), true, true), 1),
-            (Cdu(Mf(S(tot, "disposed")), true, true), 1), (Cdu(Mf(S(tot, "closing")), true, true), 1),
+            (RegisterCell("Total", false, true), 6), (RegisterCell(Mf(S(tot, "opening")), true, true), 1),
+            (RegisterCell(Mf(S(tot, "additions")), true, true), 1), (RegisterCell(Mf(S(tot, "depreciation")), true, true), 1),
+            (RegisterCell(Mf(S(tot, "disposed")), true, true), 1), (RegisterCell(Mf(S(tot, "closing")), true, true), 1),
         ], pad, null, 0, false, AcNavy, 2));
         var legend = X(S(d, "legend"), 8.0, AcMuted);
         legend.Margin = new Thickness(0, 3 * Dip, 0, 0);
@@ -314,11 +314,11 @@ public static partial class DocumentPages
             () => AcHead(doc.Branding, S(d, "title"), S(d, "period"), 13, 9, 8, 2.5, 4, true),
             () => AcRow(cols,
             [
-                (Cdt("Code"), 1), (Cdt("Asset"), 1), (Cdt("Category · location"), 1),
-                (Cdt("Bought"), 1), (Cdt("Cost", true), 1), (Cdt("Method"), 1),
-                (Cdt("Opening value", true), 1), (Cdt("Additions", true), 1),
-                (Cdt("Depreciation", true), 1), (Cdt("Disposed (book)", true), 1),
-                (Cdt("Closing value", true), 1),
+                (RegisterHeadCell("Code"), 1), (RegisterHeadCell("Asset"), 1), (RegisterHeadCell("Category · location"), 1),
+                (RegisterHeadCell("Bought"), 1), (RegisterHeadCell("Cost", true), 1), (RegisterHeadCell("Method"), 1),
+                (RegisterHeadCell("Opening value", true), 1), (RegisterHeadCell("Additions", true), 1),
+                (RegisterHeadCell("Depreciation", true), 1), (RegisterHeadCell("Disposed (book)", true), 1),
+                (RegisterHeadCell("Closing value", true), 1),
             ], new Thickness(1.5 * Dip, 1.2 * Dip, 1.5 * Dip, 1.2 * Dip), AcNavy, 1, false, null, 0),
             rows, foot);
     }

@@ -56,7 +56,7 @@ public sealed partial class CardDesignerViewModel(DraraRixApi api, IServiceProvi
     /// 3.7795… is WPF units per millimetre (96 / 25.4). In portrait the face is drawn at about 6.2
     /// / 3.78 ≈ 1.64×.
     /// </summary>
-    public double FaceZoom => Scale / 3.7795275590551185;
+    public double FaceZoom => Scale / Services.Printing.Paper.DipPerMm;
     public string SizeText => $"{L.Instance.Get(_layout["orientation"]?.GetValue<string>() == "landscape" ? "Landscape" : "Portrait")} · CR80 {Size.W.ToString(CultureInfo.InvariantCulture)} × {Size.H.ToString(CultureInfo.InvariantCulture)} mm";
     public string SampleName => _sample.ValueKind == JsonValueKind.Object && _sample.TryGetProperty("name", out var n) ? n.GetString() ?? "" : L.Instance.Get("a sample student");
     public bool CanUndo => _history.Count > 0;

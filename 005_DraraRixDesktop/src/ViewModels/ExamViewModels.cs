@@ -53,7 +53,7 @@ public sealed partial class ExamCombinedViewModel(DraraRixApi api, IServiceProvi
     public IReadOnlyList<PageAction> Actions => [new PageAction("Exams", "arrow-left", BackCommand, false)];
     public ObservableCollection<ExamWeightRow> Exams { get; } = [];
     public ObservableCollection<ExamScaleOption> Scales { get; } = [];
-    public int Total => sum(Exams, e => e.Value);
+    public int Total => Sum(Exams, e => e.Value);
     /// <summary>
     /// Only exams with a positive weight count toward the two-exam minimum.
     /// </summary>
@@ -140,7 +140,7 @@ public bool Ready => Total == 100 && Count >= 2;
         }
     }
 
-    static int sum(ObservableCollection<ExamWeightRow> rows, Func<ExamWeightRow, int> value) { int n = 0; foreach (ExamWeightRow r in rows) n += value(r); return n; }
+    static int Sum(ObservableCollection<ExamWeightRow> rows, Func<ExamWeightRow, int> value) { int n = 0; foreach (ExamWeightRow r in rows) n += value(r); return n; }
 
     /// <summary>
     /// These computed properties have no backing fields, so every weight edit must raise their

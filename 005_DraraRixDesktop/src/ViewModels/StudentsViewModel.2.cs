@@ -227,11 +227,11 @@ public sealed partial class StudentsViewModel : ObservableObject, IPage
                     {
                         r.AdmissionNo, r.FullName, r.FullNameUr, r.FatherName, r.Gender, r.Class, r.RollNo, r.FamilyCode,
                         r.Status, r.AdmittedOn, r.Guardian, r.Phone, r.Attendance,
-                    }.Select(csv));
+                    }.Select(CsvField));
                     // Fee cells are written only when the header got the two fee columns, keeping
                     // every row the same width.
                     if (CanFees)
-                        sb.Append(',').Append(csv(r.Overdue)).Append(',').Append(csv(r.Outstanding));
+                        sb.Append(',').Append(CsvField(r.Overdue)).Append(',').Append(CsvField(r.Outstanding));
                     sb.Append('\n');
                 }
                 // Stops once the server's page count is reached; with 250 rows that is pages 1, 2 and
@@ -255,5 +255,5 @@ public sealed partial class StudentsViewModel : ObservableObject, IPage
     /// Quotes every field and doubles inner quotes, so commas, quotes and line breaks stay in one
     /// cell; null becomes an empty quoted field.
     /// </summary>
-    private static string csv(object? v) => "\"" + (v?.ToString() ?? "").Replace("\"", "\"\"") + "\"";
+    private static string CsvField(object? v) => "\"" + (v?.ToString() ?? "").Replace("\"", "\"\"") + "\"";
 }
