@@ -1,155 +1,167 @@
-using System.Globalization;
-using System.Windows;
-using System.Windows.Data;
-using System.Windows.Markup;
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DraraRix.Client;
 using DraraRix.Client.Http;
 using DraraRix.Desktop.Support;
-using Microsoft.Win32;
 
 namespace DraraRix.Desktop.ViewModels;
 
-/// <summary>
-/// The translated English-key strings usable from view models — used for the row labels and the badges.
-/// </summary>
-public static class BackupWords
+/// <summary>Backups: the proof that a school's data can always be restored. One opening shows how
+/// your backups are going, every copy that is kept, and a Back up now button; checking a copy from
+/// here restores it into a temporary database and shows its figures beside the live ones, so an
+/// owner sees a backup that works.</summary>
+public sealed partial class BackupsViewModel : ObservableObject, IPage
 {
-    /// <summary>The translation line for an English key.</summary>
-    public static string Get(string key) => L.Instance.Get(key);
+    readonly DraraRixApi _api;
 
-    /// <summary>:name substitution, longest name first so the longer key wins.</summary>
-    public static string T(string key, params (string Key, object? Value)[] args)
+    public BackupsViewModel(DraraRixApi api)
     {
-        var line = Get(key);
-        // Longest names go first, so ":count" cannot be partly replaced by a shorter ":n"-style
-        // key such as ":c".
-        foreach (var (k, v) in args.OrderByDescending(a => a.Key.Length))
-            line = line.Replace(":" + k, v?.ToString() ?? "", StringComparison.Ordinal);
-        return line;
+        _api = api;
+        Backups = new ObservableCollection<BackupItem>();
+        CheckRows = new ObservableCollection<BackupCheckRow>();
     }
 
-    /// <summary>An opaque message from the bootstrap or the daemon — a translation key here, the text itself when English.</summary>
-    public static string Message(string? message, string? template, IReadOnlyDictionary<string, string>? args) =>
-        L.Instance.IsUrdu
-            ? template is not null ? T(template, (args ?? new Dictionary<string, string>()).Select(p => (p.Key, (object?)p.Value)).ToArray()) : Get(message!)
-            : message!;
-}
+    public string Key => "backups";
+    public string Title => BackupWords.Get("Backups");
+    public string Subtitle => BackupWords.Get("A copy of the whole school database every night and whenever you ask; each one is checked before it is kept.");
 
-/// <summary>
-/// A translated string for XAML, bound to the current locale so a language switch re-reads it.
-/// </summary>
-[MarkupExtensionReturnType(typeof(BindingExpression))]
-public sealed class BackupTExtension(string key) : MarkupExtension
-{
-    /// <summary>The English-named key for the translated string.</summary>
-    public string Key { get; set; } = key;
+    /// <summary>Back up now is offered only when the database tools are found; otherwise there are
+    /// no actions.</summary>
+    public IReadOnlyList<PageAction> Actions
+        => Data?.PgFound == true
+            ? new[] { new PageAction(BackupWords.Get("Back up now"), "database", BackUpNowCommand, Primary: true) }
+            : Array.Empty<PageAction>();
 
-    /// <summary>Upper-case the translated text.</summary>
-    public bool Upper { get; set; }
+    public ObservableCollection<BackupItem> Backups { get; }
+    public ObservableCollection<BackupCheckRow> CheckRows { get; }
 
+    [ObservableProperty] BackupsPage? _data;
+    [ObservableProperty] string? _error;
+    /// <summary>One short line after a backup is made.</summary>
+    [ObservableProperty] string? _status;
+    [ObservableProperty] bool _busy;
+
+    [ObservableProperty] RestoreChecked? _check;
+    [ObservableProperty] string? _checkedName;
+
+    /// <summary>When the backup was made, shown in plain reading, or the text as given if its time
+    /// cannot be read.</summary>
+    public static string When(string? iso) => iso is not null
+        && DateTimeOffset.TryParse(iso, System.Globalization.CultureInfo.InvariantCulture,
+            System.Globalization.DateTimeStyles.AssumeUniversal, out var at)
+        ? at.ToOffset(TimeSpan.FromHours(5)).ToString("dd/MM/yyyy hh:mm tt", System.Globalization.CultureInfo.InvariantCulture)
+        : iso ?? "";
+
+    public string LastSuccess => Data?.LastSuccessAt is { } at ? When(at) : L.Instance.Get("Never");
+    public string LastFailure => Data?.LastFailureAt is { } at ? When(at) : BackupWords.Get("None");
+    public bool HasFailure => Data?.LastFailureAt is not null;
+
+    public string NightlyAt => Data?.NightlyAt ?? "";
+    public string KeepText => BackupWords.T(":n daily backups", ("n", Data?.KeepDaily ?? 0));
+    public string CountText => BackupWords.T(":n on this computer", ("n", Backups.Count));
+
+    public string PgText => Data is null ? "" : Data.PgFound
+        ? BackupWords.Get("Found") + (Data.PgBin is { } b ? " · " + b : "")
+        : BackupWords.Get("Not found — backups cannot run");
+    public bool PgFound => Data?.PgFound ?? false;
+
+    public string EncryptedText => BackupWords.Get((Data?.Encrypted ?? false)
+        ? "Encrypted with the backup key"
+        : "Not encrypted — keep this folder safe");
+    public bool Encrypted => Data?.Encrypted ?? false;
+
+    public string? LastErrorText => Data?.LastError;
     /// <summary>
-    /// The path "Locale" exists only to give WPF a property to watch; the converter ignores its
-    /// value and looks the key up again.
+    /// Stays false until the first load, so the empty notice does not show before the page has
+    /// data.
     /// </summary>
-    public override object ProvideValue(IServiceProvider sp) => new Binding("Locale")
-    {
-        // The binding re-reads whenever L notifies, so switching language changes every live binding.
-        Source = L.Instance,
-        Mode = BindingMode.OneWay,
-        Converter = new Words(Upper),
-        ConverterParameter = Key,
-    }.ProvideValue(sp);
+    public bool NoBackups => Data is not null && Backups.Count == 0;
+    public string EmptyText => BackupWords.T(
+        "No backups yet. The first one is made tonight at :time, or press Back up now.",
+        ("time", NightlyAt));
 
-    /// <summary>
-    /// Upper-casing is invariant, so the result does not depend on the thread culture.
-    /// </summary>
-    private sealed class Words(bool upper) : System.Windows.Data.IValueConverter
-    {
-        public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
-            upper ? BackupWords.Get((string)parameter).ToUpperInvariant() : BackupWords.Get((string)parameter);
+    public string CheckLine => Check is null ? ""
+        : BackupWords.T("Restored into a temporary database (:db), compared with the live figures and removed.",
+            ("db", Check.Database));
+    public string CheckVerdict => Check is null ? ""
+        : BackupWords.Get(Check.SameAsLive
+            ? "Same as now: nothing has changed since this backup."
+            : "Differences are the work done after this backup.");
+    public bool CheckSame => Check?.SameAsLive ?? false;
 
-        /// <summary>
-        /// Labels are one-way; a write-back from the target is dropped.
-        /// </summary>
-        public object ConvertBack(object value, Type t, object p, CultureInfo c) => Binding.DoNothing;
+    public async Task LoadAsync()
+    {
+        Error = null;
+        try { Data = await _api.BackupsAsync(); }
+        catch (ApiException ex) { Error = ApiErrorText.Text(ex); }
     }
-}
 
-/// <summary>
-/// Which wing a string's first strong letter lives in. Arabic/Urdu script
-/// is RTL; a Latin first letter is LTR; otherwise the interface's own direction.
-/// </summary>
-public sealed class AutoDirection : System.Windows.Data.IValueConverter
-{
-    /// <summary>
-    /// Scans for the first strong letter: the Arabic-script ranges win as right-to-left, any other
-    /// letter as left-to-right; digits and punctuation are skipped.
-    /// </summary>
-    public static FlowDirection Of(string? text)
+    [RelayCommand]
+    public async Task BackUpNowAsync()
     {
-        foreach (var ch in text ?? "")
+        // A second press while a backup is running returns at once, so only one backup request is
+        // in flight from this page.
+        if (Busy) return;
+        Error = null; Status = null; Busy = true;
+        try
         {
-            if (ch is >= '\u0600' and <= '\u06FF' or >= '\u0750' and <= '\u077F' or >= '\uFB50' and <= '\uFDFF' or >= '\uFE70' and <= '\uFEFF')
-                return FlowDirection.RightToLeft;
-            if (char.IsLetter(ch)) return FlowDirection.LeftToRight;
+            var made = await _api.BackUpNowAsync();
+            // The reply carries the refreshed page, so the list, counts and last success or
+            // failure update without another load.
+            Data = made.Page;
+            Status = BackupWords.Message(made.Message, made.Template, made.Args);
         }
-        // Empty, null or letterless text follows the interface's own direction.
-        return L.Instance.Direction;
+        catch (ApiException ex) { Error = BackupWords.Message(ex.Message, ex.Template, ex.Args); }
+        finally { Busy = false; }
     }
 
-    /// <summary>The same string, fenced as a strong LTR run so a neighbouring word can't flip it.</summary>
-    public static string Ltr(string text) => "\u200E" + text + "\u200E";
-
-    public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
-        Of(value as string);
-
-    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
-        Binding.DoNothing;
-}
-
-/// <summary>One backup file, with the small state that belongs to its row alone.</summary>
-public sealed partial class BackupItem(BackupFile b) : ObservableObject
-{
-    /// <summary>The daemon's view of the file.</summary>
-    public BackupFile B { get; } = b;
-
-    [ObservableProperty] private bool _checking;
-
-    /// <summary>Why it was taken — translated.</summary>
-    public string Reason => BackupWords.Get(B.Reason switch
+    [RelayCommand]
+    public async Task CheckBackupAsync(BackupItem item)
     {
-        "nightly" => "Nightly",
-        "shift_close" => "Shift close",
-        "upgrade" => "Before an upgrade",
-        _ => "Manual",
-    });
+        Error = null; Status = null;
+        // The flag lives on the row, so each copy shows its own progress and several can be
+        // checked at once; the finally clears it even when the check fails.
+        item.Checking = true;
+        try
+        {
+            // Check is set before CheckedName, so the rows and verdict refresh from the new result
+            // while the name still shows the previous copy for a moment.
+            Check = await _api.CheckBackupAsync(item.B.File);
+            CheckedName = item.B.Name;
+        }
+        catch (ApiException ex) { Error = BackupWords.Message(ex.Message, ex.Template, ex.Args); }
+        finally { item.Checking = false; }
+    }
 
-    /// <summary>When it was taken.</summary>
-    public string Created => BackupsViewModel.When(B.Created);
+    partial void OnDataChanged(BackupsPage? value)
+    {
+        Backups.Clear();
+        if (value is not null)
+            foreach (var b in value.Backups.OrderByDescending(b => b.Created, StringComparer.Ordinal))
+                Backups.Add(new BackupItem(b));
+        // Every figure here is computed from Data or Backups and has no change notice of its own,
+        // so each is raised by name; Actions is among them because Back up now appears only when
+        // the database tools are found.
+        foreach (var p in new[] { nameof(LastSuccess), nameof(LastFailure), nameof(HasFailure),
+            nameof(NightlyAt), nameof(KeepText), nameof(CountText), nameof(PgText), nameof(PgFound),
+            nameof(EncryptedText), nameof(Encrypted), nameof(LastErrorText), nameof(NoBackups), nameof(EmptyText), nameof(Actions) })
+            OnPropertyChanged(p);
+    }
 
-    /// <summary>The size, in the figure the office reads best.</summary>
-    public string Size => B.SizeBytes < 1024 * 1024
-        ? Math.Max(1, B.SizeBytes / 1024).ToString("#,0", CultureInfo.InvariantCulture) + " KB"
-        : (B.SizeBytes / 1048576.0).ToString("0.0", CultureInfo.InvariantCulture) + " MB";
-
-    /// <summary>The first twelve hash characters — the part a phone call can carry.</summary>
-    public string Sha => B.Sha256.Length <= 12 ? B.Sha256 : B.Sha256[..12];
-}
-
-/// <summary>
-/// One headline row of a restore preview: the live figure beside the restored one.
-/// </summary>
-public sealed record BackupCheckRow(string Item, string? Restored, string? Live)
-{
-    /// <summary>
-    /// Two missing figures also count as the same.
-    /// </summary>
-    public bool Same => Live == Restored;
-
-    /// <summary>The translated headline (configuration / fee structures…).</summary>
-    public string Label => BackupWords.Get(Item is { Length: > 0 } s ? char.ToUpperInvariant(s[0]) + s[1..] : Item);
-
-    public string LiveText => Live ?? "—";
+    partial void OnCheckChanged(RestoreChecked? value)
+    {
+        // Rebuilt on each result; a null result leaves the table empty and the line and verdict
+        // blank.
+        CheckRows.Clear();
+        if (value is not null)
+            foreach (var c in value.Checks) CheckRows.Add(new BackupCheckRow(c.Item, c.Restored, c.Live));
+        OnPropertyChanged(nameof(CheckLine));
+        OnPropertyChanged(nameof(CheckVerdict));
+        OnPropertyChanged(nameof(CheckSame));
+    }
 }

@@ -1,65 +1,193 @@
+using System.Collections.ObjectModel;
 using System.Globalization;
-using System.Windows;
-using System.Windows.Media;
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using CommunityToolkit.Mvvm.Messaging;
 using DraraRix.Client;
 using DraraRix.Client.Http;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using DraraRix.Desktop.Support;
-using DraraRix.Desktop.Views;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace DraraRix.Desktop.ViewModels;
 
-public sealed record AttendancePct(string Text, System.Windows.Media.Brush Color, bool Bold)
+/// <summary>One page that says who is in sums over the session so far.</summary>
+public sealed partial class SessionAttendanceViewModel : ReportPage
 {
-    private static readonly System.Windows.Media.Brush Red = ReportText.Brush("#B91C1C");
-    private static readonly System.Windows.Media.Brush Amber = ReportText.Brush("#B45309");
-    private static readonly System.Windows.Media.Brush Navy = ReportText.Brush("#0E2A47");
-    private static readonly System.Windows.Media.Brush Ink = ReportText.Brush("#98A2B3");
+    private IServiceProvider _services;
 
     /// <summary>
-    /// Below the threshold is red and bold, within 10 points above it is amber, and otherwise navy;
-    /// with threshold 75, 74.9 is red, 80 amber and 85 navy. A missing percentage shows the given
-    /// placeholder in grey.
+    /// Rows with no percentage sort as 999, so they come after every real figure, and the
+    /// below-only filter follows the loaded page rather than the checkbox.
     /// </summary>
-    public static AttendancePct Of(double? p, int threshold, string none) => p is double v
-        ? new AttendancePct(v.ToString("0.0", CultureInfo.InvariantCulture), v < threshold ? Red : v < threshold + 10 ? Amber : Navy, v < threshold)
-        : new AttendancePct(none, Ink, false);
-}
-
-public sealed class SessionSectionLine(SessionAttendanceSection s, int threshold)
-{
-    public SessionAttendanceSection S { get; } = s;
-
-    public string Students => L.T(":n students", ("n", S.Students));
-
-    public AttendancePct Pct => AttendancePct.Of(S.Percentage, threshold, "—");
+    private List<SessionAttendanceRow> All => Report?.Report.Rows
+        .Where(r => Report?.OnlyBelow != true || r.Below)
+        .OrderBy(r => r.Percentage ?? 999).ToList() ?? new();
 
     /// <summary>
-    /// A zero count of students below the threshold shows as blank.
+    /// Falls back to 75 until a report has loaded, matching the starting value of the threshold
+    /// box.
     /// </summary>
-    public string Below => S.Below > 0 ? S.Below.ToString(CultureInfo.InvariantCulture) : "";
-}
+    private int T => Report?.Report.Threshold ?? 75;
 
-public sealed class SessionStudentLine(SessionAttendanceRow r, int threshold)
-{
-    public SessionAttendanceRow R { get; } = r;
+    [ObservableProperty] private SessionAttendancePage? _report;
 
-    public string Ref => R.AdmissionNo + (string.IsNullOrEmpty(R.RollNo) ? "" : " · " + L.T("roll :n", ("n", R.RollNo)));
+    [ObservableProperty] private DateTime? _from;
+    [ObservableProperty] private DateTime? _to;
+    [ObservableProperty] private AttendanceSectionOption? _section;
+    [ObservableProperty]
+    private bool _showAll;
+
+    [ObservableProperty] private string _threshold;
+    [ObservableProperty] private bool _onlyBelow;
+
+    private static readonly AttendanceSectionOption AllClasses = new("", "All classes");
+
+    public SessionAttendanceViewModel(DraraRixApi api, IServiceProvider services) : base(api)
+    {
+        _services = services;
+        _threshold = "75";
+        Sections = new ObservableCollection<AttendanceSectionOption>();
+    }
+
+    public override string Title => "Attendance over the session";
+
+    public override string Subtitle
+    {
+        get
+        {
+            var r = Report?.Report;
+            return r == null ? "" : $"{ReportText.Date(r.From, "d MMM yyyy")} – {ReportText.Date(r.To, "d MMM yyyy")} · {L.T(":n school days with registers", ("n", r.Days))}";
+        }
+    }
+
+    public override IReadOnlyList<PageAction> Actions =>
+    [
+        new("CSV", "file-csv", CsvCommand),
+        new("Definition", "book-open-text", DefinitionCommand),
+    ];
+
+    public ObservableCollection<AttendanceSectionOption> Sections { get; }
+
+    // ---- the headline ------------------------------------------------------
+
+    public string Overall => Report?.Report.Overall is { } o ? $"{o.ToString("0.0", CultureInfo.InvariantCulture)}%" : "—";
+
+    public string BelowLabel => L.T("Below :n%", ("n", T)).ToUpper(L.Instance.Culture);
+
+    public int Below => Report?.Report.Below ?? 0;
+
+    public string BelowNote => L.T("students — board exams usually need :n%", ("n", T));
+
+    public int Unmarked => Report?.Report.UnmarkedStudents ?? 0;
+
+    // ---- by class ----------------------------------------------------------
+
+    public IReadOnlyList<SessionSectionLine> ByClass => Report?.Report.Sections.Select(s => new SessionSectionLine(s, T)).ToList() ?? [];
+
+    // ---- the students ------------------------------------------------------
+
+    public IReadOnlyList<SessionStudentLine> Students => (ShowAll ? All : All.Take(60)).Select(r => new SessionStudentLine(r, T)).ToList();
 
     /// <summary>
-    /// Zero counts are left blank so only non-zero entries stand out in the table.
+    /// Shows the smaller of 60 and the row count, so 45 rows reads "45 of 45" and 200 rows reads
+    /// "60 of 200".
     /// </summary>
-    private static string Blank(int n) => n > 0 ? n.ToString(CultureInfo.InvariantCulture) : "";
+    public string StudentsCount => L.T("lowest first · :n of :total", new("n", Math.Min(ShowAll ? int.MaxValue : 60, All.Count)), new("total", All.Count));
 
-    public string Late => Blank(R.Late);
+    public bool CanShowAll => !ShowAll && All.Count > 60;
 
-    public string Absent => Blank(R.Absent);
+    public string EmptyText => Report?.OnlyBelow == true ? L.T("Nobody is below :n%.", ("n", T)) : L.Instance.Get("Nobody matches.");
 
-    public string Leave => Blank(R.Leave);
+    /// <summary>String-bound in XAML, so parse defensively.</summary>
+    private int? ThresholdValue => int.TryParse(Threshold, NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) ? Math.Clamp(n, 1, 100) : null;
 
-    public AttendancePct Pct => AttendancePct.Of(R.Percentage, threshold, L.Instance.Get("no marks"));
+    /// <summary>Null sends no section, which means every class.</summary>
+    private string? SectionId => string.IsNullOrEmpty(Section?.Id) ? null : Section.Id;
 
-    public string LastAbsent => ReportText.Date(R.LastAbsent, "d MMM");
+    private static DateOnly? Day(DateTime? d) => d is { } x ? DateOnly.FromDateTime(x) : null;
+
+    public override async Task LoadAsync()
+    {
+        Error = null;
+        try
+        {
+            // Dates, class, threshold and the below-only flag are all read before the await, so
+            // this call uses the values as they stood when it began.
+            var p = await Api.SessionAttendanceAsync(Day(From), Day(To), SectionId, ThresholdValue, OnlyBelow);
+            // The class list is filled only on the first successful load and is kept afterwards,
+            // so a filtered reload never shrinks it.
+            if (Sections.Count == 0)
+            {
+                // The "All classes" entry is relabelled on each fill, so it follows the current
+                // language.
+                Sections.Add(AllClasses with { Label = L.Instance.Get("All classes") });
+                foreach (var s in p.AllSections)
+                {
+                    Sections.Add(s);
+                }
+                // Keeps a class already picked and otherwise selects "All classes".
+                Section ??= Sections[0];
+            }
+            // The boxes take the range and threshold the server actually used, so a clamped or
+            // defaulted value shows as applied.
+            From = ReportText.Date(p.Report.From)?.ToDateTime(TimeOnly.MinValue);
+            To = ReportText.Date(p.Report.To)?.ToDateTime(TimeOnly.MinValue);
+            Threshold = p.Report.Threshold.ToString(CultureInfo.InvariantCulture);
+            // Set last, because the change handler raises every property and they should all see
+            // the new range and threshold.
+            Report = p;
+        }
+        catch (ApiException e)
+        {
+            Error = ApiErrorText.Text(e);
+        }
+    }
+
+    [RelayCommand]
+    private Task ShowAsync() => LoadAsync();
+
+    [RelayCommand]
+    private void ShowEveryone() => ShowAll = true;
+
+    [RelayCommand]
+    private async Task PickClassAsync(string sectionId)
+    {
+        // An id not in the list keeps the current class instead of clearing it.
+        Section = Sections.FirstOrDefault(s => s.Id == sectionId) ?? Section;
+        await LoadAsync();
+    }
+
+    [RelayCommand]
+    private async Task OpenStudentAsync(string id)
+    {
+        var page = _services.GetRequiredService<StudentViewModel>();
+        page.StudentId = id;
+        await _services.GetRequiredService<ShellViewModel>().ShowAsync(page);
+    }
+    [RelayCommand]
+    private Task DefinitionAsync() => _services.GetRequiredService<ShellViewModel>().OpenAsync("metrics");
+
+    [RelayCommand]
+    private async Task CsvAsync()
+    {
+        try
+        {
+            // A missing start date names the file "session" and a missing end date names it
+            // "today".
+            await ReportText.SaveCsvAsync(
+                $"attendance-{From?.ToString("yyyyMMdd", CultureInfo.InvariantCulture) ?? "session"}-{To?.ToString("yyyyMMdd", CultureInfo.InvariantCulture) ?? "today"}.csv",
+                () => Api.SessionAttendanceCsvAsync(Day(From), Day(To), SectionId, ThresholdValue, OnlyBelow));
+        }
+        catch (ApiException e) { Error = ApiErrorText.Text(e); }
+    }
+
+    /// <summary>
+    /// An empty name tells WPF that every property changed, since nearly all of them are derived
+    /// from the report.
+    /// </summary>
+    partial void OnReportChanged(SessionAttendancePage? value) => OnPropertyChanged(string.Empty);
+
+    /// <summary>
+    /// These three depend only on ShowAll, so nothing else needs raising when it flips.
+    /// </summary>
+    partial void OnShowAllChanged(bool value) => Changed(new[] { nameof(Students), nameof(StudentsCount), nameof(CanShowAll) });
 }
