@@ -309,13 +309,13 @@ public sealed class BackupService
             + "_" + Guid.NewGuid().ToString("N")[..6];
         try
         {
-        await using (var admin = new NpgsqlConnection(target.ConnectionString("postgres")))
-        {
-            await admin.OpenAsync(ct);
-            await using var create = new NpgsqlCommand(
-                "CREATE DATABASE " + db + " OWNER " + DynamicIdent(target.User), admin) { CommandTimeout = 300 };
-            await create.ExecuteNonQueryAsync(ct);
-        }
+            await using (var admin = new NpgsqlConnection(target.ConnectionString("postgres")))
+            {
+                await admin.OpenAsync(ct);
+                await using var create = new NpgsqlCommand(
+                    "CREATE DATABASE " + db + " OWNER " + DynamicIdent(target.User), admin) { CommandTimeout = 300 };
+                await create.ExecuteNonQueryAsync(ct);
+            }
         }
         catch
         {
