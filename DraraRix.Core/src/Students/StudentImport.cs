@@ -83,6 +83,9 @@ public sealed partial class StudentImport
     /// <summary>The largest file accepted, 5 MB.</summary>
     public const int MaxBytes = 5 * 1024 * 1024;
 
+    /// <summary>The largest part of an .xlsx read, unpacked, 50 MB.</summary>
+    private const int MaxPartBytes = 10 * MaxBytes;
+
     private static readonly JsonSerializerOptions Plain = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     /// <summary>
@@ -223,6 +226,12 @@ public sealed partial class StudentImport
                 if (e == null)
                 {
                     return null;
+                }
+                // A part is refused by its declared size, and reading stops at that size, so a
+                // small file cannot unpack into an unbounded document.
+                if (e.Length > MaxPartBytes)
+                {
+                    throw new DomainError("bad_file", "This Excel file is too large to read.");
                 }
                 using var s = e.Open();
                 return XDocument.Load(s);
