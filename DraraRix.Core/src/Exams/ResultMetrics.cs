@@ -73,10 +73,10 @@ public static class ResultMetrics
             if (m.status != "entered") continue;
             if (m.obtained is null || Bc.Cmp(m.max, "0") <= 0)
                 throw new System.ArgumentException("Entered marks need obtained and a positive maximum.");
-            // The percentage is truncated, not rounded, to 6 dp in decimal and only then turned
-            // into double. For example, 55/58 gives 94.827586..., which becomes 94.827586 and
-            // displays as 94.83.
-            percentages.Add((double)(decimal.Truncate(Bc.D(m.obtained) * 100m / Bc.D(m.max) * 1000000m) / 1000000m));
+            // The mark is truncated to 2 dp as the server does, and the percentage is truncated,
+            // not rounded, to 6 dp in decimal and only then turned into double. For example,
+            // 55/58 gives 94.827586..., which becomes 94.827586 and displays as 94.83.
+            percentages.Add((double)(decimal.Truncate(Bc.T2(Bc.D(m.obtained)) * 100m / Bc.D(m.max) * 1000000m) / 1000000m));
             obtainedSum = Bc.Add(obtainedSum, m.obtained);
             maxSum = Bc.Add(maxSum, m.max);
             // Maxima are grouped by their string form.
