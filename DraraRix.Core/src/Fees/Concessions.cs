@@ -225,7 +225,8 @@ VALUES (@id, @t, @s, @h, @k, @p, @a, @r, @u, @f::date, now(), now())",
         });
     }
 
-    /// <summary>Ends a concession on a date — from then on it no longer applies. The past stands as it is.</summary>
+    /// <summary>Ends a concession on a date — from then on it no longer applies, also to charges already raised
+    /// and still open. The past stands as it is.</summary>
     public async Task EndAsync(Guid id, DateOnly on)
     {
         await new Authorizer(db).RequireAsync("fees.approve");
@@ -233,8 +234,8 @@ VALUES (@id, @t, @s, @h, @k, @p, @a, @r, @u, @f::date, now(), now())",
         {
             // FOR UPDATE OF k locks only the concession row; the students join just confines the
             // lookup to this campus.
-            var found = await db.FirstOrDefaultAsync<(Guid id, Guid student_id, DateOnly effective_from)?>(
-                @"SELECT k.id, k.student_id, k.effective_from FROM concessions k JOIN students s ON s.id = k.student_id
+            var found = await db.FirstOrDefaultAsync<(Guid id, Guid student_id, DateOnly effective_from, Guid fee_head_id, DateOnly? effective_to)?>(
+                @"SELECT k.id, k.student_id, k.effective_from, k.fee_head_id, k.effective_to FROM concessions k JOIN students s ON s.id = k.student_id
 WHERE k.id = @id AND s.campus_id = @c FOR UPDATE OF k",
                 new { id, c = db.Campus });
             if (found is not { } row)
@@ -252,6 +253,22 @@ WHERE k.id = @id AND s.campus_id = @c FOR UPDATE OF k",
                 await db.ExecuteAsync(
                     @"UPDATE concessions SET effective_to = @on, updated_at = now() WHERE id = @id",
                     new { id, on = on.ToDateTime(TimeOnly.MinValue) });
+            }
+            // The open, unpaid, not-yet-challaned charges of the head that fall due after the end
+            // and inside the concession's own span lose the reduction it gave them.
+            var freed = await db.QueryAsync<Guid>(
+                @"UPDATE fee_charges fc SET concession_amount = 0, updated_at = now()
+WHERE fc.student_id = @s AND fc.fee_head_id = @h AND fc.status = 'active' AND fc.concession_amount > 0
+  AND fc.due_on > @on::date AND fc.due_on >= @from::date AND (@to::date IS NULL OR fc.due_on <= @to::date)
+  AND NOT EXISTS (SELECT 1 FROM payment_allocations pa WHERE pa.fee_charge_id = fc.id)
+  AND NOT EXISTS (SELECT 1 FROM challan_lines cl JOIN challans ch ON ch.id = cl.challan_id WHERE cl.fee_charge_id = fc.id AND ch.status = 'issued')
+RETURNING fc.id",
+                new { s = row.student_id, h = row.fee_head_id, on = on.ToDateTime(TimeOnly.MinValue),
+                      from = row.effective_from.ToDateTime(TimeOnly.MinValue), to = row.effective_to?.ToDateTime(TimeOnly.MinValue) });
+            var outbox = new Outbox(db);
+            foreach (var charge in freed)
+            {
+                await outbox.UpsertAsync("fee_charges", charge);
             }
             await new Audit(db).RecordAsync(
                 "concession.ended", "student", row.student_id, null, new { id, on = on.ToString("yyyy-MM-dd") });
