@@ -61,7 +61,7 @@ public sealed class CampusSync
 
         // This session gets the link's tenant and campus context; the platform session above stays
         // free of it and is the one used to record checks and run the relay.
-        var db = await CampusSession.OpenAsync(_platform, ct);
+        var db = await CampusSession.OpenAsync(_app, ct);
         await using var _ = db;
         await db.SetContextAsync(link.tenant_id, link.campus_id);
 
