@@ -234,9 +234,6 @@ public static partial class DocumentPages
                 ], AcTdPad, AcDots, 1, true, null, 0));
             blocks.Add(AcRow(cols, [(AcTd(totalLabel, false, true), 1), (AcTd(Mf(total), true, true), 1)], AcTdPad, null, 0, false, AcInk, 1));
         }
-        // Irw is defined in another part of this partial class. Judging by its call sites, it
-        // appends a titled group of rows and a total to blocks, with the last argument as a top
-        // gap in mm.
         Irw(S(d, "fees_heading"), Arr(d, "fees"), false, "Total fees", S(d, "fee_total"), 0);
         Irw("Other income", Arr(d, "other"), true, "Total income", S(d, "income"), 3);
         blocks.Add(H2("Expenditure", 6));
